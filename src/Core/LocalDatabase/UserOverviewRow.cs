@@ -1,0 +1,14 @@
+namespace TalroNix.OnePassword.Core.LocalDatabase
+{
+    /// <summary>
+    /// Account is the navigation resolved from AccountId by Entity Framework Core.
+    /// </summary>
+    public class UserOverviewRow
+    {
+        public long Id { get; set; }
+        public long AccountId { get; set; }
+        public long AccountPermissions { get; set; }
+
+        public virtual AccountRow Account { get; set; }
+    }
+}

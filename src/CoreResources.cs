@@ -1,0 +1,29 @@
+using System.IO;
+using System.Reflection;
+
+namespace TalroNix.OnePassword
+{
+    public static class CoreResources
+    {
+        /// <summary>
+        /// Loads an embedded resource by its full manifest name; a name that does not exist yields
+        /// a null stream, so the name must match the resource exactly.
+        /// </summary>
+        public static byte[] ReadBytes(string name)
+        {
+            using (var stream = typeof(CoreResources).GetTypeInfo().Assembly.GetManifestResourceStream(name)) {
+                var buffer = new byte[stream.Length];
+                stream.Read(buffer, 0, buffer.Length);
+                return buffer;
+            }
+        }
+
+        public static string ReadString(string name)
+        {
+            using (var stream = typeof(CoreResources).GetTypeInfo().Assembly.GetManifestResourceStream(name))
+            using (var reader = new StreamReader(stream)) {
+                return reader.ReadToEnd();
+            }
+        }
+    }
+}

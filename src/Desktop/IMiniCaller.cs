@@ -1,0 +1,16 @@
+using TalroNix.OnePassword.Brains;
+using TalroNix.OnePassword.ObjectModel;
+using TalroNix.OnePassword.Browsers;
+
+namespace TalroNix.OnePassword.Desktop {
+	public interface IMiniCaller	{
+		IBrowserSession Browser { get; }
+		string Context { get;  }
+		DisplayContext CreateDisplayContext();
+		bool ItemActivated( Item item);
+		/// <summary>
+		/// Read-only here, unlike the settable property of the same name on IBrowserSession.
+		/// </summary>
+		bool ShowLoginsByDefault { get; }
+	}
+}

@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TalroNix.OnePassword
+{
+    public interface ICompilation
+    {
+        string Title { get; }
+        IEnumerable<ScreenItem> Filter(IEnumerable<ScreenItem> items);
+        bool ContainsVault(ScreenVault vault);
+    }
+    /// <summary>
+    /// The single compilation covering every vault; items show only from vaults marked
+    /// ShowInAllVaults.
+    /// </summary>
+    internal sealed class AllVaults : ICompilation
+    {
+        private AllVaults() { }
+
+        public static ICompilation Instance = new AllVaults();
+
+        public string Title
+        {
+            get
+            {
+                return "All Vaults";
+            }
+        }
+
+        IEnumerable<ScreenItem> ICompilation.Filter(IEnumerable<ScreenItem> items)
+        {
+            return items.Where(item => item.Vault.ShowInAllVaults);
+        }
+
+        bool ICompilation.ContainsVault(ScreenVault vault)
+        {
+            // Every vault counts as a member, even one whose items the filter hides.
+            return true;
+        }
+    }
+}

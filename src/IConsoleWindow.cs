@@ -1,0 +1,7 @@
+namespace TalroNix.OnePassword
+{
+	interface IConsoleWindow
+	{
+		void ShowWindow();
+	}
+}

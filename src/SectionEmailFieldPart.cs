@@ -1,0 +1,8 @@
+using Newtonsoft.Json.Linq;
+namespace TalroNix.OnePassword {
+  internal sealed class SectionEmailFieldPart : SectionUrlFieldPart {
+    public override string SafeUrl { get => UrlTools.GetSafeUrl(Text, "emailto://"); }
+    public SectionEmailFieldPart(SectionPart sectionPart, JObject fieldJson) : base(sectionPart, fieldJson) {
+    }
+  }
+}

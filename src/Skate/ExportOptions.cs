@@ -1,0 +1,15 @@
+using Microsoft.Extensions.Configuration;
+
+namespace TalroNix.OnePassword.Skate
+{
+    public sealed class ExportOptions
+    {
+        public bool Visible { get; set; }
+
+        public void Refresh()
+        {
+            // A missing "export:visible" key reads as false, which hides export.
+            Visible = The.Configuration.GetValue<bool>("export:visible");
+        }
+    }
+}

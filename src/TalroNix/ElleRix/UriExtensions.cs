@@ -1,0 +1,16 @@
+using System;
+
+namespace TalroNix.ElleRix
+{
+	internal static class UriExtensions
+	{
+		/// <summary>
+		/// Splits the naked domain into labels, so a naked domain "example.com" yields ["example",
+		/// "com"].
+		/// </summary>
+		public static string[] GetNakedDomains(this Uri uri)
+		{
+			return UrlTools.GetNakedDomainFromHost(UrlTransform.Apply(uri.DnsSafeHost)).Split('.');
+		}
+	}
+}

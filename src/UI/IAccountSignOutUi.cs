@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace TalroNix.OnePassword.UI {
+	public interface IAccountSignOutUi {
+		/// <summary>
+		/// Asynchronous. The bool result reports whether sign-out was confirmed.
+		/// </summary>
+		Task<bool> ConfirmSignOutAsync(AccountSignOutUiModel uiModel);
+	}
+}
