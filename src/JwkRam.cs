@@ -7,7 +7,7 @@ namespace TalroNix.OnePassword {
 	/// Holds one JSON Web Key in memory. Only the symmetric value in "k" is kept, so EC and RSA
 	/// keys lose their key material on a load and save round trip.
 	/// </summary>
-	internal sealed class JwkRam {
+	public sealed class JwkRam {
 		public byte[] Key;
 		public string Id;
 		public string Algorithm;

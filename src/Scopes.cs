@@ -3,7 +3,7 @@ namespace TalroNix.OnePassword
     /// <summary>
     ///     Scopes for the onepassword() API.
     /// </summary>
-    internal enum Scopes
+    public enum Scopes
     {
         /// <summary>
         ///     Scope which extensions will use to get general information and perform general actions on the

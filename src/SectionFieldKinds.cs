@@ -5,7 +5,7 @@ namespace TalroNix.OnePassword
     /// <summary>
     /// fieldTypes in single-section fields.
     /// </summary>
-    internal enum SectionFieldKinds
+    public enum SectionFieldKinds
     {
         /// <summary>
         /// Only Unknown is fixed at zero; the others number on from 1 in declaration order, so
