@@ -177,6 +177,14 @@ namespace TalroNix.OnePassword {
 		public byte[] Pbkdf2Hmac512(string password, byte[] salt, Int32 iterations)
 			=> Bcrypt.Pbkdf2Hmac512(password, salt, iterations);
 
+		public IAuthenticatedAes CreateAuthenticatedAes(byte[] keyMaterial) => new AuthenticatedAes(keyMaterial);
+
+		/// <summary>
+		/// Unicode compatibility decomposition (NFKD), so that the same password typed in other forms
+		/// derives the same key.
+		/// </summary>
+		public string Normalize(string text) => text.Normalize(NormalizationForm.FormKD);
+
 		#region IDatabaseProvider
 
 		public bool IsDatabaseFileExists(string fileName) {

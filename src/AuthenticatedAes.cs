@@ -5,7 +5,7 @@ using Security.Cryptography;
 
 namespace TalroNix.OnePassword
 {
-    internal sealed class AuthenticatedAes
+    internal sealed class AuthenticatedAes : IAuthenticatedAes
     {
         /// <summary>
         /// One shared CNG AES instance serves every key; each call passes its own key and nonce.

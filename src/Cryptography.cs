@@ -83,9 +83,9 @@ namespace TalroNix.OnePassword
 		}
 
 		public static byte[] Md5(this byte[] bytes, byte[] otherbytes = null) => Hash(bytes, otherbytes, () => MD5.Create());
-		public static byte[] Sha1(this byte[] bytes, byte[] otherbytes = null) => Hash(bytes, otherbytes, () => new SHA1Cng());
-		public static byte[] Sha256(this byte[] bytes, byte[] otherbytes = null) => Hash(bytes, otherbytes, () => new SHA256Cng());
-		public static byte[] Sha512(this byte[] bytes, byte[] otherbytes = null) => Hash(bytes, otherbytes, () => new SHA512Cng());
+		public static byte[] Sha1(this byte[] bytes, byte[] otherbytes = null) => Hash(bytes, otherbytes, () => SHA1.Create());
+		public static byte[] Sha256(this byte[] bytes, byte[] otherbytes = null) => Hash(bytes, otherbytes, () => SHA256.Create());
+		public static byte[] Sha512(this byte[] bytes, byte[] otherbytes = null) => Hash(bytes, otherbytes, () => SHA512.Create());
 
 		/// <summary>
 		/// The key is copied with ToArray before the HMAC takes it, so a null key throws here.

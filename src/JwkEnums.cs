@@ -6,7 +6,7 @@ namespace TalroNix.OnePassword
 	/// The eight flags fill the byte, so a ninth operation would need a wider type.
 	/// </summary>
 	[Flags]
-	enum JwkOperations : byte
+	public enum JwkOperations : byte
 	{
 		None = 0,
 		Sign = 1 << 0,
@@ -22,7 +22,7 @@ namespace TalroNix.OnePassword
 	/// <summary>
 	/// Unknown is 0, so a default value reads as Unknown.
 	/// </summary>
-	enum JwkTypes : int
+	public enum JwkTypes : int
 	{
 		Unknown = 0,
 		Oct,

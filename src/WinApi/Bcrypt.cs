@@ -1,11 +1,26 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 
 namespace TalroNix.OnePassword.WinApi {
     /// <summary>
     /// P/Invoke wrappers for Windows CNG. Each call returns an NTSTATUS, where 0 means success.
     /// </summary>
     public static class Bcrypt {
+        /// <summary>
+        /// PBKDF2 of the UTF-8 password: 32 bytes with HMAC-SHA1 (a key and an IV of 16 each) or
+        /// HMAC-SHA256, 64 with HMAC-SHA512 (two keys of 32). The framework's PBKDF2 does the work,
+        /// so it runs on every machine.
+        /// </summary>
+        public static byte[] Pbkdf2Hmac1(string password, byte[] salt, int iterations)
+            => Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA1, 32);
+
+        public static byte[] Pbkdf2Hmac256(string password, byte[] salt, int iterations)
+            => Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, 32);
+
+        public static byte[] Pbkdf2Hmac512(string password, byte[] salt, int iterations)
+            => Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA512, 64);
+
         [DllImport("bcrypt", EntryPoint= "BCryptKeyDerivation")]
         public static extern int KeyDerivation(IntPtr hKey, IntPtr pParameterList, [Out]byte[] pbDerivedKey, int cbDerivedKey, out int pcbResult, int dwFlags);
 

@@ -1,0 +1,70 @@
+using System;
+using System.Numerics;
+using System.Threading.Tasks;
+using TalroNix.OnePassword;
+using Xunit;
+
+public class CryptoTests
+{
+    [Fact]
+    public void Opdata01RoundTripsAndRefusesATamperedByte()
+    {
+        var key = OpvKey.CreateFromMasterPassword("master password", OpvKey.CreateSalt(), 1000);
+
+        var opdata = key.ToOpdata01("secret note");
+        Assert.Equal("secret note", key.GetOpdata01AsString(opdata));
+
+        opdata[40] ^= 1;
+        Assert.Null(key.GetOpdata01(opdata));
+    }
+
+    [Fact]
+    public async Task AppKeyDataOpensWithItsPasswordOnly()
+    {
+        var applicationKeyData = OpvKey.CreateApplicationKeyData();
+        var stored = AppKeyData.Create("correct horse", applicationKeyData, false, 1000, 1000).ToBytes();
+
+        var opened = await AppKeyData.FromBytes(stored).ToKeyAsync("correct horse");
+        var refused = await AppKeyData.FromBytes(stored).ToKeyAsync("wrong horse");
+
+        Assert.Equal(applicationKeyData, opened.GetData());
+        Assert.Null(refused);
+    }
+
+    [Fact]
+    public void Rfc4648Vectors()
+    {
+        Assert.Equal("MZXW6YTBOI======", "foobar".ToBytesFromUtf8().ToBase32());
+        Assert.Equal("foobar", "mzxw6ytboi".ToBytesFromBase32().ToStringFromUtf8());
+        Assert.Equal("-_8", new byte[] { 0xfb, 0xff }.ToBase64UrlEncoded());
+        Assert.Equal(new byte[] { 0xfb, 0xff }, "-_8".ToBytesFromBase64UrlEncoded());
+    }
+
+    [Fact]
+    public void SrpClientAndServerReachTheSameKeyOnlyWithTheRightPassword()
+    {
+        var parameters = new SrpParameters { Method = "SRPg-4096", Algorithm = "PBES2g-HS256", Iterations = 1000, Salt = Cryptography.GenerateRandom(16) };
+        var secretKey = SecretKey.TryParse("A3-ASWWYB-798JRY-LJVD4-23DC2-86TVM-H43EB");
+        Assert.NotNull(secretKey);
+        var verifier = new Srp("user@example.com", "password", secretKey, parameters).Verifier;
+        var group = SrpGroup.Group4096;
+        const string sessionId = "SESSIONID";
+
+        // The server side, written from the protocol: B = k*v + g^b with k the session id's number,
+        // u = H(hex A | hex B), S = (A * v^u)^b, key = SHA-256 of hex S.
+        string ServerB(BigInteger b) => ((sessionId.ToBytesFromUtf8().ToPositiveBigInteger() * verifier + BigInteger.ModPow(group.g, b, group.N)) % group.N).ToHex();
+        byte[] ServerKey(BigInteger a, BigInteger b)
+        {
+            var u = Cryptography.Sha256((a.ToHex() + ServerB(b)).ToBytesFromUtf8()).ToPositiveBigInteger();
+            var s = BigInteger.ModPow(a * BigInteger.ModPow(verifier, u, group.N) % group.N, b, group.N);
+            return Cryptography.Sha256(s.ToHex().ToBytesFromUtf8());
+        }
+
+        var serverSecret = Cryptography.GenerateRandom(32).ToPositiveBigInteger();
+        var client = new Srp("user@example.com", "password", secretKey, parameters);
+        var impostor = new Srp("user@example.com", "passw0rd", secretKey, parameters);
+
+        Assert.Equal(ServerKey(client.A, serverSecret), client.GetKeyMaterial(sessionId, ServerB(serverSecret)));
+        Assert.NotEqual(ServerKey(impostor.A, serverSecret), impostor.GetKeyMaterial(sessionId, ServerB(serverSecret)));
+    }
+}
