@@ -179,12 +179,6 @@ namespace TalroNix.OnePassword {
 
 		public IAuthenticatedAes CreateAuthenticatedAes(byte[] keyMaterial) => new AuthenticatedAes(keyMaterial);
 
-		/// <summary>
-		/// Unicode compatibility decomposition (NFKD), so that the same password typed in other forms
-		/// derives the same key.
-		/// </summary>
-		public string Normalize(string text) => text.Normalize(NormalizationForm.FormKD);
-
 		#region IDatabaseProvider
 
 		public bool IsDatabaseFileExists(string fileName) {
