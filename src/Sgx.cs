@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
-using Bridge.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,4 +1,3 @@
-using TalroNix.OnePassword.OTP;
 using System;
 using System.ComponentModel;
 
