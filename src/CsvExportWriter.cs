@@ -75,7 +75,7 @@ namespace TalroNix.OnePassword
                         stringBuilder.Append(",");
                     }
                     stringBuilder.Append("\"");
-                    stringBuilder.Append(value?.Replace("\"", "\\\""));
+                    stringBuilder.Append(value?.Replace("\"", "\"\""));
                     stringBuilder.Append("\"");
                 }
                 Writer.WriteLine(stringBuilder.ToString());

@@ -10,7 +10,7 @@ namespace TalroNix.OnePassword
 {
 	internal sealed class OpvVaultImport : FolderVaultImport
 	{
-		public async Task StartImport(string vaultPath, string password, WorkspaceVault toVault)
+		public async Task ImportAsync(string vaultPath, string password, WorkspaceVault toVault)
 		{
 			Account = toVault.WorkspaceAccount;
 			if (Account != null)
