@@ -530,7 +530,7 @@ namespace TalroNix.OnePassword
             The.AppUpdater.StartAutoUpdateChecks(operationHistory);
 
             // If never locked, we should make user provisional key present in app key
-            The.AppLock.SetupProvisionalKeyIfMust(forceProvisionalKey: false);
+            The.AppLock.SetupProvisionalKeyIfMust(alwaysSetup: false);
 
             // Load user data from database and populate UI
             Current.Workspace.ScheduleRefreshFromDatabase("app started");
@@ -551,7 +551,7 @@ namespace TalroNix.OnePassword
             // Begin monitoring global keys
             The.TaskbarNotificationIcon.StartKeys(operationHistory);
 
-            operationHistory.Flush(generateUid: true);
+            operationHistory.Flush(markTime: true);
 
             // In case this instance has been started to handle an onepassword:// link
             if (Environment.GetCommandLineArgs().FirstOrDefault(x => x.StartsWith("onepassword://", StringComparison.OrdinalIgnoreCase)) is string url)
@@ -667,14 +667,14 @@ namespace TalroNix.OnePassword
                 info.GetPart(0) != "team-account" ||
                 info.GetPart(1) != "add")
             {
-                The.AppHost.ShowTeamSignIn(infoText: "No account information found.");
+                The.AppHost.ShowTeamSignIn(error: "No account information found.");
             }
             else
             {
                 The.AppHost.ShowTeamSignIn(
-                    server: info.GetValue("server"),
+                    domain: info.GetValue("server"),
                     email: info.GetValue("email"),
-                    uuid: info.GetValue("key"));
+                    secretKey: info.GetValue("key"));
             }
         }
 
@@ -1054,7 +1054,18 @@ namespace TalroNix.OnePassword
 
         private void InitLanguage()
         {
-            The.Strings.Locale = The.Settings.Language;
+            // The language setting counts only where switching is allowed; otherwise, or when it
+            // is not set, the system's UI language is taken if there are strings for it, and else
+            // the English default stays.
+            string language = The.Settings.CanChangeLanguage ? The.Settings.Language : null;
+            if (string.IsNullOrEmpty(language))
+            {
+                language = System.Globalization.CultureInfo.CurrentUICulture.Name;
+            }
+            if (The.Strings.AvailableLocales.Any(x => x.Code == language))
+            {
+                The.Strings.Locale = language;
+            }
         }
 
         private void RegisterUIClassHandlers()

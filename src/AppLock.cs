@@ -57,9 +57,9 @@ namespace TalroNix.OnePassword
                 appKeyData = GetAppKeyData();
             }
             AppKey = appKeyData == null ? null : await appKeyData.ToKeyAsync(password);
-            // The hash comes from the key data as read before decoding; a re-encryption during
-            // decoding stores different bytes, so IsLockRequired will report true afterwards.
-            PasswordHashCodeUsedToUnlock = AppKey == null ? 0 : appKeyData.GetHashCode();
+            // The hash comes from the key data stored after decoding, as a re-encryption during
+            // decoding stores different bytes; otherwise IsLockRequired would lock again at once.
+            PasswordHashCodeUsedToUnlock = AppKey == null ? 0 : AppKeyData.GetKeyDataHash(The.UserSecrets.EncryptedMasterKey);
             if (IsLocked) return false;
             UnlockStarted?.Invoke();
             LoadDataAndRunSyncInBackground("successful login");

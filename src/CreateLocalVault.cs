@@ -136,7 +136,7 @@ namespace TalroNix.OnePassword
 			{
 				var window = MaxiWindow.FindOrCreateMaxi();
 				// Opens the main view first if it is not shown, so the flyout has a host.
-				if (!(window.SecureContentControl.Content is MaxiView))
+				if (!(window.SecureContentControl.GetSecuredContent() is MaxiView))
 					window.ShowAndFocus(() => new MaxiView(new MaxiContext(false, null, null, null, null)), null);
 
 				// The parameter is passed on only when it is a string; otherwise it becomes null.

@@ -9,6 +9,6 @@ namespace TalroNix.OnePassword
 		/// <summary>
 		/// The style defaults to Information here, although BannerStyle's zero value is Error.
 		/// </summary>
-		int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0, Func<Task> actionAsync = null, int progress = 0, int maxProgress = 100, CancellationTokenSource cancellationTokenSource = null, Func<Task> onCancelAsync = null);
+		int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0, Func<Task> action = null, int valueNow = 0, int valueMax = 100, CancellationTokenSource cancellationTokenSource = null, Func<Task> cancel = null);
 	}
 }

@@ -816,9 +816,10 @@ namespace TalroNix.OnePassword
     {
       var copy = (Settings)MemberwiseClone();
       update(copy);
-      // Checked before the callback, so no update reaches OnUpdate unless this requirement holds.
-      The.SettingsWriteThread.Require();
       copy.OnUpdate(copy);
+      // Required after the callback has made the copy current, so the write thread saves the new
+      // values rather than the old ones.
+      The.SettingsWriteThread.Require();
     }
 
     /// <summary>

@@ -14,6 +14,8 @@ namespace TalroNix.OnePassword
             {
                 // Only IOException is caught, so a failure to write user.json is logged to the
                 // console and the thread carries on instead of ending.
+                // The user data folder is created on the first write.
+                Directory.CreateDirectory(localAppData);
                 File.WriteAllText(Path.Combine(localAppData, "user.json"), data);
             }
             catch (IOException exception)

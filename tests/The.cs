@@ -11,6 +11,7 @@ namespace TalroNix.OnePassword
         public static IConsoleWriter Console { get; } = new TestConsole();
         public static TestUserSecrets UserSecrets { get; } = new TestUserSecrets();
         public static TestSettings Settings { get; } = new TestSettings();
+        public static TestSettingsWriteThread SettingsWriteThread { get; } = new TestSettingsWriteThread();
     }
 
     sealed class TestAppHost
@@ -19,6 +20,7 @@ namespace TalroNix.OnePassword
         public byte[] Pbkdf2Hmac256(string password, byte[] salt, int iterations) => Bcrypt.Pbkdf2Hmac256(password, salt, iterations);
         public byte[] Pbkdf2Hmac512(string password, byte[] salt, int iterations) => Bcrypt.Pbkdf2Hmac512(password, salt, iterations);
         public string Normalize(string text) => text.Normalize(NormalizationForm.FormKD);
+        public System.Collections.Generic.IEnumerable<string> GetInstalledLanguages() => new string[0];
     }
 
     sealed class TestConsole : IConsoleWriter
@@ -32,10 +34,31 @@ namespace TalroNix.OnePassword
     sealed class TestUserSecrets
     {
         public byte[] EncryptedMasterKey { get; set; }
+        public void SetAutoSaveIgnoreList(string value) { }
     }
 
     sealed class TestSettings
     {
         public bool UseSgx { get; set; }
+    }
+
+    sealed class TestSettingsWriteThread
+    {
+        public void Require() { }
+    }
+
+    // Settings.cs names these: Program for the folder of app.json (here the test output), and the
+    // database types of its config-table upgrade.
+    static class Program { }
+
+    sealed class ConfigRow
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
+    }
+
+    sealed class Db
+    {
+        public void Remove(object row) { }
     }
 }

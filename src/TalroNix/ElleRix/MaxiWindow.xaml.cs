@@ -1,8 +1,3 @@
-using TalroNix.CrossPlatform;
-using TalroNix.ElleRix.CrashReports;
-using TalroNix.ElleRix.Core.Items.Find;
-using TalroNix.ElleRix.Db.Sqlite;
-using HockeyApp;
 using Microsoft.Win32;
 using System;
 using System.ComponentModel;
@@ -20,7 +15,7 @@ using Clipboard = System.Windows.Clipboard;
 using Control = System.Windows.Controls.Control;
 using Size = System.Windows.Size;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	internal partial class MaxiWindow : Window
 	{
