@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Reflection;
 
@@ -23,6 +24,20 @@ namespace TalroNix.OnePassword
             using (var stream = typeof(CoreResources).GetTypeInfo().Assembly.GetManifestResourceStream(name))
             using (var reader = new StreamReader(stream)) {
                 return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// Hands the resource's lines one by one to readLine.
+        /// </summary>
+        public static void ReadString(string name, Action<string> readLine)
+        {
+            using (var stream = typeof(CoreResources).GetTypeInfo().Assembly.GetManifestResourceStream(name))
+            using (var reader = new StreamReader(stream)) {
+                string line;
+                while ((line = reader.ReadLine()) != null) {
+                    readLine(line);
+                }
             }
         }
     }

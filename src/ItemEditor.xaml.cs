@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using TalroNix.OnePassword.DataLayer;
 
 namespace TalroNix.OnePassword
 {
@@ -92,7 +91,7 @@ namespace TalroNix.OnePassword
 
 		void Value_Loaded(object sender, RoutedEventArgs e)
 		{
-			this.PerformFocusOnLoad(sender, Grid.GetColumn((UIElement)sender) == 1 ? FocusOnLoad.Value : FocusOnLoad.Label);
+			this.PerformFocusOnLoad(sender, Grid.GetColumn((UIElement)sender) == 1 ? FocusOnLoad.Value : FocusOnLoad.Title);
 		}
 
 		void PerformFocusOnLoad(object sender, FocusOnLoad focusOnLoad)
@@ -437,14 +436,14 @@ namespace TalroNix.OnePassword
 							e.Handled = true;
 							if (sender is FrameworkElement element && element.DataContext is IMoveable part)
 							{
-								part.MoveUp(Grid.GetColumn(element) == 1 ? FocusOnLoad.Value : FocusOnLoad.Label);
+								part.MoveUp(Grid.GetColumn(element) == 1 ? FocusOnLoad.Value : FocusOnLoad.Title);
 							}
 							break;
 						case Key.Down:
 							e.Handled = true;
 							if (sender is FrameworkElement element2 && element2.DataContext is IMoveable part2)
 							{
-								part2.MoveDown(Grid.GetColumn(element2) == 1 ? FocusOnLoad.Value : FocusOnLoad.Label);
+								part2.MoveDown(Grid.GetColumn(element2) == 1 ? FocusOnLoad.Value : FocusOnLoad.Title);
 							}
 							break;
 					}

@@ -9,7 +9,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using TalroNix.OnePassword.Desktop.Tools;
 
 namespace TalroNix.OnePassword
 {
@@ -120,7 +119,7 @@ namespace TalroNix.OnePassword
         Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom,
       };
       ItemMenuBuilder itemMenuBuilder = new ItemMenuBuilder();
-      itemMenuBuilder.BuildCopyItemSubMenu(contextMenu.Items, GetCopySourceVaultIds(), ListView.SelectedItem != null, CopyToVaultAsync, ListView.SelectedItems.OfType<ScreenItem>());
+      itemMenuBuilder.BuildCopyItemSubMenu(contextMenu.Items, GetCopySourceVaultIds(), ListView.SelectedItem != null, CopyToVaultAsync, ListView.SelectedItems.OfType<ScreenItem>(), null);
       contextMenu.IsOpen = true;
     }
 

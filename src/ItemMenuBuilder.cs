@@ -475,7 +475,7 @@ namespace TalroNix.OnePassword
 
         private void RemoveTag(IEnumerable<ScreenItem> items, string tag)
         {
-            App.Current.Workspace.Screen.UpdateTag(items, tag, isUsed: false);
+            App.Current.Workspace.Screen.UpdateTag(items, tag, add: false);
         }
 
         private async Task BuildCopyValuesAsync(ScreenItem item, ContextMenu contextMenu)

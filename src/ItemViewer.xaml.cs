@@ -7,9 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using TalroNix.OnePassword.UI.ColorValue;
-using TalroNix.OnePassword.Utility;
-using TalroNix.Utility.Windows;
 using Microsoft.Win32;
 using Button = System.Windows.Controls.Button;
 using MenuItem = System.Windows.Controls.MenuItem;
@@ -175,7 +172,7 @@ namespace TalroNix.OnePassword
     {
       if (DataContext is ItemViewModel model)
       {
-        App.Current.Workspace.Screen.SetFavorite(!model.Item.IsFavorite, model.Item);
+        App.Current.Workspace.Screen.SetFavorite(!model.Item.IsFavorite, new[] { model.Item });
       }
     }
 
@@ -230,6 +227,48 @@ namespace TalroNix.OnePassword
               The.Console.Warning($"saving image for item {part.Item.ItemId}\n{exception}");
             }
           }
+        }
+      }
+    }
+
+    /// <summary>
+    /// Saves the document, downloaded or from the cache and decrypted with its key, to a file the
+    /// user picks.
+    /// </summary>
+    private async void DocumentDownload_ClickAsync(object sender, RoutedEventArgs e)
+    {
+      if (sender is FrameworkElement {DataContext: DocumentPart part} && part.IsEnabled)
+      {
+        e.Handled = true;
+        var dlg = new SaveFileDialog { FileName = part.DocumentModel.FileName };
+        if (dlg.ShowDialog() != true)
+        {
+          return;
+        }
+
+        part.IsEnabled = false;
+        part.Status = "downloading";
+        try
+        {
+          var content = await part.DownloadAsync(dlg.FileName);
+          var bytes = part.DocumentModel.EncryptionKey?.DecryptToBytes(content, part.DocumentModel.Nonce);
+          if (bytes == null)
+          {
+            part.Status = "download failed";
+            return;
+          }
+
+          File.WriteAllBytes(dlg.FileName, bytes);
+          part.Status = "saved";
+        }
+        catch (IOException exception)
+        {
+          The.Console.Warning($"saving document {part.DocumentModel.Id}\n{exception}");
+          part.Status = "saving failed";
+        }
+        finally
+        {
+          part.IsEnabled = true;
         }
       }
     }

@@ -1,5 +1,3 @@
-using TalroNix.OnePassword.Api;
-using TalroNix.OnePassword.Security;
 using System;
 using System.Drawing;
 using System.IO;

@@ -55,8 +55,21 @@ namespace TalroNix.OnePassword
 			RefreshFromJson();
 		}
 
+		/// <summary>
+		/// Writes the tag chips, trimmed and without blanks, back into the overview; no tags
+		/// removes the key.
+		/// </summary>
 		public void Save()
 		{
+			var tags = Tags.Select(t => t.Text?.Trim()).Where(t => !string.IsNullOrEmpty(t)).ToList();
+			if (tags.Count > 0)
+			{
+				OverviewJson["tags"] = new JArray(tags);
+			}
+			else
+			{
+				OverviewJson.Remove("tags");
+			}
 		}
 
 		public void RefreshFromJson()

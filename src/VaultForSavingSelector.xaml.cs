@@ -1,4 +1,3 @@
-using TalroNix.OnePassword.Native;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using BrowserConnector;
 
 namespace TalroNix.OnePassword
 {

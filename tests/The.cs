@@ -11,6 +11,9 @@ namespace TalroNix.OnePassword
         public static IConsoleWriter Console { get; } = new TestConsole();
         public static TestUserSecrets UserSecrets { get; } = new TestUserSecrets();
         public static TestSettings Settings { get; } = new TestSettings();
+        public static CommonPasswords CommonPasswords { get; } = new CommonPasswords();
+        public static TestDatabase Database { get; } = new TestDatabase();
+        public static TestHttpClientFactory HttpClientFactory { get; } = new TestHttpClientFactory();
     }
 
     sealed class TestAppHost
@@ -37,5 +40,50 @@ namespace TalroNix.OnePassword
     sealed class TestSettings
     {
         public bool UseSgx { get; set; }
+        public string PasswordGeneratorCharChars { get; set; } = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+        public string PasswordGeneratorCharDigits { get; set; } = "0123456789";
+        public string PasswordGeneratorCharSymbols { get; set; } = "!#$%&*+-=?@^_";
+        public string PasswordGeneratorCharAmbiguous { get; set; } = "0O1Il";
+        public System.TimeSpan? WatchtowerDelayBeforeFirstUpdate { get; set; }
+        public System.TimeSpan? WatchtowerTimeBetweenUpdates { get; set; }
+    }
+
+    // The Watchtower's stored file: the row the database serves, no download.
+    sealed class TestDatabase
+    {
+        public FileRow Watchtower { get; set; }
+        public System.Threading.Tasks.Task<FileRow> GetWatchtowerAsync() => System.Threading.Tasks.Task.FromResult(Watchtower);
+        public void PostWatchtower(byte[] content, long updatedAt) => Watchtower = new FileRow { Content = content, UpdatedAt = updatedAt };
+    }
+
+    sealed class FileRow
+    {
+        public byte[] Content { get; set; }
+        public long UpdatedAt { get; set; }
+    }
+
+    sealed class TestHttpClientFactory
+    {
+        public System.Net.Http.HttpClient Create() => new System.Net.Http.HttpClient();
+    }
+
+    // Stand-in for the WPF App: offline, with the counters the download would bump.
+    sealed class App
+    {
+        public static App Current { get; } = new App();
+        public bool IsNetworkAvailable => false;
+        public TestWorkspace Workspace { get; } = new TestWorkspace();
+    }
+
+    sealed class TestWorkspace
+    {
+        public TestCounter HttpCount { get; } = new TestCounter();
+        public TestCounter HttpTime { get; } = new TestCounter();
+        public TestCounter HttpBytes { get; } = new TestCounter();
+    }
+
+    sealed class TestCounter
+    {
+        public void Increment(long? amount = 1L) { }
     }
 }

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Newtonsoft.Json.Linq;
 
-namespace TalroNix.ElleRix {
+namespace TalroNix.OnePassword {
     partial class PasswordGeneratorView {
         public PasswordGeneratorView(string browserUrl) {
             InitializeComponent();

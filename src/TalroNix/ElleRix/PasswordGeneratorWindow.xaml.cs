@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 
-namespace TalroNix.ElleRix {
+namespace TalroNix.OnePassword {
     partial class PasswordGeneratorWindow {
         public PasswordGeneratorWindow(string browserUrl) {
             InitializeComponent();

@@ -7,7 +7,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	partial class VaultListView : UserControl
 	{

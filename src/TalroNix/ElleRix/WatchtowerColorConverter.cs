@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	sealed class WatchtowerColorConverter : ValueConverter
 	{

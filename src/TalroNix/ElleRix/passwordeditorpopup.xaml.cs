@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Interaction logic for PasswordEditorPopup.xaml
