@@ -91,6 +91,12 @@ namespace TalroNix.OnePassword
                         };
                         contextMenu.Items.Add(editMenuItem);
                     }
+
+                    // Tags are offered where the item list is the main window's.
+                    if (copyToVaultAction != null && editableItems.Any())
+                    {
+                        contextMenu.Items.Add(CreateTagsMenu(editableItems, contextMenu));
+                    }
                 }
 
                 var addedCopyCommands = false;
