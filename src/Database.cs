@@ -209,7 +209,7 @@ namespace TalroNix.OnePassword
 				// Ids are joined straight into the SQL text while the timestamp and flag go as
 				// parameters; bumping local_edit_count and clearing the rejection fields marks the
 				// items as locally changed again.
-				db.Database.ExecuteSqlCommand(
+				db.Database.ExecuteSqlRaw(
 					"update items set updated_at={0}, local_edit_count=local_edit_count+1, trashed={1}, rejected_build_version=null, rejection_reason=null " +
 					"where id in (" + string.Join(",", itemIds) + ")",
 					updatedAt, trashedValue);
@@ -223,7 +223,7 @@ namespace TalroNix.OnePassword
 				App.Current.Workspace.UpdateDatabaseCount.Increment();
 
 				// Favorites are stored as fave_index, 1000 for favorite and 0 otherwise.
-				db.Database.ExecuteSqlCommand(
+				db.Database.ExecuteSqlRaw(
 					"update items set updated_at={0}, local_edit_count=local_edit_count+1, fave_index={1}, rejected_build_version=null, rejection_reason=null " +
 					"where id in (" + string.Join(",", itemIds) + ")",
 					updatedAt, isFavorite ? 1000 : 0);
@@ -379,7 +379,7 @@ namespace TalroNix.OnePassword
 		{
 			using (var db = new Db("deleting rich icons"))
 			{
-				var rowCount = db.Database.ExecuteSqlCommand("DELETE FROM files WHERE account_id=0 AND vault_id=0 AND item_uuid='~richicon'");
+				var rowCount = db.Database.ExecuteSqlRaw("DELETE FROM files WHERE account_id=0 AND vault_id=0 AND item_uuid='~richicon'");
 				// Counts every deleted row, unlike the other updates, which count one per save.
 				App.Current.Workspace.UpdateDatabaseCount.Increment(rowCount);
 				return rowCount;

@@ -1100,7 +1100,7 @@ namespace TalroNix.OnePassword
                     hasChanges = db.SaveChanges() != 0 | hasChanges;
                     if (DateTimeOffset.Now - LastVacuumTime > TimeSpan.FromHours(1))
                     {
-                        db.Database.ExecuteSqlCommand("VACUUM");
+                        db.Database.ExecuteSqlRaw("VACUUM");
                         LastVacuumTime = DateTimeOffset.Now;
                     }
                     if (hasChanges)
@@ -1939,7 +1939,7 @@ namespace TalroNix.OnePassword
                 }
                 foreach (var item in successfulPush)
                 { // don't delete the rows in case another process or thread has updated them during the report
-                    db.Database.ExecuteSqlCommand("UPDATE item_usage SET local_edit_count=0 WHERE account_id={0} AND vault_uuid={1} AND item_uuid={2}", new object[] { AccountId, item.VaultUuid, item.ItemUuid });
+                    db.Database.ExecuteSqlRaw("UPDATE item_usage SET local_edit_count=0 WHERE account_id={0} AND vault_uuid={1} AND item_uuid={2}", new object[] { AccountId, item.VaultUuid, item.ItemUuid });
                 }
             }
         }

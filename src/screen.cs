@@ -304,7 +304,7 @@ namespace TalroNix.OnePassword
         {
           // Raising local_edit_count marks the row as changed locally so the following sync sends
           // it; the rejection fields are cleared so the restored item is sent again.
-          db.Database.ExecuteSqlCommand(
+          db.Database.ExecuteSqlRaw(
               "update items set updated_at={0}, local_edit_count=local_edit_count+1, trashed=0, rejected_build_version=null, rejection_reason=null where id={1}",
               DateTimeOffset.Now.ToUnixTimeSeconds(),
               itemId);

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace TalroNix.OnePassword.Core.LocalDatabase 
+namespace TalroNix.OnePassword
 {
     public class TagRow
     {

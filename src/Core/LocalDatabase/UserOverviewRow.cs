@@ -1,4 +1,4 @@
-namespace TalroNix.OnePassword.Core.LocalDatabase
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Account is the navigation resolved from AccountId by Entity Framework Core.

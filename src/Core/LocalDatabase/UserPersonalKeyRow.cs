@@ -1,4 +1,4 @@
-namespace TalroNix.OnePassword.Core.LocalDatabase
+namespace TalroNix.OnePassword
 {
     public class UserPersonalKeyRow
     {

@@ -1,4 +1,4 @@
-namespace TalroNix.OnePassword.Core.LocalDatabase
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Joins one account to one vault; Account and Vault are navigations resolved from AccountId

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace TalroNix.OnePassword.Core.LocalDatabase 
+namespace TalroNix.OnePassword
 {
     public class VaultRow 
     {
@@ -19,6 +19,8 @@ namespace TalroNix.OnePassword.Core.LocalDatabase
         public long Id { get; set; }
         public long AccountId { get; set; }
         public long ContentVersion { get; set; }
+        public long ContentVersionPull { get; set; }
+        public long ContentVersionPush { get; set; }
         public long CreatedAt { get; set; }
         /// <summary>
         /// EncAttrs is text here but a byte array in TagRow, so the two are not interchangeable.
@@ -26,6 +28,7 @@ namespace TalroNix.OnePassword.Core.LocalDatabase
         public string EncAttrs { get; set; }
         public long KeySn { get; set; }
         public long MetadataVersion { get; set; }
+        public bool ShowInAllVaults { get; set; }
         public string Type { get; set; }
         public long UpdatedAt { get; set; }
         public string Uuid { get; set; }

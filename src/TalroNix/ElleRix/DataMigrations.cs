@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 
-namespace TalroNix.ElleRix {
+namespace TalroNix.OnePassword {
 	static class DataMigrations {
 		public static void MigrateDropboxOneDriveToLocal(Db db, ConfigRow configRow) {
 			// Vaults and their access rows are loaded with the accounts so each can be pointed at
@@ -39,23 +39,23 @@ namespace TalroNix.ElleRix {
 
 		public static void MigrateTo10_4(Db db) {
 			// change "created_at" field to not be the default value, otherwise the db will change the value to the current timestamp which is not what we want
-			db.Database.ExecuteSqlCommand("UPDATE accounts SET created_at=1 WHERE created_at=0;");
-			db.Database.ExecuteSqlCommand("UPDATE accounts SET updated_at=1 WHERE updated_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE accounts SET created_at=1 WHERE created_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE accounts SET updated_at=1 WHERE updated_at=0;");
 			
-			db.Database.ExecuteSqlCommand("UPDATE categories SET created_at=1 WHERE created_at=0;");
-			db.Database.ExecuteSqlCommand("UPDATE categories SET updated_at=1 WHERE updated_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE categories SET created_at=1 WHERE created_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE categories SET updated_at=1 WHERE updated_at=0;");
 			
-			db.Database.ExecuteSqlCommand("UPDATE items SET created_at=1 WHERE created_at=0;");
-			db.Database.ExecuteSqlCommand("UPDATE items SET updated_at=1 WHERE updated_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE items SET created_at=1 WHERE created_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE items SET updated_at=1 WHERE updated_at=0;");
 			
-			db.Database.ExecuteSqlCommand("UPDATE keysets SET created_at=1 WHERE created_at=0;");
-			db.Database.ExecuteSqlCommand("UPDATE keysets SET updated_at=1 WHERE updated_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE keysets SET created_at=1 WHERE created_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE keysets SET updated_at=1 WHERE updated_at=0;");
 			
-			db.Database.ExecuteSqlCommand("UPDATE vault_access SET created_at=1 WHERE created_at=0;");
-			db.Database.ExecuteSqlCommand("UPDATE vault_access SET updated_at=1 WHERE updated_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE vault_access SET created_at=1 WHERE created_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE vault_access SET updated_at=1 WHERE updated_at=0;");
 			
-			db.Database.ExecuteSqlCommand("UPDATE vaults SET created_at=1 WHERE created_at=0;");
-			db.Database.ExecuteSqlCommand("UPDATE vaults SET updated_at=1 WHERE updated_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE vaults SET created_at=1 WHERE created_at=0;");
+			db.Database.ExecuteSqlRaw("UPDATE vaults SET updated_at=1 WHERE updated_at=0;");
 
 			// Runs after the timestamp fixes, so a Folder account that owns no vault is deleted
 			// with its timestamps already set to 1.
@@ -159,7 +159,7 @@ namespace TalroNix.ElleRix {
 			// Any vault owned by a Folder account keeps all Folder accounts.
 			if(!db.Accounts.Where(a => a.AccountType == "#Folder").SelectMany(a => a.Vaults, (a, v) => v).Any()) {
 				// delete the Folder account
-				db.Database.ExecuteSqlCommand($"DELETE FROM accounts WHERE account_type='{"#Folder"}';");
+				db.Database.ExecuteSqlRaw($"DELETE FROM accounts WHERE account_type='{"#Folder"}';");
 			}
 		}
 

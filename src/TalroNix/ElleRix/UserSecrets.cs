@@ -117,7 +117,7 @@ namespace TalroNix.ElleRix
 		
 		private string Get(string name)
 		{
-			using (var db = new Db("reading config", writeAccess: false))
+			using (var db = new Db("reading config", suppressForeignKeyEnforcement: false))
 			{
 				return db.GetConfig(name);
 			}
