@@ -177,6 +177,8 @@ namespace TalroNix.OnePassword {
 		public byte[] Pbkdf2Hmac512(string password, byte[] salt, Int32 iterations)
 			=> Bcrypt.Pbkdf2Hmac512(password, salt, iterations);
 
+		public IAuthenticatedAes CreateAuthenticatedAes(byte[] keyMaterial) => new AuthenticatedAes(keyMaterial);
+
 		#region IDatabaseProvider
 
 		public bool IsDatabaseFileExists(string fileName) {
