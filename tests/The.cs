@@ -59,12 +59,6 @@ namespace TalroNix.OnePassword
         public void PostWatchtower(byte[] content, long updatedAt) => Watchtower = new FileRow { Content = content, UpdatedAt = updatedAt };
     }
 
-    sealed class FileRow
-    {
-        public byte[] Content { get; set; }
-        public long UpdatedAt { get; set; }
-    }
-
     sealed class TestHttpClientFactory
     {
         public System.Net.Http.HttpClient Create() => new System.Net.Http.HttpClient();
