@@ -1,4 +1,4 @@
-using TalroNix.TreasureChest;
+using TalroNix.OnePassword.Console;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -222,7 +222,7 @@ namespace TalroNix.OnePassword
                 foreach (var x in commands.Values.OrderBy(x => x.Name))
                     ConsoleControl.Secret($"\t{x.Name}");
 
-                ConsoleControl.Secret();
+                ConsoleControl.Secret("");
             }
             else if (commands.TryGetValue(command, out var method))
             {

@@ -1,4 +1,3 @@
-using TalroNix.Components.Logging;
 using System;
 using System.Text;
 using System.Threading.Tasks;

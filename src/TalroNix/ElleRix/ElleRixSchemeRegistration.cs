@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using TalroNix.OnePassword;
 
 namespace TalroNix.ElleRix
 {
