@@ -108,7 +108,7 @@ namespace TalroNix.OnePassword
 
 		static bool IsUpdatePageVisible()
 		{
-			return Application.Current.Windows.OfType<MaxiWindow>().Any(x => (x.SecureContentControl.GetSecuredContent() as SettingsView)?.AboutTabItem.IsSelected ?? false);
+			return Application.Current.Windows.OfType<MaxiWindow>().Any(x => (x.FlyoutContentPresenter.Content as SettingsView)?.AboutTabItem.IsSelected ?? false);
 		}
 
 		public void StartAutoUpdateChecks(OperationHistory operationHistory)

@@ -26,8 +26,8 @@ namespace TalroNix.OnePassword
         {
             using (var key = Registry.CurrentUser.OpenSubKey(KeyPath, true))
             {
-                // OpenSubKey returns null if the Run key is absent, and then this line throws.
-                key.DeleteValue(Expectation.ValueName, throwOnMissingValue: false);
+                // OpenSubKey returns null if the Run key is absent; then there is nothing to remove.
+                key?.DeleteValue(Expectation.ValueName, throwOnMissingValue: false);
             }
         }
 

@@ -64,7 +64,7 @@ namespace TalroNix.OnePassword
         /// </summary>
         static void BindComboBox(ComboBox comboBox, int value, int[] seconds, Action<int> set)
         {
-            foreach (var choice in seconds.Contains(value) ? seconds : seconds.Append(value).OrderBy(s => s))
+            foreach (var choice in (seconds.Contains(value) ? seconds : seconds.Append(value)).OrderBy(s => s))
             {
                 comboBox.Items.Add(new ComboBoxItem { Content = DescribeSeconds(choice), Tag = choice });
             }
