@@ -91,7 +91,7 @@ namespace TalroNix.OnePassword
                         User32.SendInput(inputs.Length, inputs, Marshal.SizeOf<User32.INPUT>());
                     }
                     TryRegisterHotKey(operation);
-                    operation.Flush(doNotThrow: true);
+                    operation.Flush();
                 }
 
                 return false;

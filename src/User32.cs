@@ -185,6 +185,12 @@ namespace TalroNix.OnePassword
             ABSOLUTE = 0x8000,
         }
 
+        [Flags]
+        public enum INPUTFLAGS : uint
+        {
+            KEYEVENTF_KEYUP = 0x0002,
+        }
+
         public struct HARDWAREINPUT
         {
             public int uMsg;
