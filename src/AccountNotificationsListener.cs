@@ -46,7 +46,7 @@ namespace TalroNix.OnePassword
         /// <summary>
         /// Any existing socket is closed first, so calling this again replaces the connection.
         /// </summary>
-        public void Listen(OperationHistory operationHistory, bool flushOperationHistory)
+        public void Listen(OperationHistory operationHistory, bool flushOperationHistory = false)
         {
             NotifierSocket?.Close((ushort)1000, "reconnecting");
             // A missing or relative NotifierUrl skips the listener but still flushes the history

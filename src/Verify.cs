@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using TalroNix.Duo.Rest;
 
 namespace TalroNix.OnePassword
 {

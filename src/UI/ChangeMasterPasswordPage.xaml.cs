@@ -30,7 +30,7 @@ namespace TalroNix.OnePassword.UI
 		private async void ChangeMasterPasswordButton_Click(object sender, RoutedEventArgs e)
 		{
 			// All three validators must pass before the lock is recreated with the new password.
-			if (await Primitives.ErrorText.HasErrorsAsync(NewPasswordError, ConfirmPasswordError, CurrentPasswordError)) return;
+			if (await ErrorText.HasErrorsAsync(NewPasswordError, ConfirmPasswordError, CurrentPasswordError)) return;
 			await The.AppLock.CreateAsync(NewPasswordBox.Password);
 			GoBack();
 		}

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Windows;
 
-namespace TalroNix.ElleRix {
+namespace TalroNix.OnePassword {
     partial class SignOutWindow {
         public SignOutWindow() {
             InitializeComponent();

@@ -1,4 +1,4 @@
-using TalroNix.ElleRix.Framework;
+using TalroNix.OnePassword;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,8 +9,8 @@ namespace TalroNix.ElleRix.ObjectModel
 	{
 		public bool IsSuccess { get; }
 		public long ContentVersion { get; }
-		public Dictionary<string, long> UpdatedItems { get; }
-		public Dictionary<string, string> FailedItems { get; }
+		public Dictionary<string, long> UpdatedItemVersions { get; }
+		public Dictionary<string, string> FailedItemReasons { get; }
 
 		public UpdateItemsResponse(JObject json)
 		{
@@ -21,10 +21,10 @@ namespace TalroNix.ElleRix.ObjectModel
 
 			var obj = json?["updatedItems"] as JObject;
 			// Maps each item uuid to its new version.
-			UpdatedItems = obj?.OfType<JProperty>().ToDictionary(j => j.Name, j => j.Value.GetLong()) ?? new Dictionary<string, long>();
+			UpdatedItemVersions = obj?.OfType<JProperty>().ToDictionary(j => j.Name, j => j.Value.Value<long>()) ?? new Dictionary<string, long>();
 
 			obj = json?["failedItems"] as JObject;
-			FailedItems = obj?.OfType<JProperty>().ToDictionary(j => j.Name, j => j.Value.GetString()) ?? new Dictionary<string, string>();
+			FailedItemReasons = obj?.OfType<JProperty>().ToDictionary(j => j.Name, j => j.Value.Value<string>()) ?? new Dictionary<string, string>();
 		}
 	}
 }
