@@ -1,6 +1,8 @@
 // Test stand-in for the program's service root `The` (The.cs needs WPF): only the members that the
 // linked src files read. The key derivations go to the program's own Bcrypt, as AppHost does.
+using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using TalroNix.OnePassword.WinApi;
 
 namespace TalroNix.OnePassword
@@ -11,6 +13,8 @@ namespace TalroNix.OnePassword
         public static IConsoleWriter Console { get; } = new TestConsole();
         public static TestUserSecrets UserSecrets { get; } = new TestUserSecrets();
         public static TestSettings Settings { get; } = new TestSettings();
+        public static TestHttpClientFactory HttpClientFactory { get; } = new TestHttpClientFactory();
+        public static TestBanners Banners { get; } = new TestBanners();
     }
 
     sealed class TestAppHost
@@ -37,5 +41,57 @@ namespace TalroNix.OnePassword
     sealed class TestSettings
     {
         public bool UseSgx { get; set; }
+    }
+
+    sealed class TestHttpClientFactory
+    {
+        public HttpClient Create() => new HttpClient();
+    }
+
+    sealed class TestBanners
+    {
+        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0) => bannerId;
+    }
+
+    // What TeamSession and HttpConnection read of the workspace (WorkspaceAccount, App and the
+    // notifier need WPF): the account, which signs in again on a 401 (here it cannot), and the
+    // request counters.
+    sealed class WorkspaceAccount
+    {
+        public Task<bool> AutoAuthorizeAsync() => Task.FromResult(false);
+    }
+
+    sealed class AccountNotificationsListener
+    {
+        public AccountNotificationsListener(WorkspaceAccount account) { }
+    }
+
+    sealed class App
+    {
+        public static App Current { get; } = new App();
+        public TestWorkspace Workspace { get; } = new TestWorkspace();
+    }
+
+    sealed class TestWorkspace
+    {
+        public TestCounter HttpCount { get; } = new TestCounter();
+        public TestCounter HttpTime { get; } = new TestCounter();
+        public TestCounter HttpBytes { get; } = new TestCounter();
+    }
+
+    sealed class TestCounter
+    {
+        public void Increment(long? amount = 1L) { }
+    }
+
+    // The keyset row (the database issue's) that ServerKeySets and AccountEncryption read.
+    public class KeysetRow
+    {
+        public string EncPriKey { get; set; }
+        public string EncSymKey { get; set; }
+        public string EncryptedBy { get; set; }
+        public string PubKey { get; set; }
+        public long Sn { get; set; }
+        public string Uuid { get; set; }
     }
 }
