@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Numerics;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -29,6 +30,7 @@ namespace TalroNix.OnePassword.AccountServer
                 return;
             }
             var server = new Server(port, args[1], args[2], args[3]);
+            // Written once requests are taken, so that whoever starts the server can wait for it.
             Console.WriteLine($"listening on {server.Url}");
             await server.RunAsync();
         }
@@ -52,6 +54,8 @@ namespace TalroNix.OnePassword.AccountServer
         {
             public string Uuid;
             public long ContentVersion;
+            public JObject EncryptedAttributes;
+            public JObject EncryptedVaultKey;
             public readonly Dictionary<string, JObject> Items = new Dictionary<string, JObject>();
             public readonly Dictionary<string, long> ChangedAt = new Dictionary<string, long>();
             public readonly Dictionary<string, long> DeletedAt = new Dictionary<string, long>();
@@ -64,6 +68,7 @@ namespace TalroNix.OnePassword.AccountServer
         readonly BigInteger Verifier;
         readonly string AccountUuid = Guid.NewGuid().ToString("N");
         readonly string UserUuid = Guid.NewGuid().ToString("N");
+        readonly JObject Keyset;
         readonly HashSet<string> Devices = new HashSet<string>();
         readonly Dictionary<string, Session> Sessions = new Dictionary<string, Session>();
         readonly Dictionary<string, Vault> Vaults = new Dictionary<string, Vault>();
@@ -81,13 +86,14 @@ namespace TalroNix.OnePassword.AccountServer
             SecretKey = SecretKey.TryParse(secretKey) ?? throw new ArgumentException("not a secret key", nameof(secretKey));
             SrpParameters = new SrpParameters { Method = "SRPg-4096", Algorithm = "PBES2g-HS256", Iterations = 100000, Salt = Cryptography.GenerateRandom(16) };
             Verifier = new Srp(Email, password, SecretKey, SrpParameters).Verifier;
+            Keyset = CreateKeysetAndPersonalVault(password);
             Url = $"http://127.0.0.1:{port}/";
             Listener.Prefixes.Add(Url);
+            Listener.Start();
         }
 
         public async Task RunAsync()
         {
-            Listener.Start();
             while (Listener.IsListening)
             {
                 HttpListenerContext context;
@@ -192,7 +198,7 @@ namespace TalroNix.OnePassword.AccountServer
                     }
                     if (parts.Length == 4 && parts[3] == "keysets")
                     {
-                        return Secure(session, new JObject { ["version"] = 1, ["keysets"] = new JArray() });
+                        return Secure(session, new JObject { ["version"] = 1, ["keysets"] = new JArray(Keyset) });
                     }
                     break;
                 case ("GET", "api/v1/templates"):
@@ -310,6 +316,48 @@ namespace TalroNix.OnePassword.AccountServer
         #endregion
 
         #region ACCOUNT AND VAULTS
+        /// <summary>
+        /// The account's keyset: a symmetric key encrypted with the key derived from password and
+        /// secret key ("mp"), an RSA private key encrypted with it, and the public key; and a
+        /// personal vault, whose key is encrypted with the public key.
+        /// </summary>
+        JObject CreateKeysetAndPersonalVault(string password)
+        {
+            var keysetUuid = Guid.NewGuid().ToString("N");
+            var symmetricKey = new SymmetricKey(keysetUuid, "A256GCM", Cryptography.GenerateRandom(32));
+            var derivation = new JObject { ["alg"] = "PBES2g-HS256", ["enc"] = "A256GCM", ["kid"] = "mp", ["p2s"] = Cryptography.GenerateRandom(16).ToBase64UrlEncoded(), ["p2c"] = 100000 };
+            var encryptedSymmetricKey = SymmetricKey.Create(new Jwe(derivation), Email, password, SecretKey).Encrypt(symmetricKey.ToJson());
+            encryptedSymmetricKey.Merge(derivation);
+            using var rsa = RSA.Create(2048);
+            var rsaParameters = rsa.ExportParameters(true);
+            var publicKey = new JObject { ["kty"] = "RSA", ["kid"] = keysetUuid, ["alg"] = "RSA-OAEP", ["n"] = rsaParameters.Modulus.ToBase64UrlEncoded(), ["e"] = rsaParameters.Exponent.ToBase64UrlEncoded() };
+            var privateKey = (JObject)publicKey.DeepClone();
+            privateKey["d"] = rsaParameters.D.ToBase64UrlEncoded();
+            privateKey["p"] = rsaParameters.P.ToBase64UrlEncoded();
+            privateKey["q"] = rsaParameters.Q.ToBase64UrlEncoded();
+            privateKey["dp"] = rsaParameters.DP.ToBase64UrlEncoded();
+            privateKey["dq"] = rsaParameters.DQ.ToBase64UrlEncoded();
+            privateKey["qi"] = rsaParameters.InverseQ.ToBase64UrlEncoded();
+
+            var vaultKey = new SymmetricKey(Guid.NewGuid().ToString("N"), "A256GCM", Cryptography.GenerateRandom(32));
+            var vault = new Vault
+            {
+                Uuid = Guid.NewGuid().ToString("N"),
+                EncryptedAttributes = vaultKey.Encrypt(new JObject { ["name"] = "Personal", ["desc"] = "" }),
+                EncryptedVaultKey = Jwe.CreateJson("RSA-OAEP", "A256GCM", keysetUuid, "b5+jwk+json", null, rsa.Encrypt(vaultKey.ToJson().ToString(Formatting.None).ToBytesFromUtf8(), RSAEncryptionPadding.OaepSHA1), 0, null),
+            };
+            Vaults[vault.Uuid] = vault;
+            return new JObject
+            {
+                ["uuid"] = keysetUuid,
+                ["encryptedBy"] = "mp",
+                ["sn"] = 1,
+                ["encSymKey"] = encryptedSymmetricKey,
+                ["encPriKey"] = symmetricKey.Encrypt(privateKey),
+                ["pubKey"] = publicKey,
+            };
+        }
+
         JObject Overview() => new JObject
         {
             ["accountVersion"] = 1,
@@ -317,6 +365,8 @@ namespace TalroNix.OnePassword.AccountServer
             ["keysetVersion"] = 1,
             ["templateVersion"] = 1,
             ["billingStatus"] = "A",
+            // 0 is how the client stores "no freeze time".
+            ["accountWillFreezeAt"] = 0,
             ["storageCapacity"] = 1L << 30,
             ["storageUsed"] = Files.Values.Sum(x => (long)x.Length),
             ["itemUsage"] = true,
@@ -354,11 +404,13 @@ namespace TalroNix.OnePassword.AccountServer
                 return Secure(session, new JObject
                 {
                     ["uuid"] = vault.Uuid,
-                    ["type"] = "E",
+                    ["type"] = vault.EncryptedVaultKey != null ? "P" : "E",
                     ["attrVersion"] = 1,
                     ["accessVersion"] = 1,
                     ["keySn"] = 1,
                     ["acl"] = 0xFFFF,
+                    ["encAttrs"] = vault.EncryptedAttributes,
+                    ["encVaultKey"] = vault.EncryptedVaultKey,
                 });
             }
             if (parts.Length == 6 && parts[5] == "items" && long.TryParse(parts[4], out var since))
@@ -484,11 +536,28 @@ namespace TalroNix.OnePassword.AccountServer
 namespace TalroNix.OnePassword
 {
     /// <summary>
-    /// What the linked classes read of the program's service root: the key derivation of SRP.
+    /// What the linked classes read of the program's service root: the key derivation and the
+    /// console.
     /// </summary>
     static class The
     {
         public static ServerHost AppHost { get; } = new ServerHost();
+        public static ServerConsole Console { get; } = new ServerConsole();
+    }
+
+    sealed class ServerConsole
+    {
+        public void Error(object content) => System.Console.Error.WriteLine(content);
+    }
+
+    /// <summary>
+    /// The keyset row that AccountEncryption.cs names; the server keeps its keyset as JSON.
+    /// </summary>
+    sealed class KeysetRow
+    {
+        public string Uuid { get; set; }
+        public string EncSymKey { get; set; }
+        public string EncPriKey { get; set; }
     }
 
     sealed class ServerHost
