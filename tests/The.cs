@@ -1,6 +1,8 @@
 // Test stand-in for the program's service root `The` (The.cs needs WPF): only the members that the
 // linked src files read. The key derivations go to the program's own Bcrypt, as AppHost does.
+using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using TalroNix.OnePassword.WinApi;
 
 namespace TalroNix.OnePassword
@@ -15,6 +17,7 @@ namespace TalroNix.OnePassword
         public static CommonPasswords CommonPasswords { get; } = new CommonPasswords();
         public static TestDatabase Database { get; } = new TestDatabase();
         public static TestHttpClientFactory HttpClientFactory { get; } = new TestHttpClientFactory();
+        public static TestBanners Banners { get; } = new TestBanners();
     }
 
     sealed class TestAppHost
@@ -61,10 +64,28 @@ namespace TalroNix.OnePassword
 
     sealed class TestHttpClientFactory
     {
-        public System.Net.Http.HttpClient Create() => new System.Net.Http.HttpClient();
+        public HttpClient Create() => new HttpClient();
     }
 
-    // Stand-in for the WPF App: offline, with the counters the download would bump.
+    sealed class TestBanners
+    {
+        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0) => bannerId;
+    }
+
+    // What TeamSession and HttpConnection read of the workspace (WorkspaceAccount, App and the
+    // notifier need WPF): the account, which signs in again on a 401 (here it cannot), and the
+    // request counters.
+    sealed class WorkspaceAccount
+    {
+        public Task<bool> AutoAuthorizeAsync() => Task.FromResult(false);
+    }
+
+    sealed class AccountNotificationsListener
+    {
+        public AccountNotificationsListener(WorkspaceAccount account) { }
+    }
+
+    // Stand-in for the WPF App: offline, with the request counters that downloads bump.
     sealed class App
     {
         public static App Current { get; } = new App();
