@@ -15,7 +15,7 @@ namespace TalroNix.OnePassword
         /// The pairing code is shown one character per item, because a string is an IEnumerable of
         /// chars.
         /// </summary>
-        public BrowserPairingWindow(string code, BrowserSession session, Action accept, Action refuse)
+        internal BrowserPairingWindow(string code, BrowserSession session, Action accept, Action refuse)
         {
             if (session == null)
                 throw new ArgumentNullException(nameof(session));

@@ -474,7 +474,7 @@ namespace TalroNix.OnePassword
 				Encryption = new SmaBrowserApiEncryption(
 					encryptionKey: Cryptography.HmacSha256(secret, M3.Append(localM4, "encryption".ToBytesFromUtf8())),
 					validationKey: Cryptography.HmacSha256(secret, localM4.Append(M3, "hmac".ToBytesFromUtf8())),
-					connection: Connection.Name
+					connectionName: Connection.Name
 				);
 
 				SendWelcome();

@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using TalroNix.OnePassword.WinApi;
 
 namespace TalroNix.OnePassword
 {

@@ -22,7 +22,7 @@ namespace TalroNix.OnePassword {
 		readonly JObject Details;
 		bool IsSaveCalled = false;
 
-		public SaveLoginView(BrowserSession browserSession, JObject brainJson, JObject brainOverview, string brainLocation, string nakedDomain, JObject details) {
+		internal SaveLoginView(BrowserSession browserSession, JObject brainJson, JObject brainOverview, string brainLocation, string nakedDomain, JObject details) {
 			BrowserSession = browserSession ?? throw new ArgumentNullException(nameof(browserSession));
 			NakedDomain = nakedDomain ?? "";
 			Details = details;

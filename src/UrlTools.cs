@@ -189,7 +189,7 @@ namespace TalroNix.OnePassword
                 // An empty wildcard means "*.tld": keep three labels, so "a.b.c.mm" gives
                 // "b.c.mm". A named wildcard keeps its labels plus two more. Math.Min caps this at
                 // the labels present.
-                int seg = Math.Min(parts.Count, wildcard.Length > 0 ? 2 + wildcard.Count(x => x == '.') + 2 : 2);
+                int seg = Math.Min(parts.Count, wildcard.Length > 0 ? 1 + wildcard.Count(x => x == '.') + 2 : 2);
                 parts.Add(extension);
                 seg += 1;
                 return string.Join(".", parts.Skip(parts.Count - seg));

@@ -6,7 +6,7 @@ using MoonSharp.Interpreter.Platforms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
     internal partial class Brain
     {

@@ -4,7 +4,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	/// <summary>
 	/// Base for one browser extension connection: builds outgoing action messages and dispatches
@@ -312,9 +312,11 @@ namespace TalroNix.ElleRix
 					OnPressEnterKey(payload);
 					break;
 
-				// This action is matched but falls through to the unknown-action warning, so
-				// OnExecuteFillScriptCompleted is never called from here.
 				case "executeFillScriptCompleted":
+					The.Console.Info($"{Connection.Name}: -> {action}");
+					OnExecuteFillScriptCompleted(payload);
+					break;
+
 				default:
 					The.Console.Warning($"{Connection.Name}: -> unknown action [{action}].");
 					break;
@@ -327,9 +329,9 @@ namespace TalroNix.ElleRix
 			// would throw.
 			foreach (JToken child in container.ToList())
 			{
-				// Inside an object the children are properties, so null values are only met in
-				// arrays here; properties are recursed into as containers.
-				if (child.Type == JTokenType.Null)
+				// Inside an object the children are properties: a property holding null is removed
+				// whole, as a null value cannot be taken out of its property.
+				if (child.Type == JTokenType.Null || (child as JProperty)?.Value.Type == JTokenType.Null)
 				{
 					child.Remove();
 				}

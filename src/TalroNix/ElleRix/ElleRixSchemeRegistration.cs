@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	/// <summary>
 	/// Registers the ellerix URL scheme under the current user's classes, which needs no

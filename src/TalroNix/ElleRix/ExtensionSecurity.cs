@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	/// <summary>
 	/// Extension trust secret, stored as JSON encrypted with DPAPI so only the same Windows user

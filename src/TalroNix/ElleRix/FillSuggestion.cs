@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json.Linq;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	/// <summary>
 	/// One fill candidate; Item is required, while Uri may be null.

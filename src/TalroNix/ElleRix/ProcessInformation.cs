@@ -6,7 +6,7 @@ using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.ComponentModel;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	/// <summary>
 	/// Describes a process being filled into; the icon loads asynchronously on the UI thread and is

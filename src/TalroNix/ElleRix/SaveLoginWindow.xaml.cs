@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Input;
 using Newtonsoft.Json.Linq;
 
-namespace TalroNix.ElleRix {
+namespace TalroNix.OnePassword {
     partial class SaveLoginWindow {
         /// <summary>
         /// The view is built lazily by the secure control, so nothing from the prompt is shown

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	/// <summary>
 	/// Payload protection: AES-CBC with PKCS7 and a random IV, authenticated by HMAC-SHA256
@@ -85,6 +85,17 @@ namespace TalroNix.ElleRix
 
 			byte[] hmacBytes = Json.GetString(payload, "hmac", null).ToBytesFromBase64UrlEncoded();
 
+			byte[] validationBytes = (ivData + data + adata).ToBytesFromUtf8();
+
+			byte[] messageHmac = Cryptography.HmacSha256(ValidationKey, validationBytes).Take(12).ToArray();
+			// The HMAC is checked before anything is decrypted; a mismatch returns null, which the
+			// router treats as no payload.
+			if (!messageHmac.Compare(hmacBytes))
+			{
+				The.Console.Warning("-> bad hmac");
+				return null;
+			}
+
 			using (Aes aesManaged = Aes.Create())
 			{
 				aesManaged.Padding = PaddingMode.PKCS7;
@@ -92,19 +103,7 @@ namespace TalroNix.ElleRix
 
 				using (ICryptoTransform decryptor = aesManaged.CreateDecryptor(EncryptionKey, iv))
 				{
-					// Decryption happens before the HMAC check, so malformed data can throw here
-					// instead of returning null.
 					byte[] payloadBytes = decryptor.TransformFinalBlock(dataBytes, 0, dataBytes.Length);
-
-					byte[] validationBytes = (ivData + data + adata).ToBytesFromUtf8();
-
-					byte[] messageHmac = Cryptography.HmacSha256(ValidationKey, validationBytes).Take(12).ToArray();
-					// A mismatch returns null, which the router treats as no payload.
-					if (!messageHmac.Compare(hmacBytes))
-					{
-						The.Console.Warning("-> bad hmac");
-						return null;
-					}
 
 					payload = Json.TryParse(payloadBytes);
 					if (payload == null)

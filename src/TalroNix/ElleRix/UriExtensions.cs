@@ -1,6 +1,6 @@
 using System;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	internal static class UriExtensions
 	{
