@@ -140,7 +140,7 @@ namespace TalroNix.OnePassword
 
 			long? vaultId;
 			using (var db = new Db("searching vault id for Go & Fill"))
-				vaultId = db.Vaults.Where(vault => vault.Uuid == vaultUuid).Select(vault => vault.Id).FirstOrDefault();
+				vaultId = db.Vaults.Where(vault => vault.Uuid == vaultUuid).Select(vault => (long?)vault.Id).FirstOrDefault();
 
             // While the app is locked, only the mini window is pointed at the URL and nothing is
             // filled. Filling waits until an unlocked workspace can find the item.
@@ -623,7 +623,7 @@ namespace TalroNix.OnePassword
 
 			// Birth dates are stored as seconds and split into separate year, month and day
 			// fields. A value that does not convert is skipped.
-			var dateTime = seconds.Value.ToDateTimeOffset();
+			var dateTime = UnixSeconds.ToDateTimeOffset(seconds.Value);
 			if (dateTime == null)
 				return;
 
