@@ -8,7 +8,7 @@ using System.Windows.Interop;
 using System.Windows.Shell;
 using System.Windows.Media;
 
-namespace TalroNix.ElleRix {
+namespace TalroNix.OnePassword {
     partial class MiniWindow {
         const string MiniSizeConfigurationKey = "mini_";
         /// <summary>

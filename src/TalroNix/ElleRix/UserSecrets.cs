@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	sealed class UserSecrets
 	{
