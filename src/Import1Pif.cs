@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace TalroNix.OnePassword
@@ -71,11 +72,11 @@ namespace TalroNix.OnePassword
             return Math.Max(0, Math.Min(int.MaxValue - 1, favoriteIndex));
         }
 
-        public void Run(WorkspaceVault vault, SymmetricKey vaultKey, string input)
+        public Task Run(WorkspaceVault vault, SymmetricKey vaultKey, string input)
         {
             if (vaultKey == null) throw new ArgumentNullException(nameof(vaultKey));
             // A null input imports nothing and logs nothing.
-            if (input == null) return;
+            if (input == null) return Task.CompletedTask;
 
             var stopwatch = Stopwatch.StartNew();
 
@@ -101,11 +102,12 @@ namespace TalroNix.OnePassword
                             .Select(a => a.itemRow)
                             .ToList();
 
-            // The returned task is not awaited, so the timing logged below covers parsing and
-            // encryption only, not the database write.
-            The.Database.ImportItemsAsync("importing 1PIF", vault.VaultId, rows);
+            // The timing logged below covers parsing and encryption only; the caller awaits the
+            // returned database write.
+            var import = The.Database.ImportItemsAsync("importing 1PIF", vault.VaultId, rows);
 
             The.Console.Info($"Found {entries.Length:n0} entries, created {rows.Count:n0} from it in {stopwatch.ElapsedMilliseconds}ms.");
+            return import;
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace TalroNix.OnePassword
             Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 var maxiWindow = MaxiWindow.FindOrCreateMaxi();
-                if (!(maxiWindow.SecureContentControl.Content is MaxiView))
+                if (!(maxiWindow.SecureContentControl.GetSecuredContent() is MaxiView))
                 {
                     maxiWindow.ShowAndFocus(() => new MaxiView(new MaxiContext(false)));
                 }

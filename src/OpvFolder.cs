@@ -163,7 +163,7 @@ namespace TalroNix.OnePassword {
 		}
 
 		/// <summary>
-		/// A failed attachment's history is flushed as debug only, and the file is left out.
+		/// A failed attachment's history is flushed to the console, and the file is left out.
 		/// </summary>
 		void ReadAttachments(DirectoryInfo directory) {
 			foreach (var finfo in directory.EnumerateFiles(@"default\*.attachment", SearchOption.TopDirectoryOnly)) {
@@ -174,7 +174,7 @@ namespace TalroNix.OnePassword {
 					continue;
 				}
 
-				history.Flush(isDebugOnly: true);
+				history.Flush();
 			}
 		}
 

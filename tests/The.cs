@@ -1,6 +1,10 @@
 // Test stand-in for the program's service root `The` (The.cs needs WPF): only the members that the
 // linked src files read. The key derivations go to the program's own Bcrypt, as AppHost does.
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword.WinApi;
 
 namespace TalroNix.OnePassword
@@ -12,6 +16,7 @@ namespace TalroNix.OnePassword
         public static TestUserSecrets UserSecrets { get; } = new TestUserSecrets();
         public static TestSettings Settings { get; } = new TestSettings();
         public static TestSettingsWriteThread SettingsWriteThread { get; } = new TestSettingsWriteThread();
+        public static TestDatabase Database { get; } = new TestDatabase();
     }
 
     sealed class TestAppHost
@@ -40,6 +45,7 @@ namespace TalroNix.OnePassword
     sealed class TestSettings
     {
         public bool UseSgx { get; set; }
+        public string TagLevelSeparator { get; set; }
     }
 
     sealed class TestSettingsWriteThread
@@ -49,4 +55,90 @@ namespace TalroNix.OnePassword
 
     // Settings.cs names Program for the folder of app.json (here the test output).
     static class Program { }
+
+    // The import and export classes read these; the program's own classes need WPF.
+    sealed class TestDatabase
+    {
+        public readonly List<ItemRow> Rows = new List<ItemRow>();
+
+        public async Task<int> ImportItemsAsync(string purpose, long vaultId, IEnumerable<ItemRow> itemRows)
+        {
+            await Task.Yield();
+            var rows = itemRows.ToList();
+            rows.ForEach(row => row.VaultId = vaultId);
+            lock (Rows) Rows.AddRange(rows);
+            return rows.Count;
+        }
+    }
+
+    sealed class App
+    {
+        public static App Current { get; } = new App();
+        public TestWorkspace Workspace { get; } = new TestWorkspace();
+    }
+
+    sealed class TestWorkspace
+    {
+        // The number of stored rows at each refresh, so a test sees that the import was stored first.
+        public readonly List<(string Reason, int Rows)> Refreshes = new List<(string Reason, int Rows)>();
+        public void ScheduleRefreshFromDatabase(string reason) { lock (The.Database.Rows) Refreshes.Add((reason, The.Database.Rows.Count)); }
+    }
+
+    sealed class WorkspaceAccount
+    {
+        static readonly string[] CategoryUuids = { "001", "002", "003", "004", "005", "006" };
+        public WorkspaceCategory TryGetCategory(string categoryUuid) => CategoryUuids.Contains(categoryUuid) ? new WorkspaceCategory(categoryUuid) : null;
+        public void StartSync() { }
+    }
+
+    sealed class WorkspaceVault
+    {
+        public WorkspaceVault(long vaultId, SymmetricKey vaultKey) { VaultId = vaultId; VaultKey = vaultKey; }
+        public WorkspaceAccount WorkspaceAccount { get; } = new WorkspaceAccount();
+        public long VaultId { get; }
+        public SymmetricKey VaultKey { get; }
+    }
+
+    sealed class WorkspaceCategory
+    {
+        public WorkspaceCategory(string categoryUuid) { CategoryUuid = categoryUuid; }
+        public string CategoryUuid { get; }
+        public string Subtitle => null;
+        public string LocalizeSectionTitle(string sectionName) => "";
+        public string LocalizeFieldTitle(string fieldName) => "";
+        public JObject GetSectionTemplate(string sectionName) => null;
+    }
+
+    sealed class WorkspaceItem
+    {
+        public WorkspaceItem(WorkspaceVault vault, WorkspaceCategory category, string itemUuid) { WorkspaceCategory = category; ItemUuid = itemUuid; }
+        public WorkspaceCategory WorkspaceCategory { get; }
+        public string ItemUuid { get; }
+        public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) { }
+    }
+
+    struct Folder
+    {
+        public string Uuid;
+        public string ParentUuid;
+        public string Title;
+    }
+
+    sealed class ItemUrl
+    {
+        public ItemUrl() { }
+        public ItemUrl(JObject json) { Url = json.GetString("u"); Label = json.GetString("l"); }
+        public string Url;
+        public string Label;
+    }
+
+    sealed class OverviewRam
+    {
+        public string Title;
+        public string AdditionalInfo;
+        public string Scope;
+        public string Autosubmit;
+        public readonly List<string> Tags = new List<string>();
+        public readonly List<ItemUrl> Urls = new List<ItemUrl>();
+    }
 }
