@@ -2,6 +2,7 @@
 // linked src files read. The key derivations go to the program's own Bcrypt, as AppHost does.
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -16,7 +17,10 @@ namespace TalroNix.OnePassword
         public static TestUserSecrets UserSecrets { get; } = new TestUserSecrets();
         public static TestSettings Settings { get; } = new TestSettings();
         public static TestSettingsWriteThread SettingsWriteThread { get; } = new TestSettingsWriteThread();
+        public static CommonPasswords CommonPasswords { get; } = new CommonPasswords();
         public static TestDatabase Database { get; } = new TestDatabase();
+        public static TestHttpClientFactory HttpClientFactory { get; } = new TestHttpClientFactory();
+        public static TestBanners Banners { get; } = new TestBanners();
     }
 
     sealed class TestAppHost
@@ -45,20 +49,23 @@ namespace TalroNix.OnePassword
     sealed class TestSettings
     {
         public bool UseSgx { get; set; }
+        public string PasswordGeneratorCharChars { get; set; } = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+        public string PasswordGeneratorCharDigits { get; set; } = "0123456789";
+        public string PasswordGeneratorCharSymbols { get; set; } = "!#$%&*+-=?@^_";
+        public string PasswordGeneratorCharAmbiguous { get; set; } = "0O1Il";
+        public System.TimeSpan? WatchtowerDelayBeforeFirstUpdate { get; set; }
+        public System.TimeSpan? WatchtowerTimeBetweenUpdates { get; set; }
         public string TagLevelSeparator { get; set; }
     }
 
-    sealed class TestSettingsWriteThread
-    {
-        public void Require() { }
-    }
-
-    // Settings.cs names Program for the folder of app.json (here the test output).
-    static class Program { }
-
-    // The import and export classes read these; the program's own classes need WPF.
+    // The Watchtower's stored file: the row the database serves, no download.
     sealed class TestDatabase
     {
+        public FileRow Watchtower { get; set; }
+        public System.Threading.Tasks.Task<FileRow> GetWatchtowerAsync() => System.Threading.Tasks.Task.FromResult(Watchtower);
+        public void PostWatchtower(byte[] content, long updatedAt) => Watchtower = new FileRow { Content = content, UpdatedAt = updatedAt };
+
+        // The imports' rows, stored as the database would.
         public readonly List<ItemRow> Rows = new List<ItemRow>();
 
         public async Task<int> ImportItemsAsync(string purpose, long vaultId, IEnumerable<ItemRow> itemRows)
@@ -71,26 +78,67 @@ namespace TalroNix.OnePassword
         }
     }
 
-    sealed class App
+    sealed class TestHttpClientFactory
     {
-        public static App Current { get; } = new App();
-        public TestWorkspace Workspace { get; } = new TestWorkspace();
+        public HttpClient Create() => new HttpClient();
     }
 
-    sealed class TestWorkspace
+    sealed class TestBanners
     {
-        // The number of stored rows at each refresh, so a test sees that the import was stored first.
-        public readonly List<(string Reason, int Rows)> Refreshes = new List<(string Reason, int Rows)>();
-        public void ScheduleRefreshFromDatabase(string reason) { lock (The.Database.Rows) Refreshes.Add((reason, The.Database.Rows.Count)); }
+        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0) => bannerId;
     }
 
+    // What TeamSession and HttpConnection read of the workspace (WorkspaceAccount, App and the
+    // notifier need WPF): the account, which signs in again on a 401 (here it cannot), and the
+    // request counters.
     sealed class WorkspaceAccount
     {
+        public Task<bool> AutoAuthorizeAsync() => Task.FromResult(false);
+
+        // The imports look up categories and start a sync.
         static readonly string[] CategoryUuids = { "001", "002", "003", "004", "005", "006" };
         public WorkspaceCategory TryGetCategory(string categoryUuid) => CategoryUuids.Contains(categoryUuid) ? new WorkspaceCategory(categoryUuid) : null;
         public void StartSync() { }
     }
 
+    sealed class AccountNotificationsListener
+    {
+        public AccountNotificationsListener(WorkspaceAccount account) { }
+    }
+
+    // Stand-in for the WPF App: offline, with the request counters that downloads bump.
+    sealed class App
+    {
+        public static App Current { get; } = new App();
+        public bool IsNetworkAvailable => false;
+        public TestWorkspace Workspace { get; } = new TestWorkspace();
+    }
+
+    sealed class TestWorkspace
+    {
+        public TestCounter HttpCount { get; } = new TestCounter();
+        public TestCounter HttpTime { get; } = new TestCounter();
+        public TestCounter HttpBytes { get; } = new TestCounter();
+
+        // The number of stored rows at each refresh, so a test sees that the import was stored first.
+        public readonly List<(string Reason, int Rows)> Refreshes = new List<(string Reason, int Rows)>();
+        public void ScheduleRefreshFromDatabase(string reason) { lock (The.Database.Rows) Refreshes.Add((reason, The.Database.Rows.Count)); }
+    }
+
+    sealed class TestCounter
+    {
+        public void Increment(long? amount = 1L) { }
+    }
+
+    sealed class TestSettingsWriteThread
+    {
+        public void Require() { }
+    }
+
+    // Settings.cs names Program for the folder of app.json (here the test output).
+    static class Program { }
+
+    // The vault, category and item that the import and export classes read (the program's own need WPF).
     sealed class WorkspaceVault
     {
         public WorkspaceVault(long vaultId, SymmetricKey vaultKey) { VaultId = vaultId; VaultKey = vaultKey; }
@@ -115,13 +163,6 @@ namespace TalroNix.OnePassword
         public WorkspaceCategory WorkspaceCategory { get; }
         public string ItemUuid { get; }
         public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) { }
-    }
-
-    struct Folder
-    {
-        public string Uuid;
-        public string ParentUuid;
-        public string Title;
     }
 
     sealed class ItemUrl
