@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace TalroNix.OnePassword
 {
-    public interface ICompilation
+    internal interface ICompilation
     {
         string Title { get; }
         IEnumerable<ScreenItem> Filter(IEnumerable<ScreenItem> items);

@@ -1,7 +1,7 @@
 using TalroNix.OnePassword.ObjectModel;
 
 namespace TalroNix.OnePassword {
-	public interface IUserSession {
+	interface IUserSession {
 		void OpenMaxi( MaxiContext maxiContext= null );
 		/// <summary>
 		/// Every sign-in argument is optional and defaults to null.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalroNix.Commons;
 using Newtonsoft.Json.Linq;
 
 namespace TalroNix.OnePassword
@@ -245,7 +244,7 @@ namespace TalroNix.OnePassword
         }
     }
 
-    internal sealed class DetailRam
+    public sealed class DetailRam
     {
         public readonly List<PasswordHistoryRam> PasswordHistory = new List<PasswordHistoryRam>();
         public readonly List<LoginFieldRam> LoginFields = new List<LoginFieldRam>();

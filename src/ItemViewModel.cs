@@ -3,9 +3,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
-using TalroNix.Crypto;
-using OPWin._Common.Client.Implementations.Item.Overview;
-using OPWin._Common.Client.Implementations.Item.Sections;
 
 namespace TalroNix.OnePassword
 {

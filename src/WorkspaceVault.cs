@@ -62,7 +62,7 @@ namespace TalroNix.OnePassword
 					var jweVaultKey = new Jwe(vaultAccess.EncVaultKey);
 					var appKey = The.AppLock.AppKey;
 					var rawVaultKey = appKey?.DecryptToBytes(jweVaultKey);
-					VaultKey = SymmetricKey.FromJson(Json.TryParse(rawVaultKey), isLocal: true);
+					VaultKey = SymmetricKey.FromJson(Json.TryParse(rawVaultKey), requireKid: false);
 					var jsonAttributes = VaultKey?.DecryptToJson(new Jwe(vaultRow.EncAttrs));
 					if (jsonAttributes != null)
 						Title = Json.GetString(jsonAttributes, "name", null);

@@ -1,15 +1,14 @@
 using System;
 using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword.Framework;
-using TalroNix.OnePassword.Framework.Normalization;
 
-namespace TalroNix.OnePassword.ObjectModel
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Read-only description of an attached document, built from its JSON attributes; only
     /// V1SigningKey can be set after construction.
     /// </summary>
-    public sealed class DocumentModel
+    internal sealed class DocumentModel
     {
         public String Id { get; }
         public String FileName { get; }

@@ -2,9 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using Newtonsoft.Json.Linq;
-using static TalroNix.ElleRix.Strings;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	/// <summary>
 	/// Screen-side mirror of a WorkspaceCategory, updated only through IRefresh.Refresh.

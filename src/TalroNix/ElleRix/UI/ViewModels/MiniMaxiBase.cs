@@ -8,7 +8,7 @@ using TalroNix.ElleRix.Browsers;
 using TalroNix.ElleRix.ObjectModel;
 using TalroNix.ElleRix.Rams;
 
-namespace TalroNix.ElleRix.UI.ViewModels
+namespace TalroNix.OnePassword
 {
 	abstract class MiniMaxiBase
 	{

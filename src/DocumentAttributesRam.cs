@@ -1,0 +1,31 @@
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
+
+namespace TalroNix.OnePassword
+{
+    /// <summary>
+    /// The attached file of a document item; its JSON form is that of DocumentAttributesJson.
+    /// </summary>
+    public sealed class DocumentAttributesRam
+    {
+        public string FileName;
+        public string DocumentId;
+        public JwkRam SigningKey;
+        public long UnencryptedSize;
+        public long EncryptedSize;
+        public byte[] IntegrityHash;
+        public JwkRam EncryptionKey;
+        public byte[] Nonce;
+
+        public DocumentAttributesRam()
+        {
+        }
+
+        public DocumentAttributesRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject Save(JObject json = null) => DocumentAttributesJson.Save(this, json);
+    }
+}

@@ -1,0 +1,27 @@
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
+
+namespace TalroNix.OnePassword
+{
+    /// <summary>
+    /// The web form of a login; its JSON form is that of HtmlFormJson.
+    /// </summary>
+    public sealed class HtmlFormRam
+    {
+        public string Name;
+        public string Method;
+        public string Id;
+        public string Action;
+
+        public HtmlFormRam()
+        {
+        }
+
+        public HtmlFormRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject Save(JObject json = null) => HtmlFormJson.Save(this, json);
+    }
+}

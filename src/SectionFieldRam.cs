@@ -1,0 +1,34 @@
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
+
+namespace TalroNix.OnePassword
+{
+    /// <summary>
+    /// One field of a details section; its JSON form is that of SectionFieldJson.
+    /// </summary>
+    public sealed class SectionFieldRam
+    {
+        public SectionFieldKinds Kind;
+        public string Name;
+        public string Title;
+        public string ClipboardFilter;
+        public string Keyboard;
+        public string AutoCapitalization;
+        public bool IsGuarded;
+        public bool IsMultiline;
+        public bool NoGenerate;
+        public bool AutoCorrection;
+        public object Value;
+
+        public SectionFieldRam()
+        {
+        }
+
+        public SectionFieldRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject Save(JObject json = null) => SectionFieldJson.Save(this, json);
+    }
+}

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
+
+namespace TalroNix.OnePassword
+{
+    /// <summary>
+    /// A named section of item details; its JSON form is that of SectionJson.
+    /// </summary>
+    public sealed class SectionRam
+    {
+        public string Name;
+        public string Title;
+        public readonly List<SectionFieldRam> Fields = new List<SectionFieldRam>();
+
+        public SectionRam()
+        {
+        }
+
+        public SectionRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject Save(JObject json = null) => SectionJson.Save(this, json);
+    }
+}

@@ -1,0 +1,829 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace TalroNix.OnePassword
+{
+    /// <summary>
+    /// The data behind every window: accounts with their vaults, categories and items, loaded from
+    /// the database, and the state of the main and compact windows. It is created as the
+    /// application resource "Workspace". Changes run one at a time on the workspace thread
+    /// (RunFast before RunSlow); the screen copies them on the UI thread through Screen.
+    /// </summary>
+    internal sealed class WorkspaceData
+    {
+        #region Counters
+
+        public readonly WorkspaceCounter RefreshDatabaseCount = new WorkspaceCounter("Database refreshes");
+        public readonly WorkspaceCounter RefreshDatabaseTime = new WorkspaceCounter("Database refresh ms");
+        public readonly WorkspaceCounter RefreshScreenCount = new WorkspaceCounter("Screen refreshes");
+        public readonly WorkspaceCounter RefreshScreenTime = new WorkspaceCounter("Screen refresh ms");
+        public readonly WorkspaceCounter SelectDatabaseCount = new WorkspaceCounter("Database selects");
+        public readonly WorkspaceCounter UpdateDatabaseCount = new WorkspaceCounter("Database updates");
+        public readonly WorkspaceCounter DatabaseTime = new WorkspaceCounter("Database ms");
+        public readonly WorkspaceCounter HttpCount = new WorkspaceCounter("HTTP requests");
+        public readonly WorkspaceCounter HttpBytes = new WorkspaceCounter("HTTP bytes");
+        public readonly WorkspaceCounter HttpTime = new WorkspaceCounter("HTTP ms");
+        public readonly WorkspaceCounter ItemIndexCount = new WorkspaceCounter("Items indexed");
+        public readonly WorkspaceCounter ItemIndexTime = new WorkspaceCounter("Item index ms");
+        public readonly WorkspaceCounter ItemDecryptCount = new WorkspaceCounter("Items decrypted");
+        public readonly WorkspaceCounter ItemDecryptTime = new WorkspaceCounter("Item decrypt ms");
+        public readonly WorkspaceCounter RichIconDatabaseCount = new WorkspaceCounter("Rich icons saved");
+        public readonly WorkspaceCounter RichIconDatabaseBytes = new WorkspaceCounter("Rich icon bytes saved");
+        public readonly WorkspaceCounter RichIconDatabaseTime = new WorkspaceCounter("Rich icon save ms");
+        public readonly WorkspaceCounter RichIconWebCount = new WorkspaceCounter("Rich icons downloaded");
+        public readonly WorkspaceCounter RichIconWebBytes = new WorkspaceCounter("Rich icon bytes downloaded");
+        public readonly WorkspaceCounter RichIconWebTime = new WorkspaceCounter("Rich icon download ms");
+        public readonly WorkspaceCounter AuthSucceeded = new WorkspaceCounter("Sign-ins succeeded");
+        public readonly WorkspaceCounter AuthFailed = new WorkspaceCounter("Sign-ins failed");
+        public readonly WorkspaceCounter AuthTime = new WorkspaceCounter("Sign-in ms");
+        public readonly WorkspaceCounter NotifierConnects = new WorkspaceCounter("Notifier connects");
+        public readonly WorkspaceCounter NotifierFailures = new WorkspaceCounter("Notifier failures");
+        public readonly WorkspaceCounter NotifierMessages = new WorkspaceCounter("Notifier messages");
+        public readonly WorkspaceCounter ExceptionsThrown = new WorkspaceCounter("Exceptions thrown");
+        public readonly WorkspaceCounter ExceptionsUnhandled = new WorkspaceCounter("Exceptions unhandled");
+
+        #endregion
+
+        public Database Database { get; } = new Database();
+        public ImageStore ImageStore { get; } = new ImageStore();
+
+        public ScreenData Screen { get; }
+        public WorkspaceMaxi Maxi2 { get; }
+        public WorkspaceMini Mini2 { get; }
+
+        public VersionedList<WorkspaceAccount> Accounts { get; } = new VersionedList<WorkspaceAccount>();
+        public VersionedList<ICompilation> Compilations { get; } = new VersionedList<ICompilation>();
+        public ICompilation ActiveCompilation { get; private set; } = AllVaults.Instance;
+        public WorkspaceVault VaultToAddItems { get; private set; }
+
+        /// <summary>
+        /// Opens (creates or migrates) the database and loads it once; the app awaits it before it
+        /// starts anything that reads the workspace.
+        /// </summary>
+        public Task StartTask { get; }
+
+        private readonly ThreadOnDispatcher WorkspaceThread = new ThreadOnDispatcher("Workspace");
+        private string CompilationFilter = "";
+        private int IsRefreshFromDatabaseScheduled;
+        private readonly object ScreenRefreshLock = new object();
+        private Task PendingScreenRefresh;
+
+        private readonly Dictionary<string, WorkspaceImage> RichIconImages = new Dictionary<string, WorkspaceImage>();
+        private readonly WorkspaceImage DefaultVaultImage = new WorkspaceImage();
+        private readonly WorkspaceImage DefaultAccountImage = new WorkspaceImage();
+        private readonly WorkspaceImage DefaultUserImage = new WorkspaceImage();
+
+        public WorkspaceData()
+        {
+            Maxi2 = new WorkspaceMaxi(this);
+            Mini2 = new WorkspaceMini(this);
+            Screen = new ScreenData(this);
+            Compilations.Add(AllVaults.Instance);
+            StartTask = StartAsync();
+        }
+
+        private async Task StartAsync()
+        {
+            await Task.Run(() =>
+            {
+                var operationHistory = new OperationHistory("start database");
+                try
+                {
+                    App.StartDatabase(operationHistory);
+                }
+                finally
+                {
+                    operationHistory.Flush(true);
+                }
+            });
+            await await WorkspaceThread.Dispatcher.InvokeAsync(() => RefreshFromDatabaseAsync("database started"));
+        }
+
+        #region Threads
+
+        /// <summary>
+        /// Runs on the workspace thread ahead of any RunSlow work.
+        /// </summary>
+        public void RunFast(Action action)
+        {
+            WorkspaceThread.Dispatcher.InvokeAsync(() => Run(action), DispatcherPriority.Normal);
+        }
+
+        /// <summary>
+        /// Runs on the workspace thread after the RunFast work that is waiting.
+        /// </summary>
+        public void RunSlow(Action action)
+        {
+            WorkspaceThread.Dispatcher.InvokeAsync(() => Run(action), DispatcherPriority.Background);
+        }
+
+        /// <summary>
+        /// As RunSlow; the work continues on the workspace thread after each await.
+        /// </summary>
+        public void RunSlow(Func<Task> asyncAction)
+        {
+            WorkspaceThread.Dispatcher.InvokeAsync(async () =>
+            {
+                try
+                {
+                    await asyncAction();
+                }
+                catch (Exception ex)
+                {
+                    The.Console.Error($"workspace task failed\n{ex}");
+                }
+            }, DispatcherPriority.Background);
+        }
+
+        private static void Run(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                The.Console.Error($"workspace task failed\n{ex}");
+            }
+        }
+
+        #endregion
+
+        #region Refresh
+
+        /// <summary>
+        /// Requests that pile up before the refresh starts are served by one refresh.
+        /// </summary>
+        public void ScheduleRefreshFromDatabase(string reason)
+        {
+            if (Interlocked.Exchange(ref IsRefreshFromDatabaseScheduled, 1) == 0)
+            {
+                RunSlow(async () =>
+                {
+                    IsRefreshFromDatabaseScheduled = 0;
+                    await RefreshFromDatabaseAsync(reason);
+                });
+            }
+        }
+
+        /// <summary>
+        /// Loads every account with its categories, vaults and items, keeping the existing objects by
+        /// database id. The lists are then shown, because the item lists are built from what the
+        /// screen shows.
+        /// </summary>
+        private async Task RefreshFromDatabaseAsync(string reason)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            var accountRows = Database.GetAccountsCategoriesAndVaults();
+            var previousAccounts = Accounts.ToList();
+            var accounts = new List<WorkspaceAccount>();
+            foreach (var accountRow in accountRows)
+            {
+                var account = previousAccounts.FirstOrDefault(x => x.AccountId == accountRow.Id) ?? new WorkspaceAccount(this);
+                accounts.Add(account);
+                account.Refresh(accountRow, accountRows.Count > 1);
+            }
+            Accounts.ReplaceWhenDifferent(accounts);
+            RefreshCompilations();
+            RefreshDatabaseCount.Increment();
+            RefreshDatabaseTime.Increment(stopwatch.ElapsedMilliseconds);
+
+            await RefreshScreenAsync();
+            Maxi2.Refresh();
+            Mini2.RefreshItemList();
+            RefreshScreen(reason);
+        }
+
+        public void RefreshScreen(string reason)
+        {
+            _ = RefreshScreenAsync();
+        }
+
+        /// <summary>
+        /// Copies the workspace to the screen on the UI thread. Requests made before a waiting copy
+        /// starts share it.
+        /// </summary>
+        public Task RefreshScreenAsync()
+        {
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null)
+            {
+                return Task.CompletedTask;
+            }
+
+            lock (ScreenRefreshLock)
+            {
+                if (PendingScreenRefresh == null)
+                {
+                    PendingScreenRefresh = dispatcher.InvokeAsync(() =>
+                    {
+                        lock (ScreenRefreshLock)
+                        {
+                            PendingScreenRefresh = null;
+                        }
+                        ((IRefresh)Screen).Refresh();
+                    }, DispatcherPriority.Background).Task;
+                }
+                return PendingScreenRefresh;
+            }
+        }
+
+        /// <summary>
+        /// Applies a change to the main window (on the calling thread), then shows it.
+        /// </summary>
+        public void SetMaxi(Action change, string reason = null)
+        {
+            change();
+            RefreshScreen(reason ?? "main window changed");
+        }
+
+        #endregion
+
+        #region Compilations
+
+        public void SetActiveCompilation(ICompilation compilation)
+        {
+            RunFast(() =>
+            {
+                ActiveCompilation = compilation ?? AllVaults.Instance;
+                RefreshVaultToAddItems();
+                Maxi2.Refresh();
+                Mini2.RefreshItemList();
+                RefreshScreen("active compilation changed");
+            });
+        }
+
+        public void SetCompilationFilter(string compilationFilter)
+        {
+            RunFast(() =>
+            {
+                CompilationFilter = compilationFilter ?? "";
+                RefreshCompilations();
+                RefreshScreen("compilation filter changed");
+            });
+        }
+
+        /// <summary>
+        /// All Vaults first, then each account (when there are several) followed by its vaults; the
+        /// compilation filter keeps those whose title matches, and always All Vaults.
+        /// </summary>
+        private void RefreshCompilations()
+        {
+            var all = new List<ICompilation> { AllVaults.Instance };
+            var isMultipleAccounts = Accounts.Count > 1;
+            foreach (var account in Accounts)
+            {
+                if (isMultipleAccounts)
+                {
+                    all.Add(account.ScreenAccount);
+                }
+                all.AddRange(account.Vaults.Select(vault => vault.ScreenVault));
+            }
+
+            // A vault or account that is gone leaves All Vaults active.
+            if (!all.Contains(ActiveCompilation))
+            {
+                ActiveCompilation = AllVaults.Instance;
+            }
+
+            var matcher = new StringMatcher(CompilationFilter);
+            Compilations.ReplaceWhenDifferent(all.Where(compilation => compilation == AllVaults.Instance || matcher.IsMatching(compilation.Title)));
+            RefreshVaultToAddItems();
+        }
+
+        /// <summary>
+        /// Among the vaults of the active compilation that allow new items: the only one, else the
+        /// one chosen in the settings, else the personal vault, else the first.
+        /// </summary>
+        private void RefreshVaultToAddItems()
+        {
+            var vaults = Accounts.SelectMany(account => account.Vaults).Where(vault => vault.Permissions.CanCreateItem && ActiveCompilation.ContainsVault(vault.ScreenVault)).ToList();
+            VaultToAddItems = vaults.Count == 1 ? vaults[0]
+                : vaults.FirstOrDefault(vault => vault.VaultId == The.Settings.VaultIdForSaving)
+                  ?? vaults.FirstOrDefault(vault => vault.VaultType == "P")
+                  ?? vaults.FirstOrDefault();
+        }
+
+        public WorkspaceVault GetVault(long vaultId) => Accounts.SelectMany(account => account.Vaults).FirstOrDefault(vault => vault.VaultId == vaultId);
+
+        public WorkspaceAccount GetAccount(long accountId) => Accounts.FirstOrDefault(account => account.AccountId == accountId);
+
+        #endregion
+
+        #region Accounts
+
+        public Task AuthorizeAllAsync()
+        {
+            return Task.WhenAll(Accounts.Where(account => account.IsCloud).Select(account => account.AutoAuthorizeAsync()).ToList());
+        }
+
+        public void StartAllSyncs(int delayMilliseconds)
+        {
+            RunSlow(async () =>
+            {
+                if (delayMilliseconds > 0)
+                {
+                    await Task.Delay(delayMilliseconds);
+                }
+                foreach (var account in Accounts)
+                {
+                    account.StartSync();
+                }
+            });
+        }
+
+        /// <summary>
+        /// Adds an OPVault folder as a local vault: the folder's keys, unlocked with its password,
+        /// are kept in the vault attributes and the vault key is kept under the app key. Returns an
+        /// error text, or null on success.
+        /// </summary>
+        public async Task<string> CreateLocalVaultAsync(string title, string password, string folder)
+        {
+            var appKey = The.AppLock.AppKey;
+            if (appKey == null)
+            {
+                return "Unlock the app to add a vault";
+            }
+
+            var (masterKey, overviewKey) = await OpvVaultImport.LoadKeysAsync(folder, password);
+            if (masterKey == null || overviewKey == null)
+            {
+                return "Wrong password or not a vault folder";
+            }
+
+            var accountId = await The.Database.GetOrCreateLocalAccountRowIdAsync();
+            var now = DateTimeOffset.Now.ToUnixTimeSeconds();
+            var vaultUuid = Uuid.CreateShort();
+            var vaultKey = new SymmetricKey(vaultUuid, "A256GCM", Cryptography.GenerateRandom(32));
+            var attributes = new JObject
+            {
+                ["name"] = title,
+                ["opvault"] = new JObject
+                {
+                    ["path"] = folder,
+                    ["overviewKey"] = overviewKey.GetData().ToBase64(),
+                    ["masterKey"] = masterKey.GetData().ToBase64(),
+                },
+            };
+            var vaultRow = new VaultRow
+            {
+                AccountId = accountId,
+                Uuid = vaultUuid,
+                Type = "L",
+                CreatedAt = now,
+                UpdatedAt = now,
+                EncAttrs = vaultKey.Encrypt(attributes).ToString(Formatting.None),
+            };
+            vaultRow.VaultAccess.Add(new VaultAccessRow
+            {
+                AccountId = accountId,
+                CreatedAt = now,
+                UpdatedAt = now,
+                EncVaultKey = Jwe.CreateJson(null, null, "ak", null, null, appKey.ToOpdata01(vaultKey.ToJson().ToString(Formatting.None)), 0, null).ToString(Formatting.None),
+            });
+            Database.SendNewVault($"creating local vault {title}", vaultRow);
+
+            ScheduleRefreshFromDatabase($"created local vault {vaultRow.Id}");
+            // Runs after the refresh, which creates the local account; its sync reads the folder.
+            RunSlow(() => GetAccount(accountId)?.StartSync());
+            return null;
+        }
+
+        #endregion
+
+        #region Items
+
+        public void SaveEdit(Action afterSave = null)
+        {
+            RunFast(() =>
+            {
+                if (Maxi2.Details is ItemEditModel editModel)
+                {
+                    editModel.Commit();
+                    SetMaxi(() =>
+                    {
+                        Maxi2.Details = editModel.Item.GetWorkspace().CreateViewDetails();
+                        Maxi2.Refresh();
+                    }, "saved edit");
+                }
+                afterSave?.Invoke();
+            });
+        }
+
+        public void SetFavorite(bool isFavorite, IEnumerable<WorkspaceItem> items)
+        {
+            var itemsToChange = items.Where(item => item.ItemId != 0 && item.WorkspaceVault.Permissions.CanUpdateItem).ToList();
+            if (itemsToChange.Count > 0)
+            {
+                RunSlow(() =>
+                {
+                    Database.UpdateFavoritesFlag(itemsToChange.Select(item => item.ItemId), isFavorite, DateTimeOffset.Now.ToUnixTimeSeconds());
+                    ScheduleRefreshFromDatabase(isFavorite ? "marked items as favorite" : "unmarked favorite items");
+                    StartSyncs(itemsToChange);
+                });
+            }
+        }
+
+        public void SetTrashed(bool isTrashed, IEnumerable<WorkspaceItem> items)
+        {
+            var itemsToChange = items.Where(item => item.ItemId != 0).ToList();
+            if (itemsToChange.Count > 0)
+            {
+                RunSlow(() =>
+                {
+                    Database.UpdateTrashedFlag(itemsToChange.Select(item => item.ItemId), isTrashed ? 1 : 0, DateTimeOffset.Now.ToUnixTimeSeconds());
+                    ScheduleRefreshFromDatabase(isTrashed ? "moved items to trash" : "restored items from trash");
+                    StartSyncs(itemsToChange);
+                });
+            }
+        }
+
+        private static void StartSyncs(IEnumerable<WorkspaceItem> items)
+        {
+            foreach (var account in items.Select(item => item.WorkspaceVault.WorkspaceAccount).Distinct())
+            {
+                account.StartSync();
+            }
+        }
+
+        /// <summary>
+        /// Writes the items of vaults that allow export to the file (CSV for ".csv", text
+        /// otherwise), then shows the file.
+        /// </summary>
+        public void Export(IEnumerable<WorkspaceItem> items, string fileName)
+        {
+            var itemsToExport = items.Where(item => item.WorkspaceVault.Permissions.CanExport).ToList();
+            RunSlow(() =>
+            {
+                var exported = 0;
+                using (var writer = ExportWriter.Create(fileName))
+                {
+                    foreach (var item in itemsToExport)
+                    {
+                        var decryptedItem = item.Decrypt();
+                        if (!decryptedItem.IsSuccessfull)
+                        {
+                            The.Console.Error($"Failed to decrypt item {item.ItemId} for export.");
+                            continue;
+                        }
+                        writer.ExportItem(item, new OverviewRam(decryptedItem.OverviewJson), decryptedItem.DetailsJson);
+                        exported++;
+                    }
+                }
+                The.Console.Info($"Exported {exported:n0} of {itemsToExport.Count:n0} items to {fileName}.");
+                The.AppHost.OpenFileLocation(fileName);
+            });
+        }
+
+        /// <summary>
+        /// An item picked in the compact window: with a browser, a login opens its site or is
+        /// filled; without one, a login opens in the default browser and anything else in the main
+        /// window.
+        /// </summary>
+        public void ActivateMiniItem(WorkspaceItem item)
+        {
+            var screenItem = item.ScreenItem;
+            var categoryUuid = item.WorkspaceCategory?.CategoryUuid;
+            var browser = Mini2.Browser;
+            item.RegisterUsage();
+
+            if (browser == null)
+            {
+                if (categoryUuid == "001")
+                {
+                    foreach (var url in item.Urls)
+                    {
+                        var uri = ItemViewModel.AsHttpUri(url.Url);
+                        if (uri != null)
+                        {
+                            _ = The.AppHost.OpenUriAsync($"{uri}{(uri.ToString().Contains('?') ? '&' : '?')}onepasswdfill={item.ItemUuid}&onepasswdvault={item.WorkspaceVault.VaultUuid}");
+                            return;
+                        }
+                    }
+                }
+                The.AppHost.OpenMaxi(new MaxiContext { BringToForeground = true, Item = screenItem, ItemDisplayMode = ItemDisplayModes.View });
+                return;
+            }
+
+            if (categoryUuid == "001" || categoryUuid == "005")
+            {
+                var pageDomains = Mini2.BrowserUri?.GetNakedDomains();
+                // A page that is not the item's site is navigated to the item's first URL instead
+                // of being filled.
+                if (pageDomains == null || pageDomains.Length <= 1 || FindMatch(screenItem, Mini2.BrowserUri, pageDomains).Rank < 0)
+                {
+                    var uri = ItemViewModel.AsHttpUri(item.Urls.FirstOrDefault()?.Url);
+                    if (uri != null)
+                    {
+                        browser.OpenUrl(item.ItemId, "CurrentTab", uri.ToString(), item.ItemUuid, item.Urls.Select(x => x.NakedDomain));
+                    }
+                    return;
+                }
+            }
+
+            browser.CollectDocuments(item.ItemId, "fill");
+        }
+
+        #endregion
+
+        #region Item list
+
+        /// <summary>
+        /// The item list as shown: each group header (ImItemGroup) followed by its items. The
+        /// category filter picks favorites, watchtower alerts, offline changes, sync errors, a tag
+        /// ("tag:" + tag, "tag:" alone for untagged items) or a category; the item filter is matched
+        /// against the item's text (title, URLs and the rest); the sort decides the groups. In the
+        /// compact window at a browser page, logins are grouped by how well they match the page.
+        /// A group equal to one of the previous list is kept, so the list view keeps its header.
+        /// </summary>
+        public static List<object> CreateDisplayList(IEnumerable<ScreenItem> items, SortBy sortBy, string categoryFilter, string itemFilter, Uri browserUri, IEnumerable<object> previousDisplayList)
+        {
+            var previousGroups = previousDisplayList?.OfType<ImItemGroup>().ToList() ?? new List<ImItemGroup>();
+            var displayList = new List<object>();
+            foreach (var group in CreateItemGroups(items, sortBy, categoryFilter, itemFilter, browserUri))
+            {
+                var groupItems = group.Items.ToList();
+                if (groupItems.Count == 0)
+                {
+                    continue;
+                }
+                var newGroup = new ImItemGroup(group.Title, groupItems, group.Role);
+                displayList.Add(previousGroups.FirstOrDefault(x => ItemGroupComparer.Instance.Equals(x, newGroup)) ?? newGroup);
+                displayList.AddRange(groupItems);
+            }
+            return displayList;
+        }
+
+        private static IEnumerable<ImItemGroup> CreateItemGroups(IEnumerable<ScreenItem> items, SortBy sortBy, string categoryUuid, string itemFilter, Uri browserUri)
+        {
+            var isItemFilterSet = !string.IsNullOrWhiteSpace(itemFilter);
+            var doGroupByEverything = categoryUuid == "001" && browserUri != null;
+
+            switch (categoryUuid)
+            {
+                case "~favorites":
+                    items = items.Where(item => item.IsFavorite);
+                    break;
+                case "~watchtower":
+                    items = items.Where(item => item.WatchtowerMessage != null && item.WatchtowerMessage.Flag != WatchtowerFlags.None);
+                    break;
+                case "~offlinechanges":
+                    items = items.Where(item => item.IsChanged);
+                    break;
+                case "~syncerrors":
+                    items = items.Where(item => item.IsRefused);
+                    break;
+                case null:
+                    break;
+                default:
+                    if (categoryUuid.StartsWith("tag:"))
+                    {
+                        var tag = categoryUuid.Substring(4);
+                        items = items.Where(item => HasTag(item.Tags, tag));
+                    }
+                    else if (doGroupByEverything && !isItemFilterSet)
+                    {
+                        items = items.Where(item => item.Category?.CategoryUuid == categoryUuid || item.Category?.CategoryUuid == "005");
+                    }
+                    else
+                    {
+                        items = items.Where(item => item.Category?.CategoryUuid == categoryUuid);
+                    }
+                    break;
+            }
+
+            if (doGroupByEverything)
+            {
+                var pageDomains = browserUri.GetNakedDomains();
+                if (pageDomains.Length > 1 || (pageDomains.Length == 1 && pageDomains[0] != "" && pageDomains[0] != "newtab"))
+                {
+                    if (isItemFilterSet)
+                    {
+                        items = FilterItemsByText(items, itemFilter).ToList();
+                        return new[]
+                        {
+                            new ImItemGroup("Login using", FilterByDomain(items, browserUri, pageDomains).Select(x => x.Item), ItemGroupRole.None),
+                            new ImItemGroup("Show Login", items.OrderBy(item => item.Title), ItemGroupRole.None),
+                        };
+                    }
+
+                    // GroupBy keeps the order in which keys first appear, so exact matches come
+                    // first.
+                    return FilterByDomain(items, browserUri, pageDomains)
+                        .GroupBy(x => x.IsExactMatch, x => x.Item)
+                        .Select(g => new ImItemGroup(g.Key ? "Exact match" : "Close match", g, g.Key ? ItemGroupRole.ExactMatch : ItemGroupRole.CloseMatch))
+                        .ToList();
+                }
+            }
+
+            if (isItemFilterSet)
+            {
+                items = FilterItemsByText(items, itemFilter);
+            }
+
+            return GroupItems(items, sortBy);
+        }
+
+        /// <summary>
+        /// "tag:" alone stands for untagged items. With a tag level separator a tag also matches by
+        /// its last level, as the tag links show it.
+        /// </summary>
+        private static bool HasTag(string[] tags, string tag)
+        {
+            if (tag.Length == 0)
+            {
+                return tags == null || tags.Length == 0;
+            }
+
+            var separator = The.Settings.TagLevelSeparator;
+            return tags != null && tags.Any(x => x == tag || (!string.IsNullOrEmpty(separator) && x.EndsWith(separator[0] + tag, StringComparison.Ordinal)));
+        }
+
+        private static IEnumerable<ScreenItem> FilterItemsByText(IEnumerable<ScreenItem> items, string itemFilter)
+        {
+            var matcher = new StringMatcher(itemFilter, 50);
+            return items.Where(item => matcher.IsMatching(item.GetWorkspace().AllText ?? item.Title));
+        }
+
+        private static IEnumerable<ImItemGroup> GroupItems(IEnumerable<ScreenItem> items, SortBy sortBy)
+        {
+            switch (sortBy)
+            {
+                case SortBy.Created:
+                    return GroupByMonth(items, item => item.CreatedAt);
+                case SortBy.Modified:
+                    return GroupByMonth(items, item => item.UpdatedAt);
+                case SortBy.Vault:
+                    return items
+                        .OrderBy(item => item.Title)
+                        .GroupBy(item => item.Vault)
+                        .OrderBy(g => g.Key?.TitleWithAccount)
+                        .Select(g => new ImItemGroup(g.Key?.TitleWithAccount, g, ItemGroupRole.None))
+                        .ToList();
+                case SortBy.Category:
+                    return items
+                        .OrderBy(item => item.Category?.PluralName)
+                        .ThenBy(item => item.Title)
+                        .GroupBy(item => item.Category?.PluralName)
+                        .Select(g => new ImItemGroup(g.Key, g, ItemGroupRole.None))
+                        .ToList();
+                default:
+                    // By title, in groups of the first letter; untitled items form a group of
+                    // their own.
+                    return items
+                        .OrderBy(item => item.Title)
+                        .GroupBy(item => char.ToUpper((item.Title ?? "").FirstOrDefault()))
+                        .Select(g => new ImItemGroup(g.Key == '\0' ? "" : g.Key.ToString(), g, ItemGroupRole.None))
+                        .ToList();
+            }
+        }
+
+        /// <summary>
+        /// Newest first, in groups of a month such as "Mar 2024"; items without a date form a group
+        /// with an empty title at the end.
+        /// </summary>
+        private static IEnumerable<ImItemGroup> GroupByMonth(IEnumerable<ScreenItem> items, Func<ScreenItem, long> getSeconds)
+        {
+            return items
+                .Select(item => new { item, seconds = getSeconds(item) })
+                .OrderByDescending(a => a.seconds)
+                .Select(a => new { a.item, date = a.seconds != 0 ? UnixSeconds.ToDateTimeOffset(a.seconds) : null })
+                .GroupBy(a => (month: a.date.HasValue ? a.date.Value.Year * 12 + a.date.Value.Month : 0, label: a.date?.ToString("MMM yyyy") ?? ""), a => a.item)
+                .OrderByDescending(g => g.Key.month)
+                .Select(g => new ImItemGroup(g.Key.label, g, ItemGroupRole.None))
+                .ToList();
+        }
+
+        private static IEnumerable<FillSuggestion> FilterByDomain(IEnumerable<ScreenItem> items, Uri browserUri, string[] pageDomains)
+        {
+            return items
+                .Where(item => !item.IsTrashed && (item.Category?.CategoryUuid == "001" || item.Category?.CategoryUuid == "005"))
+                .Select(item => FindMatch(item, browserUri, pageDomains))
+                .Where(suggestion => suggestion.Rank >= 0)
+                .OrderByDescending(suggestion => suggestion.IsExactMatch)
+                .ThenByDescending(suggestion => suggestion.Rank)
+                .ThenBy(suggestion => suggestion.Item.Title)
+                .ToList();
+        }
+
+        /// <summary>
+        /// How well an item fits the page: rank 0 and exact for the same host (or when the page has
+        /// at most one domain label, any item URL), a higher rank for the same naked domain, -1 for
+        /// no match. Favorites and compatible schemes rank higher.
+        /// </summary>
+        public static FillSuggestion FindMatch(ScreenItem item, Uri uri, string[] pageDomains)
+        {
+            if (pageDomains.Length <= 1)
+            {
+                foreach (var url in item.Urls)
+                {
+                    if (Uri.TryCreate(url.Url, UriKind.Absolute, out var itemUri))
+                    {
+                        return new FillSuggestion(item, itemUri, 0, true);
+                    }
+                }
+                return new FillSuggestion(item, null, -1, false);
+            }
+
+            foreach (var url in item.Urls.ToList())
+            {
+                if (!Uri.TryCreate(url.Url, UriKind.Absolute, out var itemUri) && !Uri.TryCreate("https://" + url.Url, UriKind.Absolute, out itemUri))
+                {
+                    continue;
+                }
+
+                if (IsCompatibleScheme(uri, itemUri, out var extraRank))
+                {
+                    extraRank += (item.IsFavorite ? 1000f : 0f) * 1000;
+                    if (itemUri.Authority == uri.Authority)
+                    {
+                        return new FillSuggestion(item, itemUri, 0 + extraRank, true);
+                    }
+
+                    if (url.NakedDomain != null && url.NakedDomain.Split('.').SequenceEqual(pageDomains))
+                    {
+                        return new FillSuggestion(item, itemUri, pageDomains.Length * 100 + extraRank, false);
+                    }
+                }
+            }
+
+            return new FillSuggestion(item, null, -1, false);
+        }
+
+        /// <summary>
+        /// The same scheme, or http against https either way (ranked 1 and 2).
+        /// </summary>
+        private static bool IsCompatibleScheme(Uri pageUri, Uri itemUri, out float extraRank)
+        {
+            extraRank = 0;
+            if (itemUri.Scheme == pageUri.Scheme)
+            {
+                return true;
+            }
+            if ("http".Equals(itemUri.Scheme, StringComparison.OrdinalIgnoreCase) && "https".Equals(pageUri.Scheme, StringComparison.OrdinalIgnoreCase))
+            {
+                extraRank = 1;
+                return true;
+            }
+            if ("https".Equals(itemUri.Scheme, StringComparison.OrdinalIgnoreCase) && "http".Equals(pageUri.Scheme, StringComparison.OrdinalIgnoreCase))
+            {
+                extraRank = 2;
+                return true;
+            }
+            return false;
+        }
+
+        #endregion
+
+        #region Images
+
+        /// <summary>
+        /// The program holds no pictures of categories, so a category shows none.
+        /// </summary>
+        public WorkspaceImage TryGetCategoryWorkspaceImage(string categoryUuid) => null;
+
+        public WorkspaceImage GetDefaultVaultImage() => DefaultVaultImage;
+
+        public WorkspaceImage GetDefaultAccountImage() => DefaultAccountImage;
+
+        public WorkspaceImage GetDefaultUserImage() => DefaultUserImage;
+
+        /// <summary>
+        /// The rich icon of a site, read from the icons kept in the database.
+        /// </summary>
+        public ScreenImage TryGetDomainScreenImage(string host) => string.IsNullOrEmpty(host) ? null : GetRichIconImage(host).ScreenImage;
+
+        public ScreenImage TryGetSoftwareScreenImage(string softwareName) => string.IsNullOrEmpty(softwareName) ? null : GetRichIconImage(softwareName).ScreenImage;
+
+        private WorkspaceImage GetRichIconImage(string iconName)
+        {
+            lock (RichIconImages)
+            {
+                if (!RichIconImages.TryGetValue(iconName, out var workspaceImage))
+                {
+                    workspaceImage = new WorkspaceImage();
+                    RichIconImages[iconName] = workspaceImage;
+                    RunSlow(() =>
+                    {
+                        workspaceImage.Refresh(iconName, ImageStore, Database.GetRichIcon);
+                        if (workspaceImage.Content != null)
+                        {
+                            RefreshScreen($"rich icon {iconName} loaded");
+                        }
+                    });
+                }
+                return workspaceImage;
+            }
+        }
+
+        #endregion
+    }
+}
