@@ -156,9 +156,8 @@ public class ImportExportTests : IDisposable
 
     static (WorkspaceItem, OverviewRam, JObject) Item(string uuid, string title, string password, string notes)
     {
-        var overview = new OverviewRam { Title = title, Scope = "Always", Autosubmit = "Default" };
-        overview.Tags.Add("work");
-        overview.Urls.Add(new ItemUrl { Url = "https://a.example", Label = "website" });
+        var overview = new OverviewRam(new JObject { ["title"] = title, ["scope"] = "Always", ["tags"] = new JArray("work"),
+            ["URLs"] = new JArray(new JObject { ["u"] = "https://a.example", ["l"] = "website" }) });
         var details = new JObject { ["password"] = password, ["notesPlain"] = notes };
         return (new WorkspaceItem(null, new WorkspaceCategory("001"), uuid), overview, details);
     }

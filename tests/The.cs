@@ -164,22 +164,4 @@ namespace TalroNix.OnePassword
         public string ItemUuid { get; }
         public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) { }
     }
-
-    sealed class ItemUrl
-    {
-        public ItemUrl() { }
-        public ItemUrl(JObject json) { Url = json.GetString("u"); Label = json.GetString("l"); }
-        public string Url;
-        public string Label;
-    }
-
-    sealed class OverviewRam
-    {
-        public string Title;
-        public string AdditionalInfo;
-        public string Scope;
-        public string Autosubmit;
-        public readonly List<string> Tags = new List<string>();
-        public readonly List<ItemUrl> Urls = new List<ItemUrl>();
-    }
 }
