@@ -35,6 +35,12 @@ namespace TalroNix.OnePassword
             menu.Items.Add("Open", null, (_, __) => OpenApp());
             menu.Items.Add("Lock", null, (_, __) => The.AppHost.Lock("notification area menu"));
             menu.Items.Add("Settings", null, (_, __) => The.AppHost.ShowSettings());
+            menu.Items.Add("Import...", null, (_, __) =>
+            {
+                System.Windows.Input.ICommand import = new ImportCommand();
+                if (import.CanExecute(null))
+                    import.Execute(null);
+            });
             menu.Items.Add("Get help", null, (_, __) => new GetHelpCommand().Execute(null));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Exit", null, (_, __) => App.Current.Shutdown());
