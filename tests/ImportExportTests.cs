@@ -18,8 +18,12 @@ public class ImportExportTests : IDisposable
 
     public ImportExportTests()
     {
-        lock (The.Database.Rows) The.Database.Rows.Clear();
-        App.Current.Workspace.Refreshes.Clear();
+        // The folder imports refresh from a pool thread, so the lists are reached under the stand-in's lock.
+        lock (The.Database.Rows)
+        {
+            The.Database.Rows.Clear();
+            App.Current.Workspace.Refreshes.Clear();
+        }
     }
 
     public void Dispose() => Directory.Delete(Folder, true);
@@ -55,7 +59,7 @@ public class ImportExportTests : IDisposable
         Assert.StartsWith("imported ", loginOverview["tags"][0].ToString());
         Assert.Equal("Wifi", Decrypt(rows[1].Overview).GetString("ainfo"));
         Assert.Equal("Wifi\nsecond line", Decrypt(rows[1].Details).GetString("notesPlain"));
-        Assert.Equal(2, App.Current.Workspace.Refreshes.Single(x => x.Reason == "imported 1PIF data").Rows);
+        lock (The.Database.Rows) Assert.Equal(2, App.Current.Workspace.Refreshes.Single(x => x.Reason == "imported 1PIF data").Rows);
     }
 
     [Fact]
