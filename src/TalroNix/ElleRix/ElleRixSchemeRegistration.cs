@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 using TalroNix.OnePassword;
 
-namespace TalroNix.ElleRix
+namespace TalroNix.OnePassword
 {
 	/// <summary>
 	/// Registers the ellerix URL scheme under the current user's classes, which needs no
