@@ -710,7 +710,7 @@ namespace TalroNix.OnePassword
                 Session.NotificationsListener.NotifierUrl = verifyResponse.NotifierUrl;
                 if (Session.NotificationsListener.NotifierUrl != null)
                 {
-                    Session.NotificationsListener.Listen(operationHistory);
+                    Session.NotificationsListener.Listen(operationHistory, false);
                 }
             }
             if (verifyResponse == null)
@@ -1591,7 +1591,7 @@ namespace TalroNix.OnePassword
                     var response = await Session.PatchVaultItemsAsync(operationHistory, vaultRow.Uuid, vaultRow.ContentVersion, range.Select(x => x.Json));
                     var updateTime = DateTimeOffset.Now.ToUnixTimeSeconds();
                     var failedItemsToPull = new List<ItemRow>();
-                    foreach (var item in response.UpdatedItemVersions)
+                    foreach (var item in response.UpdatedItems)
                     {
                         var x = range.FirstOrDefault(x => x.Row.Uuid == item.Key);
                         if (x != null)
@@ -1618,7 +1618,7 @@ namespace TalroNix.OnePassword
                             operationHistory.AddLine($"protocol error: server responded with update of item {item.Key} but client didn't send it.");
                         }
                     }
-                    foreach (var item in response.FailedItemReasons)
+                    foreach (var item in response.FailedItems)
                     {
                         var x = range.FirstOrDefault(x => x.Row.Uuid == item.Key);
                         if (x != null)
@@ -1647,7 +1647,7 @@ namespace TalroNix.OnePassword
                             operationHistory.AddLine($"protocol error: server responded with failure of item {item.Key} but client didn't send it");
                         }
                     }
-                    operationHistory.AddLine($"batch push complete; updated: {response.UpdatedItemVersions.Count}; failed: {response.FailedItemReasons.Count}; new vault content version: {response.ContentVersion}; success: {response.IsSuccess}");
+                    operationHistory.AddLine($"batch push complete; updated: {response.UpdatedItems.Count}; failed: {response.FailedItems.Count}; new vault content version: {response.ContentVersion}; success: {response.IsSuccess}");
                     // The vault content version moves forward only on full success. After a
                     // partial failure, the next pull starts from the old version and fetches the
                     // server's state again.

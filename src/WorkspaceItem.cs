@@ -373,6 +373,10 @@ namespace TalroNix.OnePassword
             var imageUuid = $"{ItemUuid}/{fileId}/{icon.GetString("nonce")}";
             var workspaceImage = CustomItemImage ?? new WorkspaceImage();
             CustomItemImage = workspaceImage;
+            if (workspaceImage.Uuid == imageUuid)
+            {
+                return;
+            }
             var account = WorkspaceVault.WorkspaceAccount;
             var vault = WorkspaceVault;
             var itemUuid = ItemUuid;

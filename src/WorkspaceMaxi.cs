@@ -320,7 +320,7 @@ namespace TalroNix.OnePassword
                 {
                     // Watchtower warnings are counted only for logins (category 001) with a flag
                     // other than None.
-                    if (item.Category.CategoryUuid == "001" && item.WatchtowerMessage != null && item.WatchtowerMessage.Flag != Watchtower.Flags.None)
+                    if (item.Category.CategoryUuid == "001" && item.WatchtowerMessage != null && item.WatchtowerMessage.Flag != WatchtowerFlags.None)
                     {
                         watchtowerItemCount++;
                     }
