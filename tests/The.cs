@@ -1,8 +1,11 @@
 // Test stand-in for the program's service root `The` (The.cs needs WPF): only the members that the
 // linked src files read. The key derivations go to the program's own Bcrypt, as AppHost does.
+using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword.WinApi;
 
 namespace TalroNix.OnePassword
@@ -52,6 +55,7 @@ namespace TalroNix.OnePassword
         public string PasswordGeneratorCharAmbiguous { get; set; } = "0O1Il";
         public System.TimeSpan? WatchtowerDelayBeforeFirstUpdate { get; set; }
         public System.TimeSpan? WatchtowerTimeBetweenUpdates { get; set; }
+        public string TagLevelSeparator { get; set; }
     }
 
     // The Watchtower's stored file: the row the database serves, no download.
@@ -60,6 +64,18 @@ namespace TalroNix.OnePassword
         public FileRow Watchtower { get; set; }
         public System.Threading.Tasks.Task<FileRow> GetWatchtowerAsync() => System.Threading.Tasks.Task.FromResult(Watchtower);
         public void PostWatchtower(byte[] content, long updatedAt) => Watchtower = new FileRow { Content = content, UpdatedAt = updatedAt };
+
+        // The imports' rows, stored as the database would.
+        public readonly List<ItemRow> Rows = new List<ItemRow>();
+
+        public async Task<int> ImportItemsAsync(string purpose, long vaultId, IEnumerable<ItemRow> itemRows)
+        {
+            await Task.Yield();
+            var rows = itemRows.ToList();
+            rows.ForEach(row => row.VaultId = vaultId);
+            lock (Rows) Rows.AddRange(rows);
+            return rows.Count;
+        }
     }
 
     sealed class TestHttpClientFactory
@@ -78,6 +94,11 @@ namespace TalroNix.OnePassword
     sealed class WorkspaceAccount
     {
         public Task<bool> AutoAuthorizeAsync() => Task.FromResult(false);
+
+        // The imports look up categories and start a sync.
+        static readonly string[] CategoryUuids = { "001", "002", "003", "004", "005", "006" };
+        public WorkspaceCategory TryGetCategory(string categoryUuid) => CategoryUuids.Contains(categoryUuid) ? new WorkspaceCategory(categoryUuid) : null;
+        public void StartSync() { }
     }
 
     sealed class AccountNotificationsListener
@@ -98,6 +119,10 @@ namespace TalroNix.OnePassword
         public TestCounter HttpCount { get; } = new TestCounter();
         public TestCounter HttpTime { get; } = new TestCounter();
         public TestCounter HttpBytes { get; } = new TestCounter();
+
+        // The number of stored rows at each refresh, so a test sees that the import was stored first.
+        public readonly List<(string Reason, int Rows)> Refreshes = new List<(string Reason, int Rows)>();
+        public void ScheduleRefreshFromDatabase(string reason) { lock (The.Database.Rows) Refreshes.Add((reason, The.Database.Rows.Count)); }
     }
 
     sealed class TestCounter
@@ -112,4 +137,31 @@ namespace TalroNix.OnePassword
 
     // Settings.cs names Program for the folder of app.json (here the test output).
     static class Program { }
+
+    // The vault, category and item that the import and export classes read (the program's own need WPF).
+    sealed class WorkspaceVault
+    {
+        public WorkspaceVault(long vaultId, SymmetricKey vaultKey) { VaultId = vaultId; VaultKey = vaultKey; }
+        public WorkspaceAccount WorkspaceAccount { get; } = new WorkspaceAccount();
+        public long VaultId { get; }
+        public SymmetricKey VaultKey { get; }
+    }
+
+    sealed class WorkspaceCategory
+    {
+        public WorkspaceCategory(string categoryUuid) { CategoryUuid = categoryUuid; }
+        public string CategoryUuid { get; }
+        public string Subtitle => null;
+        public string LocalizeSectionTitle(string sectionName) => "";
+        public string LocalizeFieldTitle(string fieldName) => "";
+        public JObject GetSectionTemplate(string sectionName) => null;
+    }
+
+    sealed class WorkspaceItem
+    {
+        public WorkspaceItem(WorkspaceVault vault, WorkspaceCategory category, string itemUuid) { WorkspaceCategory = category; ItemUuid = itemUuid; }
+        public WorkspaceCategory WorkspaceCategory { get; }
+        public string ItemUuid { get; }
+        public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) { }
+    }
 }
