@@ -23,7 +23,7 @@ namespace TalroNix.OnePassword {
 			Ext = Json.GetBool(json, "ext") == true;
 			Operations = JwkOperations.None;
 			// Unrecognized operation names are skipped rather than rejected.
-			foreach (var op in Json.GetArray(json, "key_ops").Select(t => t.ToString())) {
+			foreach (var op in Json.GetArray<JToken>(json, "key_ops").Select(t => t.ToString())) {
 				switch (op) {
 					case "sign": Operations |= JwkOperations.Sign; break;
 					case "verify": Operations |= JwkOperations.Verify; break;

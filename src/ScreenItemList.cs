@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using TalroNix.OnePassword;
-using TalroNix.OnePassword.Desktop;
 
 namespace TalroNix.OnePassword
 {

@@ -399,7 +399,7 @@ namespace TalroNix.OnePassword
 							account.StartSync();
 							The.AppHost.RunOnUIThread(() =>
 							{
-								The.AppHost.OpenMaxi(dataContext: new MaxiContext(accountId: account.AccountId));
+								The.AppHost.OpenMaxi(new MaxiContext(accountId: account.AccountId));
 							});
 
 							if (updateAppMasterPasswordOnSuccessfulLogin) 

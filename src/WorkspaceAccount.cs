@@ -480,7 +480,7 @@ namespace TalroNix.OnePassword
                 {
                     if (TryGetLogin() is not AccountLogin accountLogin)
                     {
-                        operationHistory.Add("credentials", null);
+                        operationHistory.Add("credentials", (string)null);
                         authorizeResult.IsNoCredentials = true;
                         this.WorkspaceData.AuthFailed.Increment();
                         return authorizeResult;
@@ -729,7 +729,7 @@ namespace TalroNix.OnePassword
             Session.SessionMacKey = null;
             if (TryGetLogin() is not AccountLogin login)
             {
-                operationHistory.Add("login", null);
+                operationHistory.Add("login", (string)null);
                 return null;
             }
             var srp = new Srp(authorizeResult.Email, login.Password, login.SecretKey, srpParameters);
@@ -1564,7 +1564,7 @@ namespace TalroNix.OnePassword
             // Items the server rejected are stamped with this build number and skipped until the
             // app build changes. A rejected edit is therefore not resent on every sync, but is
             // retried after an update.
-            int buildVersion = int.Parse(App.Current.BuildVersion);
+            int buildVersion = App.Current.Version.Build;
             // Up to five passes per vault. A later pass only runs if an earlier one merged items
             // rejected with reason "104", because those merged rows are dirty again and are picked
             // up by the next query.
@@ -1592,7 +1592,7 @@ namespace TalroNix.OnePassword
                     var response = await Session.PatchVaultItemsAsync(operationHistory, vaultRow.Uuid, vaultRow.ContentVersion, range.Select(x => x.Json));
                     var updateTime = DateTimeOffset.Now.ToUnixTimeSeconds();
                     var failedItemsToPull = new List<ItemRow>();
-                    foreach (var item in response.UpdatedItems)
+                    foreach (var item in response.UpdatedItemVersions)
                     {
                         var x = range.FirstOrDefault(x => x.Row.Uuid == item.Key);
                         if (x != null)
@@ -1619,7 +1619,7 @@ namespace TalroNix.OnePassword
                             operationHistory.AddLine($"protocol error: server responded with update of item {item.Key} but client didn't send it.");
                         }
                     }
-                    foreach (var item in response.FailedItems)
+                    foreach (var item in response.FailedItemReasons)
                     {
                         var x = range.FirstOrDefault(x => x.Row.Uuid == item.Key);
                         if (x != null)
@@ -1648,7 +1648,7 @@ namespace TalroNix.OnePassword
                             operationHistory.AddLine($"protocol error: server responded with failure of item {item.Key} but client didn't send it");
                         }
                     }
-                    operationHistory.AddLine($"batch push complete; updated: {response.UpdatedItems.Count}; failed: {response.FailedItems.Count}; new vault content version: {response.ContentVersion}; success: {response.IsSuccess}");
+                    operationHistory.AddLine($"batch push complete; updated: {response.UpdatedItemVersions.Count}; failed: {response.FailedItemReasons.Count}; new vault content version: {response.ContentVersion}; success: {response.IsSuccess}");
                     // The vault content version moves forward only on full success. After a
                     // partial failure, the next pull starts from the old version and fetches the
                     // server's state again.

@@ -118,7 +118,7 @@ namespace TalroNix.OnePassword
                 // Null when the JSON has no "attrs.contents" array. Only unparseable JSON yields
                 // an empty array instead.
                 Contents = categoryJson.SelectToken("attrs.contents") as JArray;
-                Subtitle = GetString(categoryJson["attrs"] as JObject, "subtitle");
+                Subtitle = Json.GetString(categoryJson["attrs"] as JObject, "subtitle");
             }
             else
             {
@@ -162,7 +162,7 @@ namespace TalroNix.OnePassword
         /// </summary>
         public JObject GetSectionTemplate(string sectionName)
         {
-            return Contents?.Children<JObject>().FirstOrDefault(x => GetString(x, "set", null) == sectionName);
+            return Contents?.Children<JObject>().FirstOrDefault(x => Json.GetString(x, "set", null) == sectionName);
         }
 
 
@@ -187,7 +187,7 @@ namespace TalroNix.OnePassword
                     sectionSampleJson["name"] = sectionJson["set"];
                     // English localization under "set.<name>" wins, then the template title, then
                     // the raw set name.
-                    sectionSampleJson["title"] = localization?.SelectToken(string.Format("en.['set.{0}']", sectionJson["set"])) ?? (GetString(sectionJson, "title") ?? GetString(sectionJson, "set"));
+                    sectionSampleJson["title"] = localization?.SelectToken(string.Format("en.['set.{0}']", sectionJson["set"])) ?? (Json.GetString(sectionJson, "title") ?? Json.GetString(sectionJson, "set"));
 
                     var fieldsSampleArray = new JArray();
                     sectionSampleJson["fields"] = fieldsSampleArray;
@@ -236,7 +236,7 @@ namespace TalroNix.OnePassword
 
                             // Same precedence as section titles: English label, then template
                             // title, then field name.
-                            fieldSampleJson["t"] = localization?.SelectToken(string.Format("en['{0}']", fieldJson["name"])) ?? (GetString(fieldJson, "title") ?? GetString(fieldJson, "name"));
+                            fieldSampleJson["t"] = localization?.SelectToken(string.Format("en['{0}']", fieldJson["name"])) ?? (Json.GetString(fieldJson, "title") ?? Json.GetString(fieldJson, "name"));
 
 
                             fieldsSampleArray.Add(fieldSampleJson);

@@ -28,12 +28,11 @@ namespace TalroNix.OnePassword.Jsons
             ram.IntegrityHash = json.GetString(integrityHash).ToBytesFromBase64UrlEncoded();
             ram.Nonce = json.GetString(nonce).ToBytesFromBase64UrlEncoded();
 
-            // Keys stay unchanged when absent; LoadNullable only returns null for a null object,
-            // which the type check already rules out.
+            // Keys stay unchanged when absent.
             if (json[signingKey] is JObject signingKeyJson)
-                ram.SigningKey = new JwkRam().LoadNullable(signingKeyJson);
+                ram.SigningKey = new JwkRam(signingKeyJson);
             if (json[encryptionKey] is JObject encryptionKeyJson)
-                ram.EncryptionKey = new JwkRam().LoadNullable(encryptionKeyJson);
+                ram.EncryptionKey = new JwkRam(encryptionKeyJson);
 
             return ram;
         }

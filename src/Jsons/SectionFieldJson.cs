@@ -173,7 +173,7 @@ namespace TalroNix.OnePassword.Jsons
             {
                 // Unknown kinds return the parsed stored text as the whole field, ignoring the
                 // passed-in object and skipping the kind, name, title and attribute keys below.
-                return (ram.Value as string).TryParse();
+                return Json.TryParse(ram.Value as string);
             }
 
             json[k] = GetStringFromKind(ram.Kind) ?? "";
