@@ -1,5 +1,4 @@
 using System;
-using TalroNix.OnePassword.Browsers;
 
 namespace TalroNix.OnePassword
 {

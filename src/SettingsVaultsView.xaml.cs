@@ -1,4 +1,3 @@
-using TalroNix.OnePassword.Native;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
