@@ -1075,7 +1075,7 @@ namespace TalroNix.OnePassword
 
         private void RegisterComboBoxClassHandlers()
         {
-            EventManager.RegisterClassHandler(typeof(ComboBox), KeyDownEvent, new KeyEventHandler((object sender, KeyEventArgs e) =>
+            EventManager.RegisterClassHandler(typeof(ComboBox), UIElement.KeyDownEvent, new KeyEventHandler((object sender, KeyEventArgs e) =>
             {
                 if (sender is ComboBox comboBox &&
                     e.Key == Key.Space)

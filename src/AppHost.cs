@@ -12,6 +12,7 @@ namespace TalroNix.OnePassword {
 	using System.Windows;
 	using System.Windows.Controls;
 	using System.Windows.Threading;
+	using TalroNix.OnePassword.WinApi;
 
 	internal sealed class AppHost {
 		#region ITextEngine

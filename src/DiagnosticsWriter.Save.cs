@@ -30,7 +30,7 @@ namespace TalroNix.OnePassword
                 logs?.FlushAndWait();
 
                 int accountCount;
-                using (var db = new Db("counting accounts for a diagnostics report", throwsEditingAccountErrors: false))
+                using (var db = new Db("counting accounts for a diagnostics report"))
                 {
                     accountCount = db.Accounts.Count(a => a.AccountType != "#Folder");
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace TalroNix.OnePassword
@@ -13,7 +14,7 @@ namespace TalroNix.OnePassword
                 return null;
             }
 
-            return BitConverter.ToString(MD5Core.GetHash(aString, Encoding.UTF8)).Replace("-", "").ToLower();
+            return BitConverter.ToString(MD5.HashData(Encoding.UTF8.GetBytes(aString))).Replace("-", "").ToLower();
         }
     }
 }

@@ -27,7 +27,7 @@ namespace TalroNix.OnePassword
                     var fileName = fileNames[index];
                     // Reusing bannerId updates one progress banner instead of posting a new one
                     // per file.
-                    bannerId = The.Banners.Post($"Uploading file {index + 1:n0} of {fileNames.Count:n0}\n{Path.GetFileName(fileName)}", BannerStyle.Information, bannerId, progress: index + 1, maxProgress: fileNames.Count, cancellationTokenSource: cancellationTokenSource);
+                    bannerId = The.Banners.Post($"Uploading file {index + 1:n0} of {fileNames.Count:n0}\n{Path.GetFileName(fileName)}", BannerStyle.Information, bannerId, valueNow: index + 1, valueMax: fileNames.Count, cancellationTokenSource: cancellationTokenSource);
                     var decryptedItem = documentCategory.CreateItemJsonFromTemplate();
                     // A failed template skips the file without counting it.
                     if (!decryptedItem.IsSuccessfull)
@@ -48,7 +48,7 @@ namespace TalroNix.OnePassword
                     editModel.OverviewJson["title"] = editModel.DocumentUploadModel.FileName;
                     editModel.DocumentUploadModel.Data = await Task.Run(() =>
                         File.ReadAllBytes(fileName));
-                    bannerId = The.Banners.Post($"Uploading file {index + 1:n0} of {fileNames.Count:n0} ({Bytes.ToReadableByteString(editModel.DocumentUploadModel.Data.Length)})\n{Path.GetFileName(fileName)}", BannerStyle.Information, bannerId, progress: index + 1, maxProgress: fileNames.Count, cancellationTokenSource: cancellationTokenSource);
+                    bannerId = The.Banners.Post($"Uploading file {index + 1:n0} of {fileNames.Count:n0} ({Bytes.ToReadableByteString(editModel.DocumentUploadModel.Data.Length)})\n{Path.GetFileName(fileName)}", BannerStyle.Information, bannerId, valueNow: index + 1, valueMax: fileNames.Count, cancellationTokenSource: cancellationTokenSource);
 
                     if (cancellationToken.IsCancellationRequested)
                     {

@@ -13,9 +13,9 @@ namespace TalroNix.OnePassword.Jsons
         {
             ram.FileId = json.GetString("fileId");
             ram.Nonce = json.GetString("nonce").ToBytesFromBase64UrlEncoded();
-            // A missing or non-object key entry yields a null key via LoadNullable.
-            ram.EncryptionKey = new JwkRam().LoadNullable(json["encryptionKey"] as JObject);
-            ram.SigningKey = new JwkRam().LoadNullable(json["signingKey"] as JObject);
+            // A missing or non-object key entry yields a null key.
+            ram.EncryptionKey = json["encryptionKey"] is JObject encryptionKey ? new JwkRam(encryptionKey) : null;
+            ram.SigningKey = json["signingKey"] is JObject signingKey ? new JwkRam(signingKey) : null;
 
             return ram;
         }

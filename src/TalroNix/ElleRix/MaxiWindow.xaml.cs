@@ -592,23 +592,23 @@ namespace TalroNix.OnePassword
 				accountImage.SetBinding(DataContextProperty, new Binding("AccountImage") { Source = screenAccount });
 
 				var accountMenuItem = new MenuItem() { DataContext = screenAccount, Icon = accountImage };
-				accountMenuItem.SetBinding(HeaderProperty, new Binding("Title"));
+				accountMenuItem.SetBinding(MenuItem.HeaderProperty, new Binding("Title"));
 				
 				accountMenuItem.Items.Add(new Separator() { Style = menuItemSeparatorStyle });
 
 				var serverInfoItem = new MenuItem() { Style = menuItemStyle, Icon = new TextBlock() { Style = menuInfoLabelStyle, Text = "Sign-in address" } };
-				serverInfoItem.SetBinding(HeaderProperty, new Binding("Server"));
+				serverInfoItem.SetBinding(MenuItem.HeaderProperty, new Binding("Server"));
 				serverInfoItem.Add("Open in browser", () => The.AppHost.OpenUriAsync(screenAccount.Server));
 				serverInfoItem.Add("Copy", () => The.AppHost.CopyToClipboard(screenAccount.Server));
 				accountMenuItem.Items.Add(serverInfoItem);
 
 				var emailInfoItem = new MenuItem() { Style = menuItemStyle, Icon = new TextBlock() { Style = menuInfoLabelStyle, Text = "Email address" } };
-				emailInfoItem.SetBinding(HeaderProperty, new Binding("Email"));
+				emailInfoItem.SetBinding(MenuItem.HeaderProperty, new Binding("Email"));
 				emailInfoItem.Add("Copy", () => { The.AppHost.CopyToClipboard(screenAccount.Email); });
 				accountMenuItem.Items.Add(emailInfoItem);
 
 				var secretKeyInfoItem = new MenuItem() { Style = menuItemStyle, Icon = new TextBlock() { Style = menuInfoLabelStyle, Text = "Secret key" } };
-				secretKeyInfoItem.SetBinding(HeaderProperty, new Binding("SecretKeyPreview"));
+				secretKeyInfoItem.SetBinding(MenuItem.HeaderProperty, new Binding("SecretKeyPreview"));
 				secretKeyInfoItem.Add("Copy", () => screenAccount.CopySecretKey());
 				accountMenuItem.Items.Add(secretKeyInfoItem);
 
@@ -621,7 +621,7 @@ namespace TalroNix.OnePassword
 				accountMenuItem.Add("Sign out", screenAccount.SignOutAsync);
 
 				var lastAuthInfoItem = new MenuItem() { FontSize = 10, IsEnabled = false };
-				lastAuthInfoItem.SetBinding(HeaderProperty, new Binding("LastAuthText"));
+				lastAuthInfoItem.SetBinding(MenuItem.HeaderProperty, new Binding("LastAuthText"));
 				accountMenuItem.Items.Add(lastAuthInfoItem);
 
 				// Inserting at i keeps the accounts in list order, above the separator.
