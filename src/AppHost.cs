@@ -122,7 +122,7 @@ namespace TalroNix.OnePassword {
 		#region IUriOpener
 		public async Task OpenUriAsync(Uri uri) {
 			try {
-				Process.Start(uri.ToString());
+				Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true });
 			} catch (Exception ex) when (ex is FileNotFoundException || ex is Win32Exception) {
 				The.Console.Error($"error opening uri\n{ex}");
 			}
