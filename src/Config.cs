@@ -19,7 +19,7 @@ namespace TalroNix.OnePassword
     /// Settings are kept as name/value string rows, one per writable property, and each change is
     /// written in the background and then announced to subscribers.
     /// </summary>
-    public sealed class Config : Singleton<Config>, INotifyPropertyChanged
+    internal sealed class Config : Singleton<Config>, INotifyPropertyChanged
     {
         public Config()
         {

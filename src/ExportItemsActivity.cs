@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using TalroNix.OnePassword.Core.LocalDatabase;
 using TalroNix.OnePassword.Framework;
+using TalroNix.OnePassword.ObjectModel;
 using TalroNix.OnePassword.Rams;
 using Microsoft.Extensions.Logging;
 

@@ -15,7 +15,7 @@ using Microsoft.Extensions.Logging;
 
 namespace TalroNix.OnePassword
 {
-    public sealed class UiRouter : IRouter
+    internal sealed class UiRouter : IRouter
     {
         private static readonly ILogger Logger = The.LoggerFactory.CreateLogger<UiRouter>();
 

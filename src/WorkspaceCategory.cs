@@ -170,7 +170,7 @@ namespace TalroNix.OnePassword
         /// Builds the blank item skeleton: one section per template entry, each with empty fields
         /// named and titled from the template.
         /// </summary>
-        private static JObject CreateSampleItemDetailsJson(string categoryUuid, JArray contentsJson, JObject localization)
+        internal static JObject CreateSampleItemDetailsJson(string categoryUuid, JArray contentsJson, JObject localization)
         {
             var categoryJson = new JObject();
 

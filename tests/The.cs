@@ -47,18 +47,6 @@ namespace TalroNix.OnePassword
         public void Require() { }
     }
 
-    // Settings.cs names these: Program for the folder of app.json (here the test output), and the
-    // database types of its config-table upgrade.
+    // Settings.cs names Program for the folder of app.json (here the test output).
     static class Program { }
-
-    sealed class ConfigRow
-    {
-        public string Name { get; set; }
-        public string Value { get; set; }
-    }
-
-    sealed class Db
-    {
-        public void Remove(object row) { }
-    }
 }

@@ -2,9 +2,6 @@ using TalroNix.OnePassword.Browsers;
 using TalroNix.OnePassword.Core;
 using TalroNix.OnePassword.Framework;
 using TalroNix.OnePassword.ObjectModel;
-using TalroNix.OnePassword.Brains;
-using TalroNix.OnePassword.Accounts;
-using TalroNix.OnePassword.Locking;
 using TalroNix.OnePassword.UI;
 using TalroNix.OnePassword.Desktop;
 using Microsoft.Data.Sqlite;
@@ -21,9 +18,7 @@ using System.Windows.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.HockeyApp;
 using System.Windows.Controls;
-using TalroNix.OnePassword.ObjectModel.MiscPayloads;
 using TalroNix.OnePassword.Rams;
-using TalroNix.OnePassword.UI.AutoUpdate;
 
 namespace TalroNix.OnePassword.Console
 {

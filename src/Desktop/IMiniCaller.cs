@@ -1,9 +1,8 @@
-using TalroNix.OnePassword.Brains;
 using TalroNix.OnePassword.ObjectModel;
 using TalroNix.OnePassword.Browsers;
 
 namespace TalroNix.OnePassword.Desktop {
-	public interface IMiniCaller	{
+	internal interface IMiniCaller	{
 		IBrowserSession Browser { get; }
 		string Context { get;  }
 		DisplayContext CreateDisplayContext();

@@ -1,7 +1,7 @@
 using System.Net;
 
 namespace TalroNix.OnePassword.Framework {
-	public interface IHttpClientFactory {
+	internal interface IHttpClientFactory {
 		/// <summary>
 		/// ProxyConfig is settable, while ProxyCredentials is read-only for callers.
 		/// </summary>

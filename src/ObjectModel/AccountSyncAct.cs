@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 
 namespace TalroNix.OnePassword.ObjectModel {
-  public sealed class AccountSyncAct : IAct, IEquatable<IAct> {
+  internal sealed class AccountSyncAct : IAct, IEquatable<IAct> {
     private readonly Account Account;
     private readonly Action  AfterSync;
 

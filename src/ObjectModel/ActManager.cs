@@ -11,7 +11,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// Runs queued acts strictly one after another. A new request starts the loop only when no loop
     /// is already running.
     /// </summary>
-    public sealed class ActManager
+    internal sealed class ActManager
     {
         private static class EventIds
         {

@@ -16,7 +16,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// Reads a keychain folder's encrypted keys. TryCreate then unlocks them with the master
     /// password and stores a new encrypted vault record.
     /// </summary>
-    public sealed class AkcFolderVaultPreview : FolderVaultPreview
+    internal sealed class AkcFolderVaultPreview : FolderVaultPreview
     {
         private readonly ILogger Logger;
 

@@ -11,7 +11,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// Item JSON in the keychain format. The category is kept as a type name and exposed as a
     /// three-digit code.
     /// </summary>
-    public sealed class AkcItemJson : ItemJson
+    internal sealed class AkcItemJson : ItemJson
     {
         /// <summary>
         /// Several type names share one code. Reading maps any of them to that code. Writing picks

@@ -5,7 +5,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// <summary>
     /// Result of decrypting an item; successful only when Json, Overview and Details are all set.
     /// </summary>
-    public struct DecryptItemResult
+    internal struct DecryptItemResult
     {
         public long Id;
         public ItemJson Json;

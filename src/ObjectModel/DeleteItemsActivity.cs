@@ -10,7 +10,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// <summary>
     /// Moves items to trash by flagging them, not removing rows, and clears any rejection state.
     /// </summary>
-    public sealed class DeleteItemsActivity : IAct
+    internal sealed class DeleteItemsActivity : IAct
     {
         public DeleteItemsActivity(IEnumerable<long> idToDelete)
         {

@@ -1,7 +1,6 @@
 using System;
 using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword.Framework;
-using TalroNix.OnePassword.Framework.Normalization;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
@@ -9,7 +8,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// Read-only description of an attached document, built from its JSON attributes; only
     /// V1SigningKey can be set after construction.
     /// </summary>
-    public sealed class DocumentModel
+    internal sealed class DocumentModel
     {
         public String Id { get; }
         public String FileName { get; }

@@ -2,7 +2,7 @@ using Newtonsoft.Json.Linq;
 using System;
 
 namespace TalroNix.OnePassword.ObjectModel {
-    public interface IDecrypt {
+    internal interface IDecrypt {
         /// <summary>
         /// Marked obsolete. New callers use DecryptToBytes, which returns raw bytes.
         /// </summary>

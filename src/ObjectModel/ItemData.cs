@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalroNix.OnePassword.Shared;
-using TalroNix.OnePassword.ObjectModel.Categories;
 using TalroNix.OnePassword.Rams;
-using Watchtower = TalroNix.OnePassword.Shared.Watchtower;
 using JetBrains.Annotations;
+using ItemGroupRam = TalroNix.OnePassword.ImItemGroup;
 
 
 namespace TalroNix.OnePassword.ObjectModel
@@ -14,7 +12,7 @@ namespace TalroNix.OnePassword.ObjectModel
     ///     Unit of Stored Data, the counterpart of a Ram
     /// </summary>
     [PublicAPI]
-    public sealed class ItemData
+    internal sealed class ItemData
     {
         /// <summary>
         /// Vault and Category are fixed at construction and cannot be replaced later; both are

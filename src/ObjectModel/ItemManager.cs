@@ -5,10 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using TalroNix.OnePassword.ObjectModel.Api;
-using TalroNix.OnePassword.ObjectModel.Api.ClientCompatibility;
-using TalroNix.OnePassword.ObjectModel.Api.Jwe;
-using TalroNix.OnePassword.Common.WatchtowerManager;
 using TalroNix.OnePassword.Core.LocalDatabase;
 using TalroNix.OnePassword.Framework;
 using TalroNix.OnePassword.Jsons;
@@ -21,7 +17,7 @@ using Newtonsoft.Json.Linq;
 namespace TalroNix.OnePassword.ObjectModel
 {
 	[PublicAPI]
-	public sealed class ItemManager
+	internal sealed class ItemManager
 	{
 
 		private static readonly ILogger Logger = The.LoggerFactory.CreateLogger<ItemManager>();

@@ -11,7 +11,7 @@ namespace TalroNix.OnePassword.ObjectModel
 	/// Represents the general information of an <see cref="Item"/>.
 	/// </summary>
 
-	public sealed class ItemOverview
+	internal sealed class ItemOverview
 	{
 		/// <summary>Represents an empty <see cref="ItemOverview"/>.</summary>
 		public static ItemOverview Empty;

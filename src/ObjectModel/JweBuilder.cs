@@ -6,7 +6,7 @@ namespace TalroNix.OnePassword.ObjectModel
 	/// <summary>
 	/// Write-only builder; null fields and a zero p2c are left out of the JSON.
 	/// </summary>
-	public sealed class JweBuilder
+	internal sealed class JweBuilder
 	{
 		public string alg { private get; set; }
 		public string enc { private get; set; }

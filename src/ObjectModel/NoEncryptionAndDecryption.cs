@@ -6,7 +6,7 @@ namespace TalroNix.OnePassword.ObjectModel
 	/// <summary>
 	/// Null-object encryptor: every operation returns null, so callers get no content.
 	/// </summary>
-	public sealed class NoEncryptionAndDecryption : IEncryptAndDecrypt
+	internal sealed class NoEncryptionAndDecryption : IEncryptAndDecrypt
 	{
 		public string DecryptToString(Jwe jwe) => null;
 		public byte[] DecryptToBytes(Jwe jwe) => null;

@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
-	public sealed class OpvFolderVaultPreview : FolderVaultPreview
+	internal sealed class OpvFolderVaultPreview : FolderVaultPreview
 	{
 		private readonly ILogger Logger;
 

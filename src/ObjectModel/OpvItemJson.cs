@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
-	public sealed class OpvItemJson : ItemJson
+	internal sealed class OpvItemJson : ItemJson
 	{
 		public OpvItemJson(JObject json) : base(json)
 		{

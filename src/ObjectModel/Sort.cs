@@ -5,7 +5,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// <summary>
     ///     Sorts ItemData ListItems using a fixed time conceptually bucketed into fixed months and years.
     /// </summary>
-    public abstract class TimeSortRule : SortRule
+    internal abstract class TimeSortRule : SortRule
     {
         protected abstract long GetDateTimeOffset(ItemData item);
 
@@ -35,7 +35,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// <summary>
     ///     Sorts ListItems by the time they were created.
     /// </summary>
-    public class TimeCreatedSortRule : TimeSortRule
+    internal class TimeCreatedSortRule : TimeSortRule
     {
         /// <summary>
         /// Newest created first; equal timestamps fall back to title order, case-insensitive in the
@@ -61,7 +61,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// <summary>
     ///     Sorts ListItems by the time they were updated.
     /// </summary>
-    public class TimeUpdatedSortRule : TimeSortRule
+    internal class TimeUpdatedSortRule : TimeSortRule
     {
         /// <summary>
         /// Newest update first, with the same title tie-break as the created-time rule.

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
-    public class TeamAccountData : AccountData
+    internal class TeamAccountData : AccountData
     {
         private Banner AuthErrorBanner;
         private readonly ITeamAccountNotificationsListener NotificationsListener;

@@ -3,7 +3,7 @@ using System;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
-	public sealed class TeamItemJson : ItemJson
+	internal sealed class TeamItemJson : ItemJson
 	{
 		public override string Uuid
 		{

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
-    public sealed class Vault : DataSlot<VaultData>
+    internal sealed class Vault : DataSlot<VaultData>
     {
         public Vault(long id) : base(id) { }
 

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
-    public static class VaultExtensions
+    internal static class VaultExtensions
     {
         /// <summary>
         /// A null vault or a missing row yields an empty result for that id instead of throwing.

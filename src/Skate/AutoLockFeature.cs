@@ -6,7 +6,7 @@ namespace TalroNix.OnePassword.Skate
     /// <summary>
     /// Locks the app when at least AutoLockSeconds have passed since the last suspend.
     /// </summary>
-    public sealed class AutoLockFeature
+    internal sealed class AutoLockFeature
     {
         /// <summary>
         /// MinValue means that if no suspend has been recorded, any positive delay has already

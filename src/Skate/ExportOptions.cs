@@ -2,7 +2,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace TalroNix.OnePassword.Skate
 {
-    public sealed class ExportOptions
+    internal sealed class ExportOptions
     {
         public bool Visible { get; set; }
 

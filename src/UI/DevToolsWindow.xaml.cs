@@ -22,7 +22,7 @@ namespace TalroNix.OnePassword.UI
 		/// Does nothing when the item or its data is null. Otherwise one window is kept per item
 		/// id, and a repeat call brings the existing window forward.
 		/// </summary>
-		public static void Show(Item item)
+		internal static void Show(Item item)
 		{
 			var data = item?.Data;
 			if (data == null)

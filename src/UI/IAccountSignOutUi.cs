@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 
 namespace TalroNix.OnePassword.UI {
-	public interface IAccountSignOutUi {
+	internal interface IAccountSignOutUi {
 		/// <summary>
 		/// Asynchronous. The bool result reports whether sign-out was confirmed.
 		/// </summary>

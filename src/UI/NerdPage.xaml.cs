@@ -16,7 +16,7 @@ namespace TalroNix.OnePassword.UI
     {
         #region Properties
 
-        public Config Config => Singleton<Config>.One;
+        internal Config Config => Singleton<Config>.One;
 
         #endregion
 

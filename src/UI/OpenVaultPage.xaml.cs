@@ -14,7 +14,7 @@ namespace TalroNix.OnePassword.UI {
       typeof(OpenVaultPage),
       new PropertyMetadata());
 
-    public FolderVaultPreview Vault {
+    internal FolderVaultPreview Vault {
       get { return GetValue(VaultProperty) as FolderVaultPreview; }
       set { SetValue(VaultProperty, value); }
     }
@@ -26,7 +26,7 @@ namespace TalroNix.OnePassword.UI {
       this.PasswordError.AddRule(x => !string.IsNullOrWhiteSpace(x) ? null : "Must enter password");
     }
 
-    public void SetVault(FolderVaultPreview vaultPreview) {
+    internal void SetVault(FolderVaultPreview vaultPreview) {
       Vault = vaultPreview;
     }
 

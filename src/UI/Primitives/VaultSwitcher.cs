@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using TalroNix.OnePassword.ObjectModel;
-using TalroNix.OnePassword.Utilities.Diagnostics;
 
 namespace TalroNix.OnePassword.UI.Primitives
 {

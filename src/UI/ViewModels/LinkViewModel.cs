@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MaxiViewModel = TalroNix.OnePassword.WorkspaceMaxi;
 
 namespace TalroNix.OnePassword.UI.ViewModels
 {

@@ -1,13 +1,13 @@
-namespace TalroNix.ElleRix.ObjectModel {
+namespace TalroNix.OnePassword.ObjectModel {
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
 	using System.Threading.Tasks;
 	using Microsoft.EntityFrameworkCore;
-	using TalroNix.ElleRix.Core.CacheDatabase;
-	using TalroNix.ElleRix.Core.LocalDatabase;
+	using TalroNix.OnePassword.Core.CacheDatabase;
+	using TalroNix.OnePassword.Core.LocalDatabase;
 
-	public sealed class Account : DataSlot<AccountData> {
+	internal sealed class Account : DataSlot<AccountData> {
 
 		public Account(long id): base(id) {
 		}

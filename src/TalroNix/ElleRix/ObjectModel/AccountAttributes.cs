@@ -1,8 +1,8 @@
-namespace TalroNix.ElleRix.ObjectModel {
+namespace TalroNix.OnePassword.ObjectModel {
 	using System;
 	using Newtonsoft.Json.Linq;
 
-	public sealed class AccountAttributes {
+	internal sealed class AccountAttributes {
 
 		public string AccountUuid { get; }
 		public string AccountAvatar { get; }

@@ -3,13 +3,13 @@ using System.ComponentModel;
 using Newtonsoft.Json.Linq;
 // ReSharper disable ExplicitCallerInfoArgument
 
-namespace TalroNix.ElleRix.ObjectModel
+namespace TalroNix.OnePassword.ObjectModel
 {
     /// <summary>
     /// This class is what enables the application to present
     /// translated user interface messages.
     /// </summary>
-    public sealed class StringsLocale : INotifyPropertyChanged
+    internal sealed class StringsLocale : INotifyPropertyChanged
     {
         #region - Event Delegates -
 

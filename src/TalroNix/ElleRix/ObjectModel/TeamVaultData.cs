@@ -1,14 +1,12 @@
-using TalroNix.ElleRix.Core;
-using TalroNix.ElleRix.Core.LocalDatabase;
-using TalroNix.ElleRix.Framework;
+using TalroNix.OnePassword.Core.LocalDatabase;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 
-namespace TalroNix.ElleRix.ObjectModel
+namespace TalroNix.OnePassword.ObjectModel
 {
-	public sealed class TeamVaultData : VaultData
+	internal sealed class TeamVaultData : VaultData
 	{
 		public TeamVaultData(VaultRow row) : base(row) { }
 

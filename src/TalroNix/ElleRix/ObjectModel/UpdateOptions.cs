@@ -1,9 +1,9 @@
 using Microsoft.Extensions.Configuration;
 using System;
 
-namespace TalroNix.ElleRix.ObjectModel
+namespace TalroNix.OnePassword.ObjectModel
 {
-	public sealed class UpdateOptions
+	internal sealed class UpdateOptions
 	{
 		public bool IsBetaVisible { get; private set; }
 		public bool IsBetaEnabled { get; private set; }

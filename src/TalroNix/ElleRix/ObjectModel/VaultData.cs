@@ -1,13 +1,13 @@
-using TalroNix.ElleRix.Core.LocalDatabase;
+using TalroNix.OnePassword.Core.LocalDatabase;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using System;
 using System.ComponentModel;
 
-namespace TalroNix.ElleRix.ObjectModel
+namespace TalroNix.OnePassword.ObjectModel
 {
     [System.Diagnostics.DebuggerDisplay("V{Id}: {Title}")]
-    public abstract class VaultData : INotifyPropertyChanged
+    internal abstract class VaultData : INotifyPropertyChanged
     {
         #region Data.
 

@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 
-using TalroNix.Manticore;
-using TalroNix.ElleRix.Browsers;
-using TalroNix.ElleRix.ObjectModel;
-using TalroNix.ElleRix.Rams;
+using TalroNix.OnePassword.Browsers;
+using TalroNix.OnePassword.ObjectModel;
+using TalroNix.OnePassword.Rams;
 
-namespace TalroNix.ElleRix.UI.ViewModels
+namespace TalroNix.OnePassword.UI.ViewModels
 {
 	abstract class MiniMaxiBase
 	{

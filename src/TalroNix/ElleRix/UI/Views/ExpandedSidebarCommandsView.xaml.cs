@@ -5,18 +5,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Extensions.Logging;
-using TalroNix.ElleRix.Core.LocalDatabase;
-using TalroNix.ElleRix.Core.Registry;
-using TalroNix.ElleRix.Desktop;
-using TalroNix.ElleRix.ObjectModel;
-using TalroNix.ElleRix.ObjectModel.BA;
-using TalroNix.ElleRix.UI.ViewModels;
-using TalroNix.ElleRix.ObjectModel.Filters;
-using TalroNix.ElleRix.Desktop.Utils;
+using TalroNix.OnePassword.Core.LocalDatabase;
+using TalroNix.OnePassword.Desktop;
+using TalroNix.OnePassword.ObjectModel;
+using TalroNix.OnePassword.UI.ViewModels;
 using System.Threading.Tasks;
-using TalroNix.ElleRix.Platform.Activities;
+using MaxiViewModel = TalroNix.OnePassword.WorkspaceMaxi;
 
-namespace TalroNix.ElleRix.UI.Views
+namespace TalroNix.OnePassword.UI.Views
 {
 	internal partial class ExpandedSidebarCommandsView : UserControl
 	{

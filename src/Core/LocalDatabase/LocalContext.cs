@@ -1,0 +1,38 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+
+namespace TalroNix.OnePassword.Core.LocalDatabase
+{
+	/// <summary>
+	/// The other version's name for the local database: the same file, tables and rows as
+	/// <see cref="Db"/>.
+	/// </summary>
+	public class LocalContext : Db
+	{
+		readonly string DatabasePath;
+
+		public LocalContext()
+			: base("the other version's local context")
+		{
+		}
+
+		/// <summary>
+		/// Opens the database file at the given path instead of <see cref="Db.FilePath"/>.
+		/// </summary>
+		public LocalContext(string databasePath)
+			: this()
+		{
+			DatabasePath = databasePath;
+		}
+
+		protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+		{
+			if (DatabasePath == null)
+			{
+				base.OnConfiguring(optionsBuilder);
+				return;
+			}
+			optionsBuilder.UseSqlite(new SqliteConnectionStringBuilder { DataSource = DatabasePath, ForeignKeys = true }.ToString());
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace TalroNix.OnePassword.ObjectModel
+{
+	internal interface IAuthStatus
+	{
+		bool IsAuthorized { get; }
+		bool IsIdentified { get; }
+	}
+}

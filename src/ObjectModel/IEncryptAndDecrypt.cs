@@ -1,0 +1,6 @@
+namespace TalroNix.OnePassword.ObjectModel
+{
+	internal interface IEncryptAndDecrypt : IEncrypt, IDecrypt
+	{
+	}
+}

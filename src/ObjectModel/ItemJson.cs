@@ -1,0 +1,52 @@
+using System;
+using Newtonsoft.Json.Linq;
+
+namespace TalroNix.OnePassword.ObjectModel
+{
+	/// <summary>
+	/// An item as one of the vault formats stores it (team, OPVault, Agile Keychain): the JSON
+	/// and the fields that every format has, each read and written where its format keeps it.
+	/// </summary>
+	internal abstract class ItemJson
+	{
+		public JObject Json { get; }
+
+		protected ItemJson(JObject json)
+		{
+			Json = json ?? throw new ArgumentNullException(nameof(json));
+		}
+
+		public abstract string Uuid { get; set; }
+		public abstract string TemplateUuid { get; set; }
+		public abstract long FavoriteIndex { get; set; }
+		public abstract long UpdatedAt { get; set; }
+		public abstract long CreatedAt { get; set; }
+		public abstract bool IsTrashed { get; set; }
+
+		/// <summary>
+		/// The formats mark a flag with "Y"; anything else, or no value, is false.
+		/// </summary>
+		protected static bool IsTrue(string value)
+		{
+			return value == "Y";
+		}
+
+		/// <summary>
+		/// Seconds since 1970 of a time written as an ISO 8601 string (which the JSON reader may
+		/// already have turned into a date); 0 when missing or unreadable.
+		/// </summary>
+		protected static long GetUnixSeconds(JToken token)
+		{
+			switch (token?.Type)
+			{
+				case JTokenType.Date:
+					var value = ((JValue)token).Value;
+					return value is DateTimeOffset dateTimeOffset ? dateTimeOffset.ToUnixTimeSeconds() : new DateTimeOffset((DateTime)value).ToUnixTimeSeconds();
+				case JTokenType.String:
+					return DateTimeOffset.TryParse((string)token, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed) ? parsed.ToUnixTimeSeconds() : 0;
+				default:
+					return 0;
+			}
+		}
+	}
+}
