@@ -91,6 +91,12 @@ namespace TalroNix.OnePassword
                         };
                         contextMenu.Items.Add(editMenuItem);
                     }
+
+                    // Tags are offered where the item list is the main window's.
+                    if (copyToVaultAction != null && editableItems.Any())
+                    {
+                        contextMenu.Items.Add(CreateTagsMenu(editableItems, contextMenu));
+                    }
                 }
 
                 var addedCopyCommands = false;
@@ -475,7 +481,7 @@ namespace TalroNix.OnePassword
 
         private void RemoveTag(IEnumerable<ScreenItem> items, string tag)
         {
-            App.Current.Workspace.Screen.UpdateTag(items, tag, isUsed: false);
+            App.Current.Workspace.Screen.UpdateTag(items, tag, add: false);
         }
 
         private async Task BuildCopyValuesAsync(ScreenItem item, ContextMenu contextMenu)

@@ -1,6 +1,8 @@
 // Test stand-in for the program's service root `The` (The.cs needs WPF): only the members that the
 // linked src files read. The key derivations go to the program's own Bcrypt, as AppHost does.
+using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using TalroNix.OnePassword.WinApi;
 
 namespace TalroNix.OnePassword
@@ -12,6 +14,10 @@ namespace TalroNix.OnePassword
         public static TestUserSecrets UserSecrets { get; } = new TestUserSecrets();
         public static TestSettings Settings { get; } = new TestSettings();
         public static TestSettingsWriteThread SettingsWriteThread { get; } = new TestSettingsWriteThread();
+        public static CommonPasswords CommonPasswords { get; } = new CommonPasswords();
+        public static TestDatabase Database { get; } = new TestDatabase();
+        public static TestHttpClientFactory HttpClientFactory { get; } = new TestHttpClientFactory();
+        public static TestBanners Banners { get; } = new TestBanners();
     }
 
     sealed class TestAppHost
@@ -40,6 +46,63 @@ namespace TalroNix.OnePassword
     sealed class TestSettings
     {
         public bool UseSgx { get; set; }
+        public string PasswordGeneratorCharChars { get; set; } = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+        public string PasswordGeneratorCharDigits { get; set; } = "0123456789";
+        public string PasswordGeneratorCharSymbols { get; set; } = "!#$%&*+-=?@^_";
+        public string PasswordGeneratorCharAmbiguous { get; set; } = "0O1Il";
+        public System.TimeSpan? WatchtowerDelayBeforeFirstUpdate { get; set; }
+        public System.TimeSpan? WatchtowerTimeBetweenUpdates { get; set; }
+    }
+
+    // The Watchtower's stored file: the row the database serves, no download.
+    sealed class TestDatabase
+    {
+        public FileRow Watchtower { get; set; }
+        public System.Threading.Tasks.Task<FileRow> GetWatchtowerAsync() => System.Threading.Tasks.Task.FromResult(Watchtower);
+        public void PostWatchtower(byte[] content, long updatedAt) => Watchtower = new FileRow { Content = content, UpdatedAt = updatedAt };
+    }
+
+    sealed class TestHttpClientFactory
+    {
+        public HttpClient Create() => new HttpClient();
+    }
+
+    sealed class TestBanners
+    {
+        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0) => bannerId;
+    }
+
+    // What TeamSession and HttpConnection read of the workspace (WorkspaceAccount, App and the
+    // notifier need WPF): the account, which signs in again on a 401 (here it cannot), and the
+    // request counters.
+    sealed class WorkspaceAccount
+    {
+        public Task<bool> AutoAuthorizeAsync() => Task.FromResult(false);
+    }
+
+    sealed class AccountNotificationsListener
+    {
+        public AccountNotificationsListener(WorkspaceAccount account) { }
+    }
+
+    // Stand-in for the WPF App: offline, with the request counters that downloads bump.
+    sealed class App
+    {
+        public static App Current { get; } = new App();
+        public bool IsNetworkAvailable => false;
+        public TestWorkspace Workspace { get; } = new TestWorkspace();
+    }
+
+    sealed class TestWorkspace
+    {
+        public TestCounter HttpCount { get; } = new TestCounter();
+        public TestCounter HttpTime { get; } = new TestCounter();
+        public TestCounter HttpBytes { get; } = new TestCounter();
+    }
+
+    sealed class TestCounter
+    {
+        public void Increment(long? amount = 1L) { }
     }
 
     sealed class TestSettingsWriteThread

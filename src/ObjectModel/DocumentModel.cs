@@ -2,7 +2,7 @@ using System;
 using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword.Framework;
 
-namespace TalroNix.OnePassword.ObjectModel
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Read-only description of an attached document, built from its JSON attributes; only
