@@ -6,8 +6,9 @@ using System.Linq;
 using TalroNix.OnePassword.Browsers;
 using TalroNix.OnePassword.ObjectModel;
 using TalroNix.OnePassword.Rams;
+using TalroNix.OnePassword.UI.ViewModels;
 
-namespace TalroNix.OnePassword.UI.ViewModels
+namespace TalroNix.OnePassword
 {
 	abstract class MiniMaxiBase
 	{
