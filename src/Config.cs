@@ -48,7 +48,7 @@ namespace TalroNix.OnePassword
             // Settings with no stored row keep their in-code default.
             foreach (var property in KnownSettings)
             {
-                Ak.ConfigRow config;
+                ConfigRow config;
                 if (!rows.TryGetValue(property.Name, out config))
                     continue;
 
@@ -148,7 +148,7 @@ namespace TalroNix.OnePassword
                     }
                     else
                     {
-                        context.Config.Add(new Ak.ConfigRow()
+                        context.Config.Add(new ConfigRow()
                         {
                             Name = name,
                             Value = value

@@ -28,6 +28,11 @@ namespace TalroNix.OnePassword {
 
 		public byte[] DecryptToBytes(Jwe jwe) => jwe?.Data?.Length > 0 ? GetOpdata01(jwe.Data) : null;
 
+		/// <summary>
+		/// The text encrypted with this key as the app key: opdata01 in a JWE whose kid is "ak".
+		/// </summary>
+		public Jwe EncryptAsWithAppKey(string text) => new Jwe(Jwe.CreateJson(null, null, "ak", null, null, ToOpdata01(text), 0, null));
+
 		public static OpvKey CreateFromMasterPassword(string password, byte[] salt, uint iterations) {
 			if (password == null) {
 				throw new ArgumentNullException(nameof(password));

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Microsoft.Extensions.Logging;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
@@ -18,6 +19,7 @@ namespace TalroNix.OnePassword.ObjectModel
 		public string AccountState { get; }
 		public string BillingStatus { get; }
 
+		protected ILogger Logger { get; }
 		protected bool IsDisposed { get; private set; }
 
 		protected AccountData(AccountRow row)
@@ -25,6 +27,7 @@ namespace TalroNix.OnePassword.ObjectModel
 			if (row == null) throw new ArgumentNullException(nameof(row));
 
 			Id = row.Id;
+			Logger = The.LoggerFactory.CreateLogger($"{GetType().Name}:A{row.Id}");
 			Title = row.TeamName;
 			Email = The.AppHost.Normalize((row.UserEmail ?? "").Trim()).ToLowerInvariant();
 			UserName = row.UserFirstName + " " + row.UserLastName;

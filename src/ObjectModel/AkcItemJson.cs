@@ -62,7 +62,7 @@ namespace TalroNix.OnePassword.ObjectModel
 
         public override string TemplateUuid
         {
-            get => GetCategoryUuidFromTypeName(Newtonsoft.Json.Linq.Json.GetString(Json, "typeName"));
+            get => GetCategoryUuidFromTypeName(TalroNix.OnePassword.Json.GetString(Json, "typeName"));
             // A code that is not in the table sets typeName to null.
             set => Json["typeName"] = CodeToNameMapping.FirstOrDefault(x => x.Item1 == value)?.Item2;
         }

@@ -23,7 +23,7 @@ namespace TalroNix.OnePassword.ObjectModel
             {
                 // The ids are joined into the SQL text, and only the timestamp is a parameter, in
                 // Unix seconds.
-                await db.Database.ExecuteSqlCommandAsync($"update items set updated_at={{0}}, local_edit_count=local_edit_count+1, trashed=1, rejected_build_version=null, rejection_reason=null where id in ({string.Join(",", IdToDelete)})",
+                await db.Database.ExecuteSqlRawAsync($"update items set updated_at={{0}}, local_edit_count=local_edit_count+1, trashed=1, rejected_build_version=null, rejection_reason=null where id in ({string.Join(",", IdToDelete)})",
                     System.Threading.CancellationToken.None,
                     System.DateTimeOffset.Now.ToUnixTimeSeconds());
             }

@@ -79,7 +79,7 @@ namespace TalroNix.OnePassword.ObjectModel
 				return Empty;
 
 			var jReader = new JObjectReader(jsonText);
-			var json = Newtonsoft.Json.Linq.Json.TryParse(jsonText);
+			var json = TalroNix.OnePassword.Json.TryParse(jsonText);
 			// When the text is not parseable JSON, the shared Empty JObject is reused as the
 			// backing Json, while the properties are still read from the text by the reader.
 			var retVal = new ItemOverview(json ?? Empty.Json)
@@ -93,7 +93,7 @@ namespace TalroNix.OnePassword.ObjectModel
 			};
 
 			// Matching is case-sensitive and exact; any other value, including a missing or null
-			// scope, falls back to Regular.
+			// scope, falls back to Default.
 			switch (jReader.GetString("scope"))
 			{
 				case "Always":
@@ -103,7 +103,7 @@ namespace TalroNix.OnePassword.ObjectModel
 				case "Never":
 					retVal.Scope = Scopes.Never; break;
 				default:
-					retVal.Scope = Scopes.Regular; break;
+					retVal.Scope = Scopes.Default; break;
 			}
 
 			// Values here are lowercase, unlike scope; an unmatched or absent value yields
@@ -149,7 +149,7 @@ namespace TalroNix.OnePassword.ObjectModel
 				PrimaryUrl = "",
 				Urls = new UrlRam[0],
 				Tags = new string[0],
-				Scope = Scopes.Regular,
+				Scope = Scopes.Default,
 				PasswordStrength = 0,
 				AutoSubmit = AutoSubmits.Default,
 			};

@@ -65,7 +65,7 @@ namespace TalroNix.OnePassword.ObjectModel
 				var vaultRow = new VaultRow
 				{
 					AccountId = this.AccountId,
-					Uuid = TalroNix.OnePassword.Framework.Uuid.CreateShort(),
+					Uuid = Uuid.CreateShort(),
 					Type = "#opv",
 					CreatedAt = now,
 					UpdatedAt = now

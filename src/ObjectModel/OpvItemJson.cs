@@ -72,7 +72,7 @@ namespace TalroNix.OnePassword.ObjectModel
 			var calculatedHmac = GetSignature(overviewKey);
 			if (calculatedHmac == null) return false;
 
-			var storedHmac = Json["hmac"].ToBytesFromBase64();
+			var storedHmac = ((string)Json["hmac"]).ToBytesFromBase64();
 			if (storedHmac == null) return false;
 
 			return calculatedHmac.Compare(storedHmac);

@@ -137,7 +137,7 @@ namespace TalroNix.OnePassword.ObjectModel
                         {
                             var banner = new Banner(onClick: async () =>
                             {
-                                The.AppHost.ShowOptions(OptionsTabs.Update);
+                                The.AppHost.ShowSettings(SettingsTabs.Update);
                                 await Task.Yield();
                             })
                             {

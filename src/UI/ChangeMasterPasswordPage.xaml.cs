@@ -24,7 +24,7 @@ namespace TalroNix.OnePassword.UI
 
 		private static void GoBack()
 		{
-			The.AppHost.ShowOptions(OptionsTabs.Security);
+			The.AppHost.ShowSettings(SettingsTabs.Security);
 		}
 
 		private async void ChangeMasterPasswordButton_Click(object sender, RoutedEventArgs e)

@@ -25,6 +25,11 @@ namespace TalroNix.OnePassword.Core.LocalDatabase
 			DatabasePath = databasePath;
 		}
 
+		/// <summary>
+		/// The vault_access rows, which Db reaches through its vaults.
+		/// </summary>
+		public DbSet<VaultAccessRow> VaultAccess { get; set; }
+
 		protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
 		{
 			if (DatabasePath == null)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MaxiViewModel = TalroNix.OnePassword.WorkspaceMaxi;
 
 namespace TalroNix.OnePassword.UI.ViewModels
 {

@@ -1,4 +1,5 @@
 using TalroNix.OnePassword.ObjectModel;
+using TalroNix.OnePassword.ObjectModel.Watchtower;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -81,18 +82,18 @@ namespace TalroNix.OnePassword.UI.ViewModels
         private static List<LinkViewModel> CreatePinnedLinks(int allItemCount, int favoriteItemCount, int offlineChangeCount, int syncErrorCount)
         {
             var pinnedLinks = new List<LinkViewModel>() {
-                new LinkViewModel("|", 0, "All items", allItemCount, (viewModel) => viewModel.ItemList.NotifyCategoryFilterChanged(null)),
-                new LinkViewModel("F", 0, "Favorites", favoriteItemCount, (viewModel) => viewModel.ItemList.NotifyCategoryFilterChanged("~favorites"))
+                new LinkViewModel("|", 0, "All items", allItemCount, (viewModel) => viewModel.SetCategoryFilter(null)),
+                new LinkViewModel("F", 0, "Favorites", favoriteItemCount, (viewModel) => viewModel.SetCategoryFilter("~favorites"))
             };
 
             if (offlineChangeCount != 0)
             {
-                pinnedLinks.Add(new LinkViewModel("L", 0, "Offline changes", offlineChangeCount, (viewModel) => viewModel.ItemList.NotifyCategoryFilterChanged("~offlinechanges")));
+                pinnedLinks.Add(new LinkViewModel("L", 0, "Offline changes", offlineChangeCount, (viewModel) => viewModel.SetCategoryFilter("~offlinechanges")));
             }
 
             if (syncErrorCount != 0)
             {
-                pinnedLinks.Add(new LinkViewModel("K", 0, "Sync errors", syncErrorCount, (viewModel) => viewModel.ItemList.NotifyCategoryFilterChanged("~syncerrors")));
+                pinnedLinks.Add(new LinkViewModel("K", 0, "Sync errors", syncErrorCount, (viewModel) => viewModel.SetCategoryFilter("~syncerrors")));
             }
 
             return pinnedLinks;
@@ -119,7 +120,7 @@ namespace TalroNix.OnePassword.UI.ViewModels
                 // The remaining categories follow the ones established above.
                 categoryLinks.Add(CreateCategoryLinkForCountedCategory(entry.Key, entry.Value));
             }
-            categoryLinks.Add(new LinkViewModel("Q", 0, "Trash", trashCount, (viewModel) => viewModel.ItemList.NotifyCategoryFilterChanged("~trash"), new[] { new LinkCommand("Empty Trash", LinkAction.EmptyTrash) }));
+            categoryLinks.Add(new LinkViewModel("Q", 0, "Trash", trashCount, (viewModel) => viewModel.SetCategoryFilter("~trash"), new[] { new LinkCommand("Empty Trash", LinkAction.EmptyTrash) }));
 
             return categoryLinks;
 
@@ -153,7 +154,7 @@ namespace TalroNix.OnePassword.UI.ViewModels
                     categoryRam.PluralName
                     : GetDefaultCategoryTitle(categoryUuid);
 
-                return new LinkViewModel(LinkViewModel.GetCategoryGlyphForDarkBackground(categoryUuid), 0, title, count, (viewModel) => viewModel.ItemList.NotifyCategoryFilterChanged(categoryUuid));
+                return new LinkViewModel(LinkViewModel.GetCategoryGlyphForDarkBackground(categoryUuid), 0, title, count, (viewModel) => viewModel.SetCategoryFilter(categoryUuid));
             }
         }
 
@@ -182,7 +183,7 @@ namespace TalroNix.OnePassword.UI.ViewModels
             // Tag sublinks are identified by their level, which describes how many separator levels precede their title.
 
             var tagLinks = new List<LinkViewModel>();
-            var separator = The.Settings.TagLevelSeparator;
+            var separator = The.Options.TagLevelSeparator;
             var hasSeparator = !String.IsNullOrEmpty(separator);
 
             foreach (var entry in from entry in countByTags
@@ -207,7 +208,7 @@ namespace TalroNix.OnePassword.UI.ViewModels
                 }
 
                 // The filter uses the shortened title, not the full tag path.
-                tagLinks.Add(new LinkViewModel("P", level, title, entry.Value, (viewModel) => viewModel.ItemList.NotifyCategoryFilterChanged("tag:" + title)));
+                tagLinks.Add(new LinkViewModel("P", level, title, entry.Value, (viewModel) => viewModel.SetCategoryFilter("tag:" + title)));
             }
 
             return tagLinks;
@@ -216,7 +217,7 @@ namespace TalroNix.OnePassword.UI.ViewModels
         private static List<LinkViewModel> CreateSecurityLinks(int watchtowerItemCount)
         {
             return new List<LinkViewModel>() {
-                new LinkViewModel("R", 0, "Watchtower", watchtowerItemCount, (viewModel) => viewModel.ItemList.NotifyCategoryFilterChanged("~watchtower"))
+                new LinkViewModel("R", 0, "Watchtower", watchtowerItemCount, (viewModel) => viewModel.SetCategoryFilter("~watchtower"))
             };
         }
     }

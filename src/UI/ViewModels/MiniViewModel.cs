@@ -1,13 +1,16 @@
 using System;
 using System.Linq;
 using TalroNix.OnePassword.Browsers;
+using TalroNix.OnePassword.Models.Infrastructure;
 using TalroNix.OnePassword.ObjectModel;
 using TalroNix.OnePassword.Rams;
+using TalroNix.OnePassword.UI.Models;
 
 namespace TalroNix.OnePassword.UI.ViewModels
 {
     using System.Collections.Generic;
 
+    using TalroNix.OnePassword.Utilities;
 
     /// <summary>
     /// Immutable popup state. Every change builds a new instance and hands it to OnUpdate instead

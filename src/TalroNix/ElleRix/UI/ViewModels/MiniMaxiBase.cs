@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 
-using TalroNix.OnePassword.Browsers;
-using TalroNix.OnePassword.ObjectModel;
-using TalroNix.OnePassword.Rams;
-using TalroNix.OnePassword.UI.ViewModels;
+using TalroNix.Manticore;
+using TalroNix.ElleRix.Browsers;
+using TalroNix.ElleRix.ObjectModel;
+using TalroNix.ElleRix.Rams;
 
 namespace TalroNix.OnePassword
 {

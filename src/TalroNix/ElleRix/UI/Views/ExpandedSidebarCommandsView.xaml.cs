@@ -201,7 +201,7 @@ namespace TalroNix.OnePassword.UI.Views
 
 		private void OptionsMenuItem_Click(object sender, RoutedEventArgs e)
 		{
-			The.AppHost.ShowOptions(OptionsTabs.General);
+			The.AppHost.ShowSettings(SettingsTabs.General);
 		}
 
 		private void ImportMenuItem_Click(object sender, RoutedEventArgs e)
