@@ -1099,5 +1099,10 @@ namespace TalroNix.OnePassword
                 }
             }));
         }
+
+        /// <summary>
+        /// The Windows event log that the app writes its entries to.
+        /// </summary>
+        internal System.Diagnostics.EventLog EventLog { get; } = new System.Diagnostics.EventLog("Application");
     }
 }

@@ -214,7 +214,9 @@ namespace TalroNix.OnePassword
 		{
 			if (App.Current.Workspace.Screen.Maxi2 is ScreenMaxi maxi && maxi.ItemList.SelectedItem != null)
 			{
-				DevToolsWindow.Show(maxi.ItemList.SelectedItem);
+				// The developer window shows the other version's item of the same row.
+				The.ItemManager.Refresh();
+				UI.DevToolsWindow.Show(The.ItemManager[maxi.ItemList.SelectedItem.ItemId]);
 			}
 		}
 

@@ -156,7 +156,7 @@ namespace TalroNix.OnePassword.Framework {
                                 billing?.Status,
                                 billing?.StorageCapacity,
                                 billing?.StorageUsed,
-                                freezeAt == 0 ? "" : freezeAt.GeneralDateShortTime(),
+                                freezeAt == 0 ? "" : UnixSeconds.GeneralDateShortTime(freezeAt),
                                 account.Server);
         }
 

@@ -138,7 +138,7 @@ namespace TalroNix.OnePassword.ObjectModel
                     ["createdAt"] = UnixSeconds.ToDateTimeOffset(itemRow.CreatedAt),
                     ["updatedAt"] = UnixSeconds.ToDateTimeOffset(itemRow.UpdatedAt),
                 }),
-                Overview = ItemOverview.CreateFromTeamOrOpvOverviewJson(vaultKey.DecryptToString(new Jwe(itemRow.Overview))),
+                Overview = ItemOverview.CreateFromTeamOrOpvOverviewJson(vaultKey.DecryptToBytes(new Jwe(itemRow.Overview)).ToStringFromUtf8()),
                 Details = vaultKey.DecryptToJson(new Jwe(itemRow.Details)),
             };
             return result;
