@@ -12,7 +12,7 @@ namespace TalroNix.OnePassword
     {
         public IEnumerable<Banner> BannersToDisplay => Banners;
 
-        private readonly ObservableCollection<Banner> Banners = new ObservableCollection<Banner>();
+        internal readonly ObservableCollection<Banner> Banners = new ObservableCollection<Banner>();
 
         private int NextBannerId;
 

@@ -155,14 +155,14 @@ namespace TalroNix.OnePassword.Console
                                 {
                                   var picker = new ListBox
                                   {
-                                    DisplayMemberPath = nameof(StringsLocale.Locale.Title),
-                                    SelectedValuePath = nameof(StringsLocale.Locale.Code),
-                                    ItemsSource = App.Current.StringsLocale.AvailableLocales,
+                                    DisplayMemberPath = nameof(CodeTitle.Title),
+                                    SelectedValuePath = nameof(CodeTitle.Code),
+                                    ItemsSource = The.Strings.AvailableLocales,
                                   };
 
-                                  picker.SetBinding(Selector.SelectedValueProperty, new Binding(nameof(StringsLocale.Locale))
+                                  picker.SetBinding(Selector.SelectedValueProperty, new Binding(nameof(StringsManager.Locale))
                                                                                     {
-                                                                                      Source = App.Current.StringsLocale,
+                                                                                      Source = The.Strings,
                                                                                       Mode = BindingMode.TwoWay,
                                                                                     });
 
@@ -226,12 +226,12 @@ namespace TalroNix.OnePassword.Console
       // plus scheduling delay.
       var max = 20 + random.Next(300);
 
-      banner.ReportMaxProgress(max);
+      banner.MaxProgress = max;
 
       // Inclusive bound so the final report equals max and shows completion.
       for (int i = 0; i <= max; i++)
       {
-        banner.Report(i);
+        banner.Progress = i;
 
         await Task.Delay(10);
       }
@@ -442,8 +442,8 @@ namespace TalroNix.OnePassword.Console
     }
 
     /// <summary>
-    /// Returns the id of the item selected in the first MaxiWindow's main page, or null if that
-    /// window, page or selection is absent or not an Item. Must be called on the UI thread.
+    /// Returns the id of the item selected in the main window's item list, or null if there is no
+    /// main window or no selection. Must be called on the UI thread.
     /// </summary>
     private static long? GetCurrentItemId()
     {
@@ -451,9 +451,9 @@ namespace TalroNix.OnePassword.Console
 
       if (window != null)
       {
-        if ((window.FindName("RealContent") as ContentPresenter)?.Content is Frame frame && frame.Content is MainPage page)
+        if (App.Current.Workspace.Screen.Maxi2 is ScreenMaxi maxi)
         {
-          return (page.ItemsList.SelectedItem as Item)?.Id;
+          return maxi.ItemList.SelectedItem?.ItemId;
         }
       }
 

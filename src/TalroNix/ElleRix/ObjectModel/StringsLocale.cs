@@ -3,13 +3,13 @@ using System.ComponentModel;
 using Newtonsoft.Json.Linq;
 // ReSharper disable ExplicitCallerInfoArgument
 
-namespace TalroNix.OnePassword.ObjectModel
+namespace TalroNix.ElleRix.ObjectModel
 {
     /// <summary>
     /// This class is what enables the application to present
     /// translated user interface messages.
     /// </summary>
-    internal sealed class StringsLocale : INotifyPropertyChanged
+    public sealed class StringsLocale : INotifyPropertyChanged
     {
         #region - Event Delegates -
 
