@@ -258,7 +258,7 @@ namespace TalroNix.OnePassword
             // Otherwise the current page stays.
             if (The.AccountManager.AccountsCount <= 1 && The.VaultManager.GetVaultDataSnapshot().Count == 0)
             {
-                ShowPage(() => new TeamSignInPage());
+                ShowPage(() => new TeamSignInView());
             }
         }
 

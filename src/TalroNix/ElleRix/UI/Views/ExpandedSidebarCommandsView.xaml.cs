@@ -206,7 +206,7 @@ namespace TalroNix.OnePassword.UI.Views
 
 		private void ImportMenuItem_Click(object sender, RoutedEventArgs e)
 		{
-			MaxiWindow.ShowAndFocusImport();
+			((System.Windows.Input.ICommand)new ImportCommand()).Execute(null);
 		}
 
 		private async void Export_ClickAsync(object sender, RoutedEventArgs e)

@@ -1,0 +1,28 @@
+using System.Threading.Tasks;
+
+namespace TalroNix.OnePassword.ObjectModel
+{
+	/// <summary>
+	/// Signs out of the account with this row id, as the main version's account does it.
+	/// </summary>
+	internal sealed class AccountSignOutAct : IAct
+	{
+		private readonly long AccountId;
+
+		public AccountSignOutAct(long accountId)
+		{
+			AccountId = accountId;
+		}
+
+		public string Tag => $"Sign out A{AccountId}";
+
+		public async Task RunAsync()
+		{
+			var account = App.Current.Workspace.GetAccount(AccountId);
+			if (account != null)
+			{
+				await account.SignOutInUIThreadAsync();
+			}
+		}
+	}
+}

@@ -1,0 +1,14 @@
+namespace TalroNix.OnePassword.ObjectModel
+{
+	/// <summary>
+	/// The data of a vault kept in a folder on disk (OPVault or Agile Keychain) rather than on a
+	/// server.
+	/// </summary>
+	internal abstract class FolderVaultData : VaultData
+	{
+		protected FolderVaultData(VaultRow row)
+			: base(row)
+		{
+		}
+	}
+}
