@@ -1,14 +1,11 @@
 using System;
 using System.ComponentModel;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Logging;
-using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword.LocalDatabase;
-using TalroNix.OnePassword.ObjectModel;
 
 namespace TalroNix.OnePassword
 {
-    static class The
+    static partial class The
     {
         /// <summary>
         /// Stays null until Setup runs, and is replaced whenever the settings callback delivers a
@@ -54,13 +51,6 @@ namespace TalroNix.OnePassword
             });
         }
 
-        public static ILoggerFactory LoggerFactory { get; } = new Microsoft.Extensions.Logging.LoggerFactory();
-        public static ILogger Logger { get; } = LoggerFactory.CreateLogger("The");
-        public static AccountManager AccountManager { get; } = new AccountManager();
-        public static VaultManager VaultManager { get; } = new VaultManager();
-        public static ItemManager ItemManager { get; } = new ItemManager();
-        public static ActManager ActManager { get; } = new ActManager();
-        public static IRouter Router { get; } = new UiRouter();
         /// <summary>
         /// The banners of <see cref="Banners"/>, for the other version's code that adds and removes them itself.
         /// </summary>
@@ -71,21 +61,5 @@ namespace TalroNix.OnePassword
         /// The ":"-named rows of the config table; built on first use, once the database path is known.
         /// </summary>
         public static IConfiguration Configuration => configuration ?? (configuration = new ConfigurationBuilder().Add(new LocalContextConfigurationSource(Db.FilePath)).Build());
-
-        public static ITeamAccountNotificationsListener CreateTeamAccountNotificationsListener(long accountId)
-        {
-            return new TeamAccountNotificationsListener(LoggerFactory.CreateLogger($"{nameof(TeamAccountNotificationsListener)}:A{accountId}"));
-        }
-
-        /// <summary>
-        /// Adds what a device registration tells of this app and machine, besides its name and uuid.
-        /// </summary>
-        public static void PopulateDeviceJson(JObject json)
-        {
-            json["clientVersion"] = App.Current.VersionString;
-            json["model"] = Environment.Is64BitProcess ? "x64" : "x86";
-            json["name"] = Environment.MachineName;
-            json["osVersion"] = Environment.OSVersion.Version.ToString();
-        }
     }
 }

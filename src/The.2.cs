@@ -1,0 +1,38 @@
+using System;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.ObjectModel;
+
+namespace TalroNix.OnePassword
+{
+    /// <summary>
+    /// The services of the other version's classes (ObjectModel and the screens on it). They are a
+    /// half of their own, so that The.cs builds whether or not those classes do.
+    /// </summary>
+    static partial class The
+    {
+        public static ILoggerFactory LoggerFactory { get; } = new Microsoft.Extensions.Logging.LoggerFactory();
+        public static ILogger Logger { get; } = LoggerFactory.CreateLogger("The");
+        public static AccountManager AccountManager { get; } = new AccountManager();
+        public static VaultManager VaultManager { get; } = new VaultManager();
+        public static ItemManager ItemManager { get; } = new ItemManager();
+        public static ActManager ActManager { get; } = new ActManager();
+        public static IRouter Router { get; } = new UiRouter();
+
+        public static ITeamAccountNotificationsListener CreateTeamAccountNotificationsListener(long accountId)
+        {
+            return new TeamAccountNotificationsListener(LoggerFactory.CreateLogger($"{nameof(TeamAccountNotificationsListener)}:A{accountId}"));
+        }
+
+        /// <summary>
+        /// Adds what a device registration tells of this app and machine, besides its name and uuid.
+        /// </summary>
+        public static void PopulateDeviceJson(JObject json)
+        {
+            json["clientVersion"] = App.Current.VersionString;
+            json["model"] = Environment.Is64BitProcess ? "x64" : "x86";
+            json["name"] = Environment.MachineName;
+            json["osVersion"] = Environment.OSVersion.Version.ToString();
+        }
+    }
+}
