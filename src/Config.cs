@@ -19,7 +19,7 @@ namespace TalroNix.OnePassword
     /// Settings are kept as name/value string rows, one per writable property, and each change is
     /// written in the background and then announced to subscribers.
     /// </summary>
-    public sealed class Config : Singleton<Config>, INotifyPropertyChanged
+    internal sealed class Config : Singleton<Config>, INotifyPropertyChanged
     {
         public Config()
         {
@@ -48,7 +48,7 @@ namespace TalroNix.OnePassword
             // Settings with no stored row keep their in-code default.
             foreach (var property in KnownSettings)
             {
-                Ak.ConfigRow config;
+                ConfigRow config;
                 if (!rows.TryGetValue(property.Name, out config))
                     continue;
 
@@ -148,7 +148,7 @@ namespace TalroNix.OnePassword
                     }
                     else
                     {
-                        context.Config.Add(new Ak.ConfigRow()
+                        context.Config.Add(new ConfigRow()
                         {
                             Name = name,
                             Value = value

@@ -1,9 +1,11 @@
 using System;
 using System.ComponentModel;
+using Microsoft.Extensions.Configuration;
+using TalroNix.OnePassword.LocalDatabase;
 
 namespace TalroNix.OnePassword
 {
-    static class The
+    static partial class The
     {
         /// <summary>
         /// Stays null until Setup runs, and is replaced whenever the settings callback delivers a
@@ -48,5 +50,16 @@ namespace TalroNix.OnePassword
                 SettingsChanged?.Invoke();
             });
         }
+
+        /// <summary>
+        /// The banners of <see cref="Banners"/>, for the other version's code that adds and removes them itself.
+        /// </summary>
+        public static BannerManager BannerManager => (BannerManager)Banners;
+
+        static IConfiguration configuration;
+        /// <summary>
+        /// The ":"-named rows of the config table; built on first use, once the database path is known.
+        /// </summary>
+        public static IConfiguration Configuration => configuration ?? (configuration = new ConfigurationBuilder().Add(new LocalContextConfigurationSource(Db.FilePath)).Build());
     }
 }

@@ -15,7 +15,7 @@ using Microsoft.Extensions.Logging;
 
 namespace TalroNix.OnePassword
 {
-    public sealed class UiRouter : IRouter
+    internal sealed class UiRouter : IRouter
     {
         private static readonly ILogger Logger = The.LoggerFactory.CreateLogger<UiRouter>();
 
@@ -258,7 +258,7 @@ namespace TalroNix.OnePassword
             // Otherwise the current page stays.
             if (The.AccountManager.AccountsCount <= 1 && The.VaultManager.GetVaultDataSnapshot().Count == 0)
             {
-                ShowPage(() => new TeamSignInPage());
+                ShowPage(() => new TeamSignInView());
             }
         }
 

@@ -11,7 +11,7 @@ namespace TalroNix.OnePassword.ObjectModel
     /// Item JSON in the keychain format. The category is kept as a type name and exposed as a
     /// three-digit code.
     /// </summary>
-    public sealed class AkcItemJson : ItemJson
+    internal sealed class AkcItemJson : ItemJson
     {
         /// <summary>
         /// Several type names share one code. Reading maps any of them to that code. Writing picks
@@ -62,7 +62,7 @@ namespace TalroNix.OnePassword.ObjectModel
 
         public override string TemplateUuid
         {
-            get => GetCategoryUuidFromTypeName(Newtonsoft.Json.Linq.Json.GetString(Json, "typeName"));
+            get => GetCategoryUuidFromTypeName(TalroNix.OnePassword.Json.GetString(Json, "typeName"));
             // A code that is not in the table sets typeName to null.
             set => Json["typeName"] = CodeToNameMapping.FirstOrDefault(x => x.Item1 == value)?.Item2;
         }

@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
-	public sealed class OpvFolderVaultPreview : FolderVaultPreview
+	internal sealed class OpvFolderVaultPreview : FolderVaultPreview
 	{
 		private readonly ILogger Logger;
 
@@ -65,7 +65,7 @@ namespace TalroNix.OnePassword.ObjectModel
 				var vaultRow = new VaultRow
 				{
 					AccountId = this.AccountId,
-					Uuid = TalroNix.OnePassword.Framework.Uuid.CreateShort(),
+					Uuid = Uuid.CreateShort(),
 					Type = "#opv",
 					CreatedAt = now,
 					UpdatedAt = now

@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
-	public sealed class OpvItemJson : ItemJson
+	internal sealed class OpvItemJson : ItemJson
 	{
 		public OpvItemJson(JObject json) : base(json)
 		{
@@ -72,7 +72,7 @@ namespace TalroNix.OnePassword.ObjectModel
 			var calculatedHmac = GetSignature(overviewKey);
 			if (calculatedHmac == null) return false;
 
-			var storedHmac = Json["hmac"].ToBytesFromBase64();
+			var storedHmac = ((string)Json["hmac"]).ToBytesFromBase64();
 			if (storedHmac == null) return false;
 
 			return calculatedHmac.Compare(storedHmac);

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace TalroNix.OnePassword.ObjectModel
 {
-    public class TeamAccountData : AccountData
+    internal class TeamAccountData : AccountData
     {
         private Banner AuthErrorBanner;
         private readonly ITeamAccountNotificationsListener NotificationsListener;
@@ -137,7 +137,7 @@ namespace TalroNix.OnePassword.ObjectModel
                         {
                             var banner = new Banner(onClick: async () =>
                             {
-                                The.AppHost.ShowOptions(OptionsTabs.Update);
+                                The.AppHost.ShowSettings(SettingsTabs.Update);
                                 await Task.Yield();
                             })
                             {

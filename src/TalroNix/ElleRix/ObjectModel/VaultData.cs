@@ -1,13 +1,13 @@
-using TalroNix.ElleRix.Core.LocalDatabase;
+using TalroNix.OnePassword.Core.LocalDatabase;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using System;
 using System.ComponentModel;
 
-namespace TalroNix.ElleRix.ObjectModel
+namespace TalroNix.OnePassword.ObjectModel
 {
     [System.Diagnostics.DebuggerDisplay("V{Id}: {Title}")]
-    public abstract class VaultData : INotifyPropertyChanged
+    internal abstract class VaultData : INotifyPropertyChanged
     {
         #region Data.
 
@@ -138,7 +138,7 @@ namespace TalroNix.ElleRix.ObjectModel
                     ["createdAt"] = UnixSeconds.ToDateTimeOffset(itemRow.CreatedAt),
                     ["updatedAt"] = UnixSeconds.ToDateTimeOffset(itemRow.UpdatedAt),
                 }),
-                Overview = ItemOverview.CreateFromTeamOrOpvOverviewJson(vaultKey.DecryptToString(new Jwe(itemRow.Overview))),
+                Overview = ItemOverview.CreateFromTeamOrOpvOverviewJson(vaultKey.DecryptToBytes(new Jwe(itemRow.Overview)).ToStringFromUtf8()),
                 Details = vaultKey.DecryptToJson(new Jwe(itemRow.Details)),
             };
             return result;
