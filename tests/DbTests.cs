@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using TalroNix.OnePassword;
@@ -31,6 +32,20 @@ public class DbTests : IDisposable
             db.Database.Migrate();
             db.SetSchema(LatestSchema);
         }
+    }
+
+    // The rows WorkspaceData.CreateLocalVaultAsync stores (its keys need the unlocked app).
+    static async Task<long> CreateLocalVaultAsync()
+    {
+        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
+        var vaultRow = new VaultRow { AccountId = accountId, Uuid = Uuid.CreateShort(), Type = "L", EncAttrs = "{}" };
+        vaultRow.VaultAccess.Add(new VaultAccessRow { AccountId = accountId, EncVaultKey = "{}" });
+        return new Database().SendNewVault("creating local vault", vaultRow);
+    }
+
+    static List<ItemRow> ReadItems()
+    {
+        return new Database().GetAccountsCategoriesAndVaults().Single().Vaults.Single().Items.OrderBy(x => x.Uuid).ToList();
     }
 
     static List<string> ReadSchema()
@@ -114,6 +129,74 @@ public class DbTests : IDisposable
             Assert.Empty(db.Vaults);
             Assert.Empty(db.Items);
             Assert.Empty(db.Files);
+        }
+    }
+
+    [Fact]
+    public async Task ALocalAccountAndANewVaultAreCreated()
+    {
+        StartNewDatabase();
+        var vaultId = await CreateLocalVaultAsync();
+
+        // A second call finds the local account rather than adding one.
+        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
+
+        var account = Assert.Single(new Database().GetAccountsCategoriesAndVaults());
+        Assert.Equal(accountId, account.Id);
+        Assert.Equal("L", account.AccountType);
+        Assert.Equal("A", Assert.Single(account.AccountBilling).Status);
+        var vault = Assert.Single(account.Vaults);
+        Assert.Equal(vaultId, vault.Id);
+        Assert.Single(vault.VaultAccess);
+    }
+
+    [Fact]
+    public async Task ImportedItemsAreReadBackTrashedAndRestored()
+    {
+        StartNewDatabase();
+        var vaultId = await CreateLocalVaultAsync();
+
+        var count = await ((IDatabase)new DatabaseThread()).ImportItemsAsync("importing", vaultId, new[]
+        {
+            new ItemRow { Uuid = "a", CategoryUuid = "001", Overview = new byte[] { 1 }, Details = new byte[] { 2 }, Scope = "Never", VaultId = 99 },
+            new ItemRow { Uuid = "b", CategoryUuid = "003", Overview = new byte[] { 3 }, Details = new byte[] { 4 } },
+        });
+
+        Assert.Equal(2, count);
+        var items = ReadItems();
+        Assert.Equal(new[] { "a", "b" }, items.Select(x => x.Uuid));
+        Assert.Equal(new byte[] { 2 }, items[0].Details);
+        Assert.Equal("", items[0].Scope);
+
+        var database = new Database();
+        database.UpdateTrashedFlag(new[] { items[0].Id }, 1, 100);
+        items = ReadItems();
+        Assert.Equal(new[] { 1L, 0L }, items.Select(x => x.Trashed));
+        Assert.Equal(1, items[0].LocalEditCount);
+
+        database.UpdateTrashedFlag(new[] { items[0].Id }, 0, 200);
+        items = ReadItems();
+        Assert.Equal(0, items[0].Trashed);
+        Assert.Equal(200, items[0].UpdatedAt);
+    }
+
+    [Fact]
+    public async Task ItemUsageIsCountedPerItem()
+    {
+        StartNewDatabase();
+        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
+
+        var database = new Database();
+        database.UpdateItemUsage(accountId, "vault", "item", 1);
+        database.UpdateItemUsage(accountId, "vault", "item", 2);
+        database.UpdateItemUsage(accountId, "vault", "other", 1);
+
+        using (var db = new Db("reading usage"))
+        {
+            var row = db.ItemUsage.Single(x => x.ItemUuid == "item");
+            Assert.Equal(2, row.UsageCounter);
+            Assert.Equal(2, row.LastVersion);
+            Assert.Equal(1, db.ItemUsage.Single(x => x.ItemUuid == "other").UsageCounter);
         }
     }
 }

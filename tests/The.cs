@@ -120,6 +120,13 @@ namespace TalroNix.OnePassword
         public TestCounter HttpTime { get; } = new TestCounter();
         public TestCounter HttpBytes { get; } = new TestCounter();
 
+        // The database counters that Database and DatabaseThread bump.
+        public TestCounter SelectDatabaseCount { get; } = new TestCounter();
+        public TestCounter UpdateDatabaseCount { get; } = new TestCounter();
+        public TestCounter RichIconDatabaseCount { get; } = new TestCounter();
+        public TestCounter RichIconDatabaseBytes { get; } = new TestCounter();
+        public TestCounter RichIconDatabaseTime { get; } = new TestCounter();
+
         // The number of stored rows at each refresh, so a test sees that the import was stored first.
         public readonly List<(string Reason, int Rows)> Refreshes = new List<(string Reason, int Rows)>();
         public void ScheduleRefreshFromDatabase(string reason) { lock (The.Database.Rows) Refreshes.Add((reason, The.Database.Rows.Count)); }
