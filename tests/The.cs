@@ -170,5 +170,9 @@ namespace TalroNix.OnePassword
         public WorkspaceCategory WorkspaceCategory { get; }
         public string ItemUuid { get; }
         public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) { }
+
+        // What ItemEditModel saves (the program's Save encrypts it into the item row).
+        public JObject SavedOverview, SavedDetails;
+        public void Save(JObject overviewJson, JObject detailsJson, IPassword passwordValue) { SavedOverview = overviewJson; SavedDetails = detailsJson; }
     }
 }

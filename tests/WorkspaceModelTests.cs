@@ -55,5 +55,60 @@ namespace Security.Tests
             Assert.NotEqual(shown.Version, list.Version);
             Assert.Equal("a.com", shown.Single().Url);
         }
+
+        // An edit saved through the edit model: the parts write their edits into the JSON, then
+        // an empty title takes the category's name, unlabelled URLs get a free label, the first
+        // URL becomes the item's url and the username its subtitle. A second Commit saves nothing.
+        [Fact]
+        public void PartEditIsSavedThroughTheEditModel()
+        {
+            var overview = JObject.Parse(@"{ ""title"": """", ""URLs"": [ { ""u"": ""https://a.com"" }, { ""u"": ""b.com"", ""l"": ""website"" } ] }");
+            var details = JObject.Parse(@"{ ""fields"": [ { ""designation"": ""username"", ""value"": ""joe"" } ] }");
+            var item = new WorkspaceItem(null, new WorkspaceCategory("001"), "item");
+            var vault = new WorkspaceVault(1, new SymmetricKey("key", "A256GCM", new byte[32]));
+            var model = new ItemEditModel(new ScreenItem(item, new TestScreenVault(vault)), new ImDecryptedItem(overview, details));
+            var tags = new TagsPart(model.OverviewJson, true);
+            tags.Tags.Add(new EditableTag(" home ", false));
+            model.Parts.Add(tags);
+
+            model.Commit(refreshScreen: false);
+
+            var saved = item.SavedOverview;
+            Assert.Equal(new[] { "home" }, saved["tags"].Select(x => (string)x));
+            Assert.Equal("Login", (string)saved["title"]);
+            Assert.Equal(new[] { "website 2", "website" }, saved["URLs"].Select(x => (string)x["l"]));
+            Assert.Equal("https://a.com", (string)saved["url"]);
+            Assert.Equal("joe", (string)saved["ainfo"]);
+            Assert.Same(details, item.SavedDetails);
+
+            item.SavedOverview = null;
+            model.Commit(refreshScreen: false);
+            Assert.Null(item.SavedOverview);
+        }
+
+        // The sync merge of a detail: notes of both sides are kept, the older password goes to the
+        // history, a field only the other side has is added, and a clashing section value goes to
+        // the conflicts section.
+        [Fact]
+        public void MergedDetailKeepsBothSidesAndSavesTheConflicts()
+        {
+            var stay = new DetailRam(JObject.Parse(@"{ ""notesPlain"": ""new"",
+                ""fields"": [ { ""name"": ""password"", ""designation"": ""password"", ""type"": ""P"", ""value"": ""p2"" } ],
+                ""sections"": [ { ""name"": ""s"", ""title"": ""S"", ""fields"": [ { ""k"": ""string"", ""n"": ""pin"", ""t"": ""PIN"", ""v"": ""1"" } ] } ] }"));
+            var lose = new DetailRam(JObject.Parse(@"{ ""notesPlain"": ""old"",
+                ""fields"": [ { ""name"": ""password"", ""designation"": ""password"", ""type"": ""P"", ""value"": ""p1"" }, { ""name"": ""code"", ""type"": ""T"", ""value"": ""42"" } ],
+                ""passwordHistory"": [ { ""value"": ""p0"", ""time"": 50 } ],
+                ""sections"": [ { ""name"": ""s"", ""title"": ""S"", ""fields"": [ { ""k"": ""string"", ""n"": ""pin"", ""t"": ""PIN"", ""v"": ""2"" } ] } ] }"));
+
+            stay.Merge(lose, 100);
+            var json = stay.Save();
+
+            Assert.Equal("new\n\n===\n\nold", (string)json["notesPlain"]);
+            Assert.Equal(new[] { "p2", "42" }, json["fields"].Select(x => (string)x["value"]));
+            Assert.Equal(new[] { ("p1", 100L), ("p0", 50L) }, json["passwordHistory"].Select(x => ((string)x["value"], (long)x["time"])));
+            Assert.Equal(new[] { "1" }, json["sections"][0]["fields"].Select(x => (string)x["v"]));
+            var conflicts = json["sections"].Single(x => (string)x["name"] == "conflicts");
+            Assert.Equal(new[] { ("PIN", "2") }, conflicts["fields"].Select(x => ((string)x["t"], (string)x["v"])));
+        }
     }
 }

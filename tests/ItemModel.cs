@@ -1,0 +1,55 @@
+// Test stand-ins for the base and the item of ItemEditModel. The program's ItemModel builds the
+// item's screen from some twenty parts (HeaderPart and UrlPart among them name WPF), and its
+// ScreenItem reads the workspace model (WorkspaceData runs on WPF's dispatcher). Only the members
+// that ItemEditModel reads: the JSON that ItemModel takes from the decrypted item, its parts and
+// password, and the item's id, vault and category.
+using System.Collections.ObjectModel;
+using Newtonsoft.Json.Linq;
+
+namespace TalroNix.OnePassword
+{
+    abstract class ItemModel
+    {
+        protected ItemModel(ScreenItem item, ImDecryptedItem decryptedItem)
+        {
+            Item = item;
+            OverviewJson = decryptedItem.OverviewJson;
+            DetailsJson = decryptedItem.DetailsJson;
+        }
+
+        public ScreenItem Item { get; }
+        public JObject OverviewJson { get; }
+        public JObject DetailsJson { get; }
+        public ObservableCollection<Part> Parts { get; } = new ObservableCollection<Part>();
+        protected IPassword PasswordValue;
+        protected string OriginalPasswordValue;
+    }
+
+    sealed class ScreenItem
+    {
+        public ScreenItem(WorkspaceItem item, TestScreenVault vault) { Item = item; Vault = vault; }
+        readonly WorkspaceItem Item;
+        public long ItemId => 1;
+        public TestScreenVault Vault { get; }
+        public TestScreenCategory Category => new TestScreenCategory { Category = Item.WorkspaceCategory };
+        public WorkspaceItem GetWorkspace() => Item;
+    }
+
+    sealed class TestScreenVault
+    {
+        public TestScreenVault(WorkspaceVault vault) { Vault = vault; }
+        readonly WorkspaceVault Vault;
+        public SymmetricKey VaultKey => Vault.VaultKey;
+        public TestScreenVault Permissions => this;
+        public bool CanCreateItem => true;
+        public bool CanUpdateItem => true;
+        public WorkspaceVault GetWorkspace() => Vault;
+    }
+
+    sealed class TestScreenCategory
+    {
+        public WorkspaceCategory Category;
+        public string SingularName => "Login";
+        public WorkspaceCategory GetWorkspace() => Category;
+    }
+}
