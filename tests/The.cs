@@ -120,6 +120,13 @@ namespace TalroNix.OnePassword
         public TestCounter HttpTime { get; } = new TestCounter();
         public TestCounter HttpBytes { get; } = new TestCounter();
 
+        // The database counters that Database and DatabaseThread bump.
+        public TestCounter SelectDatabaseCount { get; } = new TestCounter();
+        public TestCounter UpdateDatabaseCount { get; } = new TestCounter();
+        public TestCounter RichIconDatabaseCount { get; } = new TestCounter();
+        public TestCounter RichIconDatabaseBytes { get; } = new TestCounter();
+        public TestCounter RichIconDatabaseTime { get; } = new TestCounter();
+
         // The number of stored rows at each refresh, so a test sees that the import was stored first.
         public readonly List<(string Reason, int Rows)> Refreshes = new List<(string Reason, int Rows)>();
         public void ScheduleRefreshFromDatabase(string reason) { lock (The.Database.Rows) Refreshes.Add((reason, The.Database.Rows.Count)); }
@@ -163,5 +170,9 @@ namespace TalroNix.OnePassword
         public WorkspaceCategory WorkspaceCategory { get; }
         public string ItemUuid { get; }
         public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) { }
+
+        // What ItemEditModel saves (the program's Save encrypts it into the item row).
+        public JObject SavedOverview, SavedDetails;
+        public void Save(JObject overviewJson, JObject detailsJson, IPassword passwordValue) { SavedOverview = overviewJson; SavedDetails = detailsJson; }
     }
 }
