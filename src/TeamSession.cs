@@ -246,10 +246,10 @@ namespace TalroNix.OnePassword
             return json == null ? null : new AccountOverview(json);
         }
 
-        public async Task<AccountAttributes> GetAccountAttributesAsync(OperationHistory operationHistory)
+        public async Task<ObjectModel.AccountAttributes> GetAccountAttributesAsync(OperationHistory operationHistory)
         {
             var json = await SecureGetObjectAsync(new HttpRequest(operationHistory, "/api/v1/account/attrs", "GET"));
-            return json == null ? null : new AccountAttributes(json);
+            return json == null ? null : new ObjectModel.AccountAttributes(json);
         }
 
         public async Task<ServerKeySets> GetKeySetsAsync(OperationHistory operationHistory)
@@ -486,41 +486,6 @@ namespace TalroNix.OnePassword
                     AccessVersion = json.GetLong("accessVersion") ?? 0;
                     ContentVersion = json.GetLong("contentVersion") ?? 0;
                 }
-            }
-        }
-
-        public sealed class AccountAttributes
-        {
-            public string AccountUuid { get; }
-            public string AccountAvatar { get; }
-            public string AccountName { get; }
-            public string AccountType { get; }
-            public long AccountVersion { get; }
-            public string Avatar { get; }
-            public string BaseAttachmentURL { get; }
-            public string BaseAvatarURL { get; }
-            public string Email { get; }
-            public string FirstName { get; }
-            public string LastName { get; }
-            public string State { get; }
-            public long UserVersion { get; }
-
-            public AccountAttributes(JObject json)
-            {
-                AccountUuid = json.GetString("accountUuid");
-                AccountAvatar = json.GetString("accountAvatar");
-                AccountName = json.GetString("accountName");
-                AccountType = json.GetString("accountType");
-                AccountVersion = json.GetLong("accountVersion") ?? 0;
-                Avatar = json.GetString("avatar");
-                BaseAttachmentURL = json.GetString("baseAttachmentURL");
-                // Callers append "/{account uuid}/{avatar}".
-                BaseAvatarURL = json.GetString("baseAvatarURL")?.TrimEnd('/');
-                Email = json.GetString("email");
-                FirstName = json.GetString("firstName");
-                LastName = json.GetString("lastName");
-                State = json.GetString("state");
-                UserVersion = json.GetLong("userVersion") ?? 0;
             }
         }
 

@@ -1244,7 +1244,7 @@ namespace TalroNix.OnePassword
 
         async Task SyncAccountAndUserAttributesAsync(OperationHistory operationHistory, Db db, AccountRow accountRow, TeamSession.AccountOverview accountOverview)
         {
-            TeamSession.AccountAttributes accountAttributes = await Session.GetAccountAttributesAsync(operationHistory);
+            ObjectModel.AccountAttributes accountAttributes = await Session.GetAccountAttributesAsync(operationHistory);
             if (accountAttributes == null)
             {
                 return;
