@@ -19,9 +19,13 @@ namespace TalroNix.OnePassword
         public static ActManager ActManager { get; } = new ActManager();
         public static IRouter Router { get; } = new UiRouter();
 
-        public static ITeamAccountNotificationsListener CreateTeamAccountNotificationsListener(long accountId)
+        /// <summary>
+        /// The listener of the main version's account of the same row (its session's), so that an
+        /// account keeps one notifier connection; null while the workspace lacks the account.
+        /// </summary>
+        public static AccountNotificationsListener CreateTeamAccountNotificationsListener(long accountId)
         {
-            return new TeamAccountNotificationsListener(LoggerFactory.CreateLogger($"{nameof(TeamAccountNotificationsListener)}:A{accountId}"));
+            return App.Current.Workspace.GetAccount(accountId)?.Session?.NotificationsListener;
         }
 
         /// <summary>

@@ -242,7 +242,7 @@ namespace TalroNix.OnePassword.Framework {
         // Null or whitespace values are skipped, so keys that only group child sections do not
         // produce empty rows.
         foreach (var row in from entry in The.Configuration.AsEnumerable()
-                            where !entry.Value.IsNullOrWhiteSpace()
+                            where !string.IsNullOrWhiteSpace(entry.Value)
                             select TableRow(entry.Key, entry.Value))
           yield return row;
 

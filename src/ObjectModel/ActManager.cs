@@ -78,10 +78,6 @@ namespace TalroNix.OnePassword.ObjectModel
         {
             Stopwatch sw = Stopwatch.StartNew();
 
-            // Paired with the resume in finally, so auto-lock is restored even when the act
-            // throws.
-            The.AppLock.PauseAutoLock();
-
             try
             {
                 await syncRequest.RunAsync();
@@ -91,10 +87,6 @@ namespace TalroNix.OnePassword.ObjectModel
             catch (Exception ex)
             {
                 Logger.LogError(EventIds.SyncError, ex, "Sync {tag} is failed ({ms} ms).", syncRequest.Tag, sw.ElapsedMilliseconds);
-            }
-            finally
-            {
-                await The.AppLock.ResumeAutoLockAsync();
             }
         }
     }

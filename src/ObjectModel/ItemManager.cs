@@ -253,7 +253,7 @@ namespace TalroNix.OnePassword.ObjectModel
 			var json = vaultKey?.DecryptToJson(jwe);
 			if (json == null) return false;
 
-			var overviewRam = new OverviewRam().Load(json);
+			var overviewRam = new Rams.OverviewRam().Load(json);
 			if (overviewRam.Title == null) return false;
 			
 			item.Title = overviewRam.Title;

@@ -17,7 +17,7 @@ namespace TalroNix.OnePassword.ObjectModel
     internal class TeamAccountData : AccountData
     {
         private Banner AuthErrorBanner;
-        private readonly ITeamAccountNotificationsListener NotificationsListener;
+        private readonly AccountNotificationsListener NotificationsListener;
 
         public string BaseAvatarUrl { get; private set; }
         public AccountEncryptedLogin EncryptedLogin { get; }
@@ -32,9 +32,9 @@ namespace TalroNix.OnePassword.ObjectModel
             NotificationsListener = The.CreateTeamAccountNotificationsListener(row.Id);
             BaseAvatarUrl = row.BaseAvatarUrl;
             EncryptedLogin = AccountEncryptedLogin.TryCreate(row.EncLogin);
-            Session = new TeamSession(The.LoggerFactory.CreateLogger($"{nameof(TeamSession)}:A{row.Id}"), this.Uri,
-                async () => await AuthorizeAsync(alertConnectionTrouble: true));
-            Encryption = new AccountEncryption(The.LoggerFactory.CreateLogger($"{nameof(AccountEncryption)}:A{row.Id}"));
+            // The session of the main version's account of the same row: one session per account.
+            Session = App.Current.Workspace.GetAccount(row.Id)?.Session;
+            Encryption = new AccountEncryption();
         }
 
         /// <summary>
@@ -113,21 +113,22 @@ namespace TalroNix.OnePassword.ObjectModel
             }
 
             LookupResult lookupResult = null;
+            var operationHistory = new OperationHistory($"authorize account #{Id}");
 
             // The loop only repeats after an email or domain change. Every other path either
             // returns or breaks out once the notifier listener is started.
             while (true)
             {
-                lookupResult = await Session.GetAuthAsync(Email, await GetDeviceUuidAsync());
+                lookupResult = await Session.GetAuthAsync(operationHistory, Email, await GetDeviceUuidAsync(), null, EncryptedLogin.TryDecrypt(The.AppLock.AppKey)?.SecretKey);
 
-                if (lookupResult.IsUserDeleted)
+                if (lookupResult.Status == LookupStatus.UserDeleted)
                 {
                     DeleteAccount($"Your 1Password account {Title} has been deleted and can not longer be accessed. Please contact your administrator for more information.");
 
                     return false;
                 }
 
-                if (lookupResult.IsDeprecatedApi)
+                if (lookupResult.Status == LookupStatus.DeprecatedApi)
                 {
                     The.AppHost.RunOnUIThread(() =>
                     {
@@ -135,7 +136,7 @@ namespace TalroNix.OnePassword.ObjectModel
                         // authorizations never add a second copy of this banner.
                         if (The.BannerManager.Banners.All(x => !object.Equals("1Password is out of date and needs to be updated to continue working with your account. Click here to install the latest version.", x.Content)))
                         {
-                            var banner = new Banner(onClick: async () =>
+                            var banner = new Banner(actionAsync: async () =>
                             {
                                 The.AppHost.ShowSettings(SettingsTabs.Update);
                                 await Task.Yield();
@@ -155,19 +156,19 @@ namespace TalroNix.OnePassword.ObjectModel
                 // Suspension state is stored as "S", and Suspend writes "A" when it is lifted. The
                 // account is reset and reloaded only when that state flips, not on every lookup.
                 var wasSuspended = AccountState == "S";
-                if (wasSuspended != lookupResult.IsUserSuspended)
+                if (wasSuspended != (lookupResult.Status == LookupStatus.UserSuspended))
                 {
-                    Suspend(lookupResult.IsUserSuspended);
+                    Suspend(lookupResult.Status == LookupStatus.UserSuspended);
 
                     The.ItemManager.Reset();
                     The.AppHost.RunOnUIThread(async () =>
                     {
                         await The.AccountManager.ReloadAccountsAsync(false);
-                        await The.Router.SetDestinationAsync("op://show", ignoreLocked: false);
+                        await The.Router.SetDestinationAsync("op://show");
                     });
                 }
 
-                if (lookupResult.IsUserSuspended)
+                if (lookupResult.Status == LookupStatus.UserSuspended)
                 {
                     The.AppHost.RunOnUIThread(() =>
                     {
@@ -217,7 +218,7 @@ namespace TalroNix.OnePassword.ObjectModel
 
                     // After a successful registration the lookup is repeated once. If it still is
                     // not Ok, the check below reports a failure rather than registering again.
-                    lookupResult = await Session.GetAuthAsync(Email, await GetDeviceUuidAsync());
+                    lookupResult = await Session.GetAuthAsync(operationHistory, Email, await GetDeviceUuidAsync(), null, EncryptedLogin.TryDecrypt(The.AppLock.AppKey)?.SecretKey);
                 }
 
                 if (lookupResult.Status is not LookupStatus.Ok)
@@ -299,7 +300,7 @@ namespace TalroNix.OnePassword.ObjectModel
                             row.Server = ub.Uri.ToString();
 
                             Uri = new Uri(row.Server);
-                            Session.UpdateUri(Uri);
+                            Session.UpdateServer(Uri.ToString());
                         }
 
                         db.SaveChanges();
@@ -327,9 +328,9 @@ namespace TalroNix.OnePassword.ObjectModel
                     return false;
                 }
 
-                // The listener is started without awaiting it, so authorization does not block on
-                // notifications. Any exception it throws stays inside the task.
-                Task dontWait = NotificationsListener.ListenAsync(Id);
+                // The listener connects in the background, so authorization does not block on
+                // notifications.
+                NotificationsListener.Listen(operationHistory, true);
 
                 await Task.Run(() =>
                 {
@@ -356,7 +357,7 @@ namespace TalroNix.OnePassword.ObjectModel
         {
             if (!IsDisposed)
             {
-                NotificationsListener.Dispose();
+                NotificationsListener?.Dispose();
             }
 
             base.Dispose(disposing);
@@ -490,7 +491,7 @@ namespace TalroNix.OnePassword.ObjectModel
             The.AppHost.RunOnUIThread(async () =>
             {
                 await The.AccountManager.ReloadAccountsAsync(false);
-                await The.Router.SetDestinationAsync("op://show", ignoreLocked: false);
+                await The.Router.SetDestinationAsync("op://show");
 
                 var banner = new Banner
                 {
@@ -603,6 +604,14 @@ namespace TalroNix.OnePassword.ObjectModel
 
         private async Task<bool> RegisterAsync()
         {
+            return await Session.PostDeviceAsync(new OperationHistory($"registering device of account #{Id}"), await GetDeviceJsonAsync());
+        }
+
+        /// <summary>
+        /// What registration and sign-in tell the server of this device.
+        /// </summary>
+        private async Task<JObject> GetDeviceJsonAsync()
+        {
             var json = new JObject
             {
                 ["clientName"] = "1Password for Windows",
@@ -613,14 +622,14 @@ namespace TalroNix.OnePassword.ObjectModel
 
             The.PopulateDeviceJson(json);
 
-            return await Session.PostDeviceAsync(json);
+            return json;
         }
 
         private async Task<string> AuthorizeAndGetNotifierUrlAsync(SrpParameters srpParameters, string email, string password, SecretKey secretKey)
         {
             // The session key is cleared before the SRP exchange, so the auth request is not
             // encrypted with a key from an earlier session.
-            Session.SessionKey = new NoEncryptionAndDecryption();
+            Session.SessionKey = null;
             Session.SessionMacKey = null;
 
             var srp = new Srp(email, password, secretKey, srpParameters);
@@ -631,7 +640,8 @@ namespace TalroNix.OnePassword.ObjectModel
                 ["userA"] = srp.A.ToHex()
             };
 
-            var userBString = await Session.PostAuthAsync(json);
+            var operationHistory = new OperationHistory($"signing in account #{Id}");
+            var userBString = await Session.PostAuthAsync(operationHistory, json);
             if (userBString is null)
             {
                 Logger.LogError("No userB.");
@@ -660,7 +670,7 @@ namespace TalroNix.OnePassword.ObjectModel
 
             // The verify call runs after the session key is set, so it travels over the newly
             // keyed session. Its response carries the notifier URL.
-            var verifyResponseRam = await Session.PostAuthVerifyAsync(secretKey);
+            var verifyResponseRam = await Session.PostAuthVerifyAsync(operationHistory, secretKey, await GetDeviceJsonAsync());
             if (verifyResponseRam is null)
             {
                 Logger.LogError("Failed to get notifier URL.");
@@ -679,7 +689,7 @@ namespace TalroNix.OnePassword.ObjectModel
                 // at most one authentication error banner is shown.
                 if (AuthErrorBanner is null || !The.BannerManager.Banners.Contains(AuthErrorBanner))
                 {
-                    AuthErrorBanner = new Banner(onClick: async () =>
+                    AuthErrorBanner = new Banner(actionAsync: async () =>
                     {
                         The.AppHost.ShowTeamSignIn(Uri.ToString(), Email, EncryptedLogin.TryDecrypt(The.AppLock.AppKey)?.SecretKey.ToString(), null, null);
                         await Task.Yield();

@@ -49,32 +49,22 @@ namespace TalroNix.OnePassword.ObjectModel {
 
 		public async Task<byte[]> GetAvatarAsync(string avatar) {
 			if (this.Data is TeamAccountData teamAccountData && !string.IsNullOrWhiteSpace(avatar)) {
-				FolderRow cacheFolderRow;
-				using (CacheContext db = new CacheContext()) {
-					// The cache folder keyed by vault 0 and an empty folder uuid holds this
-					// account's avatar files. It is created on first use so the sync below has a
-					// folder id.
-					cacheFolderRow = db.Folders.FirstOrDefault(x => x.AccountId == this.Id && x.VaultId == 0 && x.FolderUuid == "");
-					if (cacheFolderRow == null) {
-						cacheFolderRow = new FolderRow {
-							AccountId = this.Id,
-							VaultId = 0,
-							FolderUuid = ""
-						};
-						db.Folders.Add(cacheFolderRow);
-						cacheFolderRow.UpdatedAt = DateTimeOffset.Now.ToUnixTimeSeconds();
-						db.SaveChanges();
+				// Avatars are kept in the files table as the main version's account keeps them (vault
+				// 0, item "~avatars"); one not there yet is pulled from the server and saved.
+				byte[] content = App.Current.Workspace.Database.GetAvatar(this.Id, avatar);
+				if (content == null && teamAccountData.Session != null) {
+					// The URL appends the account uuid and the avatar name to the base avatar URL.
+					content = await teamAccountData.Session.GetFileAsync(
+						new OperationHistory($"pulling avatar {avatar} of account #{this.Id}"),
+						$"{teamAccountData.BaseAvatarUrl}/{teamAccountData.AccountUuid}/{avatar}",
+						null
+					);
+					if (content != null) {
+						The.Database.PostAvatar(this.Id, avatar, content, DateTimeOffset.Now.ToUnixTimeSeconds());
 					}
 				}
-				// The file key is the account uuid plus the avatar name, and the URL appends the
-				// same path to the base avatar URL.
-				FileRow fileRow = await teamAccountData.Session.SyncFileAsync(
-					cacheFolderRow.Id,
-					$"{teamAccountData.AccountUuid}/{avatar}",
-					$"{teamAccountData.BaseAvatarUrl}/{teamAccountData.AccountUuid}/{avatar}"
-				);
-				// A failed or empty sync yields null rather than throwing.
-				return fileRow?.Bytes;
+				// A failed pull yields null rather than throwing.
+				return content;
 			}
 			return null;
 		}

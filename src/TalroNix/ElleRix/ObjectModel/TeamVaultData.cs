@@ -92,7 +92,7 @@ namespace TalroNix.OnePassword.ObjectModel
 
 			// Clones the template sample so that every new item starts from an unmodified copy.
 			var detailsJson = (JObject) template.SampleItemDetailsJson.DeepClone();
-			detailsJson = Import1Pif.CreateDetails(category, null, detailsJson);
+			detailsJson = Import1Pif.CreateDetails(App.Current.Workspace.GetAccount(Account.Id)?.TryGetCategory(category.Uuid), null, detailsJson);
 			result.Details = detailsJson;
 
 			var jwsHeaderJson = new JObject
