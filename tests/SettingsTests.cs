@@ -10,7 +10,7 @@ public class SettingsTests
         // app.json is read from beside the program, as the app reads it beside the exe.
         var settings = Settings.Create(_ => { });
 
-        Assert.Equal(@"%localappdata%\1password\data\data.sqlite", settings.DatabasePath);
+        Assert.Equal(@"%localappdata%\Security\data.sqlite", settings.DatabasePath);
         Assert.Equal(600, settings.AutoLockSeconds);
         Assert.Equal(10, settings.BrowserMaxNativeMessagingConnections);
         Assert.Equal(TimeSpan.FromDays(1), settings.TimeBetweenCheckForUpdates);

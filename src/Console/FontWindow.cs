@@ -13,7 +13,7 @@ namespace TalroNix.OnePassword.Console
 	{
 		public FontWindow()
 		{
-			Title = "1Password Fonts";
+			Title = "Fonts";
 			Width = 400;
 			Height = 600;
 			var template = new DataTemplate();
