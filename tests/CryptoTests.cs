@@ -32,6 +32,36 @@ public class CryptoTests
     }
 
     [Fact]
+    public void JweRoundTripsAndRefusesAChangedTag()
+    {
+        var key = new SymmetricKey("key1", "A256GCM", Cryptography.GenerateRandom(32));
+
+        var json = key.Encrypt("{\"title\":\"x\"}");
+        Assert.Equal("{\"title\":\"x\"}", key.DecryptToBytes(new Jwe(json)).ToStringFromUtf8());
+
+        var data = new Jwe(json).Data;
+        data[data.Length - 1] ^= 1;
+        json["data"] = data.ToBase64UrlEncoded();
+        Assert.Null(key.DecryptToBytes(new Jwe(json)));
+    }
+
+    [Fact]
+    public void TotpGivesTheRfc6238Codes()
+    {
+        // RFC 6238, appendix B: the seeds are these ASCII digits, the codes have 8 digits.
+        string Url(string seed, string algorithm) => $"otpauth://totp/test?secret={seed.ToBytesFromUtf8().ToBase32()}&digits=8&algorithm={algorithm}";
+        var sha1 = Totp.Create(Url("12345678901234567890", "SHA1"));
+        var sha256 = Totp.Create(Url("12345678901234567890123456789012", "SHA256"));
+        var sha512 = Totp.Create(Url("1234567890123456789012345678901234567890123456789012345678901234", "SHA512"));
+
+        foreach (var (seconds, codes) in new[] { (59L, "94287082 46119246 90693936"), (1111111109L, "07081804 68084774 25091201"), (20000000000L, "65353130 77737706 47863826") })
+        {
+            var at = DateTimeOffset.FromUnixTimeSeconds(seconds);
+            Assert.Equal(codes, string.Join(" ", sha1.GetValue(at, out _), sha256.GetValue(at, out _), sha512.GetValue(at, out _)));
+        }
+    }
+
+    [Fact]
     public void Rfc4648Vectors()
     {
         Assert.Equal("MZXW6YTBOI======", "foobar".ToBytesFromUtf8().ToBase32());
