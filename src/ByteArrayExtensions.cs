@@ -3,7 +3,6 @@ using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
-using Newtonsoft.Json.Linq;
 
 namespace TalroNix.OnePassword
 {
@@ -106,8 +105,6 @@ namespace TalroNix.OnePassword
             }
             return result;
         }
-
-        public static JObject ToJObject(this byte[] bytes) => bytes == null ? null : JObject.Parse(bytes.ToStringFromUtf8());
     }
 
     internal static class Bytes
