@@ -2,7 +2,8 @@
 // item's screen from some twenty parts (HeaderPart and UrlPart among them name WPF), and its
 // ScreenItem reads the workspace model (WorkspaceData runs on WPF's dispatcher). Only the members
 // that ItemEditModel reads: the JSON that ItemModel takes from the decrypted item, its parts and
-// password, and the item's id, vault and category.
+// password, and the item's id, vault and category; and what the item list's rules
+// (WorkspaceData.DisplayList.cs) read of an item, its vault and its category.
 using System.Collections.ObjectModel;
 using Newtonsoft.Json.Linq;
 
@@ -33,6 +34,17 @@ namespace TalroNix.OnePassword
         public TestScreenVault Vault { get; }
         public TestScreenCategory Category => new TestScreenCategory { Category = Item.WorkspaceCategory };
         public WorkspaceItem GetWorkspace() => Item;
+
+        public string Title { get; set; }
+        public long CreatedAt { get; set; }
+        public long UpdatedAt { get; set; }
+        public bool IsTrashed { get; set; }
+        public bool IsChanged { get; set; }
+        public bool IsRefused { get; set; }
+        public bool IsFavorite { get; set; }
+        public Watchtower.Message WatchtowerMessage { get; set; }
+        public string[] Tags { get; set; }
+        public System.Collections.Generic.List<ItemUrl> Urls { get; set; }
     }
 
     sealed class TestScreenVault
@@ -44,12 +56,15 @@ namespace TalroNix.OnePassword
         public bool CanCreateItem => true;
         public bool CanUpdateItem => true;
         public WorkspaceVault GetWorkspace() => Vault;
+        public string TitleWithAccount => null;
     }
 
     sealed class TestScreenCategory
     {
         public WorkspaceCategory Category;
         public string SingularName => "Login";
+        public string PluralName => "Logins";
+        public string CategoryUuid => Category.CategoryUuid;
         public WorkspaceCategory GetWorkspace() => Category;
     }
 }

@@ -169,6 +169,7 @@ namespace TalroNix.OnePassword
         public WorkspaceItem(WorkspaceVault vault, WorkspaceCategory category, string itemUuid) { WorkspaceCategory = category; ItemUuid = itemUuid; }
         public WorkspaceCategory WorkspaceCategory { get; }
         public string ItemUuid { get; }
+        public string AllText { get; set; }
         public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) { }
 
         // What ItemEditModel saves (the program's Save encrypts it into the item row).

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword;
@@ -7,17 +9,55 @@ namespace Security.Tests
 {
     public class WorkspaceModelTests
     {
-        // The item list search: every fragment must occur in the item's text (title, URLs, ...).
+        // The item list search through CreateDisplayList: it matches the item's text, which holds
+        // its title and its URLs.
         [Fact]
-        public void SearchMatchesTitleAndUrlOfAnItem()
+        public void SearchMatchesTitleOrUrl()
         {
-            var overview = new OverviewRam(JObject.Parse(@"{ ""title"": ""Bank of Foo"", ""URLs"": [ { ""u"": ""https://login.example.com"", ""l"": ""website"" } ] }"));
-            var allText = overview.GetAllText();
+            var items = new[] { Item("Bank", "https://login.foo.com"), Item("Foo Shop"), Item("Mail", "https://mail.bar.org") };
 
-            Assert.True(new StringMatcher("bank", 50).IsMatching(allText));
-            Assert.True(new StringMatcher("bank \"example.com\"", 50).IsMatching(allText));
-            Assert.False(new StringMatcher("bank elsewhere", 50).IsMatching(allText));
+            var list = WorkspaceData.CreateDisplayList(items, SortBy.Title, null, "foo", null, null);
+
+            Assert.Equal(new[] { "Bank", "Foo Shop" }, list.OfType<ScreenItem>().Select(x => x.Title));
         }
+
+        // The sort by title: groups of the first letter in either case; untitled items form a
+        // group of their own.
+        [Fact]
+        public void SortByTitleGroupsByFirstLetter()
+        {
+            var items = new[] { Item("beta"), Item("apple"), Item(null), Item("Alpha") };
+
+            var list = WorkspaceData.CreateDisplayList(items, SortBy.Title, null, null, null, null);
+
+            Assert.Equal(new[] { "", null, "A", "Alpha", "apple", "B", "beta" }, Shown(list));
+        }
+
+        // The sort by date: newest first in groups of a month; items without a date come last.
+        [Fact]
+        public void SortByDateGroupsByMonthNewestFirst()
+        {
+            long At(int month, int day) => new DateTimeOffset(2024, month, day, 12, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();
+            var items = new[] { Item("jan", createdAt: At(1, 15)), Item("none"), Item("mar 10", createdAt: At(3, 10)), Item("mar 20", createdAt: At(3, 20)) };
+
+            var list = WorkspaceData.CreateDisplayList(items, SortBy.Created, null, null, null, null);
+
+            Assert.Equal(new[] { "Mar 2024", "mar 20", "mar 10", "Jan 2024", "jan", "", "none" }, Shown(list));
+        }
+
+        // An item as the workspace builds it from its overview: its text holds the title and URLs.
+        static ScreenItem Item(string title, string url = null, long createdAt = 0)
+        {
+            var overview = new JObject { ["title"] = title };
+            if (url != null)
+            {
+                overview["URLs"] = new JArray(new JObject { ["u"] = url });
+            }
+            var item = new WorkspaceItem(null, new WorkspaceCategory("001"), title) { AllText = new OverviewRam(overview).GetAllText() };
+            return new ScreenItem(item, null) { Title = title, CreatedAt = createdAt };
+        }
+
+        static IEnumerable<string> Shown(List<object> list) => list.Select(x => x is ImItemGroup g ? g.Title : ((ScreenItem)x).Title);
 
         // The sync merge of an overview: the newer side wins, the older one fills its gaps and adds
         // its URLs and tags, and keys the overview does not read survive the save.
