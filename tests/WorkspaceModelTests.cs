@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword;
@@ -9,6 +10,9 @@ namespace Security.Tests
 {
     public class WorkspaceModelTests
     {
+        // The list's order and month names follow the current culture; the tests fix it.
+        public WorkspaceModelTests() => CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+
         // The item list search through CreateDisplayList: it matches the item's text, which holds
         // its title and its URLs.
         [Fact]
