@@ -421,13 +421,14 @@ namespace TalroNix.OnePassword
 
         /// <summary>
         /// "v1|{request id}|{MAC}", where the MAC is the first 12 bytes of the HMAC-SHA256 of
-        /// "{session id}|{METHOD}|{host}{path}{?query}|v1|{request id}"; null without a MAC key.
+        /// "{session id}|{METHOD}|{host}{path}?{query}|v1|{request id}" (the "?" stands there
+        /// with or without a query); null without a MAC key.
         /// </summary>
         public static string Mac(byte[] sessionMacKey, int requestId, string sessionId, string url, string method)
         {
             if (sessionMacKey?.Length > 0 && Uri.TryCreate(url, UriKind.Absolute, out var uri))
             {
-                var macInput = $"{sessionId}|{method.ToUpperInvariant()}|{uri.Host.ToLowerInvariant()}{uri.AbsolutePath}{uri.Query}|v1|{requestId}";
+                var macInput = $"{sessionId}|{method.ToUpperInvariant()}|{uri.Host.ToLowerInvariant()}{uri.AbsolutePath}{(uri.Query.Length > 0 ? uri.Query : "?")}|v1|{requestId}";
                 var macHash = Cryptography.HmacSha256(sessionMacKey, macInput.ToBytesFromUtf8()).GetRange(0, 12);
                 return $"v1|{requestId}|{macHash.ToBase64UrlEncoded()}";
             }

@@ -299,8 +299,8 @@ namespace TalroNix.OnePassword.AccountServer
         }
 
         /// <summary>
-        /// "v1|{id}|{MAC}": the first 12 bytes of the HMAC of "{session}|{METHOD}|{host}{path and
-        /// query}|v1|{id}"; each id is taken once in a session.
+        /// "v1|{id}|{MAC}": the first 12 bytes of the HMAC of "{session}|{METHOD}|{host}{path}?{query}|v1|{id}",
+        /// the "?" there with or without a query; each id is taken once in a session.
         /// </summary>
         static bool IsMacValid(Session session, HttpListenerRequest request)
         {
@@ -309,7 +309,7 @@ namespace TalroNix.OnePassword.AccountServer
             {
                 return false;
             }
-            var macInput = $"{session.Id}|{request.HttpMethod.ToUpperInvariant()}|{request.Url.Host.ToLowerInvariant()}{request.RawUrl}|v1|{requestId}";
+            var macInput = $"{session.Id}|{request.HttpMethod.ToUpperInvariant()}|{request.Url.Host.ToLowerInvariant()}{request.RawUrl}{(request.Url.Query.Length > 0 ? "" : "?")}|v1|{requestId}";
             var mac = Cryptography.HmacSha256(session.MacKey, macInput.ToBytesFromUtf8()).GetRange(0, 12).ToBase64UrlEncoded();
             return mac == parts[2] && session.RequestIds.Add(requestId);
         }
