@@ -300,7 +300,8 @@ namespace TalroNix.OnePassword
 
         public async Task<bool> EmptyTrashAsync(OperationHistory operationHistory, string vaultUuid, long contentVersion)
         {
-            var json = await SecureGetObjectAsync(new HttpRequest(operationHistory, $"/api/v1/vault/{Escape(vaultUuid)}/{contentVersion}/trash", "DELETE"));
+            // The server answers this one in plain JSON.
+            var json = await GetJObjectAsync(new HttpRequest(operationHistory, $"/api/v1/vault/{Escape(vaultUuid)}/{contentVersion}/trash", "DELETE"));
             return json.GetString("success") == "1";
         }
 

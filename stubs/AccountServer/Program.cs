@@ -479,7 +479,7 @@ namespace TalroNix.OnePassword.AccountServer
                 vault.ChangedAt.Remove(uuid);
                 vault.DeletedAt[uuid] = vault.ContentVersion;
             }
-            return Secure(session, new JObject { ["success"] = 1 });
+            return Plain(new JObject { ["success"] = 1 });
         }
 
         (int, byte[]) UploadFile(Session session, byte[] body)
