@@ -364,7 +364,8 @@ namespace TalroNix.OnePassword.AccountServer
             ["userVersion"] = 1,
             ["keysetVersion"] = 1,
             ["templateVersion"] = 1,
-            ["billingStatus"] = "A",
+            // A billing stand-in answers unpaid: the account shows as frozen ("F").
+            ["billingStatus"] = "F",
             // 0 is how the client stores "no freeze time".
             ["accountWillFreezeAt"] = 0,
             ["storageCapacity"] = 1L << 30,
