@@ -61,7 +61,7 @@ namespace TalroNix.OnePassword
         {
             var keys = Values.SelectMany(v => v.Keys).OrderBy(a => a).Distinct().ToList();
 
-            Writer.WriteLine(String.Join(",", keys));
+            Writer.WriteLine(String.Join(",", keys.Select(key => $"\"{key.Replace("\"", "\"\"")}\"")));
             var stringBuilder = new StringBuilder();
             foreach (var dictionary in Values)
             {

@@ -172,8 +172,12 @@ public class ImportExportTests : IDisposable
         var file = Path.Combine(Folder, "export.csv");
         using (var writer = ExportWriter.Create(file))
         {
-            foreach (var (item, overview, details) in new[] { Item("U1", "Mail, home", "say \"hi\"", "line 1\nline 2"), Item("U2", "Bank", "p,w", null) })
-                writer.ExportItem(item, overview, details);
+            var (item, overview, details) = Item("U1", "Mail, home", "say \"hi\"", "line 1\nline 2");
+            // A section field's title, the user's text, becomes a column name.
+            details["sections"] = JArray.Parse("[{\"name\":\"s\",\"fields\":[{\"t\":\"PIN, \\\"card\\\"\",\"v\":\"1234\"}]}]");
+            writer.ExportItem(item, overview, details);
+            (item, overview, details) = Item("U2", "Bank", "p,w", null);
+            writer.ExportItem(item, overview, details);
         }
 
         using var parser = new TextFieldParser(file) { HasFieldsEnclosedInQuotes = true };
@@ -185,6 +189,7 @@ public class ImportExportTests : IDisposable
         Assert.Equal(("U1", "Mail, home", "say \"hi\"", "line 1\nline 2"), (first["uuid"], first["title"], first["password"], first["notesPlain"]));
         Assert.Equal(("U2", "Bank", "p,w", ""), (second["uuid"], second["title"], second["password"], second["notesPlain"]));
         Assert.Equal("https://a.example", first["urls"]);
+        Assert.Equal(("1234", ""), (first["PIN, \"card\""], second["PIN, \"card\""]));
     }
 
     [Fact]
