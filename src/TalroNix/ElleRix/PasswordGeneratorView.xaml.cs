@@ -8,6 +8,8 @@ namespace TalroNix.OnePassword {
     partial class PasswordGeneratorView {
         public PasswordGeneratorView(string browserUrl) {
             InitializeComponent();
+            // The popup generates only once it has a Text; the window starts from none.
+            PasswordEditorPopup.Text = "";
             BrowserUrl = browserUrl;
         }
 
