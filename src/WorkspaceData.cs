@@ -65,8 +65,8 @@ namespace TalroNix.OnePassword
         public WorkspaceVault VaultToAddItems { get; private set; }
 
         /// <summary>
-        /// Opens (creates or migrates) the database and loads it once; the app awaits it before it
-        /// starts anything that reads the workspace.
+        /// Opens (creates or migrates) the database; the app awaits it, then schedules the first
+        /// load from the database itself.
         /// </summary>
         public Task StartTask { get; }
 
@@ -104,7 +104,6 @@ namespace TalroNix.OnePassword
                     operationHistory.Flush(true);
                 }
             });
-            await await WorkspaceThread.Dispatcher.InvokeAsync(() => RefreshFromDatabaseAsync("database started"));
         }
 
         #region Threads
