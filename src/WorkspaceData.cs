@@ -386,7 +386,7 @@ namespace TalroNix.OnePassword
                 AccountId = accountId,
                 CreatedAt = now,
                 UpdatedAt = now,
-                EncVaultKey = Jwe.CreateJson(null, null, "ak", null, null, appKey.ToOpdata01(vaultKey.ToJson().ToString(Formatting.None)), 0, null).ToString(Formatting.None),
+                EncVaultKey = appKey.EncryptAsWithAppKey(vaultKey.ToJson().ToString(Formatting.None)).ToJweString(),
             });
             Database.SendNewVault($"creating local vault {title}", vaultRow);
 
