@@ -12,7 +12,6 @@ namespace TalroNix.OnePassword
         public long? VaultId { get; set; }
         public long? AccountId { get; set; }
         public ScreenItem Item { get; set; }
-        public long? ItemId { get; set; }
         public ItemDisplayModes? ItemDisplayMode { get; set; }
 
         public MaxiContext()
