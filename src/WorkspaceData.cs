@@ -300,15 +300,15 @@ namespace TalroNix.OnePassword
 
         /// <summary>
         /// Among the vaults of the active compilation that allow new items: the only one, else the
-        /// one chosen in the settings, else the personal vault, else the first.
+        /// one chosen in the settings, else the personal vault, else none, as
+        /// ScreenData.SelectVaultToAddItem chooses.
         /// </summary>
         private void RefreshVaultToAddItems()
         {
             var vaults = Accounts.SelectMany(account => account.Vaults).Where(vault => vault.Permissions.CanCreateItem && ActiveCompilation.ContainsVault(vault.ScreenVault)).ToList();
             VaultToAddItems = vaults.Count == 1 ? vaults[0]
                 : vaults.FirstOrDefault(vault => vault.VaultId == The.Settings.VaultIdForSaving)
-                  ?? vaults.FirstOrDefault(vault => vault.VaultType == "P")
-                  ?? vaults.FirstOrDefault();
+                  ?? vaults.FirstOrDefault(vault => vault.VaultType == "P");
         }
 
         public WorkspaceVault GetVault(long vaultId) => Accounts.SelectMany(account => account.Vaults).FirstOrDefault(vault => vault.VaultId == vaultId);
