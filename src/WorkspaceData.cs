@@ -496,17 +496,10 @@ namespace TalroNix.OnePassword
 
             if (browser == null)
             {
-                if (categoryUuid == "001")
+                if (categoryUuid == "001" && item.Urls.Count > 0)
                 {
-                    foreach (var url in item.Urls)
-                    {
-                        var uri = ItemViewModel.AsHttpUri(url.Url);
-                        if (uri != null)
-                        {
-                            _ = The.AppHost.OpenUriAsync($"{uri}{(uri.ToString().Contains('?') ? '&' : '?')}onepasswdfill={item.ItemUuid}&onepasswdvault={item.WorkspaceVault.VaultUuid}");
-                            return;
-                        }
-                    }
+                    Screen.ActivateMaxiItem(screenItem);
+                    return;
                 }
                 The.AppHost.OpenMaxi(new MaxiContext { BringToForeground = true, Item = screenItem, ItemDisplayMode = ItemDisplayModes.View });
                 return;
