@@ -377,6 +377,7 @@ namespace TalroNix.OnePassword
                 AccountId = accountId,
                 Uuid = vaultUuid,
                 Type = "L",
+                ShowInAllVaults = true,
                 CreatedAt = now,
                 UpdatedAt = now,
                 EncAttrs = vaultKey.Encrypt(attributes).ToString(Formatting.None),
