@@ -65,8 +65,8 @@ namespace TalroNix.OnePassword
         public WorkspaceVault VaultToAddItems { get; private set; }
 
         /// <summary>
-        /// Opens (creates or migrates) the database and loads it once; the app awaits it before it
-        /// starts anything that reads the workspace.
+        /// Opens (creates or migrates) the database; the app awaits it, then schedules the first
+        /// load from the database itself.
         /// </summary>
         public Task StartTask { get; }
 
@@ -104,7 +104,6 @@ namespace TalroNix.OnePassword
                     operationHistory.Flush(true);
                 }
             });
-            await await WorkspaceThread.Dispatcher.InvokeAsync(() => RefreshFromDatabaseAsync("database started"));
         }
 
         #region Threads
@@ -301,15 +300,15 @@ namespace TalroNix.OnePassword
 
         /// <summary>
         /// Among the vaults of the active compilation that allow new items: the only one, else the
-        /// one chosen in the settings, else the personal vault, else the first.
+        /// one chosen in the settings, else the personal vault, else none, as
+        /// ScreenData.SelectVaultToAddItem chooses.
         /// </summary>
         private void RefreshVaultToAddItems()
         {
             var vaults = Accounts.SelectMany(account => account.Vaults).Where(vault => vault.Permissions.CanCreateItem && ActiveCompilation.ContainsVault(vault.ScreenVault)).ToList();
             VaultToAddItems = vaults.Count == 1 ? vaults[0]
                 : vaults.FirstOrDefault(vault => vault.VaultId == The.Settings.VaultIdForSaving)
-                  ?? vaults.FirstOrDefault(vault => vault.VaultType == "P")
-                  ?? vaults.FirstOrDefault();
+                  ?? vaults.FirstOrDefault(vault => vault.VaultType == "P");
         }
 
         public WorkspaceVault GetVault(long vaultId) => Accounts.SelectMany(account => account.Vaults).FirstOrDefault(vault => vault.VaultId == vaultId);
@@ -378,6 +377,7 @@ namespace TalroNix.OnePassword
                 AccountId = accountId,
                 Uuid = vaultUuid,
                 Type = "L",
+                ShowInAllVaults = true,
                 CreatedAt = now,
                 UpdatedAt = now,
                 EncAttrs = vaultKey.Encrypt(attributes).ToString(Formatting.None),
@@ -387,7 +387,7 @@ namespace TalroNix.OnePassword
                 AccountId = accountId,
                 CreatedAt = now,
                 UpdatedAt = now,
-                EncVaultKey = Jwe.CreateJson(null, null, "ak", null, null, appKey.ToOpdata01(vaultKey.ToJson().ToString(Formatting.None)), 0, null).ToString(Formatting.None),
+                EncVaultKey = appKey.EncryptAsWithAppKey(vaultKey.ToJson().ToString(Formatting.None)).ToJweString(),
             });
             Database.SendNewVault($"creating local vault {title}", vaultRow);
 
@@ -497,17 +497,10 @@ namespace TalroNix.OnePassword
 
             if (browser == null)
             {
-                if (categoryUuid == "001")
+                if (categoryUuid == "001" && item.Urls.Count > 0)
                 {
-                    foreach (var url in item.Urls)
-                    {
-                        var uri = ItemViewModel.AsHttpUri(url.Url);
-                        if (uri != null)
-                        {
-                            _ = The.AppHost.OpenUriAsync($"{uri}{(uri.ToString().Contains('?') ? '&' : '?')}onepasswdfill={item.ItemUuid}&onepasswdvault={item.WorkspaceVault.VaultUuid}");
-                            return;
-                        }
-                    }
+                    Screen.ActivateMaxiItem(screenItem);
+                    return;
                 }
                 The.AppHost.OpenMaxi(new MaxiContext { BringToForeground = true, Item = screenItem, ItemDisplayMode = ItemDisplayModes.View });
                 return;
