@@ -37,12 +37,10 @@ namespace TalroNix.OnePassword
             System.Drawing.Bitmap bitmap;
             try
             {
-                // The stream is disposed right after decoding, although GDI+ images built from a
-                // stream expect it to stay open for their lifetime.
-                using (var imageStream = new MemoryStream(Base64Extensions.ToBytesFromBase64(potentialImageData)))
-                {
-                    bitmap = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(imageStream);
-                }
+                // The stream stays open for the image's lifetime, as GDI+ images built from a
+                // stream expect.
+                var imageStream = new MemoryStream(Base64Extensions.ToBytesFromBase64(potentialImageData));
+                bitmap = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(imageStream);
                 if (bitmap == null)
                 {
                     The.Console.Warning("No bitmap image dropped.");
