@@ -183,15 +183,19 @@ namespace TalroNix.OnePassword
         }
 
         /// <summary>
-        /// Asks the extension in the foreground browser for its page, which leads to filling;
-        /// false (the key goes back to the window) when no connected browser is in front.
+        /// Asks the extension in the foreground browser for its page, which leads to filling (the
+        /// session's AutoFill lets the popup that answers fill a single match); false (the key goes
+        /// back to the window) when no connected browser is in front.
         /// </summary>
         static bool FillInForegroundBrowser()
         {
             User32.GetWindowThreadProcessId(User32.GetForegroundWindow(), out int processId);
             var sessions = The.BrowserManager.GetSessionsByProcessId(processId).ToList();
             foreach (var session in sessions)
+            {
+                session.AutoFill = true;
                 session.SendGetActiveUrl();
+            }
 
             return sessions.Count > 0;
         }
