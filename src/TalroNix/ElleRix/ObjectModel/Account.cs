@@ -4,7 +4,6 @@ namespace TalroNix.OnePassword.ObjectModel {
 	using System.Linq;
 	using System.Threading.Tasks;
 	using Microsoft.EntityFrameworkCore;
-	using TalroNix.OnePassword.Core.CacheDatabase;
 	using TalroNix.OnePassword.Core.LocalDatabase;
 
 	internal sealed class Account : DataSlot<AccountData> {
