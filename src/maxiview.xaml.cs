@@ -210,13 +210,18 @@ namespace TalroNix.OnePassword
 			}
 		}
 
-		private void ShowDevTools()
+		private async void ShowDevTools()
 		{
 			if (App.Current.Workspace.Screen.Maxi2 is ScreenMaxi maxi && maxi.ItemList.SelectedItem != null)
 			{
-				// The developer window shows the other version's item of the same row.
+				// The developer window shows the other version's item of the same row. Its team
+				// accounts' vaults and keys are read first, and the items again, so that the window
+				// finds the item's vault key and sees the item as it is now.
+				var itemId = maxi.ItemList.SelectedItem.ItemId;
+				await The.AccountManager.ReloadAccountsAsync(false);
+				The.ItemManager.Reset();
 				The.ItemManager.Refresh();
-				UI.DevToolsWindow.Show(The.ItemManager[maxi.ItemList.SelectedItem.ItemId]);
+				UI.DevToolsWindow.Show(The.ItemManager[itemId]);
 			}
 		}
 
