@@ -29,14 +29,12 @@ namespace TalroNix.OnePassword
         }
 
         /// <summary>
-        /// Adds what a device registration tells of this app and machine, besides its name and uuid.
+        /// Adds what a device registration tells of this app and machine, as the main version's
+        /// account registers its device with the same uuid.
         /// </summary>
         public static void PopulateDeviceJson(JObject json)
         {
-            json["clientVersion"] = App.Current.VersionString;
-            json["model"] = Environment.Is64BitProcess ? "x64" : "x86";
-            json["name"] = Environment.MachineName;
-            json["osVersion"] = Environment.OSVersion.Version.ToString();
+            json.Merge(WorkspaceAccount.GetDeviceJson((string)json["uuid"]));
         }
     }
 }

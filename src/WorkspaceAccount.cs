@@ -686,7 +686,7 @@ namespace TalroNix.OnePassword
             return true;
         }
 
-        private static JObject GetDeviceJson(string deviceUuid)
+        internal static JObject GetDeviceJson(string deviceUuid)
         {
             return new JObject()
             {
