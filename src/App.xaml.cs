@@ -909,7 +909,7 @@ namespace TalroNix.OnePassword
             Stopwatch watch = Stopwatch.StartNew();
             try
             {
-                using (Db db = new Db("starting database", suppressForeignKeyEnforcement: false))
+                using (Db db = new Db("starting database"))
                 {
                     ConfigRow toUpgrade;
                     bool isMigrate = false;

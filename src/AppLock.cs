@@ -72,7 +72,7 @@ namespace TalroNix.OnePassword
         /// </summary>
         public void TryDeleteAppKeyAndStartOver()
         {
-            using (var db = new Db("checking if database must start over", suppressForeignKeyEnforcement: false))
+            using (var db = new Db("checking if database must start over"))
             {
                 DataMigrations.DeleteEmptyFolderAccount(db);
                 if (!db.Accounts.Any())
@@ -179,7 +179,7 @@ namespace TalroNix.OnePassword
             PasswordHashCodeUsedToUnlock = AppKeyData.GetKeyDataHash(buffer);
             await Task.Run(() =>
             {
-                using (var db = new Db("saving provisional key", suppressForeignKeyEnforcement: false))
+                using (var db = new Db("saving provisional key"))
                 {
                     // Folder accounts and the account named by the caller survive; every other
                     // account is deleted.
@@ -197,7 +197,7 @@ namespace TalroNix.OnePassword
 
         private static void RemoveAllAccounts()
         {
-            using (var db = new Db("removing all accounts as part of making provisional database key.", suppressForeignKeyEnforcement: false))
+            using (var db = new Db("removing all accounts as part of making provisional database key."))
             {
                 var accounts = db.Accounts.ToList();
                 db.RemoveRange(accounts);

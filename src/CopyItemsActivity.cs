@@ -36,7 +36,7 @@ namespace TalroNix.OnePassword
             var processedCount = 0;
             await Task.Run(() =>
             {
-                using (var db = new Db($"{(IsMoving ? "moving" : "copying")} {ItemsToCopy.Count:n0} items", suppressForeignKeyEnforcement: false))
+                using (var db = new Db($"{(IsMoving ? "moving" : "copying")} {ItemsToCopy.Count:n0} items"))
                 {
                     var fromItems = db.Items.Where(item => ItemsToCopy.Contains(item.Id)).ToList();
                     foreach (var fromItem in fromItems)

@@ -13,7 +13,7 @@ namespace TalroNix.OnePassword
             // is built, so the counts are materialized with ToList inside the using block.
             var accounts = await Task.Run(() =>
             {
-                using (var db = new Db("reporting accounts via Get Help", suppressForeignKeyEnforcement: false))
+                using (var db = new Db("reporting accounts via Get Help"))
                 {
                     // Items rejected by this same build are not counted; only a non-zero rejected
                     // build other than 496 counts.

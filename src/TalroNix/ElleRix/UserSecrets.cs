@@ -117,7 +117,7 @@ namespace TalroNix.OnePassword
 		
 		private string Get(string name)
 		{
-			using (var db = new Db("reading config", suppressForeignKeyEnforcement: false))
+			using (var db = new Db("reading config"))
 			{
 				return db.GetConfig(name);
 			}
