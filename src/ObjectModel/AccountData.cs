@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Microsoft.Extensions.Logging;
 
 namespace TalroNix.OnePassword.ObjectModel
@@ -28,17 +27,16 @@ namespace TalroNix.OnePassword.ObjectModel
 
 			Id = row.Id;
 			Logger = The.LoggerFactory.CreateLogger($"{GetType().Name}:A{row.Id}");
-			Title = row.TeamName;
-			Email = The.AppHost.Normalize((row.UserEmail ?? "").Trim()).ToLowerInvariant();
-			UserName = row.UserFirstName + " " + row.UserLastName;
-			if (Uri.TryCreate(row.Server ?? "", UriKind.Absolute, out var uri))
-			{
-				Uri = uri;
-			}
-			AccountUuid = row.AccountUuid;
-			AccountType = row.AccountType;
-			AccountState = row.AccountState;
-			BillingStatus = row.AccountBilling?.FirstOrDefault()?.Status;
+			// ImAccount reads the row's fields as the rest of this version does.
+			var account = new ImAccount(row);
+			Title = account.Title;
+			Email = account.Email;
+			UserName = account.UserName;
+			Uri = account.Uri;
+			AccountUuid = account.Uuid;
+			AccountType = account.Type;
+			AccountState = account.State;
+			BillingStatus = account.BillingStatus;
 		}
 
 		public void Dispose()
