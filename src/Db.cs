@@ -93,7 +93,7 @@ namespace TalroNix.OnePassword
 		/// </summary>
 		public int SaveChanges(bool changeWorkspaceIntegrity, bool acceptAllChangesOnSuccess = true)
 		{
-			return SaveChanges(acceptAllChangesOnSuccess);
+			return base.SaveChanges(acceptAllChangesOnSuccess);
 		}
 
 		protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
