@@ -96,5 +96,14 @@ namespace TalroNix.OnePassword
 		/// </summary>
 		[DllImport(Kernel32.DllName)]
 		public static extern ulong GetTickCount64();
+
+		[DllImport(Kernel32.DllName, SetLastError = true)]
+		public static extern bool AttachConsole(int dwProcessId);
+
+		[DllImport(Kernel32.DllName, SetLastError = true)]
+		public static extern bool FreeConsole();
+
+		[DllImport(Kernel32.DllName, SetLastError = true)]
+		public static extern bool AllocConsole();
 	}
 }

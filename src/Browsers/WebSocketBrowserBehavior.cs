@@ -52,8 +52,7 @@ namespace TalroNix.OnePassword.Browsers
             return;
          }
 
-         var browserApi = new BrowserApi(Connection);
-         var browserSession = new BrowserSession(browserApi, null);
+         var browserSession = new BrowserSession(Connection, null);
          The.BrowserManager.Add(browserSession);
       }
 

@@ -28,7 +28,7 @@ namespace TalroNix.OnePassword.Browsers
       public static ObservableCollection<ProcessInformation> RefusedConnections { get; } = new ObservableCollection<ProcessInformation>();
 
       public string Name { get; }
-      public IProcessInformation ProcessInformation { get; }
+      public ProcessInformation ProcessInformation { get; }
 
       public event Action<string> Received;
 

@@ -17,6 +17,7 @@ namespace TalroNix.OnePassword.ObjectModel
 		public string AccountType { get; }
 		public string AccountState { get; }
 		public string BillingStatus { get; }
+		public byte[] IconBytes { get; protected set; }
 
 		protected ILogger Logger { get; }
 		protected bool IsDisposed { get; private set; }

@@ -58,7 +58,7 @@ namespace TalroNix.OnePassword.ObjectModel
 
 		public void Dispose()
 		{
-			NotifierSocket?.Dispose();
+			((IDisposable)NotifierSocket)?.Dispose();
 		}
 
 		private void NotifierSocket_OnError(object sender, ErrorEventArgs e)

@@ -29,7 +29,7 @@ namespace TalroNix.OnePassword.UI
 			source.Source = VaultsWhereCanImport;
 			// Preselects the vault the app would normally add items to; the folder tab follows
 			// this choice through its one-way binding.
-			if (DisplayContext.SelectVaultToAddItem(VaultsWhereCanImport) is VaultData vault) TargetVaultsComboBox.SelectedValue = vault.Id;
+			if (App.Current.Workspace.VaultToAddItems is WorkspaceVault vault) TargetVaultsComboBox.SelectedValue = vault.VaultId;
 		}
 
 		private async void Select1PifAndImportClickAsync(object sender, RoutedEventArgs e)
@@ -48,7 +48,7 @@ namespace TalroNix.OnePassword.UI
 				if (filePicker.ShowDialog() == true)
 				{
 					var importer = new OnePifImport();
-					await importer.RunAsync(vault, filePicker.FileName);
+					await importer.RunAsync(App.Current.Workspace.GetVault(vault.Id), filePicker.FileName);
 				}
 			}
 		}
@@ -104,7 +104,7 @@ namespace TalroNix.OnePassword.UI
 						case VaultFormat.Opv:
 							{
 								var opvImport = new OpvVaultImport();
-								await opvImport.ImportAsync(folderPath, FolderVaultPasswordBox.Password, vault);
+								await opvImport.ImportAsync(folderPath, FolderVaultPasswordBox.Password, App.Current.Workspace.GetVault(vault.Id));
 								// Zero imported items is treated as a wrong password.
 								if (opvImport.Imported > 0) The.AppHost.OpenMaxi(new MaxiContext { VaultId = vault.Id });
 								else passwordRejected = true;
@@ -113,7 +113,7 @@ namespace TalroNix.OnePassword.UI
 						case VaultFormat.Akc:
 							{
 								var akcImport = new AkcVaultImport();
-								await akcImport.ImportAsync(folderPath, FolderVaultPasswordBox.Password, vault);
+								await akcImport.ImportAsync(folderPath, FolderVaultPasswordBox.Password, App.Current.Workspace.GetVault(vault.Id));
 								if (akcImport.Imported > 0) The.AppHost.OpenMaxi(new MaxiContext { VaultId = vault.Id });
 								else passwordRejected = true;
 								break;

@@ -31,7 +31,7 @@ namespace TalroNix.OnePassword.UI
             DomainError.AddRule(x => !string.IsNullOrWhiteSpace(x) ? null : "Must enter account URL");
             DomainError.AddRule(x => x?.Length >= 5 ? null : "Account name or URL must have at least 5 characters");
             DomainError.AddRule(x => UriFromUserInput(x) == null ? "Enter your account name or full URL (https://accountname.1password.com)" : null);
-            SecretKeyError.AddRule(x => ObjectModel.SecretKey.TryParse(x) != null ? null : "Must enter correct secret key");
+            SecretKeyError.AddRule(x => OnePassword.SecretKey.TryParse(x) != null ? null : "Must enter correct secret key");
             EmailError.AddRule(x => Validations.Email(x));
             EmailError.AddRule(x => !string.IsNullOrWhiteSpace(x) ? null : "Must enter email");
             PasswordError.AddRule(x => !string.IsNullOrWhiteSpace(x) ? null : "Must enter password");
@@ -302,7 +302,7 @@ namespace TalroNix.OnePassword.UI
             if (uri == null)
                 return false;
 
-            var secretKey = ObjectModel.SecretKey.TryParse(SecretKey.Text);
+            var secretKey = OnePassword.SecretKey.TryParse(SecretKey.Text);
             if (secretKey == null)
                 return false;
 

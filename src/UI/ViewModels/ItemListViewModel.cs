@@ -70,7 +70,7 @@ namespace TalroNix.OnePassword.UI.ViewModels
         {
             return selectedItemId != 0 ? (from g in groups
                                           from i in g.Items
-                                          where i.Id == selectedItemId
+                                          where i.Item.ItemId == selectedItemId
                                           select i).FirstOrDefault() : null;
         }
     }

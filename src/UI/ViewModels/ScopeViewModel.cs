@@ -20,7 +20,7 @@ namespace TalroNix.OnePassword.UI.ViewModels
             Values = GetScopes(Filter);
             Active = FindScope(Values, activeScope);
             // Ids of 0 are stored when the active scope has no account or vault.
-            The.Options.SetLastScope(Active.Account?.Id ?? 0, Active.Vault?.Id ?? 0);
+            The.Settings.SetLastCompilation(Active.Account?.Id ?? 0, Active.Vault?.Id ?? 0);
         }
 
         public AccountVaultScope Active { get; }
@@ -76,8 +76,8 @@ namespace TalroNix.OnePassword.UI.ViewModels
 
         private static AccountVaultScope GetDefaultActiveScope()
         {
-            var lastAccountId = The.Options.LastAccountId;
-            var lastVaultId = The.Options.LastVaultId;
+            var lastAccountId = The.Settings.LastAccountId;
+            var lastVaultId = The.Settings.LastVaultId;
             // Saved ids of 0 mean none was saved.
             var account = lastAccountId != 0 ? The.AccountManager[lastAccountId] : null;
             var vault = lastVaultId != 0 ? The.VaultManager[lastVaultId] : null;

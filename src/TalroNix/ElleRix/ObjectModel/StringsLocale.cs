@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword;
 // ReSharper disable ExplicitCallerInfoArgument
 
 namespace TalroNix.ElleRix.ObjectModel
