@@ -170,6 +170,7 @@ namespace TalroNix.OnePassword
 			var deleted = 0;
 
 			Directory.CreateDirectory(LogsFolder);
+			Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(LogsFolder), "data"));
 			// Every .log file in the data folder is deleted too, with no age check. ToList fixes
 			// the list before any deletes happen.
 			foreach (var file in Directory.EnumerateFiles(LogsFolder, "*.log").Where(file => !preserve.Contains(file)).Concat(Directory.EnumerateFiles(Environment.ExpandEnvironmentVariables(@"%localappdata%\1password\data"), "*.log")).ToList())
