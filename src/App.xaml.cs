@@ -683,7 +683,6 @@ namespace TalroNix.OnePassword
             Process thisProcess = Process.GetCurrentProcess();
             Process otherProcess = Process.GetProcessesByName(thisProcess.ProcessName)
                 .Where(p => p.Id != thisProcess.Id
-                    && p.StartInfo.FileName == thisProcess.StartInfo.FileName
                     && p.SessionId == thisProcess.SessionId)
                 .FirstOrDefault();
             if (otherProcess != null)
