@@ -34,6 +34,6 @@ namespace TalroNix.OnePassword
         private const string KeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
         private static RegistryExpectation Expectation = new RegistryExpectation(
             @"HKEY_CURRENT_USER\" + KeyPath, "1Password 6",
-            $"\"{typeof(App).Assembly.Location}\" /silent");
+            $"\"{System.Environment.ProcessPath}\" /silent");
     }
 }

@@ -11,11 +11,11 @@ namespace TalroNix.OnePassword
 		static RegistryExpectation ExtensionDefault = new RegistryExpectation(ExtensionKeyName, "", "URL:onepassword-help");
 		static RegistryExpectation ExtensionProtocol = new RegistryExpectation(ExtensionKeyName, "URL Protocol", "");
 		/// <summary>
-		/// The handler launches this assembly's path with the clicked link quoted as its only
+		/// The handler launches this executable's path with the clicked link quoted as its only
 		/// argument.
 		/// </summary>
 		static RegistryExpectation CommandProtocol = new RegistryExpectation($@"{ExtensionKeyName}\shell\open\command", "",
-			$"\"{typeof(App).Assembly.Location}\" \"%1\"");
+			$"\"{System.Environment.ProcessPath}\" \"%1\"");
 
 		public static bool? IsRegistered()
 		{

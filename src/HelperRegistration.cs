@@ -18,7 +18,7 @@ namespace TalroNix.OnePassword
             ExtensionKeyName, "URL Protocol", "");
 
         private static RegistryExpectation CommandProtocol = new RegistryExpectation(
-            ExtensionKeyName + @"\shell\open\command", "", $"\"{typeof(App).Assembly.Location}\" \"%1\"");
+            ExtensionKeyName + @"\shell\open\command", "", $"\"{System.Environment.ProcessPath}\" \"%1\"");
 
         /// <summary>
         /// Returns the first null or false among the three values in the order listed, and true
