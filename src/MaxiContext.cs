@@ -30,8 +30,13 @@ namespace TalroNix.OnePassword
             ItemDisplayMode = initialDisplayMode;
         }
 
+        /// <summary>
+        /// Every open in this shape brings the window forward, as the tray's Open, a click on the
+        /// icon, Ctrl+Alt+key and a second start ask for.
+        /// </summary>
         public MaxiContext(long? selectVaultId = null, long? accountId = null, bool focusToSearch = false, bool selectAllItems = false)
         {
+            BringToForeground = true;
             VaultId = selectVaultId;
             AccountId = accountId;
         }
