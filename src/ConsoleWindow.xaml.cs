@@ -2,8 +2,10 @@ using TalroNix.OnePassword.Console;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -24,8 +26,34 @@ namespace TalroNix.OnePassword
         public ConsoleWindow(IConsoleContent consoleControl)
         {
             ConsoleControl = consoleControl ?? throw new ArgumentNullException(nameof(consoleControl));
+            // Commands write with System.Console, which a windowed program has no console for.
+            System.Console.SetOut(new LinesWriter(consoleControl));
 
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Hands each written line to the console as a secret line: shown, never logged.
+        /// </summary>
+        private sealed class LinesWriter : TextWriter
+        {
+            private readonly IConsoleWriter Writer;
+            private readonly StringBuilder Line = new StringBuilder();
+
+            public LinesWriter(IConsoleWriter writer) => Writer = writer;
+
+            public override Encoding Encoding => Encoding.Unicode;
+
+            public override void Write(char value)
+            {
+                if (value != '\n')
+                    Line.Append(value);
+                else
+                {
+                    Writer.Secret(Line.ToString().TrimEnd('\r'));
+                    Line.Clear();
+                }
+            }
         }
 
         #region Event handlers
