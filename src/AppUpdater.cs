@@ -220,7 +220,7 @@ namespace TalroNix.OnePassword
 						});
 					}
 					else
-						Process.Start(new ProcessStartInfo() { FileName = msiFilename, Arguments = "/passive" });
+						Process.Start(new ProcessStartInfo() { FileName = msiFilename, Arguments = "/passive", UseShellExecute = true });
 				}
 				catch (Exception ex) when (ex is Win32Exception || ex is FileNotFoundException)
 				{
