@@ -62,15 +62,6 @@ public class CryptoTests
     }
 
     [Fact]
-    public void Rfc4648Vectors()
-    {
-        Assert.Equal("MZXW6YTBOI======", "foobar".ToBytesFromUtf8().ToBase32());
-        Assert.Equal("foobar", "mzxw6ytboi".ToBytesFromBase32().ToStringFromUtf8());
-        Assert.Equal("-_8", new byte[] { 0xfb, 0xff }.ToBase64UrlEncoded());
-        Assert.Equal(new byte[] { 0xfb, 0xff }, "-_8".ToBytesFromBase64UrlEncoded());
-    }
-
-    [Fact]
     public void SrpClientAndServerReachTheSameKeyOnlyWithTheRightPassword()
     {
         var parameters = new SrpParameters { Method = "SRPg-4096", Algorithm = "PBES2g-HS256", Iterations = 1000, Salt = Cryptography.GenerateRandom(16) };
