@@ -1573,6 +1573,7 @@ namespace TalroNix.OnePassword
                 var itemsToPush = db.Items.Where(itemRow => itemRow.VaultId == vaultRow.Id
                                                             && itemRow.LocalEditCount != 0
                                                             && itemRow.RejectedBuildVersion != buildVersion)
+                        .AsEnumerable()
                         .Select(itemRow => new { ItemRow = itemRow, Json = CreateItemJson(vaultKeyById, itemRow) })
                         .Where(x => x.Json != null)
                         .Select(x => new { Row = x.ItemRow, Json = x.Json })
