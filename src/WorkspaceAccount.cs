@@ -822,7 +822,7 @@ namespace TalroNix.OnePassword
                     // not change the result, which is the verify response.
                     authorizeResult.ErrorMessage = "Authentication has been rejected by MFA/Duo.";
                 }
-                if (verifyResponse.DuoMfa is not null and { IsEnabled: true, PreAuth: not null } && verifyResponse.DuoMfa.PreAuth is DuoPreAuth preAuth)
+                if (dsecret == null && verifyResponse.DuoMfa is not null and { IsEnabled: true, PreAuth: not null } && verifyResponse.DuoMfa.PreAuth is DuoPreAuth preAuth)
                 {
                     // Duo pre-auth results "enroll" and "deny" end the attempt without showing a
                     // prompt.
