@@ -382,9 +382,7 @@ namespace TalroNix.OnePassword
         /// </summary>
         async Task<JObject> SecureGetObjectAsync(HttpRequest request)
         {
-            // The key is read once, so a sign-in that replaces it meanwhile does not mix keys.
-            var sessionKey = SessionKey;
-            if (sessionKey == null)
+            if (SessionKey == null)
             {
                 request.OperationHistory.Add("no session key for", $"{request.Method} {request.Url}");
                 return null;
@@ -394,7 +392,9 @@ namespace TalroNix.OnePassword
             {
                 return null;
             }
-            var json = sessionKey.DecryptToJson(new Jwe(response.Bytes));
+            // The key is read once the answer is in: after a 401 the connection signs in again,
+            // and the retried answer comes under the new session's key.
+            var json = SessionKey?.DecryptToJson(new Jwe(response.Bytes));
             if (json == null)
             {
                 request.OperationHistory.Add("undecryptable response to", $"{request.Method} {request.Url}");
