@@ -202,7 +202,9 @@ namespace TalroNix.OnePassword.AccountServer
                     }
                     break;
                 case ("GET", "api/v1/templates"):
-                    return Secure(session, new JObject { ["version"] = 1, ["templates"] = new JArray() });
+                    // The categories the program knows, by uuid and names alone.
+                    var templates = LocalCategories.GetCategoryRows().Select(x => new JObject { ["uuid"] = x.Uuid, ["singularName"] = x.SingularName, ["pluralName"] = x.PluralName });
+                    return Secure(session, new JObject { ["version"] = 1, ["templates"] = new JArray(templates) });
                 case ("POST", "api/v1/itemusage"):
                     return Decrypt(session, body) is JArray ? Secure(session, new JObject { ["success"] = 1 }) : Error(400, "no usage");
                 case ("GET", "api/v1/vault"):
