@@ -8,12 +8,16 @@ using Microsoft.EntityFrameworkCore;
 using TalroNix.OnePassword;
 using Xunit;
 
-public class DbTests : IDisposable
+/// <summary>
+/// A new database file for each test. Db.FilePath is static, so the classes that set it are in one
+/// collection, and no two of their tests run at once.
+/// </summary>
+public abstract class DatabaseFileTests : IDisposable
 {
     // App.LatestSchema; App is WPF and stays out of the tests.
-    const string LatestSchema = "11.3";
+    protected const string LatestSchema = "11.3";
 
-    public DbTests()
+    protected DatabaseFileTests()
     {
         Db.FilePath = Path.Combine(Path.GetTempPath(), "security-db-" + Guid.NewGuid().ToString("N") + ".sqlite");
     }
@@ -25,7 +29,7 @@ public class DbTests : IDisposable
     }
 
     // What App.StartDatabase does with a new file.
-    static void StartNewDatabase()
+    protected static void StartNewDatabase()
     {
         using (var db = new Db("starting database"))
         {
@@ -33,7 +37,11 @@ public class DbTests : IDisposable
             db.SetSchema(LatestSchema);
         }
     }
+}
 
+[Collection("database file")]
+public class DbTests : DatabaseFileTests
+{
     // The rows WorkspaceData.CreateLocalVaultAsync stores (its keys need the unlocked app).
     static async Task<long> CreateLocalVaultAsync()
     {
@@ -118,10 +126,11 @@ public class DbTests : IDisposable
             db.SaveChanges();
         }
 
+        // Removed and saved as TeamSignInView removes an account row.
         using (var db = new Db("removing the account"))
         {
             db.Accounts.Remove(db.Accounts.Single());
-            db.SaveChanges();
+            db.SaveChanges(false);
         }
 
         using (var db = new Db("counting rows"))

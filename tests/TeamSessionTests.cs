@@ -67,7 +67,8 @@ namespace Security.Tests
         }
     }
 
-    public sealed class TeamSessionTests : IClassFixture<AccountServerFixture>
+    [Collection("database file")]
+    public sealed class TeamSessionTests : DatabaseFileTests, IClassFixture<AccountServerFixture>
     {
         const string DeviceUuid = "testdevice0000000000000000";
         readonly AccountServerFixture Server;
@@ -105,10 +106,27 @@ namespace Security.Tests
         [Fact]
         public async Task SignInWithRightPasswordAndSecretKeyReachesASession()
         {
-            var verifyResponse = await SignInAsync(AccountServerFixture.Password);
+            // TeamSignInView stores a new account row before signing in, and the account's and
+            // user's uuids once signed in.
+            StartNewDatabase();
+            TeamSession.VerifyResponseRam verifyResponse;
+            using (var db = new Db("sign in"))
+            {
+                var accountRow = new AccountRow { AccountUuid = Uuid.CreateShort(), DeviceUuid = DeviceUuid, UserEmail = AccountServerFixture.Email, Server = Server.Url };
+                db.Accounts.Add(accountRow);
+                db.SaveChanges();
 
-            Assert.NotNull(verifyResponse);
-            Assert.NotNull(verifyResponse.AccountUuid);
+                verifyResponse = await SignInAsync(AccountServerFixture.Password);
+
+                Assert.NotNull(verifyResponse?.AccountUuid);
+                accountRow.AccountUuid = verifyResponse.AccountUuid;
+                accountRow.UserUuid = verifyResponse.UserUuid;
+                db.SaveChanges(false);
+            }
+            using (var db = new Db("reading the account"))
+            {
+                Assert.Equal(verifyResponse.AccountUuid, db.Accounts.Single().AccountUuid);
+            }
             var overview = await Session.GetAccountOverviewAsync(OperationHistory);
             Assert.NotNull(overview);
         }
