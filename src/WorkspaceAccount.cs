@@ -822,7 +822,7 @@ namespace TalroNix.OnePassword
                     // not change the result, which is the verify response.
                     authorizeResult.ErrorMessage = "Authentication has been rejected by MFA/Duo.";
                 }
-                if (verifyResponse.DuoMfa is not null and { IsEnabled: true, PreAuth: not null } && verifyResponse.DuoMfa.PreAuth is DuoPreAuth preAuth)
+                if (dsecret == null && verifyResponse.DuoMfa is not null and { IsEnabled: true, PreAuth: not null } && verifyResponse.DuoMfa.PreAuth is DuoPreAuth preAuth)
                 {
                     // Duo pre-auth results "enroll" and "deny" end the attempt without showing a
                     // prompt.
@@ -1573,6 +1573,7 @@ namespace TalroNix.OnePassword
                 var itemsToPush = db.Items.Where(itemRow => itemRow.VaultId == vaultRow.Id
                                                             && itemRow.LocalEditCount != 0
                                                             && itemRow.RejectedBuildVersion != buildVersion)
+                        .AsEnumerable()
                         .Select(itemRow => new { ItemRow = itemRow, Json = CreateItemJson(vaultKeyById, itemRow) })
                         .Where(x => x.Json != null)
                         .Select(x => new { Row = x.ItemRow, Json = x.Json })
