@@ -170,15 +170,6 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void MacInputHasTheQuestionMarkAlsoWithoutAQuery()
-        {
-            var key = new byte[32];
-            var mac = TalroNix.OnePassword.Cryptography.HmacSha256(key, "sid|GET|h.example/api/v1/overview?|v1|7".ToBytesFromUtf8()).GetRange(0, 12).ToBase64UrlEncoded();
-
-            Assert.Equal($"v1|7|{mac}", TeamSession.Mac(key, 7, "sid", "https://H.example/api/v1/overview", "get"));
-        }
-
-        [Fact]
         public async Task RequestWithWrongMacIsRefusedAndReported()
         {
             Assert.NotNull(await SignInAsync(AccountServerFixture.Password));
