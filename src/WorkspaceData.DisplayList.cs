@@ -6,11 +6,24 @@ namespace TalroNix.OnePassword
 {
     /// <summary>
     /// The item list's rules (filters, search, sort and groups, and the match of an item to a
-    /// browser page), which need neither WPF nor the workspace's state.
+    /// browser page), which need neither WPF nor the workspace's state, and the screen refresh
+    /// that builds the item lists with them.
     /// </summary>
     internal sealed partial class WorkspaceData
     {
         #region Item list
+
+        /// <summary>
+        /// Shows a change. Its callers change what the item lists are built from (a filter, the
+        /// category, the compilation, the browser page, the items), so both windows' lists are
+        /// built again, on the calling (workspace) thread, before the screen copies them.
+        /// </summary>
+        public void RefreshScreen(string reason)
+        {
+            Maxi2.Refresh();
+            Mini2.RefreshItemList();
+            _ = RefreshScreenAsync();
+        }
 
         /// <summary>
         /// The item list as shown: each group header (ImItemGroup) followed by its items. The

@@ -175,8 +175,8 @@ namespace TalroNix.OnePassword
 
         /// <summary>
         /// Loads every account with its categories, vaults and items, keeping the existing objects by
-        /// database id. The lists are then shown, because the item lists are built from what the
-        /// screen shows.
+        /// database id. The screen copies them before RefreshScreen builds the item lists, because
+        /// the item lists are built from what the screen shows.
         /// </summary>
         private async Task RefreshFromDatabaseAsync(string reason)
         {
@@ -196,14 +196,7 @@ namespace TalroNix.OnePassword
             RefreshDatabaseTime.Increment(stopwatch.ElapsedMilliseconds);
 
             await RefreshScreenAsync();
-            Maxi2.Refresh();
-            Mini2.RefreshItemList();
             RefreshScreen(reason);
-        }
-
-        public void RefreshScreen(string reason)
-        {
-            _ = RefreshScreenAsync();
         }
 
         /// <summary>
@@ -236,12 +229,13 @@ namespace TalroNix.OnePassword
         }
 
         /// <summary>
-        /// Applies a change to the main window (on the calling thread), then shows it.
+        /// Applies a change to the main window (on the calling thread), then shows it. The change
+        /// builds the main window's list again itself, so the screen only copies it.
         /// </summary>
         public void SetMaxi(Action change, string reason = null)
         {
             change();
-            RefreshScreen(reason ?? "main window changed");
+            _ = RefreshScreenAsync();
         }
 
         #endregion
@@ -254,8 +248,6 @@ namespace TalroNix.OnePassword
             {
                 ActiveCompilation = compilation ?? AllVaults.Instance;
                 RefreshVaultToAddItems();
-                Maxi2.Refresh();
-                Mini2.RefreshItemList();
                 RefreshScreen("active compilation changed");
             });
         }

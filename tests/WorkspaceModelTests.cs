@@ -13,16 +13,22 @@ namespace Security.Tests
         // The list's order and month names follow the current culture; the tests fix it.
         public WorkspaceModelTests() => CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
-        // The item list search through CreateDisplayList: it matches the item's text, which holds
-        // its title and its URLs.
+        // The item list search, as a window runs it: the filter changes, then the workspace's
+        // screen refresh builds the list again through CreateDisplayList, which matches the item's
+        // text (its title and its URLs). The list's version moves, so the screen copies it.
         [Fact]
         public void SearchMatchesTitleOrUrl()
         {
-            var items = new[] { Item("Bank", "https://login.foo.com"), Item("Foo Shop"), Item("Mail", "https://mail.bar.org") };
+            var workspace = new WorkspaceData();
+            workspace.Maxi2.Items = new[] { Item("Bank", "https://login.foo.com"), Item("Foo Shop"), Item("Mail", "https://mail.bar.org") };
+            workspace.Maxi2.Refresh();
+            var shownVersion = workspace.Maxi2.DisplayList.Version;
 
-            var list = WorkspaceData.CreateDisplayList(items, SortBy.Title, null, "foo", null, null);
+            workspace.Maxi2.ItemFilter = "foo";
+            workspace.RefreshScreen("item filter changed");
 
-            Assert.Equal(new[] { "Bank", "Foo Shop" }, list.OfType<ScreenItem>().Select(x => x.Title));
+            Assert.NotEqual(shownVersion, workspace.Maxi2.DisplayList.Version);
+            Assert.Equal(new[] { "Bank", "Foo Shop" }, workspace.Maxi2.DisplayList.OfType<ScreenItem>().Select(x => x.Title));
         }
 
         // The sort by title: groups of the first letter in either case; untitled items form a

@@ -1,0 +1,25 @@
+// Test stand-in for the half of WorkspaceData that needs WPF (WorkspaceData.cs copies the workspace
+// to the screen on WPF's dispatcher) and for the windows' models that it holds (WorkspaceMaxi and
+// WorkspaceMini read the screen's items): only what RefreshScreen, in the linked half, calls. A
+// window's list is built as theirs is, through CreateDisplayList with the window's item filter.
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace TalroNix.OnePassword
+{
+    partial class WorkspaceData
+    {
+        public TestWindow Maxi2 { get; } = new TestWindow();
+        public TestWindow Mini2 { get; } = new TestWindow();
+        public Task RefreshScreenAsync() => Task.CompletedTask;
+    }
+
+    sealed class TestWindow
+    {
+        public IEnumerable<ScreenItem> Items = new ScreenItem[0];
+        public string ItemFilter = "";
+        public VersionedList<object> DisplayList { get; } = new VersionedList<object>();
+        public void Refresh() => DisplayList.ReplaceWhenDifferent(WorkspaceData.CreateDisplayList(Items, SortBy.Title, null, ItemFilter, null, DisplayList));
+        public void RefreshItemList() => Refresh();
+    }
+}
