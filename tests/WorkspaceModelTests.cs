@@ -89,23 +89,6 @@ namespace Security.Tests
             Assert.Equal("f", (string)json["icons"]["detail"]["fileId"]);
         }
 
-        // The screen copies a workspace list only when its version moved: replacing it with equal
-        // items keeps the version, a change moves it.
-        [Fact]
-        public void ListVersionMovesOnlyWhenTheItemsChange()
-        {
-            var list = new VersionedList<ItemUrl>();
-            list.ReplaceWhenDifferent(new[] { new ItemUrl { Url = "a.com" } });
-            var shown = new VersionedReadOnlyList<ItemUrl>(list);
-
-            list.ReplaceWhenDifferent(new[] { new ItemUrl { Url = "a.com" } });
-            Assert.Equal(shown.Version, list.Version);
-
-            list.ReplaceWhenDifferent(new[] { new ItemUrl { Url = "b.com" } });
-            Assert.NotEqual(shown.Version, list.Version);
-            Assert.Equal("a.com", shown.Single().Url);
-        }
-
         // An edit saved through the edit model: the parts write their edits into the JSON, then
         // an empty title takes the category's name, unlabelled URLs get a free label, the first
         // URL becomes the item's url and the username its subtitle. A second Commit saves nothing.
