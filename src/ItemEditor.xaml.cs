@@ -161,7 +161,7 @@ namespace TalroNix.OnePassword
 						IsEnabled = true,
 						IsChecked = part.GetType() == typeof(T),
 					};
-					menuItem.Click += (a, _) => { };
+					menuItem.Click += (a, _) => part.Create(createJson(), FocusOnLoad.Title);
 					contextMenu.Items.Add(menuItem);
 				}
 

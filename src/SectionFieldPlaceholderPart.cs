@@ -53,7 +53,15 @@ namespace TalroNix.OnePassword
 				{ "t", title },
 				{ "v", value },
 			};
+			Create(fieldJson, focusOnLoad);
+		}
 
+		/// <summary>
+		/// Puts the field that fieldJson describes where this placeholder stands, as typing does;
+		/// the editor's "+" menu gives the JSON of the field type chosen.
+		/// </summary>
+		public SectionFieldPart Create(JObject fieldJson, FocusOnLoad focusOnLoad)
+		{
 			// With an existing section the new row takes this placeholder's index, pushing the
 			// placeholder down. Otherwise the section is created first and the field goes right
 			// after its header row.
@@ -81,12 +89,15 @@ namespace TalroNix.OnePassword
 
 			// The row is inserted at the same index the placeholder had, so focus lands on the box
 			// the user was typing in.
-			Parts.Insert(index, new SectionTextFieldPart(sectionPart, fieldJson)
-			{
-				FocusOnLoad = focusOnLoad,
-				Title = title,
-				Text = value,
-			});
+			var part = sectionPart.PartFactory.Create(fieldJson, sectionPart);
+			part.FocusOnLoad = focusOnLoad;
+			Parts.Insert(index, part);
+			return part;
 		}
+
+		/// <summary>
+		/// The placeholder holds no value, so a field made from it starts empty.
+		/// </summary>
+		public override string ToString() => "";
 	}
 }
