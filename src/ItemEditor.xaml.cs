@@ -255,6 +255,10 @@ namespace TalroNix.OnePassword
 					Placement = PlacementMode.Bottom
 				};
 
+				// The field's value goes over to the new type: a text field's stored text (a
+				// one-time password's secret, not its code), else what the field gives for copying.
+				string Value() => part is SectionTextFieldPart ? part.ToString() : (part as IHaveValueForClipboard)?.ValueForClipboard ?? "";
+
 				void AddMenuItem<T>(string title, Func<JObject> createJson)
 				{
 					var menuItem = new MenuItem()
@@ -290,28 +294,28 @@ namespace TalroNix.OnePassword
 					["k"] = "string",
 					["n"] = Uuid.CreateShort(),
 					["t"] = part.Title,
-					["v"] = part.ToString()
+					["v"] = Value()
 				});
 				AddMenuItem<SectionUrlFieldPart>("URL", () => new JObject
 				{
 					["k"] = "URL",
 					["n"] = Uuid.CreateShort(),
 					["t"] = part.Title,
-					["v"] = part.ToString()
+					["v"] = Value()
 				});
 				AddMenuItem<SectionEmailFieldPart>("Email", () => new JObject
 				{
 					["k"] = "email",
 					["n"] = Uuid.CreateShort(),
 					["t"] = part.Title,
-					["v"] = part.ToString()
+					["v"] = Value()
 				});
 				AddMenuItem<SectionAddressFieldPart>("Address", () => new JObject
 				{
 					["k"] = "address",
 					["n"] = Uuid.CreateShort(),
 					["t"] = part.Title,
-					["v"] = new JObject { ["street"] = part.ToString() }
+					["v"] = new JObject { ["street"] = Value() }
 				});
 				AddMenuItem<SectionDateFieldPart>("Date", () => new JObject
 				{
@@ -332,21 +336,21 @@ namespace TalroNix.OnePassword
 					["k"] = "concealed",
 					["n"] = "TOTP_" + Uuid.CreateShort(),
 					["t"] = part.Title,
-					["v"] = part.ToString()
+					["v"] = Value()
 				});
 				AddMenuItem<SectionPasswordFieldPart>("Password", () => new JObject
 				{
 					["k"] = "concealed",
 					["n"] = Uuid.CreateShort(),
 					["t"] = part.Title,
-					["v"] = part.ToString()
+					["v"] = Value()
 				});
 				AddMenuItem<SectionPhoneFieldPart>("Phone", () => new JObject
 				{
 					["k"] = "phone",
 					["n"] = Uuid.CreateShort(),
 					["t"] = part.Title,
-					["v"] = part.ToString()
+					["v"] = Value()
 				});
 
 				if (contextMenu.Items.Count > 0)
