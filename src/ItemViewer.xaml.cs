@@ -153,6 +153,8 @@ namespace TalroNix.OnePassword
 
     private void This_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
+      // The viewer is reused for the next item, which may be restored in its turn.
+      RestoreButton.IsEnabled = true;
       if (DataContext is ItemViewModel model)
       {
         // The UI is rebuilt every time the DataContext changes to an item model.
