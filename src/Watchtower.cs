@@ -101,6 +101,7 @@ namespace TalroNix.OnePassword
             {
                 ParseCsv(Bytes.ToStringFromUtf8());
                 LoadedVersion = UpdatedAt;
+                WorkspaceItem.RefreshWatchtowerMessages(App.Current.Workspace);
             }
         }
 

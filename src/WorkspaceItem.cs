@@ -50,6 +50,7 @@ namespace TalroNix.OnePassword
 
         private string OverviewText;
         private byte[] IndexedDetails;
+        private long? PasswordSince;
 
         public WorkspaceItem(WorkspaceVault vault, WorkspaceCategory category, string itemUuid = null)
         {
@@ -179,7 +180,35 @@ namespace TalroNix.OnePassword
             var passwordSince = lastRetiredAt != 0 ? lastRetiredAt : CreatedAt;
             PasswordAgeDays = string.IsNullOrEmpty(password) || passwordSince == 0 ? (short)0
                 : (short)Math.Min(short.MaxValue, Math.Max(0, (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - passwordSince) / 86400));
-            WatchtowerMessage = The.Watchtower.GetMessage(passwordSince, Urls.Select(x => x.NakedDomain ?? ""));
+            PasswordSince = passwordSince;
+            RefreshWatchtowerMessage();
+        }
+
+        /// <summary>
+        /// Works the alert out from the Watchtower's rules, once the item is indexed.
+        /// </summary>
+        private void RefreshWatchtowerMessage()
+        {
+            if (PasswordSince is long passwordSince)
+            {
+                WatchtowerMessage = The.Watchtower.GetMessage(passwordSince, Urls.Select(x => x.NakedDomain ?? ""));
+            }
+        }
+
+        /// <summary>
+        /// The rules load after the items are indexed, and again each day: every item's alert is
+        /// worked out again on the workspace thread, then shown.
+        /// </summary>
+        public static void RefreshWatchtowerMessages(WorkspaceData workspace)
+        {
+            workspace.RunSlow(() =>
+            {
+                foreach (var item in workspace.Accounts.SelectMany(x => x.Vaults).SelectMany(x => x.Items))
+                {
+                    item.RefreshWatchtowerMessage();
+                }
+                workspace.RefreshScreen("watchtower rules loaded");
+            });
         }
 
         public string GetSoftwareNameForRichIcons() => Title;

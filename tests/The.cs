@@ -175,5 +175,8 @@ namespace TalroNix.OnePassword
         // What ItemEditModel saves (the program's Save encrypts it into the item row).
         public JObject SavedOverview, SavedDetails;
         public void Save(JObject overviewJson, JObject detailsJson, IPassword passwordValue) { SavedOverview = overviewJson; SavedDetails = detailsJson; }
+
+        // The Watchtower asks for every item's alert again once it has parsed its rules; here there are no items.
+        public static void RefreshWatchtowerMessages(TestWorkspace workspace) { }
     }
 }
