@@ -95,6 +95,7 @@ namespace TalroNix.OnePassword {
                 
                 Window.GetWindow(CopyButton)?.Close();
                 vault.GetWorkspace().WorkspaceAccount.StartSync();
+                App.Current.Workspace.ScheduleRefreshFromDatabase("saved generated password");
             }
             The.AppHost.CopyToClipboard(PreviewTextBox.Text);
         }
