@@ -32,7 +32,7 @@ namespace TalroNix.OnePassword
         readonly WorkspaceItem Item;
         public long ItemId => 1;
         public TestScreenVault Vault { get; }
-        public TestScreenCategory Category => new TestScreenCategory { Category = Item.WorkspaceCategory };
+        public ScreenCategory Category => new ScreenCategory { Category = Item.WorkspaceCategory };
         public WorkspaceItem GetWorkspace() => Item;
 
         public string Title { get; set; }
@@ -59,12 +59,26 @@ namespace TalroNix.OnePassword
         public string TitleWithAccount => null;
     }
 
-    sealed class TestScreenCategory
+    sealed class ScreenCategory
     {
         public WorkspaceCategory Category;
         public string SingularName => "Login";
         public string PluralName => "Logins";
         public string CategoryUuid => Category.CategoryUuid;
         public WorkspaceCategory GetWorkspace() => Category;
+    }
+
+    // What the section fields read of the link list (WorkspaceLink.cs needs the sidebar's screen).
+    static class WorkspaceLink
+    {
+        public static string GetCategoryGlyphForLightBackground(string categoryUuid) => "~";
+    }
+
+    // A menu field's choice; the program's sits in BannerManager.cs, which needs WPF.
+    sealed class CodeTitle
+    {
+        public CodeTitle(string code, string title) { Code = code; Title = title; }
+        public string Code { get; }
+        public string Title { get; }
     }
 }

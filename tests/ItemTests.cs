@@ -76,6 +76,30 @@ public class MoveFieldTests
     }
 }
 
+public class SectionFieldPlaceholderTests
+{
+    [Fact]
+    public void AFieldChosenFromThePlusMenuTakesThePlaceholdersPlaceAsItsJsonSays()
+    {
+        // A new section with its new-field placeholder, as the editor builds them.
+        var parts = new ObservableCollection<Part>();
+        var sectionPlaceholder = new SectionPlaceholderPart(new PartFactory(true, null), new JObject(), parts);
+        parts.Add(sectionPlaceholder);
+        var section = sectionPlaceholder.Create("extra");
+        var placeholder = (SectionFieldPlaceholderPart)parts[1];
+
+        // The JSON that the menu's Date and one-time password entries give.
+        var date = placeholder.Create(new JObject { ["k"] = "date", ["n"] = "d", ["t"] = placeholder.Title, ["v"] = "" }, FocusOnLoad.Title);
+        var totp = placeholder.Create(new JObject { ["k"] = "concealed", ["n"] = "TOTP_t", ["t"] = placeholder.Title, ["v"] = placeholder.ToString() }, FocusOnLoad.Title);
+
+        Assert.IsType<SectionDateFieldPart>(date);
+        Assert.Equal("", Assert.IsType<SectionTotpFieldPart>(totp).Password);
+        Assert.Equal(FocusOnLoad.Title, totp.FocusOnLoad);
+        Assert.Equal(new Part[] { section, date, totp, placeholder, sectionPlaceholder }, parts);
+        Assert.Equal(new[] { "d", "TOTP_t" }, section.SectionJson["fields"].Select(f => (string)f["n"]));
+    }
+}
+
 public class PasswordGeneratorTests
 {
     [Fact]

@@ -130,6 +130,10 @@ namespace TalroNix.OnePassword
         // The number of stored rows at each refresh, so a test sees that the import was stored first.
         public readonly List<(string Reason, int Rows)> Refreshes = new List<(string Reason, int Rows)>();
         public void ScheduleRefreshFromDatabase(string reason) { lock (The.Database.Rows) Refreshes.Add((reason, The.Database.Rows.Count)); }
+
+        // A reference field looks its item up on the screen, which shows none here.
+        public TestWorkspace Screen => this;
+        public IEnumerable<ScreenItem> FindItemsByUuid(string uuid) => Enumerable.Empty<ScreenItem>();
     }
 
     sealed class TestCounter
@@ -162,6 +166,7 @@ namespace TalroNix.OnePassword
         public string LocalizeSectionTitle(string sectionName) => "";
         public string LocalizeFieldTitle(string fieldName) => "";
         public JObject GetSectionTemplate(string sectionName) => null;
+        public JArray Contents => null;
     }
 
     sealed class WorkspaceItem
