@@ -130,6 +130,10 @@ namespace TalroNix.OnePassword
         // The number of stored rows at each refresh, so a test sees that the import was stored first.
         public readonly List<(string Reason, int Rows)> Refreshes = new List<(string Reason, int Rows)>();
         public void ScheduleRefreshFromDatabase(string reason) { lock (The.Database.Rows) Refreshes.Add((reason, The.Database.Rows.Count)); }
+
+        // A reference field looks its item up on the screen, which shows none here.
+        public TestWorkspace Screen => this;
+        public IEnumerable<ScreenItem> FindItemsByUuid(string uuid) => Enumerable.Empty<ScreenItem>();
     }
 
     sealed class TestCounter
@@ -162,6 +166,7 @@ namespace TalroNix.OnePassword
         public string LocalizeSectionTitle(string sectionName) => "";
         public string LocalizeFieldTitle(string fieldName) => "";
         public JObject GetSectionTemplate(string sectionName) => null;
+        public JArray Contents => null;
     }
 
     sealed class WorkspaceItem
@@ -175,5 +180,8 @@ namespace TalroNix.OnePassword
         // What ItemEditModel saves (the program's Save encrypts it into the item row).
         public JObject SavedOverview, SavedDetails;
         public void Save(JObject overviewJson, JObject detailsJson, IPassword passwordValue) { SavedOverview = overviewJson; SavedDetails = detailsJson; }
+
+        // The Watchtower asks for every item's alert again once it has parsed its rules; here there are no items.
+        public static void RefreshWatchtowerMessages(TestWorkspace workspace) { }
     }
 }
