@@ -14,10 +14,8 @@ namespace TalroNix.OnePassword
 		{
 			e.Handled = true;
 
-			// The server value is joined directly to the path, so it is expected to end with a
-			// slash.
 			if (DataContext is ItemModel itemModel)
-				await The.AppHost.OpenUriAsync(itemModel.Item.Vault.Account.Server + "admin/billing");
+				await itemModel.Item.Vault.Account.ManageBillingAsync();
 		}
 	}
 }
