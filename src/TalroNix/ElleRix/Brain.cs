@@ -44,7 +44,8 @@ namespace TalroNix.OnePassword
             Script.Globals["resetRecipes"] = new Func<DynValue>(ResetRecipes);
             Script.Globals["resetClues"] = new Func<DynValue>(ResetClues);
             Script.Options.DebugPrint = (string s) => { DebugOutput?.Invoke("BRAIN PRINT: " + s); };
-            MainModule = Script.LoadString(Resources.Load("main"));
+            // The Lua modules are absent from the tree (README): then there is no main module and no plan.
+            MainModule = Resources.Lua == null ? null : Script.LoadString(Resources.Load("main"));
         }
 
         static Brain()
@@ -59,6 +60,8 @@ namespace TalroNix.OnePassword
 
         public string GetPlanJson(string collectedJson, string itemJson)
         {
+            if (MainModule == null)
+                return null;
             try
             {
                 Script.Globals["item_json"] = itemJson;
