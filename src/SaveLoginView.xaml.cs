@@ -79,7 +79,6 @@ namespace TalroNix.OnePassword {
 			if (IsSaveCalled) {
 				return;
 			}
-			IsSaveCalled = true;
 
 			var vault = VaultForSavingSelector.GetSelectedVault();
 			// Saving needs a vault key to encrypt with and permission to create items.
@@ -94,6 +93,7 @@ namespace TalroNix.OnePassword {
 
 			WorkspaceCategory category = vault.GetWorkspace().WorkspaceAccount.TryGetCategory(CategoryUuid);
 			if (category == null) return;
+			IsSaveCalled = true;
 			string ainfo = Import1Pif.GetAdditionalInfoFromDetails(category, Details);
 			if (ainfo != null) {
 				Overview["ainfo"] = ainfo;
