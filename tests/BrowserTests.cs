@@ -1,44 +1,108 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Pipes;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword;
 using Xunit;
 
+// Db.FilePath is one for the process: these tests run alone, apart from the database tests.
+[CollectionDefinition(nameof(BrowserTests), DisableParallelization = true)]
+[Collection(nameof(BrowserTests))]
 public class BrowserTests
 {
+    // Pairs over a named pipe as the extension does, with the session that the listener hands an
+    // approved pipe to (its checks of the caller need Windows), on a real database.
     [Fact]
-    public void PairingKeysOpenAMessageAndRefuseAChangedByte()
+    public void AnExtensionPairsAndTalksEncrypted()
     {
-        // The derivations of BrowserSession.OnAuthBegin and OnAuthVerify, with vectors computed
-        // apart from the program.
-        var secret = new byte[32];
-        for (var i = 0; i < secret.Length; i++)
-            secret[i] = (byte)i;
-        var cs = Enumerable(0x11);
-        var cc = Enumerable(0x22);
+        Db.FilePath = Path.Combine(Path.GetTempPath(), "security-browser-" + Guid.NewGuid().ToString("N") + ".sqlite");
+        try
+        {
+            using (var db = new Db("starting database"))
+                db.Database.Migrate();
 
-        var m3 = Cryptography.HmacSha256(secret, Cryptography.Sha256(cs, cc));
-        var m4 = Cryptography.HmacSha256(secret, m3);
-        var encryptionKey = Cryptography.HmacSha256(secret, m3.Append(m4, "encryption".ToBytesFromUtf8()));
-        var validationKey = Cryptography.HmacSha256(secret, m4.Append(m3, "hmac".ToBytesFromUtf8()));
-        Assert.Equal("153a2bf7ae9babe00abd19535b8de94c3cec78ea801253510749f8761a8ba569", m3.ToHex());
-        Assert.Equal("5b2c0904106f2c41183541c446dea8264a8454ac2f9f4d8c09c87260b6ff67f2", m4.ToHex());
-        Assert.Equal("94fd2ffe712913752a3d090f28e80973a9026288e579e1c15ebe86a306f63157", encryptionKey.ToHex());
-        Assert.Equal("f214502efbea70dcce6094d4557f553a992fbbe6960abc1bf252341e545a3182", validationKey.ToHex());
+            var name = "nm-" + Guid.NewGuid().ToString("N");
+            using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            using var browser = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+            var waiting = pipe.WaitForConnectionAsync();
+            browser.Connect(10000);
+            waiting.Wait();
+            var connection = new NativeMessagingBrowserConnection(pipe, new ProcessInformation());
+            new BrowserSession(connection, null);
+            Task.Run(() => { while (connection.IsAlive) connection.Receive(); });
 
-        var sender = new SmaBrowserApiEncryption(encryptionKey, validationKey, "extension");
-        var receiver = new SmaBrowserApiEncryption(encryptionKey, validationKey, "app");
-        var message = new JObject { ["url"] = "https://example.com/login", ["itemId"] = 7 };
+            var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token;
+            Write(browser, "hello", new JObject { ["version"] = "4", ["capabilities"] = new JArray("auth-sma-hmac256", "aead-cbchmac-256"), ["extId"] = "ext" });
+            var authNew = Read(browser, timeout);
+            Assert.Equal("authNew", (string)authNew["action"]);
+            Assert.Null(authNew["payload"]["code"]);
 
-        var encrypted = sender.Encrypt(message);
-        Assert.True(JToken.DeepEquals(message, receiver.Decrypt(encrypted)));
+            var secret = Cryptography.GenerateRandom(32);
+            Write(browser, "authRegister", new JObject { ["extId"] = "ext", ["method"] = "auth-sma-hmac256", ["secret"] = secret.ToBase64UrlEncoded() });
+            Assert.Equal("authRegistered", (string)Read(browser, timeout)["action"]);
 
-        var data = encrypted["data"].ToBytesFromBase64UrlEncoded();
-        data[data.Length - 1] ^= 1;
-        encrypted["data"] = data.ToBase64UrlEncoded();
-        Assert.Null(receiver.Decrypt(encrypted));
+            var cc = Cryptography.GenerateRandom(32);
+            Write(browser, "authBegin", new JObject { ["extId"] = "ext", ["method"] = "auth-sma-hmac256", ["cc"] = cc.ToBase64UrlEncoded() });
+            var authContinue = Read(browser, timeout)["payload"];
+            var cs = ((string)authContinue["cs"]).ToBytesFromBase64UrlEncoded();
+            var m3 = Cryptography.HmacSha256(secret, Cryptography.Sha256(cs, cc));
+            Assert.Equal(m3.ToBase64UrlEncoded(), (string)authContinue["M3"]);
+
+            var m4 = Cryptography.HmacSha256(secret, m3);
+            Write(browser, "authVerify", new JObject { ["M4"] = m4.ToBase64UrlEncoded() });
+            var welcome = Read(browser, timeout);
+            Assert.Equal("welcome", (string)welcome["action"]);
+            var encryption = new SmaBrowserApiEncryption(
+                Cryptography.HmacSha256(secret, m3.Append(m4, "encryption".ToBytesFromUtf8())),
+                Cryptography.HmacSha256(secret, m4.Append(m3, "hmac".ToBytesFromUtf8())), "extension");
+            Assert.Contains("aead-cbchmac-256", encryption.Decrypt((JObject)welcome["payload"])["capabilities"].Values<string>());
+
+            // A message with a changed byte is dropped, and a save that Brain has no plan for (its
+            // modules are absent) leaves the session answering: the next reply is the fifth message.
+            var changed = encryption.Encrypt(new JObject());
+            var data = changed["data"].ToBytesFromBase64UrlEncoded();
+            data[data.Length - 1] ^= 1;
+            changed["data"] = data.ToBase64UrlEncoded();
+            Write(browser, "showPopup", changed);
+            Write(browser, "saveLogin", encryption.Encrypt(new JObject { ["context"] = "manual-save", ["collectedDocument"] = new JObject(), ["login"] = new JObject() }));
+            Write(browser, "showPopup", encryption.Encrypt(new JObject()));
+            var reply = Read(browser, timeout);
+            Assert.Equal("getActiveURL", (string)reply["action"]);
+            Assert.Equal(5, (int)reply["number"]);
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            File.Delete(Db.FilePath);
+        }
+    }
+
+    static void Write(Stream browser, string action, JObject payload)
+    {
+        var bytes = Encoding.UTF8.GetBytes(new JObject { ["action"] = action, ["payload"] = payload }.ToString());
+        browser.Write(BitConverter.GetBytes(bytes.Length));
+        browser.Write(bytes);
+    }
+
+    // The next message; the state that the app sends for a reconnect ("~") is skipped.
+    static JObject Read(Stream browser, CancellationToken timeout)
+    {
+        while (true)
+        {
+            var length = new byte[4];
+            browser.ReadExactlyAsync(length, timeout).AsTask().Wait();
+            var bytes = new byte[BitConverter.ToInt32(length, 0)];
+            browser.ReadExactlyAsync(bytes, timeout).AsTask().Wait();
+            var message = Encoding.UTF8.GetString(bytes);
+            if (!message.StartsWith("~"))
+                return JObject.Parse(message);
+        }
     }
 
     [Fact]
@@ -103,13 +167,6 @@ public class BrowserTests
         Assert.Equal("b.c.kobe.jp", UrlTools.GetNakedDomainFromHost("a.b.c.kobe.jp"));
         Assert.Equal("city.kobe.jp", UrlTools.GetNakedDomainFromHost("www.city.kobe.jp"));
         Assert.Equal("b.c.mm", UrlTools.GetNakedDomainFromHost("a.b.c.mm"));
-    }
-
-    static byte[] Enumerable(byte value)
-    {
-        var bytes = new byte[32];
-        Array.Fill(bytes, value);
-        return bytes;
     }
 
     sealed class TestConnection : IBrowserConnection

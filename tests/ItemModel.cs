@@ -24,6 +24,10 @@ namespace TalroNix.OnePassword
         public ObservableCollection<Part> Parts { get; } = new ObservableCollection<Part>();
         protected IPassword PasswordValue;
         protected string OriginalPasswordValue;
+
+        // What a browser session's automatic save compares (it finds no items here).
+        public static string FindDesignatedUserName(JObject detailsJson) => null;
+        public static string FindDesignatedPassword(JObject detailsJson) => null;
     }
 
     sealed class ScreenItem
@@ -34,6 +38,8 @@ namespace TalroNix.OnePassword
         public TestScreenVault Vault { get; }
         public TestScreenCategory Category => new TestScreenCategory { Category = Item.WorkspaceCategory };
         public WorkspaceItem GetWorkspace() => Item;
+        public string ItemUuid => Item.ItemUuid;
+        public void RegisterUsage() { }
 
         public string Title { get; set; }
         public long CreatedAt { get; set; }
@@ -56,6 +62,8 @@ namespace TalroNix.OnePassword
         public bool CanCreateItem => true;
         public bool CanUpdateItem => true;
         public WorkspaceVault GetWorkspace() => Vault;
+        public long VaultId => Vault.VaultId;
+        public System.Threading.Tasks.Task<ImDecryptedItem> DecryptItemAsync(long itemId) => System.Threading.Tasks.Task.FromResult(ImDecryptedItem.Empty);
         public string TitleWithAccount => null;
     }
 

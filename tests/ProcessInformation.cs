@@ -1,9 +1,13 @@
 // Test stand-in for the program's ProcessInformation (which needs WPF to load the process icon):
-// only the member that the linked browser connection reads.
+// only the members that the linked browser connection and session read.
 namespace TalroNix.OnePassword
 {
     sealed class ProcessInformation
     {
         public string ProcessName => "browser";
+        public int ProcessId => 0;
+        public string FileName => "browser.exe";
+        public string Publisher => "Mozilla Corporation";
+        public byte[] IconBytes => null;
     }
 }

@@ -21,6 +21,11 @@ namespace TalroNix.OnePassword
         public static TestDatabase Database { get; } = new TestDatabase();
         public static TestHttpClientFactory HttpClientFactory { get; } = new TestHttpClientFactory();
         public static TestBanners Banners { get; } = new TestBanners();
+
+        // What BrowserSession reads of the shell (tray icon, lock, browser list).
+        public static TestTaskbarNotificationIcon TaskbarNotificationIcon { get; } = new TestTaskbarNotificationIcon();
+        public static TestAppLock AppLock { get; } = new TestAppLock();
+        public static TestBrowserManager BrowserManager { get; } = new TestBrowserManager();
     }
 
     sealed class TestAppHost
@@ -30,6 +35,8 @@ namespace TalroNix.OnePassword
         public byte[] Pbkdf2Hmac512(string password, byte[] salt, int iterations) => Bcrypt.Pbkdf2Hmac512(password, salt, iterations);
         public string Normalize(string text) => text.Normalize(NormalizationForm.FormKD);
         public System.Collections.Generic.IEnumerable<string> GetInstalledLanguages() => new string[0];
+        public void RunOnUIThread(System.Action action) => action();
+        public void CopyToClipboard(string text, int? restoreClipboardAfterSeconds = null) { }
     }
 
     sealed class TestConsole : IConsoleWriter
@@ -44,6 +51,7 @@ namespace TalroNix.OnePassword
     {
         public byte[] EncryptedMasterKey { get; set; }
         public void SetAutoSaveIgnoreList(string value) { }
+        public string GetAutoSaveIgnoreList() => "";
     }
 
     sealed class TestSettings
@@ -56,6 +64,10 @@ namespace TalroNix.OnePassword
         public System.TimeSpan? WatchtowerDelayBeforeFirstUpdate { get; set; }
         public System.TimeSpan? WatchtowerTimeBetweenUpdates { get; set; }
         public string TagLevelSeparator { get; set; }
+        public bool AutoSubmit { get; set; }
+        public bool Animate { get; set; }
+        public bool CopyTotpAfterFill { get; set; }
+        public bool AutoSave { get; set; }
     }
 
     // The Watchtower's stored file: the row the database serves, no download.
@@ -76,6 +88,9 @@ namespace TalroNix.OnePassword
             lock (Rows) Rows.AddRange(rows);
             return rows.Count;
         }
+
+        // The browser pairing secrets, read from the real database as the program's DatabaseThread does.
+        public Task<byte[]> GetBrowserPairingSecretAsync(string extId) => ((IDatabase)new DatabaseThread()).GetBrowserPairingSecretAsync(extId);
     }
 
     sealed class TestHttpClientFactory
@@ -130,6 +145,46 @@ namespace TalroNix.OnePassword
         // The number of stored rows at each refresh, so a test sees that the import was stored first.
         public readonly List<(string Reason, int Rows)> Refreshes = new List<(string Reason, int Rows)>();
         public void ScheduleRefreshFromDatabase(string reason) { lock (The.Database.Rows) Refreshes.Add((reason, The.Database.Rows.Count)); }
+
+        // The mini window and the items that a browser session looks in (empty here).
+        public TestWorkspace Mini2 => this;
+        public TestWorkspace Screen => this;
+        public void SetBrowser(BrowserSession browser, string browserUrl, bool canAutoFill) { }
+        public IEnumerable<ScreenItem> GetAllItems() => new ScreenItem[0];
+        public ScreenItem TryGetItem(long itemId) => null;
+    }
+
+    sealed class TestTaskbarNotificationIcon
+    {
+        public bool NotifyRejectedConnection(int processId, bool showNotification) => false;
+    }
+
+    sealed class TestAppLock
+    {
+        public bool IsLocked => false;
+    }
+
+    sealed class TestBrowserManager
+    {
+        public void RequestRefresh() { }
+    }
+
+    // The windows that a browser session opens (WPF).
+    static class WindowExtensions
+    {
+        public static void PressKey(ushort vk) { }
+    }
+
+    sealed class BrowserPairingWindow
+    {
+        public BrowserPairingWindow(string code, BrowserSession session, System.Action accept, System.Action refuse) { }
+        public void Show() { }
+    }
+
+    sealed class SaveLoginWindow
+    {
+        public SaveLoginWindow(BrowserSession browserSession, JObject brainJson, JObject brainOverview, string brainLocation, string nakedDomain, JObject details) { }
+        public void ShowAndFocus() { }
     }
 
     sealed class TestCounter
@@ -175,5 +230,7 @@ namespace TalroNix.OnePassword
         // What ItemEditModel saves (the program's Save encrypts it into the item row).
         public JObject SavedOverview, SavedDetails;
         public void Save(JObject overviewJson, JObject detailsJson, IPassword passwordValue) { SavedOverview = overviewJson; SavedDetails = detailsJson; }
+        public long ItemId => 1;
+        public ImDecryptedItem Decrypt() => ImDecryptedItem.Empty;
     }
 }
