@@ -24,6 +24,10 @@ namespace TalroNix.OnePassword
         public ObservableCollection<Part> Parts { get; } = new ObservableCollection<Part>();
         protected IPassword PasswordValue;
         protected string OriginalPasswordValue;
+
+        // What a browser session's automatic save compares (it finds no items here).
+        public static string FindDesignatedUserName(JObject detailsJson) => null;
+        public static string FindDesignatedPassword(JObject detailsJson) => null;
     }
 
     sealed class ScreenItem
@@ -32,8 +36,10 @@ namespace TalroNix.OnePassword
         readonly WorkspaceItem Item;
         public long ItemId => 1;
         public TestScreenVault Vault { get; }
-        public TestScreenCategory Category => new TestScreenCategory { Category = Item.WorkspaceCategory };
+        public ScreenCategory Category => new ScreenCategory { Category = Item.WorkspaceCategory };
         public WorkspaceItem GetWorkspace() => Item;
+        public string ItemUuid => Item.ItemUuid;
+        public void RegisterUsage() { }
 
         public string Title { get; set; }
         public long CreatedAt { get; set; }
@@ -56,15 +62,31 @@ namespace TalroNix.OnePassword
         public bool CanCreateItem => true;
         public bool CanUpdateItem => true;
         public WorkspaceVault GetWorkspace() => Vault;
+        public long VaultId => Vault.VaultId;
+        public System.Threading.Tasks.Task<ImDecryptedItem> DecryptItemAsync(long itemId) => System.Threading.Tasks.Task.FromResult(ImDecryptedItem.Empty);
         public string TitleWithAccount => null;
     }
 
-    sealed class TestScreenCategory
+    sealed class ScreenCategory
     {
         public WorkspaceCategory Category;
         public string SingularName => "Login";
         public string PluralName => "Logins";
         public string CategoryUuid => Category.CategoryUuid;
         public WorkspaceCategory GetWorkspace() => Category;
+    }
+
+    // What the section fields read of the link list (WorkspaceLink.cs needs the sidebar's screen).
+    static class WorkspaceLink
+    {
+        public static string GetCategoryGlyphForLightBackground(string categoryUuid) => "~";
+    }
+
+    // A menu field's choice; the program's sits in BannerManager.cs, which needs WPF.
+    sealed class CodeTitle
+    {
+        public CodeTitle(string code, string title) { Code = code; Title = title; }
+        public string Code { get; }
+        public string Title { get; }
     }
 }
