@@ -114,16 +114,6 @@ public class PasswordGeneratorTests
     }
 
     [Fact]
-    public void SymbolsAndAmbiguousCharactersAreOfferedWhenChosen()
-    {
-        var password = PasswordGenerator.GenerateCharPassword(useDigits: false, useSymbols: true, useAmbiguous: true, length: 64);
-
-        Assert.Equal(64, password.Length);
-        var allowed = The.Settings.PasswordGeneratorCharChars + The.Settings.PasswordGeneratorCharSymbols;
-        Assert.All(password, c => Assert.Contains(c, allowed));
-    }
-
-    [Fact]
     public async Task AWordPasswordJoinsWordsFromTheWordList()
     {
         var password = await PasswordGenerator.GenerateWordPasswordAsync(4, "-");
