@@ -34,8 +34,8 @@ namespace TalroNix.OnePassword {
 			if (string.IsNullOrWhiteSpace(title)) {
 				title = NakedDomain;
 				int firstSubdomainIndex = NakedDomain.IndexOf('.');
-				if (2 < firstSubdomainIndex && firstSubdomainIndex < NakedDomain.Length) {
-					title = NakedDomain.Substring(firstSubdomainIndex + 1);
+				if (0 < firstSubdomainIndex && firstSubdomainIndex < NakedDomain.Length) {
+					title = NakedDomain.Remove(firstSubdomainIndex);
 					int lastTopLevelIndex = title.LastIndexOf('.');
 					if (1 < lastTopLevelIndex) {
 						title = title.Remove(lastTopLevelIndex);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace TalroNix.OnePassword
 {
@@ -23,6 +24,16 @@ namespace TalroNix.OnePassword
             Maxi2.Refresh();
             Mini2.RefreshItemList();
             _ = RefreshScreenAsync();
+        }
+
+        /// <summary>
+        /// Shows a change to the workspace's items. The lists are built from the screen's items,
+        /// so the screen copies the change first; then both windows' lists are built again.
+        /// </summary>
+        public async Task RefreshItemsAsync(string reason)
+        {
+            await RefreshScreenAsync();
+            RefreshScreen(reason);
         }
 
         /// <summary>

@@ -195,8 +195,7 @@ namespace TalroNix.OnePassword
             RefreshDatabaseCount.Increment();
             RefreshDatabaseTime.Increment(stopwatch.ElapsedMilliseconds);
 
-            await RefreshScreenAsync();
-            RefreshScreen(reason);
+            await RefreshItemsAsync(reason);
         }
 
         /// <summary>

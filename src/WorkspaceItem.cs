@@ -201,13 +201,13 @@ namespace TalroNix.OnePassword
         /// </summary>
         public static void RefreshWatchtowerMessages(WorkspaceData workspace)
         {
-            workspace.RunSlow(() =>
+            workspace.RunSlow(async () =>
             {
                 foreach (var item in workspace.Accounts.SelectMany(x => x.Vaults).SelectMany(x => x.Items))
                 {
                     item.RefreshWatchtowerMessage();
                 }
-                workspace.RefreshScreen("watchtower rules loaded");
+                await workspace.RefreshItemsAsync("watchtower rules loaded");
             });
         }
 

@@ -11,15 +11,17 @@ namespace TalroNix.OnePassword
     {
         public TestWindow Maxi2 { get; } = new TestWindow();
         public TestWindow Mini2 { get; } = new TestWindow();
-        public Task RefreshScreenAsync() => Task.CompletedTask;
+        // The screen's copy of the workspace's items, which the program makes on WPF's dispatcher.
+        public System.Action ScreenCopy = () => { };
+        public Task RefreshScreenAsync() { ScreenCopy(); return Task.CompletedTask; }
     }
 
     sealed class TestWindow
     {
         public IEnumerable<ScreenItem> Items = new ScreenItem[0];
-        public string ItemFilter = "";
+        public string CategoryFilter, ItemFilter = "";
         public VersionedList<object> DisplayList { get; } = new VersionedList<object>();
-        public void Refresh() => DisplayList.ReplaceWhenDifferent(WorkspaceData.CreateDisplayList(Items, SortBy.Title, null, ItemFilter, null, DisplayList));
+        public void Refresh() => DisplayList.ReplaceWhenDifferent(WorkspaceData.CreateDisplayList(Items, SortBy.Title, CategoryFilter, ItemFilter, null, DisplayList));
         public void RefreshItemList() => Refresh();
     }
 }

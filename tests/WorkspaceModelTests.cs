@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword;
 using Xunit;
@@ -29,6 +30,22 @@ namespace Security.Tests
 
             Assert.NotEqual(shownVersion, workspace.Maxi2.DisplayList.Version);
             Assert.Equal(new[] { "Bank", "Foo Shop" }, workspace.Maxi2.DisplayList.OfType<ScreenItem>().Select(x => x.Title));
+        }
+
+        // Watchtower's rules loaded: each item's alert is worked out again, and the lists (an open
+        // Watchtower list, the link's count) are built from the screen's items once it has copied them.
+        [Fact]
+        public async Task AlertsShowOnceTheScreenHasCopiedThem()
+        {
+            var workspace = new WorkspaceData();
+            var bank = Item("Bank");
+            workspace.Maxi2.Items = new[] { bank, Item("Mail") };
+            workspace.Maxi2.CategoryFilter = "~watchtower";
+            workspace.ScreenCopy = () => bank.WatchtowerMessage = new Watchtower.Message(WatchtowerFlags.ChangePassword, "", "");
+
+            await workspace.RefreshItemsAsync("watchtower rules loaded");
+
+            Assert.Equal(new[] { "Bank" }, workspace.Maxi2.DisplayList.OfType<ScreenItem>().Select(x => x.Title));
         }
 
         // The sort by title: groups of the first letter in either case; untitled items form a

@@ -304,7 +304,8 @@ namespace TalroNix.OnePassword.Console
 
     public static void Cls()
     {
-      System.Console.Clear();
+      // The program has no console of its own: the command clears the console window's lines.
+      ((IConsoleContent)The.Console).Clear();
     }
 
     public static void About()

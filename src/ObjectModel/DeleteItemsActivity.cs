@@ -24,8 +24,8 @@ namespace TalroNix.OnePassword.ObjectModel
                 // The ids are joined into the SQL text, and only the timestamp is a parameter, in
                 // Unix seconds.
                 await db.Database.ExecuteSqlRawAsync($"update items set updated_at={{0}}, local_edit_count=local_edit_count+1, trashed=1, rejected_build_version=null, rejection_reason=null where id in ({string.Join(",", IdToDelete)})",
-                    System.Threading.CancellationToken.None,
-                    System.DateTimeOffset.Now.ToUnixTimeSeconds());
+                    new object[] { System.DateTimeOffset.Now.ToUnixTimeSeconds() },
+                    System.Threading.CancellationToken.None);
             }
 
             // Accounts are found through the item manager before Reset, since afterwards its items

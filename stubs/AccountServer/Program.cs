@@ -411,7 +411,9 @@ namespace TalroNix.OnePassword.AccountServer
                     ["attrVersion"] = 1,
                     ["accessVersion"] = 1,
                     ["keySn"] = 1,
-                    ["acl"] = 0xFFFF,
+                    // The account's own vault: every permission the program knows, with send item,
+                    // import, export and print (0x100000 to 0x800000).
+                    ["acl"] = 0xFFFF | 0xF00000,
                     ["encAttrs"] = vault.EncryptedAttributes,
                     ["encVaultKey"] = vault.EncryptedVaultKey,
                 });
