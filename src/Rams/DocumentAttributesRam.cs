@@ -1,4 +1,7 @@
-namespace TalroNix.OnePassword.Rams
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
+
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Plain record of a stored document's name, id, sizes, hash, keys and nonce.
@@ -13,5 +16,16 @@ namespace TalroNix.OnePassword.Rams
         public byte[] IntegrityHash;
         public JwkRam EncryptionKey;
         public byte[] Nonce;
+
+        public DocumentAttributesRam()
+        {
+        }
+
+        public DocumentAttributesRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject Save(JObject json = null) => DocumentAttributesJson.Save(this, json);
     }
 }

@@ -1,4 +1,7 @@
-namespace TalroNix.OnePassword.Rams
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
+
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Plain record of an HTML form's name, method, id and action.
@@ -9,5 +12,16 @@ namespace TalroNix.OnePassword.Rams
         public string Method;
         public string Id;
         public string Action;
+
+        public HtmlFormRam()
+        {
+        }
+
+        public HtmlFormRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject Save(JObject json = null) => HtmlFormJson.Save(this, json);
     }
 }

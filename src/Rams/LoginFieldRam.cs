@@ -1,4 +1,7 @@
-namespace TalroNix.OnePassword.Rams
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
+
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Plain record of one login field's name, value, type and designation.
@@ -9,5 +12,19 @@ namespace TalroNix.OnePassword.Rams
         public string Value;
         public string Type;
         public string Designation;
+
+        public bool IsUserName => Designation == "username";
+        public bool IsPassword => Designation == "password";
+
+        public LoginFieldRam()
+        {
+        }
+
+        public LoginFieldRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject Save(JObject json = null) => LoginFieldJson.Save(this, json);
     }
 }

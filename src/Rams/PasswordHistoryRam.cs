@@ -1,4 +1,7 @@
-namespace TalroNix.OnePassword.Rams
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
+
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// A previous password value and when it was retired.
@@ -7,5 +10,16 @@ namespace TalroNix.OnePassword.Rams
     {
         public string Value;
         public long RetiredAt;
+
+        public PasswordHistoryRam()
+        {
+        }
+
+        public PasswordHistoryRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject ToJson(JObject json = null) => PasswordHistoryJson.ToJson(this, json);
     }
 }

@@ -1,4 +1,7 @@
-namespace TalroNix.OnePassword.Rams
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
+
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Section field record. Value is untyped, and this class does not fix its runtime type.
@@ -16,5 +19,16 @@ namespace TalroNix.OnePassword.Rams
         public bool NoGenerate;
         public bool AutoCorrection;
         public object Value;
+
+        public SectionFieldRam()
+        {
+        }
+
+        public SectionFieldRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject Save(JObject json = null) => SectionFieldJson.Save(this, json);
     }
 }

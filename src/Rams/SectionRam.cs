@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+using TalroNix.OnePassword.Jsons;
 
-namespace TalroNix.OnePassword.Rams
+namespace TalroNix.OnePassword
 {
     /// <summary>
     /// Named section whose Fields list is readonly and never null.
@@ -10,5 +12,16 @@ namespace TalroNix.OnePassword.Rams
         public string Name;
         public string Title;
         public readonly List<SectionFieldRam> Fields = new List<SectionFieldRam>();
+
+        public SectionRam()
+        {
+        }
+
+        public SectionRam(JObject json)
+        {
+            if (json != null) this.Load(json);
+        }
+
+        public JObject Save(JObject json = null) => SectionJson.Save(this, json);
     }
 }
