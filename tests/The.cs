@@ -21,6 +21,7 @@ namespace TalroNix.OnePassword
         public static TestDatabase Database { get; } = new TestDatabase();
         public static TestHttpClientFactory HttpClientFactory { get; } = new TestHttpClientFactory();
         public static TestBanners Banners { get; } = new TestBanners();
+        public static HockeyClientHelper HockeyClientHelper { get; } = new HockeyClientHelper();
 
         // What BrowserSession reads of the shell (tray icon, lock, browser list).
         public static TestTaskbarNotificationIcon TaskbarNotificationIcon { get; } = new TestTaskbarNotificationIcon();
@@ -37,6 +38,7 @@ namespace TalroNix.OnePassword
         public System.Collections.Generic.IEnumerable<string> GetInstalledLanguages() => new string[0];
         public void RunOnUIThread(System.Action action) => action();
         public void CopyToClipboard(string text, int? restoreClipboardAfterSeconds = null) { }
+        public void ShowSettings(SettingsTabs tab) { }
     }
 
     sealed class TestConsole : IConsoleWriter
@@ -50,6 +52,7 @@ namespace TalroNix.OnePassword
     sealed class TestUserSecrets
     {
         public byte[] EncryptedMasterKey { get; set; }
+        public byte[] EncryptedHockeyAppConfig { get; set; }
         public void SetAutoSaveIgnoreList(string value) { }
         public string GetAutoSaveIgnoreList() => "";
     }
@@ -68,6 +71,13 @@ namespace TalroNix.OnePassword
         public bool Animate { get; set; }
         public bool CopyTotpAfterFill { get; set; }
         public bool AutoSave { get; set; }
+        public System.TimeSpan? DelayBeforeFirstCheckForUpdates { get; set; }
+        public System.TimeSpan? TimeBetweenCheckForUpdates { get; set; }
+        public System.TimeSpan? TimeBetweenCheckForBetaUpdates { get; set; }
+        public bool IsAutoCheckingForUpdates { get; set; }
+        public bool IsBetaVisible { get; set; }
+        public bool IsBetaEnabled { get; set; }
+        public bool AutoUpdateLockedApp { get; set; }
     }
 
     // The Watchtower's stored file: the row the database serves, no download.
@@ -96,11 +106,12 @@ namespace TalroNix.OnePassword
     sealed class TestHttpClientFactory
     {
         public HttpClient Create() => new HttpClient();
+        public System.Net.IWebProxy Proxy => null;
     }
 
     sealed class TestBanners
     {
-        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0) => bannerId;
+        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0, System.Func<Task> action = null) => bannerId;
     }
 
     // What TeamSession and HttpConnection read of the workspace (WorkspaceAccount, App and the
@@ -121,11 +132,13 @@ namespace TalroNix.OnePassword
         public AccountNotificationsListener(WorkspaceAccount account) { }
     }
 
-    // Stand-in for the WPF App: offline, with the request counters that downloads bump.
+    // Stand-in for the WPF App: offline unless a test says otherwise, with the request counters
+    // that downloads bump.
     sealed class App
     {
         public static App Current { get; } = new App();
-        public bool IsNetworkAvailable => false;
+        public bool IsNetworkAvailable { get; set; }
+        public void Shutdown() { }
         public TestWorkspace Workspace { get; } = new TestWorkspace();
     }
 
@@ -164,6 +177,7 @@ namespace TalroNix.OnePassword
     sealed class TestAppLock
     {
         public bool IsLocked => false;
+        public event System.Action Locked;
     }
 
     sealed class TestBrowserManager

@@ -1,0 +1,44 @@
+// Test stand-ins for what AppUpdater reads of WPF and of the program's windows (they need WPF):
+// WPF's Application with no windows open and a dispatcher that runs at once, the main window's
+// flyout and the settings view that the update page is looked for in, and the log folder of
+// ConsoleThread (a dispatcher thread).
+using System.Collections;
+
+namespace System.Windows
+{
+    sealed class Application
+    {
+        public static Application Current { get; } = new Application();
+        public IEnumerable Windows => new object[0];
+        public Application Dispatcher => this;
+        public void BeginInvoke(Action action) => action();
+    }
+}
+
+namespace TalroNix.OnePassword
+{
+    sealed class MaxiWindow
+    {
+        public TestContentPresenter FlyoutContentPresenter { get; }
+    }
+
+    sealed class TestContentPresenter
+    {
+        public object Content { get; }
+    }
+
+    sealed class SettingsView
+    {
+        public TestTabItem AboutTabItem { get; }
+    }
+
+    sealed class TestTabItem
+    {
+        public bool IsSelected { get; }
+    }
+
+    static class ConsoleThread
+    {
+        public static string LogsFolder => System.IO.Path.GetTempPath();
+    }
+}
