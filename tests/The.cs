@@ -39,6 +39,10 @@ namespace TalroNix.OnePassword
         public void RunOnUIThread(System.Action action) => action();
         public void CopyToClipboard(string text, int? restoreClipboardAfterSeconds = null) { }
         public void ShowSettings(SettingsTabs tab) { }
+
+        // The last address opened (Get Help's support page).
+        public string OpenedUri;
+        public Task OpenUriAsync(string uri) { OpenedUri = uri; return Task.CompletedTask; }
     }
 
     sealed class TestConsole : IConsoleWriter
@@ -138,6 +142,7 @@ namespace TalroNix.OnePassword
     {
         public static App Current { get; } = new App();
         public bool IsNetworkAvailable { get; set; }
+        public string VersionString => "test";
         public void Shutdown() { }
         public TestWorkspace Workspace { get; } = new TestWorkspace();
     }
