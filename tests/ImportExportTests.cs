@@ -14,7 +14,7 @@ using Xunit;
 public class ImportExportTests : IDisposable
 {
     readonly string Folder = Directory.CreateTempSubdirectory().FullName;
-    readonly WorkspaceVault Vault = new WorkspaceVault(7, new SymmetricKey("vault", "A256GCM", Cryptography.GenerateRandom(32)));
+    readonly WorkspaceVault Vault = TestVaults.Open(new WorkspaceAccount(), TestVaults.LocalVaultRow(0, new SymmetricKey("vault", "A256GCM", Cryptography.GenerateRandom(32)), 7));
 
     public ImportExportTests()
     {

@@ -2,8 +2,9 @@
 // item's screen from some twenty parts (HeaderPart and UrlPart among them name WPF), and its
 // ScreenItem reads the workspace model (WorkspaceData runs on WPF's dispatcher). Only the members
 // that ItemEditModel reads: the JSON that ItemModel takes from the decrypted item, its parts and
-// password, and the item's id, vault and category; and what the item list's rules
-// (WorkspaceData.DisplayList.cs) read of an item, its vault and its category.
+// password, and the item's id, vault and category; what the item list's rules
+// (WorkspaceData.DisplayList.cs) read of an item, its vault and its category; and the screen
+// vault that WorkspaceVault makes (ScreenModel.cs holds it with ScreenItem).
 using System.Collections.ObjectModel;
 using Newtonsoft.Json.Linq;
 
@@ -30,12 +31,12 @@ namespace TalroNix.OnePassword
         public static string FindDesignatedPassword(JObject detailsJson) => null;
     }
 
-    sealed class ScreenItem
+    sealed class ScreenItem : IRefresh
     {
-        public ScreenItem(WorkspaceItem item, TestScreenVault vault) { Item = item; Vault = vault; }
+        public ScreenItem(WorkspaceItem item, ScreenVault vault) { Item = item; Vault = vault; }
         readonly WorkspaceItem Item;
         public long ItemId => 1;
-        public TestScreenVault Vault { get; }
+        public ScreenVault Vault { get; }
         public ScreenCategory Category => new ScreenCategory { Category = Item.WorkspaceCategory };
         public WorkspaceItem GetWorkspace() => Item;
         public string ItemUuid => Item.ItemUuid;
@@ -51,20 +52,26 @@ namespace TalroNix.OnePassword
         public Watchtower.Message WatchtowerMessage { get; set; }
         public string[] Tags { get; set; }
         public System.Collections.Generic.List<ItemUrl> Urls { get; set; }
+        void IRefresh.Refresh() { }
     }
 
-    sealed class TestScreenVault
+    sealed class ScreenVault
     {
-        public TestScreenVault(WorkspaceVault vault) { Vault = vault; }
+        public ScreenVault(WorkspaceVault vault) { Vault = vault; }
         readonly WorkspaceVault Vault;
         public SymmetricKey VaultKey => Vault.VaultKey;
-        public TestScreenVault Permissions => this;
+        public ScreenVault Permissions => this;
         public bool CanCreateItem => true;
         public bool CanUpdateItem => true;
         public WorkspaceVault GetWorkspace() => Vault;
         public long VaultId => Vault.VaultId;
         public System.Threading.Tasks.Task<ImDecryptedItem> DecryptItemAsync(long itemId) => System.Threading.Tasks.Task.FromResult(ImDecryptedItem.Empty);
         public string TitleWithAccount => null;
+
+        // What a copy decrypts its source items with: the program's takes the key that the screen
+        // copied from the workspace vault.
+        public ImDecryptedItem DecryptItemRow(ItemRow itemRow) => itemRow != null && VaultKey != null ? new ImDecryptedItem(VaultKey.DecryptToJson(new Jwe(itemRow.Overview)), VaultKey.DecryptToJson(new Jwe(itemRow.Details))) : ImDecryptedItem.Empty;
+        public void RefreshVaultImage() { }
     }
 
     sealed class ScreenCategory

@@ -26,6 +26,7 @@ namespace TalroNix.OnePassword
         public static TestTaskbarNotificationIcon TaskbarNotificationIcon { get; } = new TestTaskbarNotificationIcon();
         public static TestAppLock AppLock { get; } = new TestAppLock();
         public static TestBrowserManager BrowserManager { get; } = new TestBrowserManager();
+        public static TestIndexerThread IndexerThread { get; } = new TestIndexerThread();
     }
 
     sealed class TestAppHost
@@ -36,7 +37,9 @@ namespace TalroNix.OnePassword
         public string Normalize(string text) => text.Normalize(NormalizationForm.FormKD);
         public System.Collections.Generic.IEnumerable<string> GetInstalledLanguages() => new string[0];
         public void RunOnUIThread(System.Action action) => action();
+        public void RunOnUIThread(System.Func<Task> asyncAction) => asyncAction();
         public void CopyToClipboard(string text, int? restoreClipboardAfterSeconds = null) { }
+        public void OpenMaxi(MaxiContext maxiContext = null) { }
     }
 
     sealed class TestConsole : IConsoleWriter
@@ -91,6 +94,11 @@ namespace TalroNix.OnePassword
 
         // The browser pairing secrets, read from the real database as the program's DatabaseThread does.
         public Task<byte[]> GetBrowserPairingSecretAsync(string extId) => ((IDatabase)new DatabaseThread()).GetBrowserPairingSecretAsync(extId);
+
+        // What a vault writes, on one database thread as in the program.
+        readonly IDatabase Thread = new DatabaseThread();
+        public void PostShowInAllVaults(long vaultId, bool showInAllVaults) => Thread.PostShowInAllVaults(vaultId, showInAllVaults);
+        public Task RemoveVaultAsync(long vaultId) => Thread.RemoveVaultAsync(vaultId);
     }
 
     sealed class TestHttpClientFactory
@@ -100,7 +108,7 @@ namespace TalroNix.OnePassword
 
     sealed class TestBanners
     {
-        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0) => bannerId;
+        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0, System.Func<Task> action = null) => bannerId;
     }
 
     // What TeamSession and HttpConnection read of the workspace (WorkspaceAccount, App and the
@@ -114,6 +122,27 @@ namespace TalroNix.OnePassword
         static readonly string[] CategoryUuids = { "001", "002", "003", "004", "005", "006" };
         public WorkspaceCategory TryGetCategory(string categoryUuid) => CategoryUuids.Contains(categoryUuid) ? new WorkspaceCategory(categoryUuid) : null;
         public void StartSync() { }
+
+        // What a vault reads of its account (WorkspaceVault.Refresh): the keys of a signed-in
+        // account (null for the local one), its vaults, and its categories.
+        public long AccountId { get; set; }
+        public AccountEncryption AccountEncryption { get; set; }
+        public bool IsFrozen => false;
+        public string AccountState => "A";
+        public string Title => "Account";
+        public List<WorkspaceVault> Vaults { get; } = new List<WorkspaceVault>();
+        public WorkspaceCategory GetCategory(string categoryUuid) => new WorkspaceCategory(categoryUuid);
+        public WorkspaceImage GetAvatarWorkspaceImage(string avatar, System.Action refresh) => null;
+        public Database Database => null;
+        public WorkspaceData WorkspaceData => null;
+    }
+
+    // A picture of the workspace (screen.cs draws it with WPF).
+    sealed class WorkspaceImage { }
+
+    sealed class TestIndexerThread
+    {
+        public void Require() { }
     }
 
     sealed class AccountNotificationsListener
@@ -134,6 +163,9 @@ namespace TalroNix.OnePassword
         public TestCounter HttpCount { get; } = new TestCounter();
         public TestCounter HttpTime { get; } = new TestCounter();
         public TestCounter HttpBytes { get; } = new TestCounter();
+
+        // The accounts whose vaults a copy looks its source items' vaults up in.
+        public List<WorkspaceAccount> Accounts { get; } = new List<WorkspaceAccount>();
 
         // The database counters that Database and DatabaseThread bump.
         public TestCounter SelectDatabaseCount { get; } = new TestCounter();
@@ -161,9 +193,12 @@ namespace TalroNix.OnePassword
         public bool NotifyRejectedConnection(int processId, bool showNotification) => false;
     }
 
+    // Unlocked, with a key made as on the first start (AppLock.SetupProvisionalKeyIfMust).
     sealed class TestAppLock
     {
         public bool IsLocked => false;
+        public OpvKey AppKey { get; } = OpvKey.CreateFromBytes(OpvKey.CreateApplicationKeyData());
+        public void TryDeleteAppKeyAndStartOver() { }
     }
 
     sealed class TestBrowserManager
@@ -202,15 +237,7 @@ namespace TalroNix.OnePassword
     // Settings.cs names Program for the folder of app.json (here the test output).
     static class Program { }
 
-    // The vault, category and item that the import and export classes read (the program's own need WPF).
-    sealed class WorkspaceVault
-    {
-        public WorkspaceVault(long vaultId, SymmetricKey vaultKey) { VaultId = vaultId; VaultKey = vaultKey; }
-        public WorkspaceAccount WorkspaceAccount { get; } = new WorkspaceAccount();
-        public long VaultId { get; }
-        public SymmetricKey VaultKey { get; }
-    }
-
+    // The category and item that the import and export classes read (the program's own need WPF).
     sealed class WorkspaceCategory
     {
         public WorkspaceCategory(string categoryUuid) { CategoryUuid = categoryUuid; }
@@ -224,11 +251,16 @@ namespace TalroNix.OnePassword
 
     sealed class WorkspaceItem
     {
-        public WorkspaceItem(WorkspaceVault vault, WorkspaceCategory category, string itemUuid) { WorkspaceCategory = category; ItemUuid = itemUuid; }
+        public WorkspaceItem(WorkspaceVault vault, WorkspaceCategory category, string itemUuid = null) { WorkspaceCategory = category; ItemUuid = itemUuid; }
         public WorkspaceCategory WorkspaceCategory { get; }
         public string ItemUuid { get; }
         public string AllText { get; set; }
         public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) { }
+
+        // What a vault does with its items at a refresh and when one is added.
+        public void Refresh(ItemRow itemRow) { }
+        public ScreenItem ScreenItem => null;
+        public ItemEditModel CreateDetailsEditViewModel(WorkspaceItem originalItem) => null;
 
         // What ItemEditModel saves (the program's Save encrypts it into the item row).
         public JObject SavedOverview, SavedDetails;

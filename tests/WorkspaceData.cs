@@ -21,5 +21,9 @@ namespace TalroNix.OnePassword
         public VersionedList<object> DisplayList { get; } = new VersionedList<object>();
         public void Refresh() => DisplayList.ReplaceWhenDifferent(WorkspaceData.CreateDisplayList(Items, SortBy.Title, null, ItemFilter, null, DisplayList));
         public void RefreshItemList() => Refresh();
+
+        // Where a vault's new item opens for editing.
+        public object Details { get; set; }
+        public void SaveUnfinishedEdit() { }
     }
 }

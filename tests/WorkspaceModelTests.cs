@@ -98,8 +98,8 @@ namespace Security.Tests
             var overview = JObject.Parse(@"{ ""title"": """", ""URLs"": [ { ""u"": ""https://a.com"" }, { ""u"": ""b.com"", ""l"": ""website"" } ] }");
             var details = JObject.Parse(@"{ ""fields"": [ { ""designation"": ""username"", ""value"": ""joe"" } ] }");
             var item = new WorkspaceItem(null, new WorkspaceCategory("001"), "item");
-            var vault = new WorkspaceVault(1, new SymmetricKey("key", "A256GCM", new byte[32]));
-            var model = new ItemEditModel(new ScreenItem(item, new TestScreenVault(vault)), new ImDecryptedItem(overview, details));
+            var vault = TestVaults.Open(new WorkspaceAccount(), TestVaults.LocalVaultRow(0, new SymmetricKey("key", "A256GCM", new byte[32])));
+            var model = new ItemEditModel(new ScreenItem(item, vault.ScreenVault), new ImDecryptedItem(overview, details));
             var tags = new TagsPart(model.OverviewJson, true);
             tags.Tags.Add(new EditableTag(" home ", false));
             model.Parts.Add(tags);
