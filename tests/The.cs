@@ -95,8 +95,11 @@ namespace TalroNix.OnePassword
         // The browser pairing secrets, read from the real database as the program's DatabaseThread does.
         public Task<byte[]> GetBrowserPairingSecretAsync(string extId) => ((IDatabase)new DatabaseThread()).GetBrowserPairingSecretAsync(extId);
 
-        // What a vault writes, on one database thread as in the program.
+        // The queued document upload and its download, and what a vault writes, on one database thread
+        // as in the program.
         readonly IDatabase Thread = new DatabaseThread();
+        public void PostUpload(long accountId, long vaultId, string itemUuid, bool isIcon, byte[] content) => Thread.PostUpload(accountId, vaultId, itemUuid, isIcon, content);
+        public Task<byte[]> GetDocumentContentAsync(long accountId, long vaultId, bool isLocal, string itemUuid, string fileId) => Thread.GetDocumentContentAsync(accountId, vaultId, isLocal, itemUuid, fileId);
         public void PostShowInAllVaults(long vaultId, bool showInAllVaults) => Thread.PostShowInAllVaults(vaultId, showInAllVaults);
         public Task RemoveVaultAsync(long vaultId) => Thread.RemoveVaultAsync(vaultId);
     }
@@ -251,11 +254,12 @@ namespace TalroNix.OnePassword
 
     sealed class WorkspaceItem
     {
-        public WorkspaceItem(WorkspaceVault vault, WorkspaceCategory category, string itemUuid = null) { WorkspaceCategory = category; ItemUuid = itemUuid; }
+        public WorkspaceItem(WorkspaceVault vault, WorkspaceCategory category, string itemUuid = null) { WorkspaceVault = vault; WorkspaceCategory = category; ItemUuid = itemUuid; }
+        public WorkspaceVault WorkspaceVault { get; }
         public WorkspaceCategory WorkspaceCategory { get; }
         public string ItemUuid { get; }
         public string AllText { get; set; }
-        public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) { }
+        public void QueueForUpload(OperationHistory history, byte[] encryptedBytes, bool placeholderOwnedIcon = false) => The.Database.PostUpload(WorkspaceVault.WorkspaceAccount.AccountId, WorkspaceVault.VaultId, ItemUuid, placeholderOwnedIcon, encryptedBytes);
 
         // What a vault does with its items at a refresh and when one is added.
         public void Refresh(ItemRow itemRow) { }

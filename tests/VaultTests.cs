@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
@@ -116,5 +117,33 @@ public class VaultTests : DatabaseFileTests
             Assert.Equal(0, db.Items.Single(x => x.Id == localItem.Id).Trashed);
         }
         App.Current.Workspace.Accounts.Clear();
+    }
+
+    // A file chosen in the editor's document part is encrypted under a key of its own when the
+    // item is saved, and stored to be uploaded; read back as a download reads it, it decrypts with
+    // the key and nonce that the item's details keep.
+    [Fact]
+    public async Task UploadedDocumentIsStoredAndDecryptsBackToItsBytes()
+    {
+        StartNewDatabase();
+        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
+        var vaultRow = TestVaults.LocalVaultRow(accountId, NewKey());
+        new Database().SendNewVault("creating local vault", vaultRow);
+        var vault = TestVaults.Open(new WorkspaceAccount { AccountId = accountId }, vaultRow);
+        var item = new WorkspaceItem(vault, new WorkspaceCategory("006"), "document");
+        var model = new ItemEditModel(new ScreenItem(item, vault.ScreenVault), new ImDecryptedItem(new JObject(), new JObject()));
+        var part = new DocumentPart(model.DetailsJson, model.DocumentUploadModel);
+        var file = Path.GetTempFileName();
+        var bytes = Cryptography.GenerateRandom(1000);
+        File.WriteAllBytes(file, bytes);
+
+        await part.UploadFileAsync(file);
+        model.Commit();
+        File.Delete(file);
+
+        var document = DocumentModel.TryCreate(item.SavedDetails["documentAttributes"] as JObject);
+        var stored = await The.Database.GetDocumentContentAsync(accountId, vault.VaultId, vault.IsLocal, item.ItemUuid, document.Id);
+        Assert.NotEqual(bytes, stored);
+        Assert.Equal(bytes, document.EncryptionKey.DecryptToBytes(stored, document.Nonce));
     }
 }
