@@ -23,5 +23,9 @@ namespace TalroNix.OnePassword
         public VersionedList<object> DisplayList { get; } = new VersionedList<object>();
         public void Refresh() => DisplayList.ReplaceWhenDifferent(WorkspaceData.CreateDisplayList(Items, SortBy.Title, CategoryFilter, ItemFilter, null, DisplayList));
         public void RefreshItemList() => Refresh();
+
+        // Where a vault's new item opens for editing.
+        public object Details { get; set; }
+        public void SaveUnfinishedEdit() { }
     }
 }
