@@ -65,6 +65,7 @@ namespace TalroNix.OnePassword
         public long VaultId => Vault.VaultId;
         public System.Threading.Tasks.Task<ImDecryptedItem> DecryptItemAsync(long itemId) => System.Threading.Tasks.Task.FromResult(ImDecryptedItem.Empty);
         public string TitleWithAccount => null;
+        public void RefreshVaultImage() { }
     }
 
     sealed class ScreenCategory

@@ -70,62 +70,54 @@ namespace Security.Tests
     [Collection("database file")]
     public sealed class TeamSessionTests : DatabaseFileTests, IClassFixture<AccountServerFixture>
     {
-        const string DeviceUuid = "testdevice0000000000000000";
         readonly AccountServerFixture Server;
-        readonly TeamSession Session;
+        WorkspaceAccount Account;
+        TeamSession Session => Account.Session;
         readonly OperationHistory OperationHistory = new OperationHistory("test");
 
         public TeamSessionTests(AccountServerFixture server)
         {
             Server = server;
-            Session = new TeamSession(server.Url, new WorkspaceAccount());
         }
 
         /// <summary>
-        /// The steps of WorkspaceAccount.AuthorizeAsync: lookup (registering the device when the
-        /// server does not know it), SRP, the session and MAC keys, verify.
+        /// Signs in as TeamSignInView does (it needs WPF): it stores a new account row holding the
+        /// login encrypted with the app key, refreshes a WorkspaceAccount from the row and calls
+        /// its AuthorizeAsync, then stores the account's and user's uuids once signed in.
         /// </summary>
-        async Task<TeamSession.VerifyResponseRam> SignInAsync(string password)
+        async Task<WorkspaceAccount.AuthorizeResult> SignInAsync(string password)
         {
-            var secretKey = SecretKey.TryParse(AccountServerFixture.SecretKeyText);
-            var lookup = await Session.GetAuthAsync(OperationHistory, AccountServerFixture.Email, DeviceUuid, null, secretKey);
-            if (lookup.Status == LookupStatus.UnknownDevice)
+            StartNewDatabase();
+            using (var db = new Db("attempting to sign in to account"))
             {
-                Assert.True(await Session.PostDeviceAsync(OperationHistory, new JObject { ["uuid"] = DeviceUuid }));
-                lookup = await Session.GetAuthAsync(OperationHistory, AccountServerFixture.Email, DeviceUuid, null, secretKey);
+                var login = new AccountLogin(SecretKey.TryParse(AccountServerFixture.SecretKeyText), password);
+                var accountRow = new AccountRow { AccountUuid = Uuid.CreateShort(), AccountType = "", AccountState = "", DeviceUuid = Uuid.CreateShort(), UserEmail = AccountServerFixture.Email, Server = Server.Url, EncLogin = login.Encrypt(The.AppLock.AppKey).ToBase64() };
+                accountRow.AccountBilling.Add(new AccountBillingRow { Status = "" });
+                db.Accounts.Add(accountRow);
+                db.SaveChanges();
+
+                Account = new WorkspaceAccount(new WorkspaceData());
+                Account.Refresh(accountRow, false);
+                var authorizeResult = await Account.AuthorizeAsync();
+                if (authorizeResult.IsSuccess)
+                {
+                    accountRow.AccountUuid = authorizeResult.AccountUuid;
+                    accountRow.UserUuid = authorizeResult.UserUuid;
+                    db.SaveChanges(false);
+                }
+                return authorizeResult;
             }
-            Assert.Equal(LookupStatus.Ok, lookup.Status);
-            var srp = new Srp(AccountServerFixture.Email, password, secretKey, lookup.UserAuthorization);
-            var userB = await Session.PostAuthAsync(OperationHistory, new JObject { ["sessionID"] = Session.SessionId, ["userA"] = srp.A.ToHex() });
-            var sessionKey = new SymmetricKey(Session.SessionId, "A256GCM", srp.GetKeyMaterial(Session.SessionId, userB));
-            Session.SessionKey = sessionKey;
-            Session.SessionMacKey = TalroNix.OnePassword.Cryptography.HmacSha256(sessionKey.KeyMaterial, "He never wears a Mac, in the pouring rain. Very strange.".ToBytesFromUtf8(), null);
-            return await Session.PostAuthVerifyAsync(OperationHistory, secretKey, new JObject { ["uuid"] = DeviceUuid });
         }
 
         [Fact]
         public async Task SignInWithRightPasswordAndSecretKeyReachesASession()
         {
-            // TeamSignInView stores a new account row before signing in, and the account's and
-            // user's uuids once signed in.
-            StartNewDatabase();
-            TeamSession.VerifyResponseRam verifyResponse;
-            using (var db = new Db("sign in"))
-            {
-                var accountRow = new AccountRow { AccountUuid = Uuid.CreateShort(), DeviceUuid = DeviceUuid, UserEmail = AccountServerFixture.Email, Server = Server.Url };
-                db.Accounts.Add(accountRow);
-                db.SaveChanges();
+            var authorizeResult = await SignInAsync(AccountServerFixture.Password);
 
-                verifyResponse = await SignInAsync(AccountServerFixture.Password);
-
-                Assert.NotNull(verifyResponse?.AccountUuid);
-                accountRow.AccountUuid = verifyResponse.AccountUuid;
-                accountRow.UserUuid = verifyResponse.UserUuid;
-                db.SaveChanges(false);
-            }
+            Assert.True(authorizeResult.IsSuccess);
             using (var db = new Db("reading the account"))
             {
-                Assert.Equal(verifyResponse.AccountUuid, db.Accounts.Single().AccountUuid);
+                Assert.Equal(authorizeResult.AccountUuid, db.Accounts.Single().AccountUuid);
             }
             var overview = await Session.GetAccountOverviewAsync(OperationHistory);
             Assert.NotNull(overview);
@@ -134,14 +126,14 @@ namespace Security.Tests
         [Fact]
         public async Task WrongPasswordIsRefused()
         {
-            Assert.Null(await SignInAsync("wrong password"));
+            Assert.True((await SignInAsync("wrong password")).IsVerifyFailed);
             Assert.Null(await Session.GetAccountOverviewAsync(OperationHistory));
         }
 
         [Fact]
         public async Task ItemPushedComesBackFromTheServer()
         {
-            Assert.NotNull(await SignInAsync(AccountServerFixture.Password));
+            Assert.True((await SignInAsync(AccountServerFixture.Password)).IsSuccess);
             var vaultUuid = Guid.NewGuid().ToString("N");
             var overview = new JObject { ["kid"] = "vaultkey", ["enc"] = "A256GCM", ["cty"] = "b5+jwk+json", ["iv"] = "AAAAAAAAAAAAAAAA", ["data"] = "b3ZlcnZpZXc" };
             var item = new JObject
@@ -170,12 +162,14 @@ namespace Security.Tests
         }
 
         [Fact]
-        public async Task RequestWithWrongMacIsRefusedAndReported()
+        public async Task RequestWithWrongMacIsRefusedReportedAndSignedInAgain()
         {
-            Assert.NotNull(await SignInAsync(AccountServerFixture.Password));
+            Assert.True((await SignInAsync(AccountServerFixture.Password)).IsSuccess);
             Session.SessionMacKey = new byte[32];
 
-            Assert.Null(await Session.GetAccountOverviewAsync(OperationHistory));
+            // The refused GET makes the account sign in again, with new session keys, and is
+            // sent once more.
+            Assert.NotNull(await Session.GetAccountOverviewAsync(OperationHistory));
             Assert.Contains("invalid MAC", OperationHistory.ToString());
         }
     }

@@ -22,6 +22,12 @@ namespace TalroNix.OnePassword
         public static TestHttpClientFactory HttpClientFactory { get; } = new TestHttpClientFactory();
         public static TestBanners Banners { get; } = new TestBanners();
 
+        // What WorkspaceAccount reads beyond its sign-in: the two-step prompts, the sign-out
+        // texts and the stored device secret (none here).
+        public static TestScreen Screen { get; } = new TestScreen();
+        public static TestStrings Strings { get; } = new TestStrings();
+        public static TestLocalUserSecrets LocalUserSecrets { get; } = new TestLocalUserSecrets();
+
         // What BrowserSession reads of the shell (tray icon, lock, browser list).
         public static TestTaskbarNotificationIcon TaskbarNotificationIcon { get; } = new TestTaskbarNotificationIcon();
         public static TestAppLock AppLock { get; } = new TestAppLock();
@@ -37,6 +43,9 @@ namespace TalroNix.OnePassword
         public System.Collections.Generic.IEnumerable<string> GetInstalledLanguages() => new string[0];
         public void RunOnUIThread(System.Action action) => action();
         public void CopyToClipboard(string text, int? restoreClipboardAfterSeconds = null) { }
+        public Task OpenUriAsync(string uri) => Task.CompletedTask;
+        public void ShowTeamSignIn(string server, string email, string secretKey) { }
+        public void ShowSettings(SettingsTabs tab) { }
     }
 
     sealed class TestConsole : IConsoleWriter
@@ -77,6 +86,12 @@ namespace TalroNix.OnePassword
         public System.Threading.Tasks.Task<FileRow> GetWatchtowerAsync() => System.Threading.Tasks.Task.FromResult(Watchtower);
         public void PostWatchtower(byte[] content, long updatedAt) => Watchtower = new FileRow { Content = content, UpdatedAt = updatedAt };
 
+        // What WorkspaceAccount's sign-out, sync and removal post (not run here).
+        public Task<bool> GetHasLocalChangesAsync(long accountId) => Task.FromResult(false);
+        public void PostRemoveAccount(long accountId) { }
+        public void PostAvatar(long accountId, string avatar, byte[] content, long updatedAt) { }
+        public Task<List<ItemUsageRow>> GetUsageRowsAsync(long accountId) => Task.FromResult(new List<ItemUsageRow>());
+
         // The imports' rows, stored as the database would.
         public readonly List<ItemRow> Rows = new List<ItemRow>();
 
@@ -100,25 +115,16 @@ namespace TalroNix.OnePassword
 
     sealed class TestBanners
     {
-        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0) => bannerId;
+        public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0, System.Func<Task> onClick = null) => bannerId;
     }
 
-    // What TeamSession and HttpConnection read of the workspace (WorkspaceAccount, App and the
-    // notifier need WPF): the account, which signs in again on a 401 (here it cannot), and the
-    // request counters.
-    sealed class WorkspaceAccount
-    {
-        public Task<bool> AutoAuthorizeAsync() => Task.FromResult(false);
-
-        // The imports look up categories and start a sync.
-        static readonly string[] CategoryUuids = { "001", "002", "003", "004", "005", "006" };
-        public WorkspaceCategory TryGetCategory(string categoryUuid) => CategoryUuids.Contains(categoryUuid) ? new WorkspaceCategory(categoryUuid) : null;
-        public void StartSync() { }
-    }
-
+    // The notifier that a signed-in account listens to (WPF); it is not started here.
     sealed class AccountNotificationsListener
     {
         public AccountNotificationsListener(WorkspaceAccount account) { }
+        public string NotifierUrl { get; set; }
+        public void Listen(OperationHistory operationHistory, bool isReconnect) { }
+        public void StopNotifier() { }
     }
 
     // Stand-in for the WPF App: offline, with the request counters that downloads bump.
@@ -126,6 +132,8 @@ namespace TalroNix.OnePassword
     {
         public static App Current { get; } = new App();
         public bool IsNetworkAvailable => false;
+        public System.Version Version => typeof(App).Assembly.GetName().Version;
+        public string VersionString => Version.ToString(3);
         public TestWorkspace Workspace { get; } = new TestWorkspace();
     }
 
@@ -154,6 +162,7 @@ namespace TalroNix.OnePassword
         public void SetBrowser(BrowserSession browser, string browserUrl, bool canAutoFill) { }
         public IEnumerable<ScreenItem> GetAllItems() => new ScreenItem[0];
         public ScreenItem TryGetItem(long itemId) => null;
+        public WorkspaceVault GetVault(long vaultId) => null;
     }
 
     sealed class TestTaskbarNotificationIcon
@@ -161,9 +170,14 @@ namespace TalroNix.OnePassword
         public bool NotifyRejectedConnection(int processId, bool showNotification) => false;
     }
 
+    // Unlocked, as AppLock is once its app key is known; the key encrypts the accounts' logins.
     sealed class TestAppLock
     {
-        public bool IsLocked => false;
+        public OpvKey AppKey { get; } = OpvKey.CreateFromBytes(Cryptography.GenerateRandom(64));
+        public bool IsLocked => AppKey == null;
+        public Task<OpvKey> TryUnlockAsync(string password) => Task.FromResult<OpvKey>(null);
+        public Task SetAppPasswordToAccountPasswordAsync(WorkspaceAccount account, string password) => Task.CompletedTask;
+        public void TryDeleteAppKeyAndStartOver() { }
     }
 
     sealed class TestBrowserManager
@@ -181,6 +195,49 @@ namespace TalroNix.OnePassword
     {
         public BrowserPairingWindow(string code, BrowserSession session, System.Action accept, System.Action refuse) { }
         public void Show() { }
+    }
+
+    sealed class SignOutWindow
+    {
+        public bool ShowModal(string title, string warning, string ok, string cancel) => false;
+    }
+
+    sealed class VerifyAuthDuo
+    {
+        public VerifyAuthDuo(System.Func<OperationHistory, TalroNix.Duo.Rest.DuoDevice, System.Threading.CancellationToken, Task<bool>> verify) { }
+    }
+
+    sealed class TestScreen
+    {
+        public Task<string> AskMfaTotpAsync(ScreenAccount screenAccount, int digits) => Task.FromResult<string>(null);
+        public Task<bool> AskMfaDuoAsync(TeamSession session, IEnumerable<TalroNix.Duo.Rest.DuoDevice> devices, OperationHistory operationHistory, VerifyAuthDuo verify) => Task.FromResult(false);
+    }
+
+    sealed class TestStrings
+    {
+        public JObject Strings { get; } = new JObject();
+    }
+
+    sealed class TestLocalUserSecrets
+    {
+        public string Read(string key) => null;
+        public void Write(string key, string value) { }
+    }
+
+    // The account's and its images' screen models (WPF).
+    sealed class ScreenAccount
+    {
+        public ScreenAccount(WorkspaceAccount account) { }
+        public IEnumerable<TestScreenVault> Vaults => new TestScreenVault[0];
+        public void RefreshAccountImage() { }
+        public void RefreshUserImage() { }
+    }
+
+    sealed class WorkspaceImage
+    {
+        public WorkspaceImage(bool requiresBorder = false) { }
+        public string Uuid { get; set; }
+        public byte[] Content { get; set; }
     }
 
     sealed class SaveLoginWindow
@@ -203,18 +260,28 @@ namespace TalroNix.OnePassword
     static class Program { }
 
     // The vault, category and item that the import and export classes read (the program's own need WPF).
+    // The vault's account is the program's local account, with its categories.
     sealed class WorkspaceVault
     {
-        public WorkspaceVault(long vaultId, SymmetricKey vaultKey) { VaultId = vaultId; VaultKey = vaultKey; }
-        public WorkspaceAccount WorkspaceAccount { get; } = new WorkspaceAccount();
+        public WorkspaceVault(long vaultId, SymmetricKey vaultKey) { VaultId = vaultId; VaultKey = vaultKey; WorkspaceAccount.Refresh(new AccountRow { AccountType = "L" }, false); }
+        public WorkspaceVault(WorkspaceAccount account) { }
+        public WorkspaceAccount WorkspaceAccount { get; } = new WorkspaceAccount(new WorkspaceData());
         public long VaultId { get; }
         public SymmetricKey VaultKey { get; }
+        public WorkspaceImage VaultImage => null;
+        public int SortRank => 0;
+        public string Title => null;
+        public void Refresh(VaultRow vaultRow, bool isMultipleAccounts) { }
     }
 
     sealed class WorkspaceCategory
     {
         public WorkspaceCategory(string categoryUuid) { CategoryUuid = categoryUuid; }
-        public string CategoryUuid { get; }
+        public WorkspaceCategory(WorkspaceAccount account, string categoryUuid) { CategoryUuid = categoryUuid; }
+        public string CategoryUuid { get; private set; }
+        public long CategoryId { get; private set; }
+        public string SingularName { get; private set; }
+        public void Refresh(CategoryRow categoryRow) { CategoryId = categoryRow.Id; CategoryUuid = categoryRow.Uuid; SingularName = categoryRow.SingularName; }
         public string Subtitle => null;
         public string LocalizeSectionTitle(string sectionName) => "";
         public string LocalizeFieldTitle(string fieldName) => "";

@@ -6,7 +6,20 @@ using System.Threading.Tasks;
 
 namespace System.Windows.Threading
 {
-    enum DispatcherPriority { Background, Normal }
+    enum DispatcherPriority { Background, Normal, ApplicationIdle }
+}
+
+// WorkspaceAccount names the WPF controls and input, and the app's dispatcher.
+namespace System.Windows.Controls { }
+namespace System.Windows.Input { }
+
+namespace System.Windows
+{
+    sealed class Application
+    {
+        public static Application Current { get; } = new Application();
+        public TalroNix.OnePassword.TestDispatcher Dispatcher { get; } = new TalroNix.OnePassword.TestDispatcher();
+    }
 }
 
 namespace TalroNix.OnePassword
@@ -23,7 +36,7 @@ namespace TalroNix.OnePassword
     {
         readonly TaskFactory Queue = new TaskFactory(new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler);
         public TestOperation<T> InvokeAsync<T>(Func<T> callback, DispatcherPriority priority = DispatcherPriority.Normal) => new TestOperation<T> { Task = Queue.StartNew(callback) };
-        public void InvokeAsync(Action callback) => Queue.StartNew(callback);
+        public Task InvokeAsync(Action callback, DispatcherPriority priority = DispatcherPriority.Normal) => Queue.StartNew(callback);
     }
 
     sealed class TestOperation<T>

@@ -12,6 +12,18 @@ namespace TalroNix.OnePassword
         public TestWindow Maxi2 { get; } = new TestWindow();
         public TestWindow Mini2 { get; } = new TestWindow();
         public Task RefreshScreenAsync() => Task.CompletedTask;
+
+        // What WorkspaceAccount reads: the database, the sign-in counters and the accounts. The
+        // background work (a sync, an avatar) and the refresh from the database are not run here.
+        public Database Database { get; } = new Database();
+        public TestCounter AuthSucceeded { get; } = new TestCounter();
+        public TestCounter AuthFailed { get; } = new TestCounter();
+        public TestCounter AuthTime { get; } = new TestCounter();
+        public List<WorkspaceAccount> Accounts { get; } = new List<WorkspaceAccount>();
+        public WorkspaceData Screen => this;
+        public ScreenItem TryGetItem(long itemId) => null;
+        public void RunSlow(System.Func<Task> work) { }
+        public void ScheduleRefreshFromDatabase(string reason) { }
     }
 
     sealed class TestWindow
@@ -21,5 +33,8 @@ namespace TalroNix.OnePassword
         public VersionedList<object> DisplayList { get; } = new VersionedList<object>();
         public void Refresh() => DisplayList.ReplaceWhenDifferent(WorkspaceData.CreateDisplayList(Items, SortBy.Title, null, ItemFilter, null, DisplayList));
         public void RefreshItemList() => Refresh();
+        public bool MustRefreshDetails;
+        public TestWindow ItemList => this;
+        public string CategoryFilter;
     }
 }
