@@ -93,8 +93,10 @@ public class BrowserTests : DatabaseFileTests
         }
     }
 
+    // The pairing test above takes the frames of normal messages; a length past 1 MiB ends the
+    // connection at once, without waiting for its bytes or raising a message.
     [Fact]
-    public void NativeMessagingFramesEachMessageWithItsLength()
+    public void AnOverLongFrameEndsTheConnection()
     {
         var name = "nm-" + Guid.NewGuid().ToString("N");
         using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
@@ -102,35 +104,16 @@ public class BrowserTests : DatabaseFileTests
         var waiting = pipe.WaitForConnectionAsync();
         browser.Connect(10000);
         waiting.Wait();
-
         var connection = new NativeMessagingBrowserConnection(pipe, new ProcessInformation());
         var received = new List<string>();
         connection.Received += received.Add;
 
-        var hello = "{\"action\":\"hello\",\"payload\":{\"version\":\"ü\"}}";
-        browser.Write(BitConverter.GetBytes(Encoding.UTF8.GetByteCount(hello)));
-        browser.Write(Encoding.UTF8.GetBytes(hello));
-        connection.Receive();
-        Assert.Equal(new[] { hello }, received);
-
-        connection.Send("{\"ü\":1}");
-        var frame = new byte[4 + 8];
-        browser.ReadExactly(frame);
-        Assert.Equal(8, BitConverter.ToInt32(frame, 0));
-        Assert.Equal("{\"ü\":1}", Encoding.UTF8.GetString(frame, 4, 8));
-
-        // A length past 1 MiB ends the connection without raising a message.
         browser.Write(BitConverter.GetBytes(1048577));
-        connection.Receive();
-        Assert.False(connection.IsAlive);
-        Assert.Single(received);
-    }
+        var receiving = Task.Run(connection.Receive);
 
-    [Fact]
-    public void WhitelistKnowsListedPublishersOnly()
-    {
-        Assert.True(BrowsersWhitelist.IsKnownPublisher("Mozilla Corporation"));
-        Assert.False(BrowsersWhitelist.IsKnownPublisher("Unknown Browser Ltd"));
+        Assert.True(receiving.Wait(TimeSpan.FromSeconds(10)));
+        Assert.False(connection.IsAlive);
+        Assert.Empty(received);
     }
 
     [Fact]

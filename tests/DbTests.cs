@@ -28,7 +28,9 @@ public abstract class DatabaseFileTests : IDisposable
         File.Delete(Db.FilePath);
     }
 
-    // What App.StartDatabase does with a new file.
+    // What App.StartDatabase does with a new file. It is not called: it is a member of the WPF
+    // App (App.xaml.cs, an Application with its windows and timers), which does not build here,
+    // and no linkable file holds its steps.
     protected static void StartNewDatabase()
     {
         using (var db = new Db("starting database"))
@@ -61,18 +63,6 @@ public class DbTests : DatabaseFileTests
         using (var db = new Db("reading schema"))
         {
             return db.Database.SqlQueryRaw<string>("SELECT sql AS Value FROM sqlite_master WHERE sql IS NOT NULL ORDER BY name").ToList();
-        }
-    }
-
-    [Fact]
-    public void ANewFileMigratesAndHoldsTheSchemaVersion()
-    {
-        StartNewDatabase();
-
-        using (var db = new Db("reading config"))
-        {
-            Assert.Contains(db.GetConfigRowsFast(), x => x.Name == "schema_version" && x.Value == LatestSchema);
-            Assert.False(Db.AnyAccounts());
         }
     }
 

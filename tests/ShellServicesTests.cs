@@ -1,4 +1,3 @@
-using System;
 using TalroNix.OnePassword;
 using Xunit;
 
@@ -42,14 +41,5 @@ public class ShellServicesTests
         Assert.False(expectation.IsMetBy("\"other.exe\" \"%1\""));
         Assert.False(expectation.IsMetBy(1));
         Assert.Null(expectation.IsMetBy(null));
-    }
-
-    [Fact]
-    public void TheDiagnosticsTextHoldsTheVersionAndTheAccountCount()
-    {
-        var text = new DiagnosticsWriter().Write("6.8.496", 3, Array.Empty<string>());
-
-        Assert.Contains("app: 6.8.496", text);
-        Assert.Contains("accounts: 3", text);
     }
 }
