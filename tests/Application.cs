@@ -1,6 +1,6 @@
 // Test stand-ins for what AppUpdater reads of WPF and of the program's windows (they need WPF):
-// WPF's Application with no windows open and a dispatcher that runs at once, the main window's
-// flyout and the settings view that the update page is looked for in, and the log folder of
+// WPF's Application with no windows open and the app's dispatcher (tests/ThreadOnDispatcher.cs),
+// the main window's flyout and the settings view that the update page is looked for in, and the log folder of
 // ConsoleThread (a dispatcher thread).
 using System.Collections;
 
@@ -10,8 +10,7 @@ namespace System.Windows
     {
         public static Application Current { get; } = new Application();
         public IEnumerable Windows => new object[0];
-        public Application Dispatcher => this;
-        public void BeginInvoke(Action action) => action();
+        public TalroNix.OnePassword.TestDispatcher Dispatcher { get; } = new TalroNix.OnePassword.TestDispatcher();
     }
 }
 

@@ -23,6 +23,12 @@ namespace TalroNix.OnePassword
         public static TestBanners Banners { get; } = new TestBanners();
         public static HockeyClientHelper HockeyClientHelper { get; } = new HockeyClientHelper();
 
+        // What WorkspaceAccount reads beyond its sign-in: the two-step prompts, the sign-out
+        // texts and the stored device secret (none here).
+        public static TestScreen Screen { get; } = new TestScreen();
+        public static TestStrings Strings { get; } = new TestStrings();
+        public static TestLocalUserSecrets LocalUserSecrets { get; } = new TestLocalUserSecrets();
+
         // What BrowserSession reads of the shell (tray icon, lock, browser list).
         public static TestTaskbarNotificationIcon TaskbarNotificationIcon { get; } = new TestTaskbarNotificationIcon();
         public static TestAppLock AppLock { get; } = new TestAppLock();
@@ -46,6 +52,7 @@ namespace TalroNix.OnePassword
         public string OpenedUri;
         public Task OpenUriAsync(string uri) { OpenedUri = uri; return Task.CompletedTask; }
         public void OpenMaxi(MaxiContext maxiContext = null) { }
+        public void ShowTeamSignIn(string server, string email, string secretKey) { }
     }
 
     sealed class TestConsole : IConsoleWriter
@@ -94,6 +101,12 @@ namespace TalroNix.OnePassword
         public System.Threading.Tasks.Task<FileRow> GetWatchtowerAsync() => System.Threading.Tasks.Task.FromResult(Watchtower);
         public void PostWatchtower(byte[] content, long updatedAt) => Watchtower = new FileRow { Content = content, UpdatedAt = updatedAt };
 
+        // What WorkspaceAccount's sign-out, sync and removal post (not run here).
+        public Task<bool> GetHasLocalChangesAsync(long accountId) => Task.FromResult(false);
+        public void PostRemoveAccount(long accountId) { }
+        public void PostAvatar(long accountId, string avatar, byte[] content, long updatedAt) { }
+        public Task<List<ItemUsageRow>> GetUsageRowsAsync(long accountId) => Task.FromResult(new List<ItemUsageRow>());
+
         // The imports' rows, stored as the database would.
         public readonly List<ItemRow> Rows = new List<ItemRow>();
 
@@ -129,43 +142,18 @@ namespace TalroNix.OnePassword
         public int Post(string content, BannerStyle bannerStyle = BannerStyle.Information, int bannerId = 0, System.Func<Task> action = null) => bannerId;
     }
 
-    // What TeamSession and HttpConnection read of the workspace (WorkspaceAccount, App and the
-    // notifier need WPF): the account, which signs in again on a 401 (here it cannot), and the
-    // request counters.
-    sealed class WorkspaceAccount
-    {
-        public Task<bool> AutoAuthorizeAsync() => Task.FromResult(false);
-
-        // The imports look up categories and start a sync.
-        static readonly string[] CategoryUuids = { "001", "002", "003", "004", "005", "006" };
-        public WorkspaceCategory TryGetCategory(string categoryUuid) => CategoryUuids.Contains(categoryUuid) ? new WorkspaceCategory(categoryUuid) : null;
-        public void StartSync() { }
-
-        // What a vault reads of its account (WorkspaceVault.Refresh): the keys of a signed-in
-        // account (null for the local one), its vaults, and its categories.
-        public long AccountId { get; set; }
-        public AccountEncryption AccountEncryption { get; set; }
-        public bool IsFrozen => false;
-        public string AccountState => "A";
-        public string Title => "Account";
-        public List<WorkspaceVault> Vaults { get; } = new List<WorkspaceVault>();
-        public WorkspaceCategory GetCategory(string categoryUuid) => new WorkspaceCategory(categoryUuid);
-        public WorkspaceImage GetAvatarWorkspaceImage(string avatar, System.Action refresh) => null;
-        public Database Database => null;
-        public WorkspaceData WorkspaceData => null;
-    }
-
-    // A picture of the workspace (screen.cs draws it with WPF).
-    sealed class WorkspaceImage { }
-
     sealed class TestIndexerThread
     {
         public void Require() { }
     }
 
+    // The notifier that a signed-in account listens to (WPF); it is not started here.
     sealed class AccountNotificationsListener
     {
         public AccountNotificationsListener(WorkspaceAccount account) { }
+        public string NotifierUrl { get; set; }
+        public void Listen(OperationHistory operationHistory, bool isReconnect) { }
+        public void StopNotifier() { }
     }
 
     // Stand-in for the WPF App: offline unless a test says otherwise, with the request counters
@@ -174,7 +162,8 @@ namespace TalroNix.OnePassword
     {
         public static App Current { get; } = new App();
         public bool IsNetworkAvailable { get; set; }
-        public string VersionString => "test";
+        public System.Version Version => typeof(App).Assembly.GetName().Version;
+        public string VersionString => Version.ToString(3);
         public void Shutdown() { }
         public TestWorkspace Workspace { get; } = new TestWorkspace();
     }
@@ -207,6 +196,7 @@ namespace TalroNix.OnePassword
         public void SetBrowser(BrowserSession browser, string browserUrl, bool canAutoFill) { }
         public IEnumerable<ScreenItem> GetAllItems() => new ScreenItem[0];
         public ScreenItem TryGetItem(long itemId) => null;
+        public WorkspaceVault GetVault(long vaultId) => null;
     }
 
     sealed class TestTaskbarNotificationIcon
@@ -214,12 +204,15 @@ namespace TalroNix.OnePassword
         public bool NotifyRejectedConnection(int processId, bool showNotification) => false;
     }
 
-    // Unlocked, with a key made as on the first start (AppLock.SetupProvisionalKeyIfMust).
+    // Unlocked, as AppLock is once its app key is known, with a key made as on the first start
+    // (AppLock.SetupProvisionalKeyIfMust); the key encrypts the accounts' logins.
     sealed class TestAppLock
     {
-        public bool IsLocked => false;
-        public event System.Action Locked;
         public OpvKey AppKey { get; } = OpvKey.CreateFromBytes(OpvKey.CreateApplicationKeyData());
+        public bool IsLocked => AppKey == null;
+        public event System.Action Locked;
+        public Task<OpvKey> TryUnlockAsync(string password) => Task.FromResult<OpvKey>(null);
+        public Task SetAppPasswordToAccountPasswordAsync(WorkspaceAccount account, string password) => Task.CompletedTask;
         public void TryDeleteAppKeyAndStartOver() { }
     }
 
@@ -238,6 +231,49 @@ namespace TalroNix.OnePassword
     {
         public BrowserPairingWindow(string code, BrowserSession session, System.Action accept, System.Action refuse) { }
         public void Show() { }
+    }
+
+    sealed class SignOutWindow
+    {
+        public bool ShowModal(string title, string warning, string ok, string cancel) => false;
+    }
+
+    sealed class VerifyAuthDuo
+    {
+        public VerifyAuthDuo(System.Func<OperationHistory, TalroNix.Duo.Rest.DuoDevice, System.Threading.CancellationToken, Task<bool>> verify) { }
+    }
+
+    sealed class TestScreen
+    {
+        public Task<string> AskMfaTotpAsync(ScreenAccount screenAccount, int digits) => Task.FromResult<string>(null);
+        public Task<bool> AskMfaDuoAsync(TeamSession session, IEnumerable<TalroNix.Duo.Rest.DuoDevice> devices, OperationHistory operationHistory, VerifyAuthDuo verify) => Task.FromResult(false);
+    }
+
+    sealed class TestStrings
+    {
+        public JObject Strings { get; } = new JObject();
+    }
+
+    sealed class TestLocalUserSecrets
+    {
+        public string Read(string key) => null;
+        public void Write(string key, string value) { }
+    }
+
+    // The account's and its images' screen models (WPF).
+    sealed class ScreenAccount
+    {
+        public ScreenAccount(WorkspaceAccount account) { }
+        public IEnumerable<ScreenVault> Vaults => new ScreenVault[0];
+        public void RefreshAccountImage() { }
+        public void RefreshUserImage() { }
+    }
+
+    sealed class WorkspaceImage
+    {
+        public WorkspaceImage(bool requiresBorder = false) { }
+        public string Uuid { get; set; }
+        public byte[] Content { get; set; }
     }
 
     sealed class SaveLoginWindow
@@ -263,7 +299,11 @@ namespace TalroNix.OnePassword
     sealed class WorkspaceCategory
     {
         public WorkspaceCategory(string categoryUuid) { CategoryUuid = categoryUuid; }
-        public string CategoryUuid { get; }
+        public WorkspaceCategory(WorkspaceAccount account, string categoryUuid) { CategoryUuid = categoryUuid; }
+        public string CategoryUuid { get; private set; }
+        public long CategoryId { get; private set; }
+        public string SingularName { get; private set; }
+        public void Refresh(CategoryRow categoryRow) { CategoryId = categoryRow.Id; CategoryUuid = categoryRow.Uuid; SingularName = categoryRow.SingularName; }
         public string Subtitle => null;
         public string LocalizeSectionTitle(string sectionName) => "";
         public string LocalizeFieldTitle(string fieldName) => "";

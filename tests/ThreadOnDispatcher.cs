@@ -6,8 +6,12 @@ using System.Threading.Tasks;
 
 namespace System.Windows.Threading
 {
-    enum DispatcherPriority { Background, Normal }
+    enum DispatcherPriority { Background, Normal, ApplicationIdle }
 }
+
+// WorkspaceAccount names the WPF controls and input, and the app's dispatcher (tests/Application.cs).
+namespace System.Windows.Controls { }
+namespace System.Windows.Input { }
 
 namespace TalroNix.OnePassword
 {
@@ -23,7 +27,8 @@ namespace TalroNix.OnePassword
     {
         readonly TaskFactory Queue = new TaskFactory(new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler);
         public TestOperation<T> InvokeAsync<T>(Func<T> callback, DispatcherPriority priority = DispatcherPriority.Normal) => new TestOperation<T> { Task = Queue.StartNew(callback) };
-        public void InvokeAsync(Action callback) => Queue.StartNew(callback);
+        public Task InvokeAsync(Action callback, DispatcherPriority priority = DispatcherPriority.Normal) => Queue.StartNew(callback);
+        public Task BeginInvoke(Action callback) => Queue.StartNew(callback);
     }
 
     sealed class TestOperation<T>

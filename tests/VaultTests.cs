@@ -8,9 +8,6 @@ using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword;
 using Xunit;
 
-/// <summary>
-/// Vaults as the workspace opens them from their rows (WorkspaceAccount.RefreshVaults).
-/// </summary>
 static class TestVaults
 {
     // A local vault's rows as WorkspaceData.CreateLocalVaultAsync stores them: the vault key under
@@ -22,12 +19,14 @@ static class TestVaults
         return vaultRow;
     }
 
-    public static WorkspaceVault Open(WorkspaceAccount account, VaultRow vaultRow)
+    // A local account's vault, opened as WorkspaceAccount.Refresh opens its rows.
+    public static WorkspaceVault OpenLocal(VaultRow vaultRow)
     {
-        var vault = new WorkspaceVault(account);
-        vault.Refresh(vaultRow, true);
-        account.Vaults.Add(vault);
-        return vault;
+        var accountRow = new AccountRow { Id = vaultRow.AccountId, AccountType = "L" };
+        accountRow.Vaults.Add(vaultRow);
+        var account = new WorkspaceAccount(new WorkspaceData());
+        account.Refresh(accountRow, false);
+        return account.Vaults.Single();
     }
 }
 
@@ -46,9 +45,9 @@ public class VaultTests : DatabaseFileTests
         Details = vaultKey.Encrypt(new JObject { ["password"] = title + " password" }).ToString(Formatting.None).ToBytesFromUtf8(),
     };
 
-    // A signed-in account's keyset as the server keeps it: an RSA key under a key that the
-    // password's derived key ("mp") wraps.
-    static KeysetRow NewKeyset()
+    // A signed-in account's keyset as the server keeps it: an RSA key under a key that the key
+    // derived from the password and the secret key ("mp") wraps.
+    static KeysetRow NewKeyset(SecretKey secretKey)
     {
         using var rsa = RSA.Create(2048);
         var p = rsa.ExportParameters(true);
@@ -56,7 +55,7 @@ public class VaultTests : DatabaseFileTests
             ["p"] = p.P.ToBase64UrlEncoded(), ["q"] = p.Q.ToBase64UrlEncoded(), ["dp"] = p.DP.ToBase64UrlEncoded(), ["dq"] = p.DQ.ToBase64UrlEncoded(), ["qi"] = p.InverseQ.ToBase64UrlEncoded() };
         var symmetricKey = new SymmetricKey("keyset key", "A256GCM", Cryptography.GenerateRandom(32));
         var derivation = Jwe.CreateJson("PBES2g-HS256", "A256GCM", "mp", "b5+jwk+json", null, null, 1000, Cryptography.GenerateRandom(16));
-        var wrapped = SymmetricKey.Create(new Jwe(derivation), Email, Password, null).Encrypt(symmetricKey.ToJson());
+        var wrapped = SymmetricKey.Create(new Jwe(derivation), Email, Password, secretKey).Encrypt(symmetricKey.ToJson());
         wrapped.Merge(derivation);
         return new KeysetRow { Uuid = "keyset", EncSymKey = wrapped.ToString(Formatting.None), EncPriKey = symmetricKey.Encrypt(privateKey).ToString(Formatting.None) };
     }
@@ -69,19 +68,19 @@ public class VaultTests : DatabaseFileTests
     public async Task MovedItemIsStoredUnderTheTargetVaultKeyAndTrashedWhereItWas()
     {
         StartNewDatabase();
-        var keyset = NewKeyset();
+        var secretKey = SecretKey.TryParse(Security.Tests.AccountServerFixture.SecretKeyText);
+        var keyset = NewKeyset(secretKey);
         var teamKey = NewKey();
         var targetKey = NewKey();
         var localKey = NewKey();
         var teamItem = NewItem(teamKey, "Team login");
         var localItem = NewItem(localKey, "Local login");
-        // The keys as signing in loads them (WorkspaceAccount.Refresh).
         var accountEncryption = new AccountEncryption();
-        accountEncryption.Load(new[] { keyset }, Email, Password, null);
+        accountEncryption.Load(new[] { keyset }, Email, Password, secretKey);
         var localAccountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
         using (var db = new Db("filling"))
         {
-            var teamAccount = new AccountRow { AccountUuid = Uuid.CreateShort(), UserEmail = Email, Server = "https://example.com" };
+            var teamAccount = new AccountRow { AccountUuid = Uuid.CreateShort(), UserEmail = Email, Server = "https://example.com", EncLogin = new AccountLogin(secretKey, Password).Encrypt(The.AppLock.AppKey).ToBase64() };
             teamAccount.Keysets.Add(keyset);
             var teamVault = new VaultRow { Uuid = Uuid.CreateShort(), Type = "E", EncAttrs = teamKey.Encrypt(new JObject { ["name"] = "Team" }).ToString(Formatting.None) };
             // Read, update, create, trash, view history, send and reveal.
@@ -98,8 +97,9 @@ public class VaultTests : DatabaseFileTests
         App.Current.Workspace.Accounts.Clear();
         foreach (var accountRow in new Database().GetAccountsCategoriesAndVaults())
         {
-            var account = new WorkspaceAccount { AccountId = accountRow.Id, AccountEncryption = accountRow.Keysets.Any() ? accountEncryption : null };
-            accountRow.Vaults.ToList().ForEach(vaultRow => TestVaults.Open(account, vaultRow));
+            // The keys, vaults and their permissions as signing in loads them.
+            var account = new WorkspaceAccount(new WorkspaceData());
+            account.Refresh(accountRow, true);
             App.Current.Workspace.Accounts.Add(account);
         }
         var target = App.Current.Workspace.Accounts.SelectMany(x => x.Vaults).Single(x => x.VaultKey.Id == targetKey.Id);
@@ -129,7 +129,7 @@ public class VaultTests : DatabaseFileTests
         var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
         var vaultRow = TestVaults.LocalVaultRow(accountId, NewKey());
         new Database().SendNewVault("creating local vault", vaultRow);
-        var vault = TestVaults.Open(new WorkspaceAccount { AccountId = accountId }, vaultRow);
+        var vault = TestVaults.OpenLocal(vaultRow);
         var item = new WorkspaceItem(vault, new WorkspaceCategory("006"), "document");
         var model = new ItemEditModel(new ScreenItem(item, vault.ScreenVault), new ImDecryptedItem(new JObject(), new JObject()));
         var part = new DocumentPart(model.DetailsJson, model.DocumentUploadModel);

@@ -14,6 +14,18 @@ namespace TalroNix.OnePassword
         // The screen's copy of the workspace's items, which the program makes on WPF's dispatcher.
         public System.Action ScreenCopy = () => { };
         public Task RefreshScreenAsync() { ScreenCopy(); return Task.CompletedTask; }
+
+        // What WorkspaceAccount reads: the database, the sign-in counters and the accounts. The
+        // background work (a sync, an avatar) and the refresh from the database are not run here.
+        public Database Database { get; } = new Database();
+        public TestCounter AuthSucceeded { get; } = new TestCounter();
+        public TestCounter AuthFailed { get; } = new TestCounter();
+        public TestCounter AuthTime { get; } = new TestCounter();
+        public List<WorkspaceAccount> Accounts { get; } = new List<WorkspaceAccount>();
+        public WorkspaceData Screen => this;
+        public ScreenItem TryGetItem(long itemId) => null;
+        public void RunSlow(System.Func<Task> work) { }
+        public void ScheduleRefreshFromDatabase(string reason) { }
     }
 
     sealed class TestWindow
@@ -27,5 +39,7 @@ namespace TalroNix.OnePassword
         // Where a vault's new item opens for editing.
         public object Details { get; set; }
         public void SaveUnfinishedEdit() { }
+        public bool MustRefreshDetails;
+        public TestWindow ItemList => this;
     }
 }
