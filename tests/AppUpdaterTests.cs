@@ -1,8 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Microsoft.HockeyApp;
 using TalroNix.OnePassword;
@@ -21,24 +18,13 @@ public class AppUpdaterTests
     [Fact]
     public async Task ANewerListedVersionIsOfferedAndNoneWhenNoneIsNewer()
     {
-        // The stand-in update service (stubs/UpdateService) on a free loopback port, listing two
-        // versions, and the address that the update client reads.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        // The stand-in update service (stubs/UpdateService), listing two versions, and the
+        // address that the update client reads.
         var installer = Path.GetTempFileName();
-        var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
-        var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "UpdateService", "bin", configuration, "net10.0", "UpdateService.dll"), port.ToString(), installer, "6.8.495", "6.8.497" })
-            startInfo.ArgumentList.Add(argument);
-        using (var service = Process.Start(startInfo))
+        using (var service = Security.Tests.StubServer.Start("UpdateService", out var url, installer, "6.8.495", "6.8.497"))
         {
             try
             {
-                // The service writes its URL once it listens.
-                var url = service.StandardOutput.ReadLine()?.Substring("listening on ".Length);
-                _ = Task.Run(() => service.StandardOutput.ReadToEnd());
                 Environment.SetEnvironmentVariable("UPDATE_SERVICE_URL", url);
                 App.Current.IsNetworkAvailable = true;
 

@@ -1,7 +1,7 @@
 // Test stand-ins for what AppUpdater reads of WPF and of the program's windows (they need WPF):
 // WPF's Application with no windows open and the app's dispatcher (tests/ThreadOnDispatcher.cs),
-// the main window's flyout and the settings view that the update page is looked for in, and the log folder of
-// ConsoleThread (a dispatcher thread).
+// the main window's flyout and the settings view that the update page is looked for in, and the
+// log folder of ConsoleThread (a dispatcher thread).
 using System.Collections;
 
 namespace System.Windows

@@ -12,8 +12,50 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// Starts the stand-in account server (stubs/AccountServer) on a free loopback port for one
-    /// account.
+    /// Starts a stand-in server of stubs/ on a free loopback port and reads the URL that it writes
+    /// once it listens.
+    /// </summary>
+    static class StubServer
+    {
+        public static Process Start(string name, out string url, params string[] arguments)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var argument in new[] { Find(name), port.ToString() }.Concat(arguments))
+            {
+                startInfo.ArgumentList.Add(argument);
+            }
+            var process = Process.Start(startInfo);
+            var line = process.StandardOutput.ReadLine();
+            if (line?.StartsWith("listening on ") != true)
+            {
+                process.Kill();
+                throw new InvalidOperationException($"{name} did not start: {line}");
+            }
+            url = line.Substring("listening on ".Length);
+            // The rest of its log is read away, so that the server never waits on a full pipe.
+            _ = Task.Run(() => process.StandardOutput.ReadToEnd());
+            return process;
+        }
+
+        static string Find(string name)
+        {
+            var directory = new DirectoryInfo(AppContext.BaseDirectory);
+            while (directory != null && !Directory.Exists(Path.Combine(directory.FullName, "stubs", name)))
+            {
+                directory = directory.Parent;
+            }
+            // The tests run from tests/bin/{configuration}/net10.0, and the servers are built alike.
+            var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
+            return Path.Combine(directory.FullName, "stubs", name, "bin", configuration, "net10.0", name + ".dll");
+        }
+    }
+
+    /// <summary>
+    /// Starts the stand-in account server (stubs/AccountServer) for one account.
     /// </summary>
     public sealed class AccountServerFixture : IDisposable
     {
@@ -26,38 +68,8 @@ namespace Security.Tests
 
         public AccountServerFixture()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (var argument in new[] { FindServer(), port.ToString(), Email, Password, SecretKeyText })
-            {
-                startInfo.ArgumentList.Add(argument);
-            }
-            Process = Process.Start(startInfo);
-            // The server writes its URL once it listens.
-            var line = Process.StandardOutput.ReadLine();
-            if (line?.StartsWith("listening on ") != true)
-            {
-                Process.Kill();
-                throw new InvalidOperationException($"The account server did not start: {line}");
-            }
-            Url = line.Substring("listening on ".Length);
-            // The rest of its log is read away, so that the server never waits on a full pipe.
-            _ = Task.Run(() => Process.StandardOutput.ReadToEnd());
-        }
-
-        static string FindServer()
-        {
-            var directory = new DirectoryInfo(AppContext.BaseDirectory);
-            while (directory != null && !Directory.Exists(Path.Combine(directory.FullName, "stubs", "AccountServer")))
-            {
-                directory = directory.Parent;
-            }
-            // The tests run from tests/bin/{configuration}/net10.0, and the server is built alike.
-            var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
-            return Path.Combine(directory.FullName, "stubs", "AccountServer", "bin", configuration, "net10.0", "AccountServer.dll");
+            Process = StubServer.Start("AccountServer", out var url, Email, Password, SecretKeyText);
+            Url = url;
         }
 
         public void Dispose()
