@@ -45,7 +45,7 @@ namespace TalroNix.OnePassword.AccountServer
             public string Id;
             public bool IsKnownUser;
             public bool IsVerified;
-            public byte[] Key;
+            public SymmetricKey Key;
             public byte[] MacKey;
             public readonly HashSet<int> RequestIds = new HashSet<int>();
         }
@@ -273,8 +273,8 @@ namespace TalroNix.OnePassword.AccountServer
             var userB = ((k * Verifier + BigInteger.ModPow(group.g, b, group.N)) % group.N).ToHex();
             var u = Cryptography.Sha256((userA + userB).ToBytesFromUtf8()).ToPositiveBigInteger();
             var shared = BigInteger.ModPow(a * BigInteger.ModPow(Verifier, u, group.N) % group.N, b, group.N);
-            session.Key = Cryptography.Sha256(shared.ToHex().ToBytesFromUtf8());
-            session.MacKey = Cryptography.HmacSha256(session.Key, MacLabel.ToBytesFromUtf8());
+            session.Key = new SymmetricKey(session.Id, "A256GCM", Cryptography.Sha256(shared.ToHex().ToBytesFromUtf8()));
+            session.MacKey = Cryptography.HmacSha256(session.Key.KeyMaterial, MacLabel.ToBytesFromUtf8());
             return Plain(new JObject { ["userB"] = userB });
         }
 
@@ -507,26 +507,16 @@ namespace TalroNix.OnePassword.AccountServer
         /// <summary>
         /// The answer as a JWE of the session key, whose key id is the session id.
         /// </summary>
-        static (int, byte[]) Secure(Session session, JObject json)
-        {
-            var nonce = Cryptography.GenerateRandom(12);
-            var data = new AuthenticatedAes(session.Key).EncryptAndAuthenticate(json.ToString(Formatting.None).ToBytesFromUtf8(), nonce);
-            return (200, Jwe.CreateJson(null, "A256GCM", session.Id, "b5+jwk+json", nonce, data, 0, null).ToString(Formatting.None).ToBytesFromUtf8());
-        }
+        static (int, byte[]) Secure(Session session, JObject json) => (200, session.Key.Encrypt(json).ToString(Formatting.None).ToBytesFromUtf8());
 
         /// <summary>
         /// The payload of a JWE of the session key, or null when it does not decrypt.
         /// </summary>
         static JToken Decrypt(Session session, byte[] body)
         {
-            var jwe = new Jwe(body);
-            if (jwe.Kid != session.Id || jwe.Enc != "A256GCM" || jwe.Iv?.Length != 12 || !(jwe.Data?.Length > 16))
-            {
-                return null;
-            }
             try
             {
-                var plain = new AuthenticatedAes(session.Key).DecryptAndAuthenticate(jwe.Data.GetRange(0, jwe.Data.Length - 16), jwe.Iv, jwe.Data.GetRange(jwe.Data.Length - 16, 16));
+                var plain = session.Key.DecryptToBytes(new Jwe(body));
                 return plain == null ? null : JToken.Parse(plain.ToStringFromUtf8());
             }
             catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException || ex is JsonException)
