@@ -44,14 +44,7 @@ public abstract class DatabaseFileTests : IDisposable
 [Collection("database file")]
 public class DbTests : DatabaseFileTests
 {
-    // The rows WorkspaceData.CreateLocalVaultAsync stores (its keys need the unlocked app).
-    static async Task<long> CreateLocalVaultAsync()
-    {
-        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
-        var vaultRow = new VaultRow { AccountId = accountId, Uuid = Uuid.CreateShort(), Type = "L", EncAttrs = "{}" };
-        vaultRow.VaultAccess.Add(new VaultAccessRow { AccountId = accountId, EncVaultKey = "{}" });
-        return new Database().SendNewVault("creating local vault", vaultRow);
-    }
+    static async Task<long> CreateLocalVaultAsync() => (await TestVaults.CreateLocalVaultAsync(new SymmetricKey("vault", "A256GCM", new byte[32]))).Id;
 
     static List<ItemRow> ReadItems()
     {

@@ -19,6 +19,15 @@ static class TestVaults
         return vaultRow;
     }
 
+    // A new local vault of the program's local account, stored as WorkspaceData.CreateLocalVaultAsync stores it.
+    public static async Task<VaultRow> CreateLocalVaultAsync(SymmetricKey vaultKey)
+    {
+        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
+        var vaultRow = LocalVaultRow(accountId, vaultKey);
+        new Database().SendNewVault("creating local vault", vaultRow);
+        return vaultRow;
+    }
+
     // A local account's vault, opened as WorkspaceAccount.Refresh opens its rows.
     public static WorkspaceVault OpenLocal(VaultRow vaultRow)
     {
@@ -126,10 +135,7 @@ public class VaultTests : DatabaseFileTests
     public async Task UploadedDocumentIsStoredAndDecryptsBackToItsBytes()
     {
         StartNewDatabase();
-        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
-        var vaultRow = TestVaults.LocalVaultRow(accountId, NewKey());
-        new Database().SendNewVault("creating local vault", vaultRow);
-        var vault = TestVaults.OpenLocal(vaultRow);
+        var vault = TestVaults.OpenLocal(await TestVaults.CreateLocalVaultAsync(NewKey()));
         var item = new WorkspaceItem(vault, new WorkspaceCategory("006"), "document");
         var model = new ItemEditModel(new ScreenItem(item, vault.ScreenVault), new ImDecryptedItem(new JObject(), new JObject()));
         var part = new DocumentPart(model.DetailsJson, model.DocumentUploadModel);
@@ -142,7 +148,7 @@ public class VaultTests : DatabaseFileTests
         File.Delete(file);
 
         var document = DocumentModel.TryCreate(item.SavedDetails["documentAttributes"] as JObject);
-        var stored = await The.Database.GetDocumentContentAsync(accountId, vault.VaultId, vault.IsLocal, item.ItemUuid, document.Id);
+        var stored = await The.Database.GetDocumentContentAsync(vault.WorkspaceAccount.AccountId, vault.VaultId, vault.IsLocal, item.ItemUuid, document.Id);
         Assert.NotEqual(bytes, stored);
         Assert.Equal(bytes, document.EncryptionKey.DecryptToBytes(stored, document.Nonce));
     }
