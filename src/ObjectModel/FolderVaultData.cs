@@ -1,7 +1,7 @@
 namespace TalroNix.OnePassword.ObjectModel
 {
 	/// <summary>
-	/// The data of a vault kept in a folder on disk (OPVault or Agile Keychain) rather than on a
+	/// The data of a vault kept in a folder on disk (OPV or AKC) rather than on a
 	/// server.
 	/// </summary>
 	internal abstract class FolderVaultData : VaultData

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 namespace TalroNix.OnePassword.ObjectModel
 {
 	/// <summary>
-	/// A vault folder on disk (OPVault or Agile Keychain) before it is opened: where it is, and
+	/// A vault folder on disk (OPV or AKC) before it is opened: where it is, and
 	/// what its preview read of it.
 	/// </summary>
 	internal abstract class FolderVaultPreview

@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 namespace TalroNix.OnePassword.ObjectModel
 {
 	/// <summary>
-	/// An item as one of the vault formats stores it (team, OPVault, Agile Keychain): the JSON
+	/// An item as one of the vault formats stores it (team, OPV and AKC): the JSON
 	/// and the fields that every format has, each read and written where its format keeps it.
 	/// </summary>
 	internal abstract class ItemJson
@@ -29,24 +29,6 @@ namespace TalroNix.OnePassword.ObjectModel
 		protected static bool IsTrue(string value)
 		{
 			return value == "Y";
-		}
-
-		/// <summary>
-		/// Seconds since 1970 of a time written as an ISO 8601 string (which the JSON reader may
-		/// already have turned into a date); 0 when missing or unreadable.
-		/// </summary>
-		protected static long GetUnixSeconds(JToken token)
-		{
-			switch (token?.Type)
-			{
-				case JTokenType.Date:
-					var value = ((JValue)token).Value;
-					return value is DateTimeOffset dateTimeOffset ? dateTimeOffset.ToUnixTimeSeconds() : new DateTimeOffset((DateTime)value).ToUnixTimeSeconds();
-				case JTokenType.String:
-					return DateTimeOffset.TryParse((string)token, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed) ? parsed.ToUnixTimeSeconds() : 0;
-				default:
-					return 0;
-			}
 		}
 	}
 }
