@@ -11,7 +11,7 @@ namespace TalroNix.OnePassword
 	/// </summary>
 	sealed class SystemHotkey : IDisposable
     {
-		public const int Alt = 1, Control = 2;
+		public const int Alt = 1, Control = 2, Shift = 4, Windows = 8;
 
         static readonly HwndSource HwndSource;
         static readonly ConcurrentDictionary<int, Func<bool>> HandlerByHotkeyId = new ConcurrentDictionary<int, Func<bool>>();

@@ -13,8 +13,6 @@ namespace TalroNix.OnePassword
     /// </summary>
     internal sealed class TaskbarNotificationIcon
     {
-        const uint Shift = 4, Windows = 8;
-
         NotifyIcon Icon;
         Action BalloonTipAction;
         readonly List<SystemHotkey> Hotkeys = new List<SystemHotkey>();
@@ -167,7 +165,7 @@ namespace TalroNix.OnePassword
 
             if (RegisteredWindowsShiftLToLock)
             {
-                Hotkeys.Add(new SystemHotkey(operationHistory, Windows | Shift, 'l', () =>
+                Hotkeys.Add(new SystemHotkey(operationHistory, SystemHotkey.Windows | SystemHotkey.Shift, 'l', () =>
                 {
                     The.AppHost.Lock("Windows+Shift+L");
                     return true;
