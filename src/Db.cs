@@ -16,6 +16,11 @@ namespace TalroNix.OnePassword
 
 		readonly bool suppressForeignKeyEnforcement;
 
+		/// <summary>
+		/// The file this context opens: <see cref="FilePath"/> unless a subclass names another.
+		/// </summary>
+		protected string DatabasePath { get; set; } = FilePath;
+
 		/// <param name="purpose">Says what the context is opened for, as a reader of the call sees it.</param>
 		/// <param name="suppressForeignKeyEnforcement">True for writes of rows that belong to no
 		/// account, such as the shared files under account id 0.</param>
@@ -100,7 +105,7 @@ namespace TalroNix.OnePassword
 		{
 			var connection = new SqliteConnectionStringBuilder
 			{
-				DataSource = FilePath,
+				DataSource = DatabasePath,
 				ForeignKeys = !suppressForeignKeyEnforcement,
 			};
 			optionsBuilder.UseSqlite(connection.ToString());

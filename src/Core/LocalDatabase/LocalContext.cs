@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
 namespace TalroNix.OnePassword.Core.LocalDatabase
@@ -9,8 +8,6 @@ namespace TalroNix.OnePassword.Core.LocalDatabase
 	/// </summary>
 	public class LocalContext : Db
 	{
-		readonly string DatabasePath;
-
 		public LocalContext()
 			: base("the other version's local context")
 		{
@@ -29,15 +26,5 @@ namespace TalroNix.OnePassword.Core.LocalDatabase
 		/// The vault_access rows, which Db reaches through its vaults.
 		/// </summary>
 		public DbSet<VaultAccessRow> VaultAccess { get; set; }
-
-		protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
-		{
-			if (DatabasePath == null)
-			{
-				base.OnConfiguring(optionsBuilder);
-				return;
-			}
-			optionsBuilder.UseSqlite(new SqliteConnectionStringBuilder { DataSource = DatabasePath, ForeignKeys = true }.ToString());
-		}
 	}
 }
