@@ -170,10 +170,11 @@ namespace TalroNix.OnePassword
 			var deleted = 0;
 
 			Directory.CreateDirectory(LogsFolder);
-			Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(LogsFolder), "data"));
+			var dataFolder = Environment.ExpandEnvironmentVariables(@"%localappdata%\1password\data");
+			Directory.CreateDirectory(dataFolder);
 			// Every .log file in the data folder is deleted too, with no age check. ToList fixes
 			// the list before any deletes happen.
-			foreach (var file in Directory.EnumerateFiles(LogsFolder, "*.log").Where(file => !preserve.Contains(file)).Concat(Directory.EnumerateFiles(Environment.ExpandEnvironmentVariables(@"%localappdata%\1password\data"), "*.log")).ToList())
+			foreach (var file in Directory.EnumerateFiles(LogsFolder, "*.log").Where(file => !preserve.Contains(file)).Concat(Directory.EnumerateFiles(dataFolder, "*.log")).ToList())
 			{
 				try
 				{
