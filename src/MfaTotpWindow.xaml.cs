@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Input;
 
 namespace TalroNix.OnePassword
 {
@@ -38,15 +37,6 @@ namespace TalroNix.OnePassword
         }
 
         void OkButton_Click(object sender, RoutedEventArgs e) => Submit();
-
-        void Code_KeyDown(object sender, KeyEventArgs e)
-        {
-            if (e.Key == Key.Return)
-            {
-                e.Handled = true;
-                Submit();
-            }
-        }
 
         void CancelButton_Click(object sender, RoutedEventArgs e) => Close();
 
