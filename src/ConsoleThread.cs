@@ -153,6 +153,7 @@ namespace TalroNix.OnePassword
 		public void Clear()
 		{
 			Lines.Clear();
+			SavedLines = 0;
 		}
 
 		public static string LogsFolder => Environment.ExpandEnvironmentVariables(@"%localappdata%\1password\logs");

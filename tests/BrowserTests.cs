@@ -21,16 +21,7 @@ public class BrowserTests : DatabaseFileTests
     {
         StartNewDatabase();
 
-        var name = "nm-" + Guid.NewGuid().ToString("N");
-        using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        using var browser = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
-        var waiting = pipe.WaitForConnectionAsync();
-        browser.Connect(10000);
-        waiting.Wait();
-        var connection = new NativeMessagingBrowserConnection(pipe, new ProcessInformation());
-        new BrowserSession(connection, null);
-        Task.Run(() => { while (connection.IsAlive) connection.Receive(); });
-
+        using var browser = Connect();
         var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token;
         Write(browser, "hello", new JObject { ["version"] = "4", ["capabilities"] = new JArray("auth-sma-hmac256", "aead-cbchmac-256"), ["extId"] = "ext" });
         var authNew = Read(browser, timeout);
@@ -69,6 +60,32 @@ public class BrowserTests : DatabaseFileTests
         var reply = Read(browser, timeout);
         Assert.Equal("getActiveURL", (string)reply["action"]);
         Assert.Equal(5, (int)reply["number"]);
+
+        // A second pairing whose M4 is not the HMAC of M3 is refused.
+        using var other = Connect();
+        Write(other, "hello", new JObject { ["version"] = "4", ["capabilities"] = new JArray("auth-sma-hmac256", "aead-cbchmac-256"), ["extId"] = "ext" });
+        Assert.Equal("authBegin", (string)Read(other, timeout)["action"]);
+        Write(other, "authBegin", new JObject { ["extId"] = "ext", ["method"] = "auth-sma-hmac256", ["cc"] = cc.ToBase64UrlEncoded() });
+        Assert.Equal("authContinue", (string)Read(other, timeout)["action"]);
+        Write(other, "authVerify", new JObject { ["M4"] = m4.ToBase64UrlEncoded() });
+        var authFail = Read(other, timeout);
+        Assert.Equal("authFail", (string)authFail["action"]);
+        Assert.Equal("bad-mac", (string)authFail["payload"]["reason"]);
+    }
+
+    // A browser end of a new native messaging connection, with its session reading in the background.
+    static Stream Connect()
+    {
+        var name = "nm-" + Guid.NewGuid().ToString("N");
+        var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var browser = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+        var waiting = pipe.WaitForConnectionAsync();
+        browser.Connect(10000);
+        waiting.Wait();
+        var connection = new NativeMessagingBrowserConnection(pipe, new ProcessInformation());
+        new BrowserSession(connection, null);
+        Task.Run(() => { while (connection.IsAlive) connection.Receive(); });
+        return browser;
     }
 
     static void Write(Stream browser, string action, JObject payload)

@@ -138,7 +138,9 @@ namespace Security.Tests
         [Fact]
         public async Task WrongPasswordIsRefused()
         {
-            Assert.True((await SignInAsync("wrong password")).IsVerifyFailed);
+            var result = await SignInAsync("wrong password");
+            Assert.True(result.IsVerifyFailed);
+            Assert.False(result.IsSuccess);
             Assert.Null(await Session.GetAccountOverviewAsync(OperationHistory));
         }
 
