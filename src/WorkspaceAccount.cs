@@ -711,7 +711,7 @@ namespace TalroNix.OnePassword
                 Session.NotificationsListener.NotifierUrl = verifyResponse.NotifierUrl;
                 if (Session.NotificationsListener.NotifierUrl != null)
                 {
-                    Session.NotificationsListener.Listen(operationHistory, false);
+                    Session.NotificationsListener.Listen(operationHistory);
                 }
             }
             if (verifyResponse == null)

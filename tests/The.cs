@@ -150,7 +150,7 @@ namespace TalroNix.OnePassword
     {
         public AccountNotificationsListener(WorkspaceAccount account) { }
         public string NotifierUrl { get; set; }
-        public void Listen(OperationHistory operationHistory, bool isReconnect) { }
+        public void Listen(OperationHistory operationHistory, bool flushOperationHistory = false) { }
         public void StopNotifier() { }
     }
 

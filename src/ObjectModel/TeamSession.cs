@@ -12,13 +12,7 @@ namespace TalroNix.OnePassword.ObjectModel
     using Microsoft.EntityFrameworkCore;
     using Microsoft.Extensions.Logging;
     using Newtonsoft.Json.Linq;
-    using ServerKeySets = TalroNix.OnePassword.TeamSession.ServerKeySets;
-    using ServerOverview = TalroNix.OnePassword.TeamSession.AccountOverview;
-    using ServerVaultItem = TalroNix.OnePassword.TeamSession.ServerVaultItem;
-    using ServerVaultItems = TalroNix.OnePassword.TeamSession.ServerVaultItems;
-    using UpdateItemsResponse = TalroNix.ElleRix.ObjectModel.UpdateItemsResponse;
-    using VaultMetadata = TalroNix.OnePassword.TeamSession.VaultMetadata;
-    internal sealed class TeamSession
+    public sealed class TeamSession
     {
         private readonly ILogger Logger;
         private HttpConnection HttpConnection;

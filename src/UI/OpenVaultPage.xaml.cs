@@ -14,7 +14,7 @@ namespace TalroNix.OnePassword.UI {
       typeof(OpenVaultPage),
       new PropertyMetadata());
 
-    internal FolderVaultPreview Vault {
+    public FolderVaultPreview Vault {
       get { return GetValue(VaultProperty) as FolderVaultPreview; }
       set { SetValue(VaultProperty, value); }
     }
@@ -26,7 +26,7 @@ namespace TalroNix.OnePassword.UI {
       this.PasswordError.AddRule(x => !string.IsNullOrWhiteSpace(x) ? null : "Must enter password");
     }
 
-    internal void SetVault(FolderVaultPreview vaultPreview) {
+    public void SetVault(FolderVaultPreview vaultPreview) {
       Vault = vaultPreview;
     }
 

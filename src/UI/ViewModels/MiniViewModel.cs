@@ -366,7 +366,7 @@ namespace TalroNix.OnePassword.UI.ViewModels
             
             // Reached for any other category, and for those two categories when the page matches.
             // The fill starts by collecting the page's documents.
-            MiniContext.Browser.CollectDocuments(itemId, "fill");
+            MiniContext.Browser.CollectDocuments(itemId);
         }
     }
 }

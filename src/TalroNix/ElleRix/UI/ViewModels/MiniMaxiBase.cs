@@ -8,7 +8,7 @@ using TalroNix.ElleRix.Browsers;
 using TalroNix.ElleRix.ObjectModel;
 using TalroNix.ElleRix.Rams;
 
-namespace TalroNix.OnePassword
+namespace TalroNix.ElleRix.UI.ViewModels
 {
 	abstract class MiniMaxiBase
 	{
