@@ -25,7 +25,5 @@ namespace TalroNix.OnePassword
         {
             if (json != null) this.Load(json);
         }
-
-        public JObject Save(JObject json = null) => DocumentAttributesJson.Save(this, json);
     }
 }

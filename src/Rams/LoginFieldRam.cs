@@ -24,7 +24,5 @@ namespace TalroNix.OnePassword
         {
             if (json != null) this.Load(json);
         }
-
-        public JObject Save(JObject json = null) => LoginFieldJson.Save(this, json);
     }
 }

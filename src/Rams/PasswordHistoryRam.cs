@@ -19,7 +19,5 @@ namespace TalroNix.OnePassword
         {
             if (json != null) this.Load(json);
         }
-
-        public JObject ToJson(JObject json = null) => PasswordHistoryJson.ToJson(this, json);
     }
 }

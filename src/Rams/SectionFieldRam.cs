@@ -28,7 +28,5 @@ namespace TalroNix.OnePassword
         {
             if (json != null) this.Load(json);
         }
-
-        public JObject Save(JObject json = null) => SectionFieldJson.Save(this, json);
     }
 }

@@ -21,7 +21,5 @@ namespace TalroNix.OnePassword
         {
             if (json != null) this.Load(json);
         }
-
-        public JObject Save(JObject json = null) => SectionJson.Save(this, json);
     }
 }
