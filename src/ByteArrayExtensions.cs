@@ -8,7 +8,7 @@ namespace TalroNix.OnePassword
 {
     internal static class ByteArrayExtensions
     {
-        private const string Base32Alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
+        internal const string Base32Alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
 
         public static byte[] Append(this byte[] bytes, params byte[][] others)
         {

@@ -26,7 +26,7 @@ namespace TalroNix.OnePassword
         /// and padding drop out.
         /// </summary>
         public static string KeepBase32CodesOnly(this string text)
-            => new string(text.ToUpperInvariant().Where(c => (c >= 'A' && c <= 'Z') || (c >= '2' && c <= '7')).ToArray());
+            => text.ToUpperInvariant().KeepAllowedCharactersOnly(ByteArrayExtensions.Base32Alphabet);
 
         public static string TrimU0000End(this string text) => text?.TrimEnd('\0');
     }
