@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
@@ -160,23 +160,9 @@ namespace TalroNix.OnePassword
 			{
 				foreach (var property in entityType.GetProperties())
 				{
-					property.SetColumnName(ToSnakeCase(property.Name));
+					property.SetColumnName(JsonNamingPolicy.SnakeCaseLower.ConvertName(property.Name));
 				}
 			}
-		}
-
-		static string ToSnakeCase(string name)
-		{
-			var builder = new StringBuilder();
-			for (int i = 0; i < name.Length; i++)
-			{
-				if (char.IsUpper(name[i]) && i > 0)
-				{
-					builder.Append('_');
-				}
-				builder.Append(char.ToLowerInvariant(name[i]));
-			}
-			return builder.ToString();
 		}
 	}
 }
