@@ -156,7 +156,6 @@ namespace TalroNix.OnePassword
             WorkspaceData.RunSlow(
                 delegate
                 {
-                    RefreshItemList();
                     WorkspaceData.RefreshScreen("mini category filter changed");
                 });
         }
