@@ -131,7 +131,7 @@ public class DbTests : DatabaseFileTests
         var vaultId = await CreateLocalVaultAsync();
 
         // A second call finds the local account rather than adding one.
-        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
+        var accountId = await The.Database.GetOrCreateLocalAccountRowIdAsync();
 
         var account = Assert.Single(new Database().GetAccountsCategoriesAndVaults());
         Assert.Equal(accountId, account.Id);
@@ -176,7 +176,7 @@ public class DbTests : DatabaseFileTests
     public async Task ItemUsageIsCountedPerItem()
     {
         StartNewDatabase();
-        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
+        var accountId = await The.Database.GetOrCreateLocalAccountRowIdAsync();
 
         var database = new Database();
         database.UpdateItemUsage(accountId, "vault", "item", 1);

@@ -119,14 +119,15 @@ namespace TalroNix.OnePassword
             return rows.Count;
         }
 
-        // The browser pairing secrets, the queued document upload and its download, and what a vault
-        // writes, on one database thread as in the program.
+        // The browser pairing secrets, the local account, the queued document upload and its
+        // download, and what a vault writes, on one database thread as in the program.
         readonly IDatabase Thread = new DatabaseThread();
         public Task<byte[]> GetBrowserPairingSecretAsync(string extId) => Thread.GetBrowserPairingSecretAsync(extId);
         public void PostUpload(long accountId, long vaultId, string itemUuid, bool isIcon, byte[] content) => Thread.PostUpload(accountId, vaultId, itemUuid, isIcon, content);
         public Task<byte[]> GetDocumentContentAsync(long accountId, long vaultId, bool isLocal, string itemUuid, string fileId) => Thread.GetDocumentContentAsync(accountId, vaultId, isLocal, itemUuid, fileId);
         public void PostShowInAllVaults(long vaultId, bool showInAllVaults) => Thread.PostShowInAllVaults(vaultId, showInAllVaults);
         public Task RemoveVaultAsync(long vaultId) => Thread.RemoveVaultAsync(vaultId);
+        public Task<long> GetOrCreateLocalAccountRowIdAsync() => Thread.GetOrCreateLocalAccountRowIdAsync();
     }
 
     sealed class TestHttpClientFactory

@@ -22,7 +22,7 @@ static class TestVaults
     // A new local vault of the program's local account, stored as WorkspaceData.CreateLocalVaultAsync stores it.
     public static async Task<VaultRow> CreateLocalVaultAsync(SymmetricKey vaultKey)
     {
-        var accountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
+        var accountId = await The.Database.GetOrCreateLocalAccountRowIdAsync();
         var vaultRow = LocalVaultRow(accountId, vaultKey);
         new Database().SendNewVault("creating local vault", vaultRow);
         return vaultRow;
@@ -86,7 +86,7 @@ public class VaultTests : DatabaseFileTests
         var localItem = NewItem(localKey, "Local login");
         var accountEncryption = new AccountEncryption();
         accountEncryption.Load(new[] { keyset }, Email, Password, secretKey);
-        var localAccountId = await ((IDatabase)new DatabaseThread()).GetOrCreateLocalAccountRowIdAsync();
+        var localAccountId = await The.Database.GetOrCreateLocalAccountRowIdAsync();
         using (var db = new Db("filling"))
         {
             var teamAccount = new AccountRow { AccountUuid = Uuid.CreateShort(), UserEmail = Email, Server = "https://example.com", EncLogin = new AccountLogin(secretKey, Password).Encrypt(The.AppLock.AppKey).ToBase64() };
