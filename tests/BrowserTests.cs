@@ -76,15 +76,22 @@ public class BrowserTests : DatabaseFileTests
     // A browser end of a new native messaging connection, with its session reading in the background.
     static Stream Connect()
     {
+        var browser = OpenPipe(out var connection);
+        new BrowserSession(connection, null);
+        Task.Run(() => { while (connection.IsAlive) connection.Receive(); });
+        return browser;
+    }
+
+    // The browser's end of a new named pipe, and the native messaging connection over it.
+    static Stream OpenPipe(out NativeMessagingBrowserConnection connection)
+    {
         var name = "nm-" + Guid.NewGuid().ToString("N");
         var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var browser = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
         var waiting = pipe.WaitForConnectionAsync();
         browser.Connect(10000);
         waiting.Wait();
-        var connection = new NativeMessagingBrowserConnection(pipe, new ProcessInformation());
-        new BrowserSession(connection, null);
-        Task.Run(() => { while (connection.IsAlive) connection.Receive(); });
+        connection = new NativeMessagingBrowserConnection(pipe, new ProcessInformation());
         return browser;
     }
 
@@ -115,13 +122,7 @@ public class BrowserTests : DatabaseFileTests
     [Fact]
     public void AnOverLongFrameEndsTheConnection()
     {
-        var name = "nm-" + Guid.NewGuid().ToString("N");
-        using var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        using var browser = new NamedPipeClientStream(".", name, PipeDirection.InOut);
-        var waiting = pipe.WaitForConnectionAsync();
-        browser.Connect(10000);
-        waiting.Wait();
-        var connection = new NativeMessagingBrowserConnection(pipe, new ProcessInformation());
+        using var browser = OpenPipe(out var connection);
         var received = new List<string>();
         connection.Received += received.Add;
 
