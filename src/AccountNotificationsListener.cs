@@ -61,6 +61,7 @@ namespace TalroNix.OnePassword
                 return;
             }
 
+            TokenSource?.Cancel();
             TokenSource = new CancellationTokenSource();
             var cancelToken = TokenSource.Token;
             System.Threading.Tasks.Task.Run(async () =>
@@ -192,9 +193,13 @@ namespace TalroNix.OnePassword
                         // Cleared before the delay so later events from the closed socket are
                         // ignored.
                         NotifierSocket = null;
+                        var stopToken = TokenSource?.Token ?? CancellationToken.None;
                         // If we start a notifier too many times within a short period of time, the session server will disallow us.
                         await Task.Delay(TimeSpan.FromMinutes(1));
-                        Listen(operationHistory, true);
+                        if (!NotifierStopped && !stopToken.IsCancellationRequested)
+                        {
+                            Listen(operationHistory, true);
+                        }
                     }
                 }
                 else
