@@ -944,7 +944,7 @@ namespace TalroNix.OnePassword
                                 {
                                     The.Settings.UpgradeFromConfigTable(db, configRowsSlow);
 
-                                    toUpgrade.Value = LatestSchema;
+                                    toUpgrade.Value = "10.3";
                                     db.SaveChanges();
                                     goto case "10.3";
                                 }
@@ -953,7 +953,7 @@ namespace TalroNix.OnePassword
                                 {
                                     DataMigrations.MigrateTo10_4(db);
 
-                                    toUpgrade.Value = LatestSchema;
+                                    toUpgrade.Value = "10.4";
                                     db.SaveChanges(acceptAllChangesOnSuccess: false);
                                     break;
                                 }
@@ -1023,13 +1023,11 @@ namespace TalroNix.OnePassword
                     User32.LASTINPUTINFO lii = new User32.LASTINPUTINFO();
                     lii.cbSize = Marshal.SizeOf(lii);
                     User32.GetLastInputInfo(out lii);
-                    if (Environment.TickCount - lii.dwTime < The.Settings.AutoLockSeconds * 1000)
+                    if (Environment.TickCount - lii.dwTime >= The.Settings.AutoLockSeconds * 1000)
                     {
+                        The.AppHost.Lock("inactivity");
                         return;
                     }
-
-                    The.AppHost.Lock("inactivity");
-                    return;
                 }
 
                 if (!The.AppLock.IsLockRequired())

@@ -33,7 +33,7 @@ namespace TalroNix.OnePassword {
 			}
 			// The version is written in the same save as the moves, so both are stored together or
 			// not at all.
-			configRow.Value = "11.3";
+			configRow.Value = "10.2";
 			db.SaveChanges();
 		}
 
