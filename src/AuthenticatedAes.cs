@@ -24,8 +24,8 @@ namespace TalroNix.OnePassword
         }
 
         /// <summary>
-        /// Returns null when the tag does not match instead of throwing. The result has the input's
-        /// length, and a single Read may fill only part of it.
+        /// Returns null when the tag does not match instead of throwing. The result holds the whole
+        /// decrypted stream, read to its end.
         /// </summary>
         public byte[] DecryptAndAuthenticate(byte[] data, byte[] nonce, byte[] authenticationTag)
         {
@@ -38,9 +38,11 @@ namespace TalroNix.OnePassword
                 {
                     using (var crypto = new CryptoStream(memory, transform, CryptoStreamMode.Read))
                     {
-                        var plain = new byte[data.Length];
-                        crypto.Read(plain, 0, plain.Length);
-                        return plain;
+                        using (var plain = new MemoryStream(data.Length))
+                        {
+                            crypto.CopyTo(plain);
+                            return plain.ToArray();
+                        }
                     }
                 }
                 catch (CryptographicException)
