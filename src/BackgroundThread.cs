@@ -25,7 +25,7 @@ internal abstract class BackgroundThread
 		SyncRequestedEvent.Set();
 	}
 
-	async void SyncThreadProc()
+	void SyncThreadProc()
 	{
 		while (true)
 		{
@@ -34,7 +34,14 @@ internal abstract class BackgroundThread
 			// the event again and causes one more run.
 			if (Interlocked.Exchange(ref SyncRequired, 0) > 0)
 			{
-				await ExecuteAsync();
+				try
+				{
+					ExecuteAsync().GetAwaiter().GetResult();
+				}
+				catch
+				{
+					// A failed run must not end the thread; the next Require runs it again.
+				}
 			}
 		}
 	}
