@@ -37,8 +37,8 @@ namespace TalroNix.OnePassword.Brains
 
       public void Secret(DynValue message)
       {
-        // Secret messages go to the same debug output as the others, with no masking.
-        DebugOutput?.Invoke($"BRAIN SECRET: {message}");
+        // Secret messages go to the same debug output as the others, with the value masked.
+        DebugOutput?.Invoke("BRAIN SECRET: ********");
       }
 
       public void Debug(DynValue message)
