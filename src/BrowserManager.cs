@@ -75,7 +75,7 @@ namespace TalroNix.OnePassword {
     public void Remove(IBrowserConnection connection) {
       lock (Sessions) {
         for (int i = Sessions.Count - 1; i >= 0; i--) {
-          if (Sessions[i].Item1 == connection.ProcessInformation.ProcessId) Sessions.RemoveAt(i);
+          if (ReferenceEquals(Sessions[i].Item2.Connection, connection)) Sessions.RemoveAt(i);
         }
       }
 

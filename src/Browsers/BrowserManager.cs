@@ -65,12 +65,12 @@ namespace TalroNix.OnePassword.Browsers {
         }
 
         /// <summary>
-        /// Removes every session of the connection's process, not only the one for this connection.
+        /// Removes the sessions of this connection only; other connections of the same process stay.
         /// </summary>
         public void Remove(IBrowserConnection connection) {
             lock (Sessions) {
                 for (int i = Sessions.Count - 1; i >= 0; i--) {
-                    if (Sessions[i].ProcessId == connection.ProcessInformation.ProcessId) {
+                    if (ReferenceEquals(Sessions[i].Session.Api.Connection, connection)) {
                         Sessions.RemoveAt(i);
                     }
                 }
