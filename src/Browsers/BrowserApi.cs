@@ -390,6 +390,13 @@ namespace TalroNix.OnePassword.Browsers {
                     this.OnPressEnterKey?.Invoke(payload);
                     break;
                 case "executeFillScriptCompleted":
+                    this.Logger.LogInformation(
+                        new EventId(EventIds.Receiving),
+                        "-> {action}",
+                        action
+                    );
+                    this.OnExecuteFillScriptCompleted?.Invoke(payload);
+                    break;
                 // The action is passed both inside the interpolated text and as an argument; the
                 // text itself is used as the message template.
                 default:
@@ -410,9 +417,11 @@ namespace TalroNix.OnePassword.Browsers {
             foreach (JToken item in container.ToList()) {
                 if (item.Type == JTokenType.Null) {
                     // In an object the child tokens are properties, not values, so this branch
-                    // removes null array items; a property holding null is reached through the
-                    // recursive call on the property, where its value is removed.
+                    // removes null array items; a property holding null is removed whole by the
+                    // next branch.
                     item.Remove();
+                } else if (item is JProperty property && property.Value.Type == JTokenType.Null) {
+                    property.Remove();
                 } else if (item is JContainer innerContainer) {
                     RemoveNulls(innerContainer);
                 }
