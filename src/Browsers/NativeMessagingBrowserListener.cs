@@ -212,7 +212,7 @@ namespace TalroNix.OnePassword.Browsers
          // The certificate is read from the signed executable of the grandparent process, not from
          // the process that opened the pipe.
          var fileNameCertificate = new X509Certificate2(fileName);
-         if (!fileNameCertificate.Verify())
+         if (!fileNameCertificate.Verify() || !IsFileSignatureValid(fileName))
          {
             Logger.LogError(EventIds.Base, "Refusing helper connection from \"{browserProcessFileName}\", because of untrusted certificate.", fileName);
 
@@ -284,6 +284,57 @@ namespace TalroNix.OnePassword.Browsers
          }
 
          return 0;
+      }
+
+      [StructLayout(LayoutKind.Sequential)]
+      private struct WinTrustFileInfo
+      {
+         public uint cbStruct;
+         public IntPtr pcwszFilePath;
+         public IntPtr hFile;
+         public IntPtr pgKnownSubject;
+      }
+
+      [StructLayout(LayoutKind.Sequential)]
+      private struct WinTrustData
+      {
+         public uint cbStruct;
+         public IntPtr pPolicyCallbackData;
+         public IntPtr pSIPClientData;
+         public uint dwUIChoice;
+         public uint fdwRevocationChecks;
+         public uint dwUnionChoice;
+         public IntPtr pFile;
+         public uint dwStateAction;
+         public IntPtr hWVTStateData;
+         public IntPtr pwszURLReference;
+         public uint dwProvFlags;
+         public uint dwUIContext;
+         public IntPtr pSignatureSettings;
+      }
+
+      [DllImport("wintrust.dll", ExactSpelling = true)]
+      private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+      /// <summary>
+      /// Returns true when the embedded Authenticode signature of the file matches its contents;
+      /// the certificate chain is left to Verify.
+      /// </summary>
+      private static bool IsFileSignatureValid(string fileName)
+      {
+         var path = Marshal.StringToHGlobalUni(fileName);
+         var fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+         try
+         {
+            Marshal.StructureToPtr(new WinTrustFileInfo {cbStruct = (uint) Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = path}, fileInfo, false);
+            var data = new WinTrustData {cbStruct = (uint) Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = 2 /*WTD_UI_NONE*/, dwUnionChoice = 1 /*WTD_CHOICE_FILE*/, pFile = fileInfo, dwProvFlags = 0x200 /*WTD_HASH_ONLY_FLAG*/};
+            return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE") /*WINTRUST_ACTION_GENERIC_VERIFY_V2*/, ref data) == 0;
+         }
+         finally
+         {
+            Marshal.FreeHGlobal(fileInfo);
+            Marshal.FreeHGlobal(path);
+         }
       }
    }
 }
