@@ -183,7 +183,7 @@ namespace TalroNix.OnePassword
             {
                 // Adding the same handler again does nothing; the context from its first
                 // subscription is kept.
-                Subscribers.TryAdd(value, SynchronizationContext.Current);
+                Subscribers.TryAdd(value, SynchronizationContext.Current ?? new SynchronizationContext());
             }
 
             remove
@@ -219,10 +219,10 @@ namespace TalroNix.OnePassword
         public bool WindowsAccentColor { get { return _WindowsAccentColor; } set { if (_WindowsAccentColor != value) { _WindowsAccentColor = value; Set(nameof(WindowsAccentColor), value.ToString()); OnPropertyChanged(_WindowsAccentColorChangedEventArgs); } } }
 
         /// <summary>
-        /// The event args name is taken from the field _Speak, so it is "_Speak" and not "Speak",
-        /// and listeners matching on "Speak" get no match.
+        /// The event args name is taken from the property Speak, so listeners matching on "Speak"
+        /// get a match.
         /// </summary>
-        static readonly PropertyChangedEventArgs _ShowSpeakButtonChangedEventArgs = new PropertyChangedEventArgs(nameof(Config._Speak));
+        static readonly PropertyChangedEventArgs _ShowSpeakButtonChangedEventArgs = new PropertyChangedEventArgs(nameof(Config.Speak));
         private bool _Speak;
         public bool Speak { get { return _Speak; } set { if (_Speak != value) { _Speak = value; Set(nameof(Speak), value.ToString()); OnPropertyChanged(_ShowSpeakButtonChangedEventArgs); } } }
 
