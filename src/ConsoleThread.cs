@@ -120,15 +120,22 @@ namespace TalroNix.OnePassword
 			if (Interlocked.CompareExchange(ref IsCleaningLogs, 1, 0) == 0)
 			{
 				var now = DateTimeOffset.Now;
-				// Cleanup runs at most once every two hours; MinValue makes the first run always
-				// clean up.
-				if (now - LastLogsCleanup > TimeSpan.FromHours(2))
+				try
 				{
-					LastLogsCleanup = now;
-					CleanupLogs();
+					// Cleanup runs at most once every two hours; MinValue makes the first run always
+					// clean up.
+					if (now - LastLogsCleanup > TimeSpan.FromHours(2))
+					{
+						LastLogsCleanup = now;
+						CleanupLogs();
+					}
 				}
-
-				IsCleaningLogs = 0;
+				catch (UnauthorizedAccessException) { }
+				catch (IOException) { }
+				finally
+				{
+					IsCleaningLogs = 0;
+				}
 			}
 
 			// Completes a pending FlushAndWait once this batch has been written or the write has
