@@ -223,6 +223,9 @@ namespace TalroNix.OnePassword.Core.LocalDatabase.Migrations
                     b.Property<byte[]>("Pairing")
                         .HasColumnName("pairing");
 
+                    b.Property<string>("Path")
+                        .HasColumnName("path");
+
                     b.HasKey("Id");
 
                     // The unique index carries the same name as the constraint created in Up, so
