@@ -61,6 +61,7 @@ namespace TalroNix.OnePassword
 				{
 					byte[] hash = hmac.ComputeHash(msg.ToArray());
 					hmacOutput.AddRange(hash);
+					lastHash = hash;
 				}
 			}
 
