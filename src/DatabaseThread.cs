@@ -86,15 +86,15 @@ internal sealed class DatabaseThread : ThreadOnDispatcher, IDatabase
 			FileRow fileRow = GetDocumentFileRow(db, accountId, vaultId, isLocal, itemUuid, fileId);
 			if (fileRow == null)
 			{
-				// Rows created here always get VaultId 0 and a null ItemUuid, the form the second
-				// branch of GetDocumentFileRow matches by fileId.
-				fileRow = new FileRow { AccountId = accountId, VaultId = 0, ItemUuid = null, FileUuid = fileId, ContentType = "application/octet-stream" };
+				// Rows created here get VaultId 0 (the vault itself when isLocal is set) and a null
+				// ItemUuid, the form the second branch of GetDocumentFileRow matches by fileId.
+				fileRow = new FileRow { AccountId = accountId, VaultId = isLocal ? vaultId : 0, ItemUuid = null, FileUuid = fileId, ContentType = "application/octet-stream" };
 				db.Files.Add(fileRow);
 			}
 			fileRow.UpdatedAt = updatedAt;
 			fileRow.Content = content;
-			// Saved without accepting changes; Post then calls SaveChanges again on the same Db.
-			if (db.SaveChanges(acceptAllChangesOnSuccess: false) != 0) App.Current.Workspace.UpdateDatabaseCount.Increment();
+			// Saved here with changes accepted; Post then calls SaveChanges again on the same Db.
+			if (db.SaveChanges() != 0) App.Current.Workspace.UpdateDatabaseCount.Increment();
 		});
 	}
 
