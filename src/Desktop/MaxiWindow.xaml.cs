@@ -49,6 +49,19 @@ namespace TalroNix.OnePassword.Desktop
 			if (maxi.SecureContentControl.GetSecuredContent() is MainPage existingPage)
 			{
 				FocusMainPage(existingPage);
+				if (maxi.WindowState == WindowState.Minimized)
+				{
+					maxi.WindowState = maxi.WasMaximized ? WindowState.Maximized : WindowState.Normal;
+				}
+				try
+				{
+					maxi.Show();
+					maxi.Activate();
+					maxi.MoveFocus(new TraversalRequest(FocusNavigationDirection.First));
+				}
+				catch (InvalidOperationException)
+				{
+				}
 				return;
 			}
 
