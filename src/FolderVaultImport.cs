@@ -80,7 +80,7 @@ namespace TalroNix.OnePassword
 					}).Where(a => a.json != null).
 						Select(a => a.json).
 						FirstOrDefault();
-					fileName = attachmentOverview.GetString("filename");
+					fileName = attachmentOverview != null ? attachmentOverview.GetString("filename") : attachment.Title;
 				}
 				else
 				{
