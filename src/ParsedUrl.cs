@@ -91,14 +91,16 @@ namespace TalroNix.OnePassword
         }
 
         /// <summary>
-        /// Rebuilds the URL from Scheme, Parts and Values and returns a new instance; this one is
-        /// not changed. A null value removes the argument, an empty value keeps just the bare name.
+        /// Rebuilds the URL from Scheme, the host with its port, the path Parts and Values and
+        /// returns a new instance; this one is not changed. A null value removes the argument, an
+        /// empty value keeps just the bare name.
         /// </summary>
         public ParsedUrl SetValue(string argument, string value)
         {
             var builder = new System.Text.StringBuilder(Scheme);
             builder.Append("://");
-            builder.Append(string.Join("/", Parts));
+            // Parts[0] holds the host alone, so the authority (host and port) stands in its place.
+            builder.Append(string.Join("/", Uri.TryCreate(Original, UriKind.Absolute, out var uri) ? Parts.Skip(1).Prepend(uri.Authority) : Parts));
 
             int count = 0;
             foreach(var kv in Values)

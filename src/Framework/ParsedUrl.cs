@@ -30,7 +30,7 @@ namespace TalroNix.OnePassword.Framework {
 					Parts.AddRange( uri.Segments.Select((segment)=>new {
 							part=segment,
 							trimmed= segment.TrimEnd('/'),
-					}).Where( a=>a.part.Length>0).Select((a)=>WebUtility.UrlDecode(a.part)) );
+					}).Where( a=>a.trimmed.Length>0).Select((a)=>WebUtility.UrlDecode(a.trimmed)) );
 				}
 				if( !string.IsNullOrEmpty( uri.Query ) ) {
 					ParseQueryString( uri.Query );
@@ -81,7 +81,8 @@ namespace TalroNix.OnePassword.Framework {
 		public ParsedUrl SetValue( string argument, string value ) {
 			var sb= new StringBuilder(Scheme);
 			sb.Append("://");
-			sb.Append(string.Join("/",Parts));
+			Uri uri;
+			sb.Append(string.Join("/", Uri.TryCreate( Original, UriKind.Absolute, out uri ) && Parts.Count > 0 ? new[]{ uri.Authority }.Concat( Parts.Skip(1) ) : Parts));
 			int vi= 0;
 			foreach( var item in Values ) {
 				if( 0 == vi ) {
