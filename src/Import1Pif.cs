@@ -43,8 +43,8 @@ namespace TalroNix.OnePassword
                     length = Math.Min(80, length);
                     return notesPlain.Length <= length ? notesPlain : notesPlain.Substring(0, length);
                 case "100":
-                    // The tab inside this filter expression is kept exactly as written.
-                    return details.SelectTokens("sections..fields[?(@.n\t=='product_version')].v").FirstOrDefault()?.ToString();
+                    // The product version field supplies the subtitle.
+                    return details.SelectTokens("sections..fields[?(@.n=='product_version')].v").FirstOrDefault()?.ToString();
                 case "006":
                     var documentAttributes = details["documentAttributes"] as JObject;
                     var unencryptedSize = Json.GetLong(documentAttributes, "unencryptedSize");
