@@ -63,6 +63,10 @@ namespace TalroNix.OnePassword
             {
                 // the workspace can be locked while indexing is still in progress. In that case, just bail out.
             }
+            catch (AggregateException ex) when (ex.InnerExceptions.All(e => e is ObjectDisposedException))
+            {
+                // the parallel loop wraps the same lock-time exception; bail out as above.
+            }
 
             // Runs even after an early bail-out, so the screen refreshes and counters still count
             // every drained request.

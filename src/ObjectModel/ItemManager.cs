@@ -379,6 +379,9 @@ namespace TalroNix.OnePassword.ObjectModel
 			catch (ObjectDisposedException)
 			{
 			}
+			catch (AggregateException ex) when (ex.InnerExceptions.All(e => e is ObjectDisposedException))
+			{
+			}
 
 			NotifyResetted();
 
