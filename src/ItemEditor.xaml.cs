@@ -589,8 +589,8 @@ namespace TalroNix.OnePassword
 							if (frame.PixelWidth > 256 || frame.PixelHeight > 256)
 							{
 								var resizedBitmap = new TransformedBitmap(frame, new ScaleTransform(
-									scaleX: 256d / frame.PixelWidth,
-									scaleY: 256d / frame.PixelHeight,
+									scaleX: Math.Min(256d / frame.PixelWidth, 256d / frame.PixelHeight),
+									scaleY: Math.Min(256d / frame.PixelWidth, 256d / frame.PixelHeight),
 									centerX: frame.PixelWidth / 2d,
 									centerY: frame.PixelHeight / 2d));
 								var encoder = BitmapEncoder.Create(decoder.CodecInfo.ContainerFormat);
