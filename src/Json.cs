@@ -120,8 +120,7 @@ namespace TalroNix.OnePassword
 
 		public static TimeSpan? GetTimeSpan(this JObject json, string key)
 		{
-			TimeSpan.TryParse(GetString(json, key), out var timeSpan);
-			return new TimeSpan?(timeSpan);
+			return TimeSpan.TryParse(GetString(json, key), out var timeSpan) ? new TimeSpan?(timeSpan) : null;
 		}
 
 		public static DateTimeOffset? GetDateTimeOffset(this JObject json, string key)
