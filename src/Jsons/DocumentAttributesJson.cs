@@ -48,11 +48,11 @@ namespace TalroNix.OnePassword.Jsons
             if (ram.SigningKey != null) json[signingKey] = JwkJson.Save(ram.SigningKey);
             json[unencryptedSize] = ram.UnencryptedSize;
             json[encryptedSize] = ram.EncryptedSize;
-            // IntegrityHash and Nonce are assigned as raw bytes here, not through
-            // ToBase64UrlEncoded as Load's decoding would pair with.
-            json[integrityHash] = ram.IntegrityHash;
+            // IntegrityHash and Nonce are written through ToBase64UrlEncoded to pair with
+            // Load's decoding.
+            json[integrityHash] = ram.IntegrityHash?.ToBase64UrlEncoded();
             if (ram.EncryptionKey != null) json[encryptionKey] = JwkJson.Save(ram.EncryptionKey);
-            json[nonce] = ram.Nonce;
+            json[nonce] = ram.Nonce?.ToBase64UrlEncoded();
 
             return json;
         }
