@@ -79,10 +79,10 @@ namespace TalroNix.OnePassword
 		[DllImport(Kernel32.DllName, SetLastError = true)]
 		public static extern bool CloseHandle(IntPtr hObject);
 
-		[DllImport(Kernel32.DllName, SetLastError = true)]
+		[DllImport(Kernel32.DllName, CharSet = CharSet.Auto, SetLastError = true)]
 		public static extern bool Process32First(IntPtr hSnapshot, ref Kernel32.PROCESSENTRY32 lppe);
 
-		[DllImport(Kernel32.DllName, SetLastError = true)]
+		[DllImport(Kernel32.DllName, CharSet = CharSet.Auto, SetLastError = true)]
 		public static extern bool Process32Next(IntPtr hSnapshot, ref Kernel32.PROCESSENTRY32 lppe);
 
 		/// <summary>
