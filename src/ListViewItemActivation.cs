@@ -43,15 +43,15 @@ namespace TalroNix.OnePassword {
         private void ListView_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
             // The press point is kept so release only activates when the press began over the list
             // content.
-            if (e.OriginalSource is UIElement uiElement) {
-                this.LastLeftButtonDownPoint = e.GetPosition(uiElement);
+            if ((e.OriginalSource is UIElement uiElement) && (ItemsControl.ContainerFromElement(this.ListView, uiElement) is ListViewItem)) {
+                this.LastLeftButtonDownPoint = e.GetPosition(this.ListView);
             } else {
                 this.LastLeftButtonDownPoint = null;
             }
         }
 
         private void ListView_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e) {
-            // The stored point is relative to the pressed element, yet it is tested against the
+            // The stored point is relative to the list and is tested against the
             // list's descendant bounds.
             if (!(e.OriginalSource is RepeatButton) && (LastLeftButtonDownPoint != null) && VisualTreeHelper.GetDescendantBounds(ListView).Contains(LastLeftButtonDownPoint.Value)) {
                 this.ActivateSelectedItem(this.ListView.SelectedItem);
