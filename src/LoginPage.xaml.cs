@@ -80,8 +80,8 @@ namespace TalroNix.OnePassword
       catch (System.Exception ex)
       {
         The.Console.Error(ex.ToString());
-        // Logged, then rethrown to the async void caller.
-        throw;
+        // Logged, and input re-enabled so another attempt can be made.
+        IsEnabled = true;
       }
     }
 
