@@ -50,8 +50,9 @@ namespace TalroNix.OnePassword
         }
 
         /// <summary>
-        /// Reads one framed message and raises Received; any short read or bad length marks the
-        /// connection dead instead of throwing, which ends the listener's receive loop.
+        /// Reads one framed message and raises Received; a short read of the length, a bad length
+        /// or the pipe ending inside the message marks the connection dead instead of throwing,
+        /// which ends the listener's receive loop.
         /// </summary>
         public void Receive()
         {
@@ -76,12 +77,18 @@ namespace TalroNix.OnePassword
             }
 
             bytes = new byte[length];
-            // A single Read may return fewer bytes than asked, and that case is also treated as
-            // the end of the connection.
-            if (Pipe.Read(bytes, 0, bytes.Length) != bytes.Length)
+            // A single Read may return fewer bytes than asked, so reads repeat until the message is
+            // complete; a read of zero bytes is treated as the end of the connection.
+            var offset = 0;
+            while (offset < bytes.Length)
             {
-                IsAlive = false;
-                return;
+                var read = Pipe.Read(bytes, offset, bytes.Length - offset);
+                if (read == 0)
+                {
+                    IsAlive = false;
+                    return;
+                }
+                offset += read;
             }
 
             Received?.Invoke(Encoding.UTF8.GetString(bytes));
