@@ -193,9 +193,10 @@ namespace TalroNix.OnePassword
                 {
                     certificate = new X509Certificate2(fileName);
 
-                    // A certificate that fails chain verification is still accepted when it is in
-                    // the user or machine TrustedPublisher store.
-                    if (!certificate.Verify() && !CertificateIsTrusted(StoreLocation.CurrentUser, certificate)
+                    // The file's signed hash must match its contents. A certificate that fails chain
+                    // verification is still accepted when it is in the user or machine
+                    // TrustedPublisher store.
+                    if (!FileSignatureIsIntact(fileName) || !certificate.Verify() && !CertificateIsTrusted(StoreLocation.CurrentUser, certificate)
                         && !CertificateIsTrusted(StoreLocation.LocalMachine, certificate))
                     {
                         if (attempt == 0)
@@ -264,6 +265,64 @@ namespace TalroNix.OnePassword
             {
                 store.Open(OpenFlags.ReadOnly);
                 return store.Certificates.Contains(certificate);
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustFileInfo
+        {
+            public int StructSize;
+            public IntPtr FilePath;
+            public IntPtr File;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int StructSize;
+            public IntPtr PolicyCallbackData;
+            public IntPtr SipClientData;
+            public int UIChoice;
+            public int RevocationChecks;
+            public int UnionChoice;
+            public IntPtr FileInfo;
+            public int StateAction;
+            public IntPtr StateData;
+            public IntPtr UrlReference;
+            public int ProvFlags;
+            public int UIContext;
+            public IntPtr SignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", ExactSpelling = true)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid actionId, ref WinTrustData data);
+
+        /// <summary>
+        /// Checks that the Authenticode hash of the file matches its embedded signature.
+        /// </summary>
+        private static bool FileSignatureIsIntact(string fileName)
+        {
+            var filePath = Marshal.StringToHGlobalUni(fileName);
+            var fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(new WinTrustFileInfo { StructSize = Marshal.SizeOf(typeof(WinTrustFileInfo)), FilePath = filePath }, fileInfo, false);
+                var data = new WinTrustData
+                {
+                    StructSize = Marshal.SizeOf(typeof(WinTrustData)),
+                    UIChoice = 2, // no UI
+                    UnionChoice = 1, // file
+                    FileInfo = fileInfo,
+                    ProvFlags = 0x200, // verify the hash only
+                };
+                var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                return WinVerifyTrust(new IntPtr(-1), ref action, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(fileInfo);
+                Marshal.FreeHGlobal(filePath);
             }
         }
 
