@@ -70,10 +70,11 @@ namespace TalroNix.OnePassword.ObjectModel
         public override long FavoriteIndex
         {
             // A nested openContents.faveIndex takes precedence over the top-level value. The
-            // setter writes only the top level, so an existing nested value still wins.
+            // setter drops any nested value and writes only the top level.
             get => (long?)Json.SelectToken("openContents.faveIndex") ?? (long?)Json["faveIndex"] ?? 0;
             set
             {
+                Json.SelectToken("openContents.faveIndex")?.Parent?.Remove();
                 // Zero removes the key rather than storing 0. The getter already returns 0 when
                 // the key is absent.
                 if (value == 0)
