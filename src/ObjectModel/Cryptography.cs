@@ -61,6 +61,7 @@ namespace TalroNix.OnePassword.ObjectModel
                 {
                     var hash = hmac.ComputeHash(data.ToArray());
                     okm.AddRange(hash);
+                    t = hash;
                 }
             }
 
