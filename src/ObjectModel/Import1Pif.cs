@@ -61,7 +61,7 @@ namespace TalroNix.OnePassword.ObjectModel
                     return notesPlain.Length <= newlineIndex ? notesPlain : notesPlain.Substring(0, newlineIndex);
 
                 case "100":
-                    return details.SelectTokens("sections..fields[?(@.n\t=='product_version')].v").FirstOrDefault()?.ToString();
+                    return details.SelectTokens("sections..fields[?(@.n=='product_version')].v").FirstOrDefault()?.ToString();
                 case "006":
                     var documentAttributes = details["documentAttributes"] as JObject;
                     var size = Json.GetLong(documentAttributes, "unencryptedSize");
@@ -563,6 +563,10 @@ namespace TalroNix.OnePassword.ObjectModel
                         ["value"] = username,
                     });
                 }
+            }
+
+            if (!foundPassword)
+            {
                 var password = Json.GetString(akcDetails, "password");
                 if (!password.IsNullOrWhiteSpace())
                 {
