@@ -92,6 +92,10 @@ namespace TalroNix.OnePassword.ObjectModel
 				Tags = jReader.GetValues("tags").Select(value => JObjectReader.GetString(value)).ToArray()
 			};
 
+			byte ps;
+			if (byte.TryParse(jReader.GetString("ps"), out ps))
+				retVal.PasswordStrength = ps;
+
 			// Matching is case-sensitive and exact; any other value, including a missing or null
 			// scope, falls back to Default.
 			switch (jReader.GetString("scope"))
@@ -140,8 +144,7 @@ namespace TalroNix.OnePassword.ObjectModel
 			};
 
 			// The property values mirror the backing JSON so that Empty reads the same through
-			// either path; PasswordStrength is never set from JSON text, so parsed overviews keep
-			// zero as well.
+			// either path.
 			Empty = new ItemOverview(json)
 			{
 				Title = "",
