@@ -21,13 +21,12 @@ namespace TalroNix.OnePassword {
                 charDict = charDict.Except(The.Settings.PasswordGeneratorCharAmbiguous);
 
             var dictionary = charDict.ToArray();
-            var randomBytes = Cryptography.GenerateRandom(length);
-            // Scales a byte (0 to 255) onto dictionary indexes. With 62 characters, cBound =
-            // 61/256, and byte 255 rounds 59.76 up to 60, so the index stays below the length.
-            var cBound = (float)(dictionary.Length-1)/256f;
+            // Each index is drawn uniformly from 0 up to, not including, the dictionary's length.
             var cInts = new char[length];
-            for (int j = 0; j < length; j++)
-                cInts[j] = dictionary[(byte)Math.Round(cBound * randomBytes[j])];
+            using(var randomNumber = RandomNumberGenerator.Create()) {
+                for (int j = 0; j < length; j++)
+                    cInts[j] = dictionary[NextRandom(randomNumber, 0, dictionary.Length)];
+            }
 
             return new string(cInts);
         }

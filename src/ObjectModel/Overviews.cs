@@ -72,7 +72,7 @@ namespace TalroNix.OnePassword.ObjectModel
             var json = new JObject();
 
             // A mode other than "char" or "word" yields an empty object.
-            switch (Mode.ToLowerInvariant())
+            switch (Mode?.ToLowerInvariant())
             {
                 case "char":
                     json["mode"] = "char";
@@ -157,16 +157,22 @@ namespace TalroNix.OnePassword.ObjectModel
                 }
 
                 var allChars = charQuery.ToArray();
-                // One random byte is used per output character.
-                var randomBytes = Cryptography.GenerateRandom(Length);
+                // Four random bytes are drawn per output character. Values at or above the
+                // largest multiple of the character count are drawn again, so every index is
+                // equally likely.
                 var randomChars = new char[Length];
-                // Scales a byte from 0 to 255 onto an index. Example: with 10 characters the
-                // factor is 9/256, and byte 255 gives round(8.96) = 9, the last index.
-                var factor = (allChars.Length - 1) / 256F;
+                var count = (ulong)allChars.Length;
 
                 for (var i = 0; i < Length; i++)
                 {
-                    var index = (byte)Math.Round(factor * randomBytes[i]);
+                    var limit = (1UL << 32) / count * count;
+                    ulong value;
+                    do
+                    {
+                        value = BitConverter.ToUInt32(Cryptography.GenerateRandom(4), 0);
+                    }
+                    while (value >= limit);
+                    var index = (int)(value % count);
                     randomChars[i] = allChars[index];
                 }
 
