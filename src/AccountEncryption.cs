@@ -368,7 +368,12 @@ namespace TalroNix.OnePassword
 				secretKey.Combine(decryptionKeyData);
 			}
 
-			return new SymmetricKey(jwe.Kid, jwe.Enc, decryptionKeyData);
+			return new SymmetricKey(jwe.Kid, jwe.Enc, decryptionKeyData)
+			{
+				DerivationAlgorithm = jwe.Alg,
+				DerivationSaltData = jwe.P2S,
+				DerivationIterationCount = (int)jwe.P2C
+			};
 		}
 
 		//
@@ -470,7 +475,8 @@ namespace TalroNix.OnePassword
 			var nonce = Cryptography.GenerateRandom(NonceSize);
 			var encryptedData = EncryptBytes(input.ToBytesFromUtf8(), nonce);
 
-			// The derivation fields keep their defaults (null, 0, null) unless set elsewhere.
+			// A key derived from a password carries its algorithm, salt and iteration count, so
+			// the output can be opened with that password again; other keys leave them out.
 			return Jwe.CreateJson(DerivationAlgorithm, Algorithm, Id, "b5+jwk+json", nonce, encryptedData, DerivationIterationCount, DerivationSaltData);
 		}
 	}

@@ -159,6 +159,7 @@ namespace TalroNix.OnePassword.ObjectModel
                 return null;
             }
 
+            var derivationSalt = salt;
             switch (alg)
             {
                 case "PBES2-HS256":
@@ -182,7 +183,12 @@ namespace TalroNix.OnePassword.ObjectModel
                 secretKey.Combine(keyMaterial);
             }
 
-            return new SymmetricKey(kid, enc, keyMaterial);
+            return new SymmetricKey(kid, enc, keyMaterial)
+            {
+                DerivationAlgorithm = alg,
+                DerivationSaltData = derivationSalt,
+                DerivationIterationCount = (int)iterations
+            };
         }
 
         public JObject ToJson() => new JObject
