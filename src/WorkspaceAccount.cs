@@ -642,9 +642,10 @@ namespace TalroNix.OnePassword
 
         private static bool IsDomainChanged(OperationHistory operationHistory, TeamSession session, LookupResult lookupResult, AuthorizeResult authorizeResult)
         {
-            // This only runs when the server reports a domain different from the current server.
-            // Server strings are in the normalized form written by Refresh, which ends in "/".
-            if (lookupResult.NewDomain != null && lookupResult.NewDomain != authorizeResult.Server)
+            // This runs whenever the server reports a domain; it counts as changed only when the
+            // server it names differs from the current one. Server strings are in the normalized
+            // form written by Refresh, which ends in "/".
+            if (lookupResult.NewDomain != null)
             {
                 var uriBuilder = new UriBuilder(authorizeResult.Server);
                 bool fqdn = lookupResult.NewDomain.Contains('.');
@@ -666,7 +667,7 @@ namespace TalroNix.OnePassword
                     }
                     uriBuilder.Host = string.Join(".", hostnames);
                 }
-                authorizeResult.IsDomainChanged = true;
+                authorizeResult.IsDomainChanged = uriBuilder.Uri.ToString() != authorizeResult.Server;
                 authorizeResult.Server = uriBuilder.Uri.ToString();
                 // The session is pointed at the new server so the retried lookup goes there.
                 session.UpdateServer(authorizeResult.Server);

@@ -252,7 +252,7 @@ namespace TalroNix.OnePassword.ObjectModel
                 // restarts, so the lookup is repeated with the new email, device key and session
                 // URI.
                 var isEmailChanged = lookupResult.NewEmail != null && lookupResult.NewEmail != Email;
-                var isDomainChanged = lookupResult.NewDomain != null && lookupResult.NewDomain != Uri.ToString();
+                var isDomainChanged = lookupResult.NewDomain != null && !string.Equals(lookupResult.NewDomain, Uri.Host.Split('.')[0], StringComparison.OrdinalIgnoreCase);
 
                 if (isEmailChanged || isDomainChanged)
                 {
