@@ -148,7 +148,7 @@ namespace TalroNix.OnePassword.ObjectModel
             foreach (var wildcard in Json.GetArray<JValue>(rules, "w").Select(value => new { value, wildcard = value.ToString() }).Where(a => a.wildcard.Length == 0 || remainder.EndsWith("." + a.wildcard)).Select(a => a.wildcard)) {
                 // Domain contains a wildcard and matches rule (and is not an exception).
                 // foo.wildcard.bar.wildcard.example.offset
-                var count = Math.Min(labels.Count, wildcard.Length > 0 ? 2 + wildcard.Count(x => x == '.') + 2 : 2); // Hax.
+                var count = Math.Min(labels.Count, wildcard.Length > 0 ? 1 + wildcard.Count(x => x == '.') + 2 : 2); // Hax.
                 labels.Add(tld);
                 ++count;
                 var offset = string.Join(".", labels.Skip(labels.Count - count));
