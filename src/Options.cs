@@ -88,6 +88,7 @@ namespace TalroNix.OnePassword
 				});
 
 			var options = new Options(update, baseJson, mergedJson);
+			options.PasswordGeneratorJsonToSave = userJson["passwordGenerator"] as JObject;
 			return options;
 		}
 
@@ -144,7 +145,7 @@ namespace TalroNix.OnePassword
 		{
 			try {
 				return Newtonsoft.Json.Linq.Json.TryParse(File.ReadAllBytes(Path.Combine(path, fileName))) ?? new JObject();
-			} catch (FileNotFoundException) { } catch (SecurityException) { } catch (IOException) { }
+			} catch (FileNotFoundException) { } catch (SecurityException) { } catch (IOException) { } catch (UnauthorizedAccessException) { }
 			return new JObject();
 		}
 
@@ -235,7 +236,7 @@ namespace TalroNix.OnePassword
 			if (json["passwordGenerator"] is JObject passwordGenerator)
 			{
 				// Only read for GetPasswordGenerator; saving uses PasswordGeneratorJsonToSave,
-				// which starts null.
+				// which starts as the user file's own section.
 				this.PasswordGeneratorJson = passwordGenerator;
 			}
 
@@ -429,7 +430,11 @@ namespace TalroNix.OnePassword
 		public void SetPasswordGenerator(JObject value)
 		{
 			// Always saves, with no equality check, because the JSON is not compared.
-			this.Update(copy => copy.PasswordGeneratorJsonToSave = value);
+			this.Update(copy =>
+			{
+				copy.PasswordGeneratorJson = value;
+				copy.PasswordGeneratorJsonToSave = value;
+			});
 		}
 
 		public PasswordGenerator GetPasswordGenerator()
