@@ -241,6 +241,7 @@ namespace TalroNix.OnePassword
 						}
 					}));
 				};
+				popup.Items.Add(item);
 
 				foreach (MenuItem mi in popup.Items)
 				{
