@@ -40,6 +40,7 @@ namespace TalroNix.OnePassword
                 var proxyConfig = ProxyConfig.CreateFromEncryptedBytes(The.UserSecrets.EncryptedProxyCredentials);
                 bool useProxyConfig = true;
                 bool proxyVerifiedAndConnecting = false;
+                bool credentialsEntered = false;
                 bool authenticationRequired = await IsAuthenticationRequiredAsync();
 
                 // Saved credentials are carried over only when the proxy currently answers with
@@ -114,12 +115,12 @@ namespace TalroNix.OnePassword
                             if (!proxyVerifiedAndConnecting && !await AreCredentialsValidAsync(proxyConfig.UserName, proxyConfig.Password, proxyConfig.Address))
                             {
                                 The.Console.Warning($"proxy credentials missing or incorrect");
-                                useProxyConfig = await AskAndSetProxyCredentials(proxyConfig);
+                                useProxyConfig = credentialsEntered = await AskAndSetProxyCredentials(proxyConfig);
                             }
                         }
                         else if (!proxyVerifiedAndConnecting && authenticationRequired)
                         {
-                            useProxyConfig = await AskAndSetProxyCredentials(proxyConfig);
+                            useProxyConfig = credentialsEntered = await AskAndSetProxyCredentials(proxyConfig);
                         }
                     }
                 }
@@ -132,7 +133,7 @@ namespace TalroNix.OnePassword
                     useProxyConfig = false;
                 }
 
-                SetProxy(useProxyConfig ? proxyConfig : null);
+                SetProxy(useProxyConfig ? proxyConfig : null, credentialsEntered);
             }
             finally
             {
@@ -324,11 +325,11 @@ namespace TalroNix.OnePassword
             }
         }
 
-        private void SetProxy(ProxyConfig proxyConfig)
+        private void SetProxy(ProxyConfig proxyConfig, bool credentialsEntered)
         {
-            // Only saves when nothing is stored yet, so a detected or newly entered config does
-            // not overwrite existing saved bytes.
-            if (The.UserSecrets.EncryptedProxyCredentials == null)
+            // Saves when nothing is stored yet, or when the user entered new credentials for the
+            // config in use; a detected config does not overwrite existing saved bytes.
+            if (The.UserSecrets.EncryptedProxyCredentials == null || (credentialsEntered && proxyConfig != null))
             {
                 The.UserSecrets.EncryptedProxyCredentials = proxyConfig?.ToEncryptedBytes();
             }
