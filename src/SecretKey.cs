@@ -52,12 +52,12 @@ namespace TalroNix.OnePassword
 			{
 				return null;
 			}
-			// Filtering keeps the original character, not the uppercase one, so lowercase input is
-			// dropped rather than accepted.
+			// Filtering keeps the uppercase character, so lowercase input is
+			// accepted.
 			s = new string(s.
 				Select(c => new { c, uc = Char.ToUpperInvariant(c) }).
-				Where(a => (allowedCharacters ?? AllowedKeyCharacters).Contains(a.c)).
-				Select(a => a.c).
+				Where(a => (allowedCharacters ?? AllowedKeyCharacters).Contains(a.uc)).
+				Select(a => a.uc).
 				ToArray());
 			// For "A3" the filtered text must be exactly 2 + 6 + 26 = 34 characters.
 			if (s.Length != expectedVersion.Length + idLength + keyLength)
