@@ -804,6 +804,8 @@ namespace TalroNix.OnePassword
         // Do nothing.
       } catch (System.IO.IOException) {
         // Do nothing.
+      } catch (UnauthorizedAccessException) {
+        // Do nothing.
       }
       return new JObject();
     }
