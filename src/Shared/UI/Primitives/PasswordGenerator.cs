@@ -16,7 +16,18 @@ namespace TalroNix.OnePassword.Shared.UI.Primitives
             // Letters fill the remainder. If digits plus symbols exceed the length, Take yields no
             // letters.
             var characters = ShuffleChars("qwertyuiopasdfghjklzxcvbnmQWERTYUIOPASDFGHJKLZXCVBNM").Take(passwordLength - digitsLength - symbolsLength);
-            var password = ShuffleChars(digits.Concat(symbols.Concat(characters)));
+            var password = digits.Concat(symbols.Concat(characters)).ToList();
+
+            using (var randomNumber = RandomNumberGenerator.Create())
+            {
+                for (var i = password.Count - 1; i > 0; i--)
+                {
+                    var j = NextRandomIndex(randomNumber, i + 1);
+                    var temp = password[i];
+                    password[i] = password[j];
+                    password[j] = temp;
+                }
+            }
 
             return new string(password.ToArray());
         }
