@@ -74,6 +74,7 @@ namespace TalroNix.ElleRix
                     // Tags is keyed by its string Id, but Items links to Tags through the Name
                     // column, not through this key.
                     table.PrimaryKey("PK_Tags", x => x.Id);
+                    table.UniqueConstraint("AK_Tags_Name", x => x.Name);
                 });
 
             migrationBuilder.CreateTable(
@@ -167,6 +168,7 @@ namespace TalroNix.ElleRix
                     // Tokens is keyed by Id, while Items and Sections both link to its UUID
                     // column.
                     table.PrimaryKey("PK_Tokens", x => x.Id);
+                    table.UniqueConstraint("AK_Tokens_UUID", x => x.UUID);
                 });
 
             migrationBuilder.CreateTable(
@@ -214,6 +216,7 @@ namespace TalroNix.ElleRix
                 {
                     // Items links to Vaults through UUID, not through the Id primary key.
                     table.PrimaryKey("PK_Vaults", x => x.Id);
+                    table.UniqueConstraint("AK_Vaults_UUID", x => x.UUID);
                 });
 
             // Items is the only table referenced by other tables. Both Sections and ItemFTS point
@@ -301,6 +304,7 @@ namespace TalroNix.ElleRix
                     // row id again after its row is deleted, and it tracks the highest id it has
                     // issued in its internal sqlite_sequence table.
                     table.PrimaryKey("PK_Items", x => x.RID);
+                    table.UniqueConstraint("AK_Items_UUID", x => x.UUID);
                     // Restrict blocks deleting a tag while any item still holds its Name in
                     // ParentName. Callers must clear or move those items first, or the delete
                     // fails.
