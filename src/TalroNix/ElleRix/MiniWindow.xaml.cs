@@ -137,9 +137,9 @@ namespace TalroNix.OnePassword {
 
                 User32.GetCursorPos(out var screenMouse);
                 var mouse = transform.Transform(new Point(screenMouse.X, screenMouse.Y));
-                // The monitor is picked by the converted mouse point; each edge is then clamped
+                // The monitor is picked by the device mouse point; each edge is then clamped
                 // into its working area.
-                var screenPosition = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)mouse.X, (int)mouse.Y)).WorkingArea;
+                var screenPosition = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)screenMouse.X, (int)screenMouse.Y)).WorkingArea;
 
                 var screenWorkingAreaTopLeft = transform.Transform(new Point(screenPosition.Left, screenPosition.Top));
                 var screenWorkingAreaBottomRight = transform.Transform(new Point(screenPosition.Right, screenPosition.Bottom));
