@@ -21,6 +21,7 @@ namespace TalroNix.ElleRix.ObjectModel
 
 				var banner = new Banner(null, cancellationTokenSource) { MaxProgress = fileNames.Count };
 				The.BannerManager.Banners.Add(banner);
+				var uploadedCount = 0;
 
 				// Cancellation is checked before each file, after building the item and after
 				// reading the bytes. A commit already started is always awaited.
@@ -60,12 +61,13 @@ namespace TalroNix.ElleRix.ObjectModel
 					}
 
 					await editModel.CommitAsync();
+					uploadedCount++;
 				}
 
 				The.BannerManager.Banners.Remove(banner);
 
 				// The summary replaces the progress banner and is removed after five seconds.
-				banner = new Banner(null, null) { Content = string.Format("Uploaded {0:n0} files as Documents.\nVault: {1}", fileNames.Count, vaultData.GetTitleWithAccount()), Style = BannerStyle.Information };
+				banner = new Banner(null, null) { Content = string.Format("Uploaded {0:n0} files as Documents.\nVault: {1}", uploadedCount, vaultData.GetTitleWithAccount()), Style = BannerStyle.Information };
 				The.BannerManager.Banners.Add(banner);
 				await System.Threading.Tasks.Task.Delay(5000);
 				The.BannerManager.Banners.Remove(banner);
