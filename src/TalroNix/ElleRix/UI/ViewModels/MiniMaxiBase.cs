@@ -327,7 +327,7 @@ namespace TalroNix.ElleRix.UI.ViewModels
 						.Select(a => new { a, itemViewModel = new ItemViewModel(a.item.Id, a.item.Data) })
 						.OrderBy(a => a.a.item.Data?.Category?.PluralName)
 						.ThenBy(a => a.itemViewModel.Title)
-						.GroupBy(a => (uuid: a.a.category.Uuid, pluralName: a.a.category.PluralName), a => a.itemViewModel)
+						.GroupBy(a => (uuid: a.a.category?.Uuid, pluralName: a.a.category?.PluralName), a => a.itemViewModel)
 						.OrderBy(a => a.Key.pluralName)
 						.Select(g => new ItemGroupViewModel(g.Key.pluralName, g, ItemGroupRole.None));
 					;
