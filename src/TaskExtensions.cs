@@ -58,6 +58,7 @@ namespace TalroNix.OnePassword
 					{
 						if (batch[i].IsCompleted)
 						{
+							await batch[i];
 							batch.RemoveAt(i);
 						}
 					}

@@ -38,6 +38,7 @@ namespace TalroNix.OnePassword.Framework {
 				await Task.WhenAny(batch);
 				for( int i= batch.Count-1; i >= 0; --i ) {
 					if( batch[i].IsCompleted ) {
+						await batch[i];
 						batch.RemoveAt(i);
 					}
 				}
