@@ -29,7 +29,7 @@ namespace TalroNix.OnePassword
 
         /// <summary>
         /// This takes a URL with algorithm, secret, period and digits parameters, or a bare secret.
-        /// It returns null when no key can be built or digits is out of range.
+        /// It returns null when no key can be built or digits or period is out of range.
         /// </summary>
         public static Totp Create(string urlOrSecret)
         {
@@ -75,7 +75,7 @@ namespace TalroNix.OnePassword
                 codeLength = value;
             }, 6);
 
-            return codeLength < 1 || codeLength > MaxCodeLength ? null : new Totp(key, intervalSeconds, codeLength);
+            return intervalSeconds <= 0 || codeLength < 1 || codeLength > MaxCodeLength ? null : new Totp(key, intervalSeconds, codeLength);
         }
 
         public string GetValue(DateTimeOffset atTime, out TimeSpan elapsed)
