@@ -9,12 +9,16 @@ namespace TalroNix.OnePassword
 {
     internal partial class TotpView
     {
+        private Storyboard countdownStoryboard;
+
         /// <summary>
         /// Rebuilds the digit groups and restarts the countdown for the current interval; each
         /// finished storyboard calls it again, so one cycle follows another.
         /// </summary>
         private void Refresh()
         {
+            this.countdownStoryboard?.Stop();
+            this.countdownStoryboard = null;
             var totp = this.Totp;
             var spent = TimeSpan.Zero;
             // With no Totp the text is cleared and no countdown starts; spent is how far into the
@@ -43,8 +47,8 @@ namespace TalroNix.OnePassword
             fadeAnimation.Duration = frameLength;
             fadeAnimation.KeyFrames.Add(new DiscreteObjectKeyFrame { KeyTime = TimeSpan.Zero, Value = Resources["HaveTimeBrush"] });
             // The ring turns to the warning brush for the last 7 seconds; with an interval under 7
-            // seconds this key time is negative.
-            fadeAnimation.KeyFrames.Add(new DiscreteObjectKeyFrame { KeyTime = TimeSpan.FromSeconds(frameLength.TotalSeconds - 7), Value = Resources["NoTimeBrush"] });
+            // seconds it shows the warning brush from the start.
+            fadeAnimation.KeyFrames.Add(new DiscreteObjectKeyFrame { KeyTime = TimeSpan.FromSeconds(Math.Max(0, frameLength.TotalSeconds - 7)), Value = Resources["NoTimeBrush"] });
 
             var pathAnimation = new ObjectAnimationUsingKeyFrames();
             Storyboard.SetTarget(pathAnimation, TimeProgress);
@@ -81,6 +85,7 @@ namespace TalroNix.OnePassword
             }
 
             var storyboard = new Storyboard();
+            this.countdownStoryboard = storyboard;
             storyboard.Completed += (s, e) => this.Refresh();
             storyboard.Children.Add(fadeAnimation);
             storyboard.Children.Add(countAnimation);

@@ -59,8 +59,9 @@ namespace TalroNix.OnePassword.UI {
             Storyboard.SetTargetProperty(background, new PropertyPath("Stroke"));
             background.Duration = duration;
             background.KeyFrames.Add(new DiscreteObjectKeyFrame() { KeyTime = TimeSpan.Zero, Value = Resources["HaveTimeBrush"] });
-            // The stroke switches to the warning brush seven seconds before the interval ends.
-            background.KeyFrames.Add(new DiscreteObjectKeyFrame() { KeyTime = TimeSpan.FromSeconds(duration.TotalSeconds - 7), Value = Resources["NoTimeBrush"] });
+            // The stroke switches to the warning brush seven seconds before the interval ends, or
+            // at once for an interval under seven seconds.
+            background.KeyFrames.Add(new DiscreteObjectKeyFrame() { KeyTime = TimeSpan.FromSeconds(Math.Max(0, duration.TotalSeconds - 7)), Value = Resources["NoTimeBrush"] });
 
             var animation = new ObjectAnimationUsingKeyFrames();
 
