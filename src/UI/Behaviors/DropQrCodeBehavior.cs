@@ -36,10 +36,11 @@ namespace TalroNix.OnePassword.UI.Behaviors
 			Bitmap image;
 			try
 			{
-				// The bitmap is read from a stream that is disposed right after.
+				// The bitmap is copied out of a stream that is disposed right after.
 				using (var ms = new MemoryStream(url.ToBytesFromBase64()))
+				using (var decoded = Bitmap.FromStream(ms))
 				{
-					image = (Bitmap)Bitmap.FromStream(ms);
+					image = new Bitmap(decoded);
 				}
 
 				if (image == null)
