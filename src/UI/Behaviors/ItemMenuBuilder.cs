@@ -131,8 +131,8 @@ namespace TalroNix.OnePassword.UI.Behaviors
 		#region Copy Values
 
 		/// <summary>
-		/// Filled by FindValuesAsync and kept across calls; only ColdValues is cleared there, so
-		/// HotValues carries entries from earlier builds of this instance.
+		/// Filled by FindValuesAsync; both lists are cleared there at the start of each build, so
+		/// neither carries entries from earlier builds of this instance.
 		/// </summary>
 		readonly List<ValueToCopy> HotValues  = new List<ValueToCopy>();
 		readonly List<ValueToCopy> ColdValues = new List<ValueToCopy>();
@@ -210,6 +210,7 @@ namespace TalroNix.OnePassword.UI.Behaviors
 
 		async Task FindValuesAsync(long id, ItemData itemData)
 		{
+			HotValues.Clear();
 			ColdValues.Clear();
 			var vaultData = itemData.Vault.Data;
 			// Without read permission nothing is decrypted and the menu gets no values.
