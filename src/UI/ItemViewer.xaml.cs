@@ -120,7 +120,7 @@ namespace TalroNix.OnePassword.UI
 
                 case SectionEmailFieldPart sectionPart:
                     schemeAndHost = sectionPart.Text;
-                    defaultScheme = "mailto://";
+                    defaultScheme = "mailto:";
 
                     break;
             }
