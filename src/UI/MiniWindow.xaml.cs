@@ -206,7 +206,7 @@ namespace TalroNix.OnePassword.UI
 			User32.GetCursorPos(out User32.POINT cursorPosition);
 			Point mousePosition = transformFromDevice.Transform(new Point(cursorPosition.X, cursorPosition.Y));
 
-			var workingArea = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)mousePosition.X, (int)mousePosition.Y)).WorkingArea;
+			var workingArea = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(cursorPosition.X, cursorPosition.Y)).WorkingArea;
 			Point workAreaTopLeft = transformFromDevice.Transform(new Point(workingArea.Left, workingArea.Top));
 			Point workAreaBottomRight = transformFromDevice.Transform(new Point(workingArea.Right, workingArea.Bottom));
 
