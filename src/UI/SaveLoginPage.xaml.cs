@@ -61,7 +61,7 @@ namespace TalroNix.OnePassword.UI
                 // stays "ab.com".
                 if (idx > 2 && idx < NakedDomain.Length)
                 {
-                    title  = NakedDomain.Substring(idx + 1);
+                    title  = NakedDomain.LastIndexOf('.') > idx ? NakedDomain.Substring(idx + 1) : NakedDomain;
 
                     var edx = title.LastIndexOf('.');
                     if (edx > 1) {
