@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Documents;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 namespace TalroNix.OnePassword
@@ -69,17 +70,17 @@ namespace TalroNix.OnePassword
             var radians = angle * Math.PI / 180;
             // Arc radius is 9 around the centre of the 24 pixel path, starting at the top (-90
             // degrees); rounding to 4 places keeps the path text short.
-            var figure = new StringBuilder($"M {radius + 9 * Math.Round(Math.Cos(radians), 4)},{radius + 9 * Math.Round(Math.Sin(radians), 4)} L ");
+            var figure = new StringBuilder(FormattableString.Invariant($"M {radius + 9 * Math.Round(Math.Cos(radians), 4)},{radius + 9 * Math.Round(Math.Sin(radians), 4)} L "));
             for (var i = steps - 1; i >= 0; i--)
             {
                 angle = -i * 360.0 / steps - 90;
                 radians = angle * Math.PI / 180;
-                figure.Append($" { radius + 9 * Math.Round(Math.Cos(radians), 4)},{radius + 9 * Math.Round(Math.Sin(radians), 4)}");
+                figure.Append(FormattableString.Invariant($" { radius + 9 * Math.Round(Math.Cos(radians), 4)},{radius + 9 * Math.Round(Math.Sin(radians), 4)}"));
 
                 // Frames are added from the latest key time down, but each holds the figure built
                 // so far, so at time i*30/30 the arc has 30-i segments and the count shows 30-i.
                 var keyTime = TimeSpan.FromSeconds(i * frameLength.TotalSeconds / steps);
-                pathAnimation.KeyFrames.Add(new DiscreteObjectKeyFrame { KeyTime = keyTime, Value = figure.ToString() });
+                pathAnimation.KeyFrames.Add(new DiscreteObjectKeyFrame { KeyTime = keyTime, Value = Geometry.Parse(figure.ToString()) });
 
                 countAnimation.KeyFrames.Add(new DiscreteObjectKeyFrame { KeyTime = keyTime, Value = (steps - i).ToString() });
             }
@@ -88,8 +89,8 @@ namespace TalroNix.OnePassword
             this.countdownStoryboard = storyboard;
             storyboard.Completed += (s, e) => this.Refresh();
             storyboard.Children.Add(fadeAnimation);
+            storyboard.Children.Add(pathAnimation);
             storyboard.Children.Add(countAnimation);
-            // pathAnimation is built but never added, so only colour and count are animated.
             storyboard.Begin();
             // Seeking by spent lines the countdown up with the real interval, so Completed fires
             // when the code actually expires.

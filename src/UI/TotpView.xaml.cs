@@ -4,6 +4,7 @@ using System;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 namespace TalroNix.OnePassword.UI {
@@ -19,6 +20,8 @@ namespace TalroNix.OnePassword.UI {
 
         public string CurrentValue { get; private set; }
 
+        private Storyboard currentStoryboard;
+
         public Totp Totp {
             get => (Totp)GetValue(TotpProperty);
             set => SetValue(TotpProperty, value);
@@ -31,6 +34,8 @@ namespace TalroNix.OnePassword.UI {
         /// down the rest of its interval, then calls itself again when that ends.
         /// </summary>
         private void Refresh() {
+            currentStoryboard?.Stop();
+            currentStoryboard = null;
             var totp = Totp;
             var initialAnimationTime = TimeSpan.Zero;
             var value = totp?.GetValue(DateTimeOffset.Now, out initialAnimationTime) ?? string.Empty;
@@ -80,7 +85,7 @@ namespace TalroNix.OnePassword.UI {
             double radians = angle * Math.PI / 180;
             // Points sit 9 units from the centre of the 20-wide path, starting straight up at -90
             // degrees.
-            var path = new StringBuilder(string.Format($"M {radius + 9 * Math.Round(Math.Cos(radians), 4)},{radius + 9 * Math.Round(Math.Sin(radians), 4)} L "));
+            var path = new StringBuilder(FormattableString.Invariant($"M {radius + 9 * Math.Round(Math.Cos(radians), 4)},{radius + 9 * Math.Round(Math.Sin(radians), 4)} L "));
 
             // Running i downwards adds points as keyframe times fall. The frame at zero holds
             // every point and later frames hold fewer, so the arc shrinks. For 30 seconds, points
@@ -89,11 +94,11 @@ namespace TalroNix.OnePassword.UI {
                 angle = -i * 360 / (double)markerSteps - 90;
                 radians = angle * Math.PI / 180;
 
-                path.Append($" {radius + 9 * Math.Round(Math.Cos(radians), 4)},{radius + 9 * Math.Round(Math.Sin(radians), 4)}");
+                path.Append(FormattableString.Invariant($" {radius + 9 * Math.Round(Math.Cos(radians), 4)},{radius + 9 * Math.Round(Math.Sin(radians), 4)}"));
 
                 var keyTime = TimeSpan.FromSeconds(i * duration.TotalSeconds / markerSteps);
 
-                animation.KeyFrames.Add(new DiscreteObjectKeyFrame() { KeyTime = keyTime, Value = path.ToString() });
+                animation.KeyFrames.Add(new DiscreteObjectKeyFrame() { KeyTime = keyTime, Value = Geometry.Parse(path.ToString()) });
                 // Shows the seconds left: for a 30-second interval, 30 at zero and 1 at 29
                 // seconds.
                 textAnimation.KeyFrames.Add(new DiscreteObjectKeyFrame() { KeyTime = keyTime, Value = (markerSteps - i).ToString() });
@@ -103,8 +108,10 @@ namespace TalroNix.OnePassword.UI {
             // Each finished interval triggers a new code and a new storyboard.
             combinedStoryboard.Completed += (s, e) => Refresh();
             combinedStoryboard.Children.Add(background);
+            combinedStoryboard.Children.Add(animation);
             combinedStoryboard.Children.Add(textAnimation);
 
+            currentStoryboard = combinedStoryboard;
             combinedStoryboard.Begin();
             // Jumps to the offset GetValue reported so the countdown matches time already spent in
             // this interval.
