@@ -207,8 +207,9 @@ namespace TalroNix.OnePassword.UI.ViewModels
                     }
                 }
 
-                // The filter uses the shortened title, not the full tag path.
-                tagLinks.Add(new LinkViewModel("P", level, title, entry.Value, (viewModel) => viewModel.SetCategoryFilter("tag:" + title)));
+                // The filter uses the full tag path, not the shortened title.
+                var fullTag = entry.Key;
+                tagLinks.Add(new LinkViewModel("P", level, title, entry.Value, (viewModel) => viewModel.SetCategoryFilter("tag:" + fullTag)));
             }
 
             return tagLinks;
