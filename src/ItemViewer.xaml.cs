@@ -113,7 +113,7 @@ namespace TalroNix.OnePassword
           case SectionEmailFieldPart part:
             var emailPart = part;
             value = emailPart.Text;
-            defaultScheme = "mailto://";
+            defaultScheme = "mailto:";
             break;
           case UrlPart part:
             var part2 = part;

@@ -142,7 +142,7 @@ namespace TalroNix.OnePassword.UI.Views
 
           case ObjectModel.SectionEmailFieldPart sectionEmailFieldPart:
             value = sectionEmailFieldPart.Text;
-            defaultScheme = "mailto://";
+            defaultScheme = "mailto:";
             break;
         }
 
