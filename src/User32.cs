@@ -73,9 +73,20 @@ namespace TalroNix.OnePassword
         /// Overload taking a clip rectangle by value; the IntPtr overload above allows passing
         /// IntPtr.Zero for no clip.
         /// </summary>
-        [DllImport(user32_dll)]
-        public static extern bool EnumDisplayMonitors(IntPtr hdc, RECT lprcClip, MonitorEnumDelegate lpfnEnum,
-            long dwData);
+        public static bool EnumDisplayMonitors(IntPtr hdc, RECT lprcClip, MonitorEnumDelegate lpfnEnum,
+            long dwData)
+        {
+            IntPtr clip = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(RECT)));
+            try
+            {
+                Marshal.StructureToPtr(lprcClip, clip, false);
+                return EnumDisplayMonitors(hdc, clip, lpfnEnum, dwData);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(clip);
+            }
+        }
 
         /// <summary>
         /// cbSize must be set before the call; dwTime is a tick count in milliseconds that wraps
