@@ -81,7 +81,14 @@ namespace TalroNix.OnePassword
 
                 while((timeBetweenUpdates = The.Settings.WatchtowerTimeBetweenUpdates) > TimeSpan.Zero)
                 {
-                    await UpdateAsync(timeBetweenUpdates);
+                    try
+                    {
+                        await UpdateAsync(timeBetweenUpdates);
+                    }
+                    catch(Exception e)
+                    {
+                        The.Console.Error($"Failed to update vulnerabilities: {e.Message}");
+                    }
                     await Task.Delay(timeBetweenUpdates.Value);
                 }
             });
