@@ -1295,6 +1295,7 @@ namespace TalroNix.OnePassword
         async Task<bool> SyncKeySetAsync(OperationHistory operationHistory, Db db, AccountRow accountRow)
         {
             TeamSession.ServerKeySets response = await Session.GetKeySetsAsync(operationHistory);
+            db.Entry(accountRow).Collection(x => x.Keysets).Load();
             accountRow.UserKeysetVersion = response.Version;
             foreach (KeysetRow serverData in response.KeySets)
             {
