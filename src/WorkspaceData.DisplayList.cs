@@ -133,8 +133,8 @@ namespace TalroNix.OnePassword
         }
 
         /// <summary>
-        /// "tag:" alone stands for untagged items. With a tag level separator a tag also matches by
-        /// its last level, as the tag links show it.
+        /// "tag:" alone stands for untagged items. Any other tag matches in full, as the tag links
+        /// name it.
         /// </summary>
         private static bool HasTag(string[] tags, string tag)
         {
@@ -143,8 +143,7 @@ namespace TalroNix.OnePassword
                 return tags == null || tags.Length == 0;
             }
 
-            var separator = The.Settings.TagLevelSeparator;
-            return tags != null && tags.Any(x => x == tag || (!string.IsNullOrEmpty(separator) && x.EndsWith(separator[0] + tag, StringComparison.Ordinal)));
+            return tags != null && tags.Contains(tag);
         }
 
         private static IEnumerable<ScreenItem> FilterItemsByText(IEnumerable<ScreenItem> items, string itemFilter)

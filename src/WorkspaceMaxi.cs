@@ -249,9 +249,9 @@ namespace TalroNix.OnePassword
                         title = title.Substring(ptr + 1);
                     }
                 }
-                // The filter key is built from the trimmed title, so "x/c" and "y/c" share one
-                // link and the later entry overwrites its count.
-                var categoryUuid = "tag:" + title;
+                // The filter key is built from the full tag, so "x/c" and "y/c" keep separate
+                // links and counts.
+                var categoryUuid = "tag:" + entry.Key;
 
                 // Untagged items show as "no tags" only when that setting is on; the filter key
                 // stays "tag:".
