@@ -172,6 +172,23 @@ public class DbTests : DatabaseFileTests
         Assert.Equal(200, items[0].UpdatedAt);
     }
 
+    // A downloaded document is cached as ItemModel caches it; the read finds it and it is stored once.
+    [Fact]
+    public async Task ADownloadedDocumentIsCachedInOneRow()
+    {
+        StartNewDatabase();
+        var accountId = await The.Database.GetOrCreateLocalAccountRowIdAsync();
+        IDatabase database = new DatabaseThread();
+
+        database.PostDocumentContent(accountId, 5, false, "item", "file", new byte[] { 1, 2 }, 10);
+
+        Assert.Equal(new byte[] { 1, 2 }, await database.GetDocumentContentAsync(accountId, 5, false, "item", "file"));
+        using (var db = new Db("counting files"))
+        {
+            Assert.Single(db.Files);
+        }
+    }
+
     [Fact]
     public async Task ItemUsageIsCountedPerItem()
     {
