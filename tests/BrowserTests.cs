@@ -134,6 +134,26 @@ public class BrowserTests : DatabaseFileTests
         Assert.Empty(received);
     }
 
+    // A message whose bytes arrive in two writes is read whole, and the connection stays alive.
+    [Fact]
+    public void AMessageArrivingInPartsIsReadWhole()
+    {
+        using var browser = OpenPipe(out var connection);
+        var received = new List<string>();
+        connection.Received += received.Add;
+
+        browser.Write(BitConverter.GetBytes(6));
+        browser.Write(Encoding.UTF8.GetBytes("abc"));
+        browser.Flush();
+        var receiving = Task.Run(connection.Receive);
+        Thread.Sleep(500);
+        browser.Write(Encoding.UTF8.GetBytes("def"));
+
+        Assert.True(receiving.Wait(TimeSpan.FromSeconds(10)));
+        Assert.True(connection.IsAlive);
+        Assert.Equal(new[] { "abcdef" }, received);
+    }
+
     [Fact]
     public void EachActionReachesItsHandlerWithoutNulls()
     {
