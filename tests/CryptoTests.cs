@@ -62,6 +62,12 @@ public class CryptoTests
     }
 
     [Fact]
+    public void TotpWithAZeroPeriodIsRefused()
+    {
+        Assert.Null(Totp.Create("otpauth://totp/test?secret=GEZDGNBVGY3TQOJQ&period=0"));
+    }
+
+    [Fact]
     public void SrpClientAndServerReachTheSameKeyOnlyWithTheRightPassword()
     {
         var parameters = new SrpParameters { Method = "SRPg-4096", Algorithm = "PBES2g-HS256", Iterations = 1000, Salt = Cryptography.GenerateRandom(16) };
