@@ -68,6 +68,12 @@ public class CryptoTests
     }
 
     [Fact]
+    public void SecretKeyTypedInLowerCaseIsTheSameKey()
+    {
+        Assert.Equal(SecretKey.TryParse("A3-ASWWYB-798JRY-LJVD4-23DC2-86TVM-H43EB"), SecretKey.TryParse("a3-aswwyb-798jry-ljvd4-23dc2-86tvm-h43eb"));
+    }
+
+    [Fact]
     public void SrpClientAndServerReachTheSameKeyOnlyWithTheRightPassword()
     {
         var parameters = new SrpParameters { Method = "SRPg-4096", Algorithm = "PBES2g-HS256", Iterations = 1000, Salt = Cryptography.GenerateRandom(16) };
