@@ -1,4 +1,5 @@
 using System;
+using Newtonsoft.Json.Linq;
 using TalroNix.OnePassword;
 using Xunit;
 
@@ -18,5 +19,15 @@ public class SettingsTests
         Assert.Equal(new[] { " ", "-", ".", ",", "_" }, settings.PasswordGeneratorWordSeparators);
         // Every value user.json would hold equals its app.json default, so nothing is written.
         Assert.Empty(settings.ToUserJson().Properties());
+    }
+
+    [Fact]
+    public void AnIntervalThatDoesNotParseIsUnsetRatherThanZero()
+    {
+        // The update check treats an unset interval as no further checks; zero would repeat the
+        // check at once, without end.
+        var update = new JObject { ["timeBetweenCheckForUpdates"] = "daily" };
+
+        Assert.Null(Json.GetTimeSpan(update, "timeBetweenCheckForUpdates"));
     }
 }
