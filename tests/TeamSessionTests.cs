@@ -79,7 +79,9 @@ namespace Security.Tests
         }
     }
 
-    [Collection("database file")]
+    // A sync takes the app online, so these tests run apart from the others, as the update
+    // check does.
+    [Collection("online")]
     public sealed class TeamSessionTests : DatabaseFileTests, IClassFixture<AccountServerFixture>
     {
         readonly AccountServerFixture Server;
@@ -185,6 +187,38 @@ namespace Security.Tests
             // sent once more.
             Assert.NotNull(await Session.GetAccountOverviewAsync(OperationHistory));
             Assert.Contains("invalid MAC", OperationHistory.ToString());
+        }
+
+        // The keysets' version moved on the server: the sync fetches them again and updates the
+        // rows it stored the first time, adding none.
+        [Fact]
+        public async Task KeysetsFetchedAgainUpdateTheirRows()
+        {
+            Assert.True((await SignInAsync(AccountServerFixture.Password)).IsSuccess);
+            App.Current.IsNetworkAvailable = true;
+            try
+            {
+                Account.StartSync();
+                await Account.WorkspaceData.SlowWork();
+                using (var db = new Db("moving the keysets' version"))
+                {
+                    Assert.Single(db.Keysets);
+                    db.Accounts.Single().UserKeysetVersion = 0;
+                    db.SaveChanges();
+                }
+
+                Account.StartSync();
+                await Account.WorkspaceData.SlowWork();
+
+                using (var db = new Db("reading the keysets"))
+                {
+                    Assert.Single(db.Keysets);
+                }
+            }
+            finally
+            {
+                App.Current.IsNetworkAvailable = false;
+            }
         }
     }
 }

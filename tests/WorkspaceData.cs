@@ -16,7 +16,8 @@ namespace TalroNix.OnePassword
         public Task RefreshScreenAsync() { ScreenCopy(); return Task.CompletedTask; }
 
         // What WorkspaceAccount reads: the database, the sign-in counters and the accounts. The
-        // background work (a sync, an avatar) and the refresh from the database are not run here.
+        // background work (a sync, an avatar) is kept for a test to run; the refresh from the
+        // database is not run here.
         public Database Database { get; } = new Database();
         public TestCounter AuthSucceeded { get; } = new TestCounter();
         public TestCounter AuthFailed { get; } = new TestCounter();
@@ -24,7 +25,8 @@ namespace TalroNix.OnePassword
         public List<WorkspaceAccount> Accounts { get; } = new List<WorkspaceAccount>();
         public WorkspaceData Screen => this;
         public ScreenItem TryGetItem(long itemId) => null;
-        public void RunSlow(System.Func<Task> work) { }
+        public System.Func<Task> SlowWork;
+        public void RunSlow(System.Func<Task> work) => SlowWork = work;
         public void ScheduleRefreshFromDatabase(string reason) { }
     }
 
