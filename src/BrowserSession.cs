@@ -145,7 +145,7 @@ namespace TalroNix.OnePassword
             // While the app is locked, only the mini window is pointed at the URL and nothing is
             // filled. Filling waits until an unlocked workspace can find the item.
             if (The.AppLock.IsLocked) {
-                App.Current.Workspace.Mini2.SetBrowser(this, url, false);
+                App.Current.Workspace.Mini.SetBrowser(this, url, false);
                 return;
             }
 			
@@ -679,7 +679,7 @@ namespace TalroNix.OnePassword
 			// A popup opened from the toolbar button or the context menu never auto-fills, even
 			// when AutoFill is on.
 			var triggered = source == "toolbar-button" || source == "context-menu";
-			App.Current.Workspace.Mini2.SetBrowser(this, urlString, !triggered && AutoFill);
+			App.Current.Workspace.Mini.SetBrowser(this, urlString, !triggered && AutoFill);
 		}
 
 		SaveLoginContext ParseSaveLoginContext(string s)

@@ -162,10 +162,10 @@ namespace TalroNix.OnePassword
       switch (Window.GetWindow(this))
       {
         case MaxiWindow _:
-          SearchBox.SetBinding(DataContextProperty, new Binding("Screen.Maxi2") { Source = App.Current.Workspace, Mode = BindingMode.OneWay });
+          SearchBox.SetBinding(DataContextProperty, new Binding("Screen.Maxi") { Source = App.Current.Workspace, Mode = BindingMode.OneWay });
           break;
         case MiniWindow _:
-          SearchBox.SetBinding(DataContextProperty, new Binding("Screen.Mini2") { Source = App.Current.Workspace, Mode = BindingMode.OneWay });
+          SearchBox.SetBinding(DataContextProperty, new Binding("Screen.Mini") { Source = App.Current.Workspace, Mode = BindingMode.OneWay });
           break;
       }
       // Focus is deferred to idle and only taken if the window is still active, so a background

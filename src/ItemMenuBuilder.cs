@@ -347,7 +347,7 @@ namespace TalroNix.OnePassword
         {
             var tagsMenu = new MenuItem {Header = "Tags", IsTextSearchEnabled = true};
 
-            var allItems = App.Current.Workspace.Screen.Maxi2.ItemList.DisplayList.OfType<ScreenItem>();
+            var allItems = App.Current.Workspace.Screen.Maxi.ItemList.DisplayList.OfType<ScreenItem>();
             var selectedItems = new HashSet<ScreenItem>(editableItems);
             var tagCounts = new Dictionary<string, int>();
             int itemCount = editableItems.Count();

@@ -188,7 +188,7 @@ namespace TalroNix.OnePassword
 
         void FavoritesTab_Selected(object sender, RoutedEventArgs e)
         {
-            App.Current.Workspace.Screen.Mini2.ItemList.CategoryFilter = "~favorites";
+            App.Current.Workspace.Screen.Mini.ItemList.CategoryFilter = "~favorites";
         }
 
         void AllItemsTab_Selected(object sender, RoutedEventArgs e)

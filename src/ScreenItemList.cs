@@ -188,7 +188,7 @@ namespace TalroNix.OnePassword
                 bool foundGeneral = false;
                 // Any search text means a category-specific message could mislead, so the general
                 // message is used.
-                if (string.IsNullOrEmpty(App.Current.Workspace.Screen.Maxi2.ItemFilter))
+                if (string.IsNullOrEmpty(App.Current.Workspace.Screen.Maxi.ItemFilter))
                 {
                     switch (CategoryFilter)
                     {

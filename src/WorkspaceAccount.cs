@@ -237,7 +237,7 @@ namespace TalroNix.OnePassword
                 }
                 if (hasLocalChanges)
                 {
-                    WorkspaceData.Screen.Maxi2.ItemList.CategoryFilter = "~offlinechanges";
+                    WorkspaceData.Screen.Maxi.ItemList.CategoryFilter = "~offlinechanges";
                 }
             }
         }
@@ -1106,7 +1106,7 @@ namespace TalroNix.OnePassword
                     }
                     if (hasChanges)
                     {
-                        WorkspaceData.Maxi2.MustRefreshDetails = true;
+                        WorkspaceData.Maxi.MustRefreshDetails = true;
                         WorkspaceData.ScheduleRefreshFromDatabase($"account #{AccountId} synced");
                     }
                     LastSyncAt = DateTimeOffset.Now;

@@ -21,8 +21,8 @@ namespace TalroNix.OnePassword
         /// </summary>
         public void RefreshScreen(string reason)
         {
-            Maxi2.Refresh();
-            Mini2.RefreshItemList();
+            Maxi.Refresh();
+            Mini.RefreshItemList();
             _ = RefreshScreenAsync();
         }
 

@@ -56,8 +56,8 @@ namespace TalroNix.OnePassword
         public ImageStore ImageStore { get; } = new ImageStore();
 
         public ScreenData Screen { get; }
-        public WorkspaceMaxi Maxi2 { get; }
-        public WorkspaceMini Mini2 { get; }
+        public WorkspaceMaxi Maxi { get; }
+        public WorkspaceMini Mini { get; }
 
         public VersionedList<WorkspaceAccount> Accounts { get; } = new VersionedList<WorkspaceAccount>();
         public VersionedList<ICompilation> Compilations { get; } = new VersionedList<ICompilation>();
@@ -83,8 +83,8 @@ namespace TalroNix.OnePassword
 
         public WorkspaceData()
         {
-            Maxi2 = new WorkspaceMaxi(this);
-            Mini2 = new WorkspaceMini(this);
+            Maxi = new WorkspaceMaxi(this);
+            Mini = new WorkspaceMini(this);
             Screen = new ScreenData(this);
             Compilations.Add(AllVaults.Instance);
             StartTask = StartAsync();
@@ -396,13 +396,13 @@ namespace TalroNix.OnePassword
         {
             RunFast(() =>
             {
-                if (Maxi2.Details is ItemEditModel editModel)
+                if (Maxi.Details is ItemEditModel editModel)
                 {
                     editModel.Commit();
                     SetMaxi(() =>
                     {
-                        Maxi2.Details = editModel.Item.GetWorkspace().CreateViewDetails();
-                        Maxi2.Refresh();
+                        Maxi.Details = editModel.Item.GetWorkspace().CreateViewDetails();
+                        Maxi.Refresh();
                     }, "saved edit");
                 }
                 afterSave?.Invoke();
@@ -483,7 +483,7 @@ namespace TalroNix.OnePassword
         {
             var screenItem = item.ScreenItem;
             var categoryUuid = item.WorkspaceCategory?.CategoryUuid;
-            var browser = Mini2.Browser;
+            var browser = Mini.Browser;
             item.RegisterUsage();
 
             if (browser == null)
@@ -499,10 +499,10 @@ namespace TalroNix.OnePassword
 
             if (categoryUuid == "001" || categoryUuid == "005")
             {
-                var pageDomains = Mini2.BrowserUri?.GetNakedDomains();
+                var pageDomains = Mini.BrowserUri?.GetNakedDomains();
                 // A page that is not the item's site is navigated to the item's first URL instead
                 // of being filled.
-                if (pageDomains == null || pageDomains.Length <= 1 || FindMatch(screenItem, Mini2.BrowserUri, pageDomains).Rank < 0)
+                if (pageDomains == null || pageDomains.Length <= 1 || FindMatch(screenItem, Mini.BrowserUri, pageDomains).Rank < 0)
                 {
                     var uri = ItemViewModel.AsHttpUri(item.Urls.FirstOrDefault()?.Url);
                     if (uri != null)

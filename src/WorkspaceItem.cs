@@ -264,7 +264,7 @@ namespace TalroNix.OnePassword
 
         public void Edit()
         {
-            var maxi = WorkspaceData.Maxi2;
+            var maxi = WorkspaceData.Maxi;
             maxi.SaveUnfinishedEdit();
             WorkspaceData.SetMaxi(() =>
             {

@@ -144,8 +144,8 @@ namespace TalroNix.OnePassword
 			((IRefresh)workspaceItem.ScreenItem).Refresh();
 			// A pending edit is saved before its details view is replaced by the new item's
 			// editor.
-			workspaceData.Maxi2?.SaveUnfinishedEdit();
-			workspaceData.Maxi2.Details = workspaceItem.CreateDetailsEditViewModel(null);
+			workspaceData.Maxi?.SaveUnfinishedEdit();
+			workspaceData.Maxi.Details = workspaceItem.CreateDetailsEditViewModel(null);
 			workspaceData.RefreshScreen($"adding item of category {workspaceCategory.CategoryUuid}");
 		}
 

@@ -134,7 +134,7 @@ namespace TalroNix.OnePassword
 
 		private async void This_KeyDown(object sender, KeyEventArgs e)
 		{
-			if (e.Key == Key.C && e.KeyboardDevice.Modifiers.HasFlag(ModifierKeys.Shift) && e.KeyboardDevice.Modifiers.HasFlag(ModifierKeys.Control) && App.Current.Workspace.Screen.Maxi2 is ScreenMaxi screenMaxi)
+			if (e.Key == Key.C && e.KeyboardDevice.Modifiers.HasFlag(ModifierKeys.Shift) && e.KeyboardDevice.Modifiers.HasFlag(ModifierKeys.Control) && App.Current.Workspace.Screen.Maxi is ScreenMaxi screenMaxi)
 			{
 				// Ctrl+Shift+C > offer to copy the user name or password of the selected item
 				e.Handled = true;
@@ -172,7 +172,7 @@ namespace TalroNix.OnePassword
 				switch (e.Key)
 				{
 					case Key.Escape:
-						if (App.Current.Workspace.Screen.Maxi2?.Details is ItemEditModel)
+						if (App.Current.Workspace.Screen.Maxi?.Details is ItemEditModel)
 						{
 							e.Handled = true;
 							App.Current.Workspace.Screen.CancelEdit();
@@ -212,7 +212,7 @@ namespace TalroNix.OnePassword
 
 		private async void ShowDevTools()
 		{
-			if (App.Current.Workspace.Screen.Maxi2 is ScreenMaxi maxi && maxi.ItemList.SelectedItem != null)
+			if (App.Current.Workspace.Screen.Maxi is ScreenMaxi maxi && maxi.ItemList.SelectedItem != null)
 			{
 				// The developer window shows the other version's item of the same row. Its team
 				// accounts' vaults and keys are read first, and the items again, so that the window

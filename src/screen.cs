@@ -37,9 +37,9 @@ namespace TalroNix.OnePassword
     public ScreenVault VaultToAddItems { get; private set; }
     private static readonly PropertyChangedEventArgs _VaultToAddItemsChangedEventArgs = new PropertyChangedEventArgs(nameof(VaultToAddItems));
 
-    public ScreenMaxi Maxi2 => Workspace.Maxi2.Screen;
+    public ScreenMaxi Maxi => Workspace.Maxi.Screen;
 
-    public ScreenMini Mini2 => Workspace.Mini2.Screen;
+    public ScreenMini Mini => Workspace.Mini.Screen;
 
     public bool CanAddItem => VaultToAddItems != null;
     private static readonly PropertyChangedEventArgs _CanAddItemChangedEventArgs = new PropertyChangedEventArgs(nameof(CanAddItem));
@@ -129,23 +129,23 @@ namespace TalroNix.OnePassword
           Workspace.SetActiveCompilation(item.Vault);
         }
 
-        var categoryFilter = Maxi2.ItemList.CategoryFilter;
+        var categoryFilter = Maxi.ItemList.CategoryFilter;
         // Drops a category filter that would hide the item; a filter that matches the item's
         // category is kept.
         if (categoryFilter != null && categoryFilter != item.Category.CategoryUuid)
         {
-          Maxi2.ItemList.CategoryFilter = null;
+          Maxi.ItemList.CategoryFilter = null;
         }
 
-        Maxi2.ItemFilter = null;
+        Maxi.ItemFilter = null;
 
-        Workspace.SetMaxi(() => Maxi2.Refresh());
+        Workspace.SetMaxi(() => Maxi.Refresh());
       }
 
       // Runs even when item is null, which clears the selection.
-      if (Maxi2 != null)
+      if (Maxi != null)
       {
-        Maxi2.ItemList.SelectedItem = item;
+        Maxi.ItemList.SelectedItem = item;
       }
     }
 
@@ -242,31 +242,31 @@ namespace TalroNix.OnePassword
 
     public void SetMiniCategoryFilter(string categoryFilter)
     {
-      if (Mini2 != null)
+      if (Mini != null)
       {
-        Mini2.ItemList.CategoryFilter = categoryFilter;
+        Mini.ItemList.CategoryFilter = categoryFilter;
       }
     }
 
     public void DeleteEditedItem()
     {
-      if (Maxi2 != null)
+      if (Maxi != null)
       {
-        Maxi2.ItemList.SelectedItem = null;
+        Maxi.ItemList.SelectedItem = null;
       }
 
       Workspace.SetMaxi(() =>
       {
-        Workspace.Maxi2.Details = null;
-        Workspace.Maxi2.Refresh();
+        Workspace.Maxi.Details = null;
+        Workspace.Maxi.Refresh();
       });
     }
 
     public void DuplicateSelectedItem()
     {
-      if (Maxi2?.ItemList.SelectedItem != null)
+      if (Maxi?.ItemList.SelectedItem != null)
       {
-        ScreenItem sourceItem = Maxi2.ItemList.SelectedItem;
+        ScreenItem sourceItem = Maxi.ItemList.SelectedItem;
         if (sourceItem?.Category != null && sourceItem.Vault != null)
         {
           var item = new WorkspaceItem(sourceItem.Vault.GetWorkspace(), sourceItem.Category.GetWorkspace(), Uuid.CreateShort());
@@ -274,7 +274,7 @@ namespace TalroNix.OnePassword
           if (item.WorkspaceVault.Permissions.CanCreateItem)
           {
             // Any pending edit is saved before the details pane is replaced by the copy.
-            Maxi2?.SaveUnfinishedEdit();
+            Maxi?.SaveUnfinishedEdit();
             sourceItem.RegisterUsage();
             Workspace.SetMaxi(() =>
               {
@@ -286,8 +286,8 @@ namespace TalroNix.OnePassword
                   viewModel.OverviewJson["title"] = Json.GetString(viewModel.OverviewJson, "title") + " - copy";
                 }
 
-                Workspace.Maxi2.Details = viewModel;
-                Workspace.Maxi2.Refresh();
+                Workspace.Maxi.Details = viewModel;
+                Workspace.Maxi.Refresh();
               });
           }
         }
@@ -296,10 +296,10 @@ namespace TalroNix.OnePassword
 
     public void RestoreTrashedItem()
     {
-      var itemId = Maxi2?.Details?.Item?.ItemId ?? 0;
+      var itemId = Maxi?.Details?.Item?.ItemId ?? 0;
       // An itemId of 0 means nothing is open in the details pane, and restore also needs update
       // permission on the vault.
-      if (itemId != 0 && (Maxi2?.Details.Item.Vault.Permissions.CanUpdateItem ?? false))
+      if (itemId != 0 && (Maxi?.Details.Item.Vault.Permissions.CanUpdateItem ?? false))
       {
         using (var db = new Db($"restoring trashed item {itemId}"))
         {
@@ -312,7 +312,7 @@ namespace TalroNix.OnePassword
         }
 
         The.Console.Info($"Restored item {itemId}.");
-        Maxi2?.Details.Item.Vault.GetWorkspace().WorkspaceAccount.StartSync();
+        Maxi?.Details.Item.Vault.GetWorkspace().WorkspaceAccount.StartSync();
         App.Current.Workspace.ScheduleRefreshFromDatabase($"restored item {itemId} from trash");
       }
     }
@@ -321,8 +321,8 @@ namespace TalroNix.OnePassword
     {
       Workspace.SetMaxi(() =>
       {
-        Workspace.Maxi2.Details = Maxi2.ItemList.SelectedItem?.GetWorkspace().CreateViewDetails();
-        Workspace.Maxi2.Refresh();
+        Workspace.Maxi.Details = Maxi.ItemList.SelectedItem?.GetWorkspace().CreateViewDetails();
+        Workspace.Maxi.Refresh();
       });
     }
 
@@ -330,18 +330,18 @@ namespace TalroNix.OnePassword
     {
       // The mini window opens on category "001" when a browser with a URL is in front; otherwise
       // it shows all categories.
-      Mini2.ItemList.CategoryFilter = Mini2.IsAtBrowserWithUrl() ? "001" : null;
-      Mini2.ItemFilter = null;
+      Mini.ItemList.CategoryFilter = Mini.IsAtBrowserWithUrl() ? "001" : null;
+      Mini.ItemFilter = null;
     }
 
     public void CreateMaxi(MaxiContext maxiContext)
     {
       Workspace.SetMaxi(() =>
       {
-        Workspace.Maxi2.Details = null;
-        Maxi2.ItemList.CategoryFilter = The.Settings.CategoryFilter;
-        Maxi2.ItemFilter = null;
-        Workspace.Maxi2.Refresh();
+        Workspace.Maxi.Details = null;
+        Maxi.ItemList.CategoryFilter = The.Settings.CategoryFilter;
+        Maxi.ItemFilter = null;
+        Workspace.Maxi.Refresh();
       });
     }
 
@@ -474,8 +474,8 @@ namespace TalroNix.OnePassword
       }
 
       // Refresh windows.
-      Mini2.Refresh();
-      Maxi2.Refresh();
+      Mini.Refresh();
+      Maxi.Refresh();
 
       // The timing covers the list refreshes and both windows, but not the counter refresh after
       // it.

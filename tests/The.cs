@@ -189,7 +189,7 @@ namespace TalroNix.OnePassword
 
         // The mini window and the items that a browser session or a reference field looks in
         // (empty here).
-        public TestWorkspace Mini2 => this;
+        public TestWorkspace Mini => this;
         public TestWorkspace Screen => this;
         public IEnumerable<ScreenItem> FindItemsByUuid(string uuid) => Enumerable.Empty<ScreenItem>();
         public void SetBrowser(BrowserSession browser, string browserUrl, bool canAutoFill) { }

@@ -9,8 +9,8 @@ namespace TalroNix.OnePassword
 {
     partial class WorkspaceData
     {
-        public TestWindow Maxi2 { get; } = new TestWindow();
-        public TestWindow Mini2 { get; } = new TestWindow();
+        public TestWindow Maxi { get; } = new TestWindow();
+        public TestWindow Mini { get; } = new TestWindow();
         // The screen's copy of the workspace's items, which the program makes on WPF's dispatcher.
         public System.Action ScreenCopy = () => { };
         public Task RefreshScreenAsync() { ScreenCopy(); return Task.CompletedTask; }

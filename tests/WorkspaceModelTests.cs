@@ -21,15 +21,15 @@ namespace Security.Tests
         public void SearchMatchesTitleOrUrl()
         {
             var workspace = new WorkspaceData();
-            workspace.Maxi2.Items = new[] { Item("Bank", "https://login.foo.com"), Item("Foo Shop"), Item("Mail", "https://mail.bar.org") };
-            workspace.Maxi2.Refresh();
-            var shownVersion = workspace.Maxi2.DisplayList.Version;
+            workspace.Maxi.Items = new[] { Item("Bank", "https://login.foo.com"), Item("Foo Shop"), Item("Mail", "https://mail.bar.org") };
+            workspace.Maxi.Refresh();
+            var shownVersion = workspace.Maxi.DisplayList.Version;
 
-            workspace.Maxi2.ItemFilter = "foo";
+            workspace.Maxi.ItemFilter = "foo";
             workspace.RefreshScreen("item filter changed");
 
-            Assert.NotEqual(shownVersion, workspace.Maxi2.DisplayList.Version);
-            Assert.Equal(new[] { "Bank", "Foo Shop" }, workspace.Maxi2.DisplayList.OfType<ScreenItem>().Select(x => x.Title));
+            Assert.NotEqual(shownVersion, workspace.Maxi.DisplayList.Version);
+            Assert.Equal(new[] { "Bank", "Foo Shop" }, workspace.Maxi.DisplayList.OfType<ScreenItem>().Select(x => x.Title));
         }
 
         // Watchtower's rules loaded: each item's alert is worked out again, and the lists (an open
@@ -39,13 +39,13 @@ namespace Security.Tests
         {
             var workspace = new WorkspaceData();
             var bank = Item("Bank");
-            workspace.Maxi2.Items = new[] { bank, Item("Mail") };
-            workspace.Maxi2.CategoryFilter = "~watchtower";
+            workspace.Maxi.Items = new[] { bank, Item("Mail") };
+            workspace.Maxi.CategoryFilter = "~watchtower";
             workspace.ScreenCopy = () => bank.WatchtowerMessage = new Watchtower.Message(WatchtowerFlags.ChangePassword, "", "");
 
             await workspace.RefreshItemsAsync("watchtower rules loaded");
 
-            Assert.Equal(new[] { "Bank" }, workspace.Maxi2.DisplayList.OfType<ScreenItem>().Select(x => x.Title));
+            Assert.Equal(new[] { "Bank" }, workspace.Maxi.DisplayList.OfType<ScreenItem>().Select(x => x.Title));
         }
 
         // The sort by title: groups of the first letter in either case; untitled items form a

@@ -452,7 +452,7 @@ namespace TalroNix.OnePassword.Console
 
       if (window != null)
       {
-        if (App.Current.Workspace.Screen.Maxi2 is ScreenMaxi maxi)
+        if (App.Current.Workspace.Screen.Maxi is ScreenMaxi maxi)
         {
           return maxi.ItemList.SelectedItem?.ItemId;
         }

@@ -292,16 +292,16 @@ namespace TalroNix.OnePassword
 			{
 				// If the target item is filtered out of the current list, the category filter is
 				// cleared and all vaults are shown so that GotoItem can find it.
-				if (!App.Current.Workspace.Maxi2.ItemList.DisplayList.OfType<ScreenItem>().Contains(maxiContext.Item))
+				if (!App.Current.Workspace.Maxi.ItemList.DisplayList.OfType<ScreenItem>().Contains(maxiContext.Item))
 				{
-					App.Current.Workspace.Screen.Maxi2.ItemList.CategoryFilter = null;
+					App.Current.Workspace.Screen.Maxi.ItemList.CategoryFilter = null;
 					App.Current.Workspace.Screen.SetActiveCompilation(AllVaults.Instance);
 				}
 
 				App.Current.Workspace.Screen.GotoItem(maxiContext.Item);
 
 				// Edit mode applies only if the item really became the selected one.
-				if (maxiContext.ItemDisplayMode == ItemDisplayModes.Edit && App.Current.Workspace.Screen.Maxi2.ItemList.SelectedItem is ScreenItem selectedItem)
+				if (maxiContext.ItemDisplayMode == ItemDisplayModes.Edit && App.Current.Workspace.Screen.Maxi.ItemList.SelectedItem is ScreenItem selectedItem)
 					selectedItem.Edit();
 			}
 		}
