@@ -49,7 +49,7 @@ namespace TalroNix.OnePassword
         {
             // Cleared first so that a rebuild does not duplicate parts.
             Parts.Clear();
-            bool isSoftwareLicence = Item.Category.CategoryUuid == "003";
+            bool isSecureNote = Item.Category.CategoryUuid == "003";
             var document = DocumentModel.TryCreate(DetailsJson["documentAttributes"] as JObject);
             BuildHeader();
             // Must run before BuildWebFormDetails, which takes the returned list. In edit mode it
@@ -60,12 +60,11 @@ namespace TalroNix.OnePassword
                 BuildDocumentDownload(document);
             else
                 BuildDocumentUpload();
-            // Notes go before the sections when isSoftwareLicence is set, and after them
-            // otherwise.
-            if (isSoftwareLicence)
+            // A secure note shows its notes before the sections; other items show them after.
+            if (isSecureNote)
                 BuildSecureNotes(skipEmptyItems);
             BuildSectionsUi(skipEmptyItems);
-            if (!isSoftwareLicence)
+            if (!isSecureNote)
                 BuildSecureNotes(skipEmptyItems);
             BuildTags(skipEmptyItems);
             BuildWebFormDetails(fields);
