@@ -14,124 +14,124 @@ namespace TalroNix.OnePassword
         /// </summary>
         public static void Test()
         {
-            arx(null, null);
+            CheckNakedDomain(null, null);
 
-            arx("COM", null);
+            CheckNakedDomain("COM", null);
 
-            arx("example.COM", "example.com");
-            arx("WwW.example.COM", "example.com");
+            CheckNakedDomain("example.COM", "example.com");
+            CheckNakedDomain("WwW.example.COM", "example.com");
 
-            arx(".com", null);
-            arx(".example", null);
-            arx(".example.com", null);
-            arx(".example.example", null);
+            CheckNakedDomain(".com", null);
+            CheckNakedDomain(".example", null);
+            CheckNakedDomain(".example.com", null);
+            CheckNakedDomain(".example.example", null);
 
-            arx("example", null);
+            CheckNakedDomain("example", null);
 
-            arx("example.example", "example.example");
-            arx("b.example.example", "example.example");
-            arx("a.b.example.example", "example.example");
+            CheckNakedDomain("example.example", "example.example");
+            CheckNakedDomain("b.example.example", "example.example");
+            CheckNakedDomain("a.b.example.example", "example.example");
 
-            arx("biz", null);
+            CheckNakedDomain("biz", null);
 
-            arx("domain.biz", "domain.biz");
-            arx("b.domain.biz", "domain.biz");
-            arx("a.b.domain.biz", "domain.biz");
+            CheckNakedDomain("domain.biz", "domain.biz");
+            CheckNakedDomain("b.domain.biz", "domain.biz");
+            CheckNakedDomain("a.b.domain.biz", "domain.biz");
 
-            arx("com", null);
+            CheckNakedDomain("com", null);
 
-            arx("example.com", "example.com");
-            arx("b.example.com", "example.com");
-            arx("a.b.example.com", "example.com");
+            CheckNakedDomain("example.com", "example.com");
+            CheckNakedDomain("b.example.com", "example.com");
+            CheckNakedDomain("a.b.example.com", "example.com");
 
-            arx("uk.com", null);
+            CheckNakedDomain("uk.com", null);
 
-            arx("example.uk.com", "example.uk.com");
-            arx("b.example.uk.com", "example.uk.com");
-            arx("a.b.example.uk.com", "example.uk.com");
+            CheckNakedDomain("example.uk.com", "example.uk.com");
+            CheckNakedDomain("b.example.uk.com", "example.uk.com");
+            CheckNakedDomain("a.b.example.uk.com", "example.uk.com");
 
-            arx("test.ac", "test.ac");
+            CheckNakedDomain("test.ac", "test.ac");
 
-            arx("mm", null);
+            CheckNakedDomain("mm", null);
 
-            arx("c.mm", null);
-            arx("b.c.mm", "b.c.mm");
-            arx("a.b.c.mm", "b.c.mm");
+            CheckNakedDomain("c.mm", null);
+            CheckNakedDomain("b.c.mm", "b.c.mm");
+            CheckNakedDomain("a.b.c.mm", "b.c.mm");
 
-            arx("jp", null);
+            CheckNakedDomain("jp", null);
 
-            arx("test.jp", "test.jp");
-            arx("www.test.jp", "test.jp");
+            CheckNakedDomain("test.jp", "test.jp");
+            CheckNakedDomain("www.test.jp", "test.jp");
 
-            arx("ac.jp", null);
+            CheckNakedDomain("ac.jp", null);
 
-            arx("test.ac.jp", "test.ac.jp");
-            arx("www.test.ac.jp", "test.ac.jp");
+            CheckNakedDomain("test.ac.jp", "test.ac.jp");
+            CheckNakedDomain("www.test.ac.jp", "test.ac.jp");
 
-            arx("kyoto.jp", null);
+            CheckNakedDomain("kyoto.jp", null);
 
-            arx("test.kyoto.jp", "test.kyoto.jp");
+            CheckNakedDomain("test.kyoto.jp", "test.kyoto.jp");
 
-            arx("ide.kyoto.jp", null);
+            CheckNakedDomain("ide.kyoto.jp", null);
 
-            arx("b.ide.kyoto.jp", "b.ide.kyoto.jp");
-            arx("a.b.ide.kyoto.jp", "b.ide.kyoto.jp");
+            CheckNakedDomain("b.ide.kyoto.jp", "b.ide.kyoto.jp");
+            CheckNakedDomain("a.b.ide.kyoto.jp", "b.ide.kyoto.jp");
 
-            arx("c.kobe.jp", null);
+            CheckNakedDomain("c.kobe.jp", null);
 
-            arx("b.c.kobe.jp", "b.c.kobe.jp");
-            arx("a.b.c.kobe.jp", "b.c.kobe.jp");
+            CheckNakedDomain("b.c.kobe.jp", "b.c.kobe.jp");
+            CheckNakedDomain("a.b.c.kobe.jp", "b.c.kobe.jp");
 
-            arx("city.kobe.jp", "city.kobe.jp");
-            arx("www.city.kobe.jp", "city.kobe.jp");
+            CheckNakedDomain("city.kobe.jp", "city.kobe.jp");
+            CheckNakedDomain("www.city.kobe.jp", "city.kobe.jp");
 
-            arx("ck", null);
+            CheckNakedDomain("ck", null);
 
-            arx("test.ck", null);
+            CheckNakedDomain("test.ck", null);
 
-            arx("b.test.ck", "b.test.ck");
-            arx("a.b.test.ck", "b.test.ck");
+            CheckNakedDomain("b.test.ck", "b.test.ck");
+            CheckNakedDomain("a.b.test.ck", "b.test.ck");
 
-            arx("www.ck", "www.ck");
-            arx("www.www.ck", "www.ck");
+            CheckNakedDomain("www.ck", "www.ck");
+            CheckNakedDomain("www.www.ck", "www.ck");
 
-            arx("us", null);
+            CheckNakedDomain("us", null);
 
-            arx("test.us", "test.us");
-            arx("www.test.us", "test.us");
+            CheckNakedDomain("test.us", "test.us");
+            CheckNakedDomain("www.test.us", "test.us");
 
-            arx("ak.us", null);
+            CheckNakedDomain("ak.us", null);
 
-            arx("test.ak.us", "test.ak.us");
-            arx("www.test.ak.us", "test.ak.us");
+            CheckNakedDomain("test.ak.us", "test.ak.us");
+            CheckNakedDomain("www.test.ak.us", "test.ak.us");
 
-            arx("k12.ak.us", null);
+            CheckNakedDomain("k12.ak.us", null);
 
-            arx("test.k12.ak.us", "test.k12.ak.us");
-            arx("www.test.k12.ak.us", "test.k12.ak.us");
+            CheckNakedDomain("test.k12.ak.us", "test.k12.ak.us");
+            CheckNakedDomain("www.test.k12.ak.us", "test.k12.ak.us");
 
-            arx("食狮.com.cn", "食狮.com.cn");
-            arx("食狮.公司.cn", "食狮.公司.cn");
-            arx("www.食狮.公司.cn", "食狮.公司.cn");
-            arx("shishi.公司.cn", "shishi.公司.cn");
-            arx("公司.cn", null);
-            arx("食狮.中国", "食狮.中国");
-            arx("www.食狮.中国", "食狮.中国");
-            arx("shishi.中国", "shishi.中国");
-            arx("中国", null);
+            CheckNakedDomain("食狮.com.cn", "食狮.com.cn");
+            CheckNakedDomain("食狮.公司.cn", "食狮.公司.cn");
+            CheckNakedDomain("www.食狮.公司.cn", "食狮.公司.cn");
+            CheckNakedDomain("shishi.公司.cn", "shishi.公司.cn");
+            CheckNakedDomain("公司.cn", null);
+            CheckNakedDomain("食狮.中国", "食狮.中国");
+            CheckNakedDomain("www.食狮.中国", "食狮.中国");
+            CheckNakedDomain("shishi.中国", "shishi.中国");
+            CheckNakedDomain("中国", null);
 
-            arx("xn--85x722f.com.cn", "xn--85x722f.com.cn");
-            arx("xn--85x722f.xn--55qx5d.cn", "xn--85x722f.xn--55qx5d.cn");
-            arx("www.xn--85x722f.xn--55qx5d.cn", "xn--85x722f.xn--55qx5d.cn");
-            arx("shishi.xn--55qx5d.cn", "shishi.xn--55qx5d.cn");
-            arx("xn--55qx5d.cn", null);
-            arx("xn--85x722f.xn--fiqs8s", "xn--85x722f.xn--fiqs8s");
-            arx("www.xn--85x722f.xn--fiqs8s", "xn--85x722f.xn--fiqs8s");
-            arx("shishi.xn--fiqs8s", "shishi.xn--fiqs8s");
-            arx("xn--fiqs8s", null);
+            CheckNakedDomain("xn--85x722f.com.cn", "xn--85x722f.com.cn");
+            CheckNakedDomain("xn--85x722f.xn--55qx5d.cn", "xn--85x722f.xn--55qx5d.cn");
+            CheckNakedDomain("www.xn--85x722f.xn--55qx5d.cn", "xn--85x722f.xn--55qx5d.cn");
+            CheckNakedDomain("shishi.xn--55qx5d.cn", "shishi.xn--55qx5d.cn");
+            CheckNakedDomain("xn--55qx5d.cn", null);
+            CheckNakedDomain("xn--85x722f.xn--fiqs8s", "xn--85x722f.xn--fiqs8s");
+            CheckNakedDomain("www.xn--85x722f.xn--fiqs8s", "xn--85x722f.xn--fiqs8s");
+            CheckNakedDomain("shishi.xn--fiqs8s", "shishi.xn--fiqs8s");
+            CheckNakedDomain("xn--fiqs8s", null);
         }
 
-        internal static void arx(string from, string to)
+        internal static void CheckNakedDomain(string from, string to)
         {
             // A null expectation is compared as "", because GetNakedDomainFromHost returns "" when
             // the host is itself a public suffix.
