@@ -11,7 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 
-using Ak = TalroNix.OnePassword.Core.LocalDatabase;
+using TalroNix.OnePassword.Core.LocalDatabase;
 
 namespace TalroNix.OnePassword
 {
@@ -39,7 +39,7 @@ namespace TalroNix.OnePassword
         {
             var rows = await Task.Run(() =>
             {
-                using (var context = new Ak.LocalContext())
+                using (var context = new LocalContext())
                 {
                     return context.Config.AsNoTracking().ToDictionary(x => x.Name);
                 }
@@ -118,7 +118,7 @@ namespace TalroNix.OnePassword
         {
             var result = await Task.Run(() =>
             {
-                using (var context = new Ak.LocalContext())
+                using (var context = new LocalContext())
                 {
                     return (string)context.Config
                                           .AsNoTracking()
@@ -139,7 +139,7 @@ namespace TalroNix.OnePassword
         {
             await Task.Run(() =>
             {
-                using (var context = new Ak.LocalContext())
+                using (var context = new LocalContext())
                 {
                     var row = context.Config.Where(r => r.Name == name).FirstOrDefault();
                     if (row != null)

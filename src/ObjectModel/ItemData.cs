@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TalroNix.OnePassword.Rams;
 using JetBrains.Annotations;
-using ItemGroupRam = TalroNix.OnePassword.ImItemGroup;
 
 
 namespace TalroNix.OnePassword.ObjectModel
@@ -62,7 +61,7 @@ namespace TalroNix.OnePassword.ObjectModel
         /// </summary>
         public string[] Tags { get; set; }
 
-        public ItemGroupRam Group { get; set; }
+        public ImItemGroup Group { get; set; }
 
         /// <summary>
         /// Read-only and created empty, so it is never null; change the list's contents instead of

@@ -10,7 +10,6 @@ using TalroNix.OnePassword.Desktop;
 using TalroNix.OnePassword.ObjectModel;
 using TalroNix.OnePassword.UI.ViewModels;
 using System.Threading.Tasks;
-using MaxiViewModel = TalroNix.OnePassword.WorkspaceMaxi;
 
 namespace TalroNix.OnePassword.UI.Views
 {
@@ -19,11 +18,11 @@ namespace TalroNix.OnePassword.UI.Views
 		private static ILogger Logger = The.LoggerFactory.CreateLogger<ExpandedSidebarCommandsView>();
 
 		public Func<List<Item>> GetItemsToExport;
-		private MaxiViewModel Data;
+		private WorkspaceMaxi Data;
 
 		public ExpandedSidebarCommandsView() : base() { InitializeComponent(); }
 
-		public void Render(MaxiViewModel data)
+		public void Render(WorkspaceMaxi data)
 		{
 			// Null throws only when it differs from the current value. A first call with null
 			// leaves Data null without throwing.
