@@ -255,37 +255,37 @@ namespace TalroNix.OnePassword
             }
 
             var sessionIdBytes = sessionId.ToBytesFromUtf8();
-            var si = sessionIdBytes.ToPositiveBigInteger();
+            var k = sessionIdBytes.ToPositiveBigInteger();
 
             // Hashes the hex text of A and B joined, so both sides must use the same hex casing
             // and padding.
-            var abH = Cryptography.Sha256((A.ToHex() + userBString).ToBytesFromUtf8());
-            var ab = abH.ToPositiveBigInteger();
+            var uHash = Cryptography.Sha256((A.ToHex() + userBString).ToBytesFromUtf8());
+            var u = uHash.ToPositiveBigInteger();
 
             // Exponent is SeedA plus (hash * x) reduced mod N; Abs keeps the remainder
             // non-negative.
-            var sum = (seedA + BigInteger.Abs((ab * x) % n)) % n;
+            var exponent = (seedA + BigInteger.Abs((u * x) % n)) % n;
             // g^x mod N is the verifier, here scaled by the numeric value of the session id bytes.
-            var sumBig = BigInteger.ModPow(g, x, n);
-            var sumBigAbs = BigInteger.Abs(sumBig);
+            var v = BigInteger.ModPow(g, x, n);
+            var vAbs = BigInteger.Abs(v);
 
-            var sumMod = (sumBigAbs * si) % n;
-            var sumMulti = BigInteger.Abs(sumMod);
+            var kvModN = (vAbs * k) % n;
+            var kv = BigInteger.Abs(kvModN);
 
-            var sub = b - sumMulti;
+            var bMinusKv = b - kv;
             // BigInteger % keeps the sign of the dividend, so a negative difference is lifted into
             // range before reducing.
-            if (sub.Sign < 0)
+            if (bMinusKv.Sign < 0)
             {
-                sub = sub + n;
+                bMinusKv = bMinusKv + n;
             }
 
-            sub = sub % n;
+            bMinusKv = bMinusKv % n;
 
-            var final = BigInteger.ModPow(sub, sum, n);
+            var premaster = BigInteger.ModPow(bMinusKv, exponent, n);
             // The key is the SHA-256 of the hex text of the result, not of its raw bytes.
-            var finalBytes = final.ToHex().ToBytesFromUtf8();
-            var result = Cryptography.Sha256(finalBytes);
+            var premasterHexBytes = premaster.ToHex().ToBytesFromUtf8();
+            var result = Cryptography.Sha256(premasterHexBytes);
 
             return result;
         }
