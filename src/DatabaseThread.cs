@@ -237,7 +237,7 @@ internal sealed class DatabaseThread : ThreadOnDispatcher, IDatabase
 			{
 				// Only the listed fields are copied into fresh rows, each bound to the target
 				// vault with an empty scope.
-				ItemRow itemRow2 = new ItemRow
+				ItemRow newRow = new ItemRow
 				{
 					Uuid = itemRow.Uuid,
 					VaultId = vaultId,
@@ -252,7 +252,7 @@ internal sealed class DatabaseThread : ThreadOnDispatcher, IDatabase
 					UpdatedAt = itemRow.UpdatedAt,
 					LocalEditCount = itemRow.LocalEditCount
 				};
-				db.Items.Add(itemRow2);
+				db.Items.Add(newRow);
 				num++;
 			}
 			// Returns the number of rows added, counted whether or not the save changed anything.

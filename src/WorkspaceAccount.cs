@@ -1998,14 +1998,14 @@ namespace TalroNix.OnePassword
         static void SyncLocalVault(Db db, WorkspaceVault vault, VaultAttributes vaultAttributes)
         {
             var operationHistory = new OperationHistory($"sync local vault #{vault.VaultId}");
-            var sw1 = Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             var opvFolder = new OpvFolder(vaultAttributes.LocalFolderPath, vaultAttributes.LocalOverviewKey, vaultAttributes.LocalMasterKey);
             opvFolder.Read();
-            operationHistory.AddLine($"read {opvFolder.Items.Count:n0} items from folder {sw1.Elapsed.TotalSeconds:n3} sec.");
-            sw1.Restart();
+            operationHistory.AddLine($"read {opvFolder.Items.Count:n0} items from folder {sw.Elapsed.TotalSeconds:n3} sec.");
+            sw.Restart();
             var itemRows = db.Items.Where(i => i.VaultId == vault.VaultId).ToList();
-            operationHistory.AddLine($"read {itemRows.Count:n0} items from database {sw1.Elapsed.TotalSeconds:n3} sec.");
-            sw1.Restart();
+            operationHistory.AddLine($"read {itemRows.Count:n0} items from database {sw.Elapsed.TotalSeconds:n3} sec.");
+            sw.Restart();
             int added = 0;
             int merged = 0;
             foreach (var opvItem in opvFolder.Items)
@@ -2028,7 +2028,7 @@ namespace TalroNix.OnePassword
                     operationHistory.AddLine($"failed to find category {opvItem.CategoryUuid} for item {opvItem.ItemUuid}");
                 }
             }
-            operationHistory.AddLine($"added {added:n0} items, merged {merged:n0} items in {sw1.Elapsed.TotalSeconds:n3} sec.");
+            operationHistory.AddLine($"added {added:n0} items, merged {merged:n0} items in {sw.Elapsed.TotalSeconds:n3} sec.");
             operationHistory.Flush(true);
         }
 

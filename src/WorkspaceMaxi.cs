@@ -405,10 +405,10 @@ namespace TalroNix.OnePassword
             RefreshLinks(activeItems, offlineChangeItems.Count, syncErrorsList.Count, trashedItems.Count);
 
             // The flag is cleared before rebuilding so one request causes one rebuild.
-            if (Details is ItemViewModel details2 && MustRefreshDetails)
+            if (Details is ItemViewModel details && MustRefreshDetails)
             {
                 MustRefreshDetails = false;
-                Details = details2.Item.GetWorkspace().CreateViewDetails();
+                Details = details.Item.GetWorkspace().CreateViewDetails();
             }
         }
 
