@@ -111,18 +111,15 @@ namespace TalroNix.OnePassword
         switch (hyperlink.DataContext)
         {
           case SectionEmailFieldPart part:
-            var emailPart = part;
-            value = emailPart.Text;
+            value = part.Text;
             defaultScheme = "mailto:";
             break;
           case UrlPart part:
-            var part2 = part;
-            value = part2.Url;
-            extraParams = part2.ExtraParams;
+            value = part.Url;
+            extraParams = part.ExtraParams;
             break;
           case SectionUrlFieldPart part:
-            var urlPart = part;
-            value = urlPart.Text;
+            value = part.Text;
             break;
         }
 

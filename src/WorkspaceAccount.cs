@@ -1869,7 +1869,6 @@ namespace TalroNix.OnePassword
         #region 7. AVATARS
         async Task PullAvatarsAsync(OperationHistory operationHistory, Db db, AccountRow accountRow)
         {
-            JObject vaultAttributesJson;
             if (!string.IsNullOrEmpty(accountRow.BaseAvatarUrl))
             {
                 if (AccountImage?.Uuid != accountRow.TeamAvatar)
@@ -1882,9 +1881,8 @@ namespace TalroNix.OnePassword
                 }
                 foreach (var vaultRow in accountRow.Vaults)
                 {
-                    if (App.Current.Workspace.GetVault(vaultRow.Id) is WorkspaceVault vault && vault.VaultKey?.DecryptToJson(new Jwe(vaultRow.EncAttrs)) is JObject vaultAttributesJson1)
+                    if (App.Current.Workspace.GetVault(vaultRow.Id) is WorkspaceVault vault && vault.VaultKey?.DecryptToJson(new Jwe(vaultRow.EncAttrs)) is JObject vaultAttributesJson)
                     {
-                        vaultAttributesJson = vaultAttributesJson1;
                         var vaultAttributes = new VaultAttributes(vaultAttributesJson);
                         if (vault.VaultImage?.Uuid != vaultAttributes.Avatar)
                         {

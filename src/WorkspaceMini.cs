@@ -40,11 +40,7 @@ namespace TalroNix.OnePassword
 
         public void RefreshItemList()
         {
-            var unscopedItems = GetUnscopedMiniItems();
-            var itemsPertainingToTopDomain = unscopedItems;
-            var itemsAfterFilteringOnStateAndCompilation = WorkspaceData.ActiveCompilation.Filter(itemsPertainingToTopDomain);
-
-            var items = itemsAfterFilteringOnStateAndCompilation;
+            var items = WorkspaceData.ActiveCompilation.Filter(GetUnscopedMiniItems());
 
             // The mini list always sorts by title and passes the browser address for page
             // matching.
@@ -53,10 +49,8 @@ namespace TalroNix.OnePassword
 
         private IEnumerable<ScreenItem> GetUnscopedMiniItems()
         {
-            var generalItems = WorkspaceData.Screen.GetAllItems().Where(x => !x.IsTrashed);
             // Trashed items and items whose scope is Never are left out of the mini list.
-            var miniItems = generalItems.Where(item => !(item.GetWorkspace().Scope == Scopes.Never));
-            return miniItems;
+            return WorkspaceData.Screen.GetAllItems().Where(x => !x.IsTrashed).Where(item => item.GetWorkspace().Scope != Scopes.Never);
         }
         #endregion
 
