@@ -48,7 +48,7 @@ namespace TalroNix.OnePassword
             if (encryptedBytes is null) return null;
             try
             {
-                byte[] keyWithSalt = KeyData.Append(encryptedBytes.GetRange(8, 8));
+                byte[] keyWithSalt = KeyData.Append(encryptedBytes.GetRange(SaltedLength, SaltedLength));
                 // OpenSSL-style derivation: key = MD5(keyData‖salt) and iv =
                 // MD5(key‖keyData‖salt), giving a 16-byte AES-128 key and IV.
                 var key = Cryptography.Md5(keyWithSalt);
