@@ -152,8 +152,8 @@ namespace TalroNix.OnePassword
 
 				// A fresh 32-byte key and 12-byte nonce are made per icon, and both are stored in
 				// the overview so the icon can be decrypted later.
-				SymmetricKey symmetricKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(32));
-				var iconNonce = Cryptography.GenerateRandom(12);
+				SymmetricKey symmetricKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
+				var iconNonce = Cryptography.GenerateRandom(SymmetricKey.NonceSize);
 				var iconEncryptedBytes = symmetricKey.EncryptBytes(customIconBytes, iconNonce);
 
 				overviewJson["icons"] = new JObject
@@ -193,8 +193,8 @@ namespace TalroNix.OnePassword
 
 			if (iconBytes?.Length > 0)
 			{
-				SymmetricKey symmetricKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(32));
-				var iconNonce = Cryptography.GenerateRandom(12);
+				SymmetricKey symmetricKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
+				var iconNonce = Cryptography.GenerateRandom(SymmetricKey.NonceSize);
 				var iconEncryptedBytes = symmetricKey.EncryptBytes(iconBytes, iconNonce);
 
 				documentItemOverview["icons"] = new JObject
@@ -212,8 +212,8 @@ namespace TalroNix.OnePassword
 
 			// The document gets its own random key and nonce; the hash covers the encrypted bytes,
 			// not the plaintext.
-			var documentSymmetricKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(32));
-			var documentNonce = Cryptography.GenerateRandom(12);
+			var documentSymmetricKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
+			var documentNonce = Cryptography.GenerateRandom(SymmetricKey.NonceSize);
 			var documentEncryptedBytes = documentSymmetricKey.EncryptBytes(attachmentBytes, documentNonce);
 			var documentHash = Cryptography.Sha256(documentEncryptedBytes);
 

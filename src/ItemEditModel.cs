@@ -62,8 +62,8 @@ namespace TalroNix.OnePassword
             {
                 // Each file gets its own fresh 256-bit key and 12-byte nonce. Both are stored in
                 // documentAttributes, because the file cannot be decrypted without them.
-                var encryptionKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(32));
-                var nonce = Cryptography.GenerateRandom(12);
+                var encryptionKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
+                var nonce = Cryptography.GenerateRandom(SymmetricKey.NonceSize);
                 var encrypted = encryptionKey.EncryptBytes(DocumentUploadModel.Data, nonce);
                 // The hash is taken over the encrypted bytes, not the plain data. This is why
                 // encryptedSize is recorded next to unencryptedSize.
@@ -92,8 +92,8 @@ namespace TalroNix.OnePassword
                 if (CustomIconUploadModel.Data.Length > 0)
                 {
                     var history = new OperationHistory("staging icon upload");
-                    var encryptionKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(32));
-                    var nonce = Cryptography.GenerateRandom(12);
+                    var encryptionKey = new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
+                    var nonce = Cryptography.GenerateRandom(SymmetricKey.NonceSize);
                     var encrypted = encryptionKey.EncryptBytes(CustomIconUploadModel.Data, nonce);
                     // This replaces the whole icons object, so any other keys it held are dropped.
                     OverviewJson["icons"] = new JObject

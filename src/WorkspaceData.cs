@@ -352,7 +352,7 @@ namespace TalroNix.OnePassword
             var accountId = await The.Database.GetOrCreateLocalAccountRowIdAsync();
             var now = DateTimeOffset.Now.ToUnixTimeSeconds();
             var vaultUuid = Uuid.CreateShort();
-            var vaultKey = new SymmetricKey(vaultUuid, "A256GCM", Cryptography.GenerateRandom(32));
+            var vaultKey = new SymmetricKey(vaultUuid, "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
             var attributes = new JObject
             {
                 ["name"] = title,

@@ -34,7 +34,7 @@ public class CryptoTests
     [Fact]
     public void JweRoundTripsAndRefusesAChangedTag()
     {
-        var key = new SymmetricKey("key1", "A256GCM", Cryptography.GenerateRandom(32));
+        var key = new SymmetricKey("key1", "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
 
         var json = key.Encrypt("{\"title\":\"x\"}");
         Assert.Equal("{\"title\":\"x\"}", key.DecryptToBytes(new Jwe(json)).ToStringFromUtf8());

@@ -44,7 +44,7 @@ public abstract class DatabaseFileTests : IDisposable
 [Collection("database file")]
 public class DbTests : DatabaseFileTests
 {
-    static async Task<long> CreateLocalVaultAsync() => (await TestVaults.CreateLocalVaultAsync(new SymmetricKey("vault", "A256GCM", new byte[32]))).Id;
+    static async Task<long> CreateLocalVaultAsync() => (await TestVaults.CreateLocalVaultAsync(new SymmetricKey("vault", "A256GCM", new byte[SymmetricKey.KeySize]))).Id;
 
     static List<ItemRow> ReadItems()
     {

@@ -14,7 +14,7 @@ using Xunit;
 public class ImportExportTests : IDisposable
 {
     readonly string Folder = Directory.CreateTempSubdirectory().FullName;
-    readonly WorkspaceVault Vault = TestVaults.OpenLocal(TestVaults.LocalVaultRow(0, new SymmetricKey("vault", "A256GCM", Cryptography.GenerateRandom(32)), 7));
+    readonly WorkspaceVault Vault = TestVaults.OpenLocal(TestVaults.LocalVaultRow(0, new SymmetricKey("vault", "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize)), 7));
 
     public ImportExportTests()
     {

@@ -44,7 +44,7 @@ public class VaultTests : DatabaseFileTests
 {
     const string Email = "ann@example.com", Password = "correct horse";
 
-    static SymmetricKey NewKey() => new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(32));
+    static SymmetricKey NewKey() => new SymmetricKey(Uuid.CreateShort(), "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
 
     static ItemRow NewItem(SymmetricKey vaultKey, string title) => new ItemRow
     {
@@ -62,7 +62,7 @@ public class VaultTests : DatabaseFileTests
         var p = rsa.ExportParameters(true);
         var privateKey = new JObject { ["kty"] = "RSA", ["kid"] = "keyset", ["alg"] = "RSA-OAEP-256", ["n"] = p.Modulus.ToBase64UrlEncoded(), ["e"] = p.Exponent.ToBase64UrlEncoded(), ["d"] = p.D.ToBase64UrlEncoded(),
             ["p"] = p.P.ToBase64UrlEncoded(), ["q"] = p.Q.ToBase64UrlEncoded(), ["dp"] = p.DP.ToBase64UrlEncoded(), ["dq"] = p.DQ.ToBase64UrlEncoded(), ["qi"] = p.InverseQ.ToBase64UrlEncoded() };
-        var symmetricKey = new SymmetricKey("keyset key", "A256GCM", Cryptography.GenerateRandom(32));
+        var symmetricKey = new SymmetricKey("keyset key", "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
         var derivation = Jwe.CreateJson("PBES2g-HS256", "A256GCM", "mp", "b5+jwk+json", null, null, 1000, Cryptography.GenerateRandom(16));
         var wrapped = SymmetricKey.Create(new Jwe(derivation), Email, Password, secretKey).Encrypt(symmetricKey.ToJson());
         wrapped.Merge(derivation);

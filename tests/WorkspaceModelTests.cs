@@ -115,7 +115,7 @@ namespace Security.Tests
             var overview = JObject.Parse(@"{ ""title"": """", ""URLs"": [ { ""u"": ""https://a.com"" }, { ""u"": ""b.com"", ""l"": ""website"" } ] }");
             var details = JObject.Parse(@"{ ""fields"": [ { ""designation"": ""username"", ""value"": ""joe"" } ] }");
             var item = new WorkspaceItem(null, new WorkspaceCategory("001"), "item");
-            var vault = TestVaults.OpenLocal(TestVaults.LocalVaultRow(0, new SymmetricKey("key", "A256GCM", new byte[32])));
+            var vault = TestVaults.OpenLocal(TestVaults.LocalVaultRow(0, new SymmetricKey("key", "A256GCM", new byte[SymmetricKey.KeySize])));
             var model = new ItemEditModel(new ScreenItem(item, vault.ScreenVault), new ImDecryptedItem(overview, details));
             var tags = new TagsPart(model.OverviewJson, true);
             tags.Tags.Add(new EditableTag(" home ", false));

@@ -124,7 +124,7 @@ namespace TalroNix.OnePassword.ObjectModel
                 // Each vault gets a fresh random 32-byte key. The attributes, including the
                 // unlocked key bytes, are stored only encrypted under it, and the key itself only
                 // wrapped by the app key.
-                var rowKey = new SymmetricKey(row.Uuid, "A256GCM", Cryptography.GenerateRandom(32));
+                var rowKey = new SymmetricKey(row.Uuid, "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
 
                 var keysJson = new JObject();
 

@@ -72,7 +72,7 @@ namespace TalroNix.OnePassword.ObjectModel
 				};
 
 				// Each added vault gets a fresh 32-byte random key named by the new vault UUID.
-				var vaultKey = new SymmetricKey(vaultRow.Uuid, "A256GCM", Cryptography.GenerateRandom(32));
+				var vaultKey = new SymmetricKey(vaultRow.Uuid, "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
 
 				var attrs = new JObject
 				{

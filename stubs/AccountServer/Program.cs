@@ -326,7 +326,7 @@ namespace TalroNix.OnePassword.AccountServer
         JObject CreateKeysetAndPersonalVault(string password)
         {
             var keysetUuid = Guid.NewGuid().ToString("N");
-            var symmetricKey = new SymmetricKey(keysetUuid, "A256GCM", Cryptography.GenerateRandom(32));
+            var symmetricKey = new SymmetricKey(keysetUuid, "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
             var derivation = new JObject { ["alg"] = "PBES2g-HS256", ["enc"] = "A256GCM", ["kid"] = "mp", ["p2s"] = Cryptography.GenerateRandom(16).ToBase64UrlEncoded(), ["p2c"] = 100000 };
             var encryptedSymmetricKey = SymmetricKey.Create(new Jwe(derivation), Email, password, SecretKey).Encrypt(symmetricKey.ToJson());
             encryptedSymmetricKey.Merge(derivation);
@@ -341,7 +341,7 @@ namespace TalroNix.OnePassword.AccountServer
             privateKey["dq"] = rsaParameters.DQ.ToBase64UrlEncoded();
             privateKey["qi"] = rsaParameters.InverseQ.ToBase64UrlEncoded();
 
-            var vaultKey = new SymmetricKey(Guid.NewGuid().ToString("N"), "A256GCM", Cryptography.GenerateRandom(32));
+            var vaultKey = new SymmetricKey(Guid.NewGuid().ToString("N"), "A256GCM", Cryptography.GenerateRandom(SymmetricKey.KeySize));
             var vault = new Vault
             {
                 Uuid = Guid.NewGuid().ToString("N"),
@@ -494,7 +494,7 @@ namespace TalroNix.OnePassword.AccountServer
             return Secure(session, new JObject
             {
                 ["fileId"] = fileId,
-                ["signingKey"] = new JObject { ["kid"] = Guid.NewGuid().ToString("N"), ["alg"] = "A256GCM", ["k"] = Cryptography.GenerateRandom(32).ToBase64UrlEncoded() },
+                ["signingKey"] = new JObject { ["kid"] = Guid.NewGuid().ToString("N"), ["alg"] = "A256GCM", ["k"] = Cryptography.GenerateRandom(SymmetricKey.KeySize).ToBase64UrlEncoded() },
             });
         }
         #endregion
