@@ -6,7 +6,7 @@ using TalroNix.OnePassword.ObjectModel;
 namespace TalroNix.OnePassword
 {
     /// <summary>
-    /// The services of the other version's classes (ObjectModel and the screens on it). They are a
+    /// The services of the ObjectModel classes and the screens on them. They are a
     /// half of their own, so that The.cs builds whether or not those classes do.
     /// </summary>
     static partial class The
@@ -20,7 +20,7 @@ namespace TalroNix.OnePassword
         public static IRouter Router { get; } = new UiRouter();
 
         /// <summary>
-        /// The listener of the main version's account of the same row (its session's), so that an
+        /// The listener of the workspace's account of the same row (its session's), so that an
         /// account keeps one notifier connection; null while the workspace lacks the account.
         /// </summary>
         public static AccountNotificationsListener CreateTeamAccountNotificationsListener(long accountId)
@@ -29,7 +29,7 @@ namespace TalroNix.OnePassword
         }
 
         /// <summary>
-        /// Adds what a device registration tells of this app and machine, as the main version's
+        /// Adds what a device registration tells of this app and machine, as the workspace's
         /// account registers its device with the same uuid.
         /// </summary>
         public static void PopulateDeviceJson(JObject json)

@@ -52,7 +52,7 @@ namespace TalroNix.OnePassword
         }
 
         /// <summary>
-        /// The banners of <see cref="Banners"/>, for the other version's code that adds and removes them itself.
+        /// The banners of <see cref="Banners"/>, for code that adds and removes them itself.
         /// </summary>
         public static BannerManager BannerManager => (BannerManager)Banners;
 

@@ -214,7 +214,7 @@ namespace TalroNix.OnePassword
 		{
 			if (App.Current.Workspace.Screen.Maxi is ScreenMaxi maxi && maxi.ItemList.SelectedItem != null)
 			{
-				// The developer window shows the other version's item of the same row. Its team
+				// The developer window shows The.ItemManager's item of the same row. Its team
 				// accounts' vaults and keys are read first, and the items again, so that the window
 				// finds the item's vault key and sees the item as it is now.
 				var itemId = maxi.ItemList.SelectedItem.ItemId;

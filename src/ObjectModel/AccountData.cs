@@ -28,7 +28,6 @@ namespace TalroNix.OnePassword.ObjectModel
 
 			Id = row.Id;
 			Logger = The.LoggerFactory.CreateLogger($"{GetType().Name}:A{row.Id}");
-			// ImAccount reads the row's fields as the rest of this version does.
 			var account = new ImAccount(row);
 			Title = account.Title;
 			Email = account.Email;

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 namespace TalroNix.OnePassword.ObjectModel
 {
 	/// <summary>
-	/// Signs out of the account with this row id, as the main version's account does it.
+	/// Signs out of the account with this row id, through the workspace's account of that id.
 	/// </summary>
 	internal sealed class AccountSignOutAct : IAct
 	{

@@ -14,7 +14,7 @@ namespace TalroNix.OnePassword.ObjectModel
 		public bool AnyChanges => IsAccountChanged || IsKeysetChanged || AreTemplatesChanged || IsVaultChanged;
 
 		/// <summary>
-		/// The main version's account of the same row keeps the database in sync with the server;
+		/// The workspace's account of the same row keeps the database in sync with the server;
 		/// it is asked to sync, and everything is reported as changed, so that the account's data
 		/// is read again from the database.
 		/// </summary>

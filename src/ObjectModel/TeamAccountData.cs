@@ -32,7 +32,7 @@ namespace TalroNix.OnePassword.ObjectModel
             NotificationsListener = The.CreateTeamAccountNotificationsListener(row.Id);
             BaseAvatarUrl = row.BaseAvatarUrl;
             EncryptedLogin = AccountEncryptedLogin.TryCreate(row.EncLogin);
-            // The session of the main version's account of the same row: one session per account.
+            // The session of the workspace's account of the same row: one session per account.
             Session = App.Current.Workspace.GetAccount(row.Id)?.Session;
             Encryption = new AccountEncryption();
         }

@@ -18,7 +18,7 @@ namespace TalroNix.OnePassword.ObjectModel
 		}
 
 		/// <summary>
-		/// The details of a new item of the template, as the main version's categories build them.
+		/// The details of a new item of the template, as WorkspaceCategory builds them.
 		/// </summary>
 		public static JObject CreateSampleItemDetailsJson(string uuid, JArray contents, JObject localization)
 		{

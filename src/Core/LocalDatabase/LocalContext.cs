@@ -3,13 +3,13 @@ using Microsoft.EntityFrameworkCore;
 namespace TalroNix.OnePassword.Core.LocalDatabase
 {
 	/// <summary>
-	/// The other version's name for the local database: the same file, tables and rows as
-	/// <see cref="Db"/>.
+	/// A context of the local database: the same file, tables and rows as <see cref="Db"/>,
+	/// with the vault_access rows besides.
 	/// </summary>
 	public class LocalContext : Db
 	{
 		public LocalContext()
-			: base("the other version's local context")
+			: base("local context")
 		{
 		}
 

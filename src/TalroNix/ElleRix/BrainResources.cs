@@ -3,7 +3,7 @@ namespace TalroNix.OnePassword
     internal partial class Brain
     {
         /// <summary>
-        /// The first commit lacks the half of Resources that holds the Lua modules, clues and
+        /// The source lacks the half of Resources that holds the Lua modules, clues and
         /// recipes; these are the members Brain reads, declared without data, so no fill or save
         /// plan can be made until that half is supplied.
         /// </summary>

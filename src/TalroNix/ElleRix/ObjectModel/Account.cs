@@ -48,7 +48,7 @@ namespace TalroNix.OnePassword.ObjectModel {
 
 		public async Task<byte[]> GetAvatarAsync(string avatar) {
 			if (this.Data is TeamAccountData teamAccountData && !string.IsNullOrWhiteSpace(avatar)) {
-				// Avatars are kept in the files table as the main version's account keeps them (vault
+				// Avatars are kept in the files table as the workspace's account keeps them (vault
 				// 0, item "~avatars"); one not there yet is pulled from the server and saved.
 				byte[] content = App.Current.Workspace.Database.GetAvatar(this.Id, avatar);
 				if (content == null && teamAccountData.Session != null) {
