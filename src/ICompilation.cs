@@ -6,6 +6,10 @@ namespace TalroNix.OnePassword
     internal interface ICompilation
     {
         string Title { get; }
+
+        /// <summary>
+        /// Returns a sequence that may be lazy, so enumerating it twice may filter twice.
+        /// </summary>
         IEnumerable<ScreenItem> Filter(IEnumerable<ScreenItem> items);
         bool ContainsVault(ScreenVault vault);
     }
