@@ -100,8 +100,6 @@ namespace TalroNix.OnePassword.Browsers
 
                 using (var decryptor = aes.CreateDecryptor(EncryptionKey, iv))
                 {
-                    var decryptedData = decryptor.TransformFinalBlock(data, 0, data.Length);
-
                     var dataToAuth = (ivString + dataParameter + adata).ToBytesFromUtf8();
 
                     var generatedHmac = Cryptography.HmacSha256(ValidationKey, dataToAuth).Take(12).ToArray();
@@ -112,6 +110,8 @@ namespace TalroNix.OnePassword.Browsers
 
                         return null;
                     }
+
+                    var decryptedData = decryptor.TransformFinalBlock(data, 0, data.Length);
 
                     payload = decryptedData.TryParse();
                     if (payload == null)
