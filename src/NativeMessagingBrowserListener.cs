@@ -301,7 +301,7 @@ namespace TalroNix.OnePassword
         /// <summary>
         /// Checks that the Authenticode hash of the file matches its embedded signature.
         /// </summary>
-        private static bool FileSignatureIsIntact(string fileName)
+        internal static bool FileSignatureIsIntact(string fileName)
         {
             var filePath = Marshal.StringToHGlobalUni(fileName);
             var fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));

@@ -135,10 +135,10 @@ namespace TalroNix.OnePassword.Browsers
          }
 
          // The certificate is read from the executable file, so an unsigned file throws here
-         // instead of returning false.
+         // instead of returning false. The file's own signature must match its contents too.
          var fileNameCertificate = new X509Certificate2(browserProcessFileName);
 
-         if (!fileNameCertificate.Verify())
+         if (!fileNameCertificate.Verify() || !NativeMessagingBrowserListener.FileSignatureIsIntact(browserProcessFileName))
          {
             Logger.LogError(EventIds.Unknown, "Refusing helper connection from \"{browserProcessFileName}\" from port {port} and origin {origin}, because of untrusted certificate.", browserProcessFileName, port, origin);
             return false;
