@@ -74,6 +74,12 @@ public class CryptoTests
     }
 
     [Fact]
+    public void The8192BitSrpGroupUsesTheStandardGeneratorNineteen()
+    {
+        Assert.Equal(new BigInteger(19), SrpGroup.Group8192.g);
+    }
+
+    [Fact]
     public void SrpClientAndServerReachTheSameKeyOnlyWithTheRightPassword()
     {
         var parameters = new SrpParameters { Method = "SRPg-4096", Algorithm = "PBES2g-HS256", Iterations = 1000, Salt = Cryptography.GenerateRandom(16) };
