@@ -568,7 +568,7 @@ namespace TalroNix.OnePassword
       vaultImage?.Refresh();
       if (vaultImage?.ImageSource == null)
       {
-        switch (VaultType) 
+        switch (WorkspaceVault.VaultType) 
         {
           case "P":
             vaultImage = Account.UserImage;
