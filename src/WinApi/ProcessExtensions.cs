@@ -58,11 +58,18 @@ namespace TalroNix.OnePassword.WinApi
             // Returns null when the process cannot be opened or the query fails.
             if (processHandle != IntPtr.Zero)
             {
-                var buffer = new StringBuilder(capacity);
-
-                if (Kernel32.QueryFullProcessImageName(processHandle, 0, buffer, ref capacity))
+                try
                 {
-                    return buffer.ToString(0, capacity);
+                    var buffer = new StringBuilder(capacity);
+
+                    if (Kernel32.QueryFullProcessImageName(processHandle, 0, buffer, ref capacity))
+                    {
+                        return buffer.ToString(0, capacity);
+                    }
+                }
+                finally
+                {
+                    Kernel32.CloseHandle(processHandle);
                 }
             }
 
