@@ -173,11 +173,10 @@ namespace TalroNix.OnePassword {
 			if(!Directory.Exists(path)) {
 				yield break;
 			}
-			var files = Directory.GetFiles(path);
+			var files = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
 			foreach(var file in files) {
-				// Path.GetFileName never returns a backslash, so for a real file this split always
-				// yields one token and the length-5 check cannot pass.
-				var tokens = Path.GetFileName(file)?.Split('\\');
+				// The path below the data folder reads upload\{account}\{vault}\{item}\{name}~fileupload.
+				var tokens = Path.GetRelativePath(Path.GetDirectoryName(Path.GetDirectoryName(path)), file).Split('\\');
 				if(tokens?.Length == 5) {
 					var name = tokens[4].Split('~');
 					if(name.Length == 2) {
