@@ -115,7 +115,7 @@ namespace TalroNix.ElleRix.UI.ViewModels
 					else if (doGroupByEverything && !isItemFilterSet)
 					{
 						// Items in category "005" are mixed in only when there is no text filter.
-						// With a filter, the domain groups below handle them.
+						// With a filter, the groups below hold category items alone.
 						items = items.Where(item => item.Data?.Category?.Uuid == categoryUuid || item.Data?.Category?.Uuid == "005");
 					}
 					else
